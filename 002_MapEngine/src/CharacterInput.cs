@@ -882,11 +882,11 @@ public class CharacterInput : MonoBehaviour
 			#endregion Vision calculations
 
 			// These calm behaviours move at half speed.
-			if (AIBrain.MovementBehaviour == MovementBehaviours.Wander ||
+			if (AIBrain.MovementBehaviour == MovementBehaviours.Roam ||
 				AIBrain.MovementBehaviour == MovementBehaviours.Roam ||
-				AIBrain.MovementBehaviour == MovementBehaviours.SeekCover ||
-				AIBrain.MovementBehaviour == MovementBehaviours.Retreat ||
-				AIBrain.MovementBehaviour == MovementBehaviours.ScriptMovement) {
+				AIBrain.MovementBehaviour == MovementBehaviours.LookForCover ||
+				AIBrain.MovementBehaviour == MovementBehaviours.ReturnFromSeek ||
+				AIBrain.MovementBehaviour == MovementBehaviours.Patrol) {
 				currentAxis *= SPEED_ALT_MODIFIER;
 			}
 
@@ -1031,7 +1031,7 @@ public class CharacterInput : MonoBehaviour
 			}
 			// After 0.5 s without progress the AI stops. From the first path point it skips ahead
 			// one point. Further along, a Roam patrol skips a point and any other behaviour drops
-			// its path: RunForCover becomes FaceCover, everything but Wander becomes Hide.
+			// its path: LookForCover becomes KeepCover, everything else becomes DefendPosition.
 			if (timer_stuckTime >= 0.5f) {
 				currentAxis = Vector2.zero;
 				if (_aibrain.CurrentMovementPath != null) {
@@ -1040,10 +1040,10 @@ public class CharacterInput : MonoBehaviour
 					} else {
 						if (_aibrain.MovementBehaviour != MovementBehaviours.Roam) {
 							_aibrain.ResetCurrentPath ();
-							if (_aibrain.MovementBehaviour == MovementBehaviours.RunForCover) {
-								_aibrain.MovementBehaviour = MovementBehaviours.FaceCover;
-							} else if (_aibrain.MovementBehaviour != MovementBehaviours.Wander) {
-								_aibrain.MovementBehaviour = MovementBehaviours.Hide;
+							if (_aibrain.MovementBehaviour == MovementBehaviours.LookForCover) {
+								_aibrain.MovementBehaviour = MovementBehaviours.KeepCover;
+							} else if (_aibrain.MovementBehaviour != MovementBehaviours.Roam) {
+								_aibrain.MovementBehaviour = MovementBehaviours.DefendPosition;
 							}
 						} else {
 							AIPathExecutionPoint++;
@@ -1712,7 +1712,7 @@ public class CharacterInput : MonoBehaviour
 
 		// Guards and stationary characters keep their last speed value, so small nudges do not
 		// start a walk animation.
-		if (AIBrain == null || (AIBrain.MovementBehaviour != MovementBehaviours.Guard && AIBrain.MovementBehaviour != MovementBehaviours.Stationary)) {
+		if (AIBrain == null || (AIBrain.MovementBehaviour != MovementBehaviours.DefendPosition && AIBrain.MovementBehaviour != MovementBehaviours.StandStill)) {
 			// Speed is measured from actual foot movement in units per second: 0.05 units over a
 			// 1/60 s frame gives 3.
 			animator.SetFloat (AnimatorHashes.CharacterAnimator.Parameters.CurrentSpeed, (FootPosition - LastPosition).magnitude / Time.deltaTime);
@@ -2166,7 +2166,7 @@ public class CharacterInput : MonoBehaviour
 					}
 					// Only enemies that have appeared on screen, are not Idle and stand within 5
 					// units can break the hidden state.
-					if (enemy.CharacterInput.EverEnteredScreen && enemy.CharacterInput.AIBrain.MovementBehaviour != MovementBehaviours.Idle && toEnemyLine.sqrMagnitude <= AI_VISION_DISTANCE_SQR) {
+					if (enemy.CharacterInput.EverEnteredScreen && enemy.CharacterInput.AIBrain.MovementBehaviour != MovementBehaviours.StandStill && toEnemyLine.sqrMagnitude <= AI_VISION_DISTANCE_SQR) {
 						bool exposed = true;
 						foreach (CoverObject c in registeredCovers) {
 							float alpha = 0, beta = 0;
@@ -2518,11 +2518,11 @@ public class CharacterInput : MonoBehaviour
 						// Calm patrol-type behaviours keep the cone lit at the activation value.
 						// An Idle character does so only when the target is within 0.4 * 5 = 2
 						// units.
-						if (AIBrain.MovementBehaviour == MovementBehaviours.UnseenWaith ||
-							AIBrain.MovementBehaviour == MovementBehaviours.Guard ||
-							AIBrain.MovementBehaviour == MovementBehaviours.Wander ||
+						if (AIBrain.MovementBehaviour == MovementBehaviours.IdleRotation ||
+							AIBrain.MovementBehaviour == MovementBehaviours.DefendPosition ||
 							AIBrain.MovementBehaviour == MovementBehaviours.Roam ||
-							(AIBrain.MovementBehaviour == MovementBehaviours.Idle && ((Vector2)transform.position - (Vector2)gameCharacter.transform.position).magnitude <= AI_VISION_DISTANCE * 0.4f)) {
+							AIBrain.MovementBehaviour == MovementBehaviours.Roam ||
+							(AIBrain.MovementBehaviour == MovementBehaviours.StandStill && ((Vector2)transform.position - (Vector2)gameCharacter.transform.position).magnitude <= AI_VISION_DISTANCE * 0.4f)) {
 							if (timer_visionDelay < AI_VISION_CONE_ACTIVATION_VALUE) {
 								timer_visionDelay = AI_VISION_CONE_ACTIVATION_VALUE;
 							}
@@ -2914,7 +2914,7 @@ public class CharacterInput : MonoBehaviour
 	private void HandleBehaviourChange (MovementBehaviours from, MovementBehaviours to, float playerAwarnessLevel)
 	{
 		if (to == MovementBehaviours.SeekEnemy && Random.Range(0, 1) < 0.2f) {
-			if (from == MovementBehaviours.Wander || from == MovementBehaviours.UnseenWaith || from == MovementBehaviours.Idle || from == MovementBehaviours.Roam) {
+			if (from == MovementBehaviours.Roam || from == MovementBehaviours.IdleRotation || from == MovementBehaviours.StandStill || from == MovementBehaviours.Roam) {
 				if (!_aibrain.Psicology.status.quoteDiscriminator_everSeenPlayer) {
 					int randomQuoteNumber = Random.Range (0, 5);
 					string quoteID = string.Format ("quote_behaviourChange_toSeekEnemy-{0}{1}", randomQuoteNumber < 10 ? "0" : string.Empty, randomQuoteNumber.ToString ());
@@ -2928,7 +2928,7 @@ public class CharacterInput : MonoBehaviour
 		}
 
 		if (from == MovementBehaviours.SeekEnemy) {
-			if (to == MovementBehaviours.UnseenWaithCompleted || to == MovementBehaviours.Idle || to == MovementBehaviours.Wander) {
+			if (to == MovementBehaviours.Wait || to == MovementBehaviours.StandStill || to == MovementBehaviours.Roam) {
 				if (Random.Range (0, 1) < 0.5f) {
 					if (_aibrain.Psicology.status.quoteDiscriminator_everSeenPlayer) {
 						int randomQuoteNumber = Random.Range (0, 4);
@@ -2948,7 +2948,7 @@ public class CharacterInput : MonoBehaviour
 		} 
 
 		if (from == MovementBehaviours.SeekEnemy && playerAwarnessLevel > lastPlayerAwarnessLevel) {
-			if (to == MovementBehaviours.SeekCover || to == MovementBehaviours.Hide) {
+			if (to == MovementBehaviours.LookForCover || to == MovementBehaviours.DefendPosition) {
 				if (Random.Range (0, 1) < 0.2f) {
 					int randomQuoteNumber = Random.Range (0, 4);
 					string quoteID = string.Format ("quote_behaviourChange_fromSeekEnemy_toCombatStance-{0}{1}", randomQuoteNumber < 10 ? "0" : string.Empty, randomQuoteNumber.ToString ());
@@ -2957,9 +2957,9 @@ public class CharacterInput : MonoBehaviour
 			}
 		}
 
-		if (from == MovementBehaviours.ScriptMovement) {
+		if (from == MovementBehaviours.Patrol) {
 			SetLookingDirection (defaultLookAngle);
-			if (to == MovementBehaviours.UnseenWaith) {
+			if (to == MovementBehaviours.IdleRotation) {
 				// A scripted move that ends in waiting starts the periodic idle turn again with
 				// the last used angle. One that ends in Roam restores the last patrol.
 				StartCoroutine (InPlaceIdleRotation (5, lastInPlaceRotationAngle));

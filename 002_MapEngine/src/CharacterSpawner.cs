@@ -273,11 +273,11 @@ public class CharacterSpawner : MonoBehaviour
 			instantiatedCharacter.CharacterInput.AIBrain.DefaultMovementBehaviour = startingBehaviour;
 
 			// If the character starting behaviour is an idle stance rotation start automatically performing idle rotation pattern
-			if (startingBehaviour == ArtificialIntelligence.DataStructures.MovementBehaviours.Idle_StanceRotation)
+			if (startingBehaviour == ArtificialIntelligence.DataStructures.MovementBehaviours.IdleRotation)
 				instantiatedCharacter.CharacterInput.StartCoroutine (instantiatedCharacter.CharacterInput.InPlaceIdleRotation (5.0f, idleRotationAngle));
 
 			// Set forced awareness of character if we are already aware of player position
-			if (alreadyAwareOfPlayer || startingBehaviour == ArtificialIntelligence.DataStructures.MovementBehaviours.ForcedMovement_Up)
+			if (alreadyAwareOfPlayer || startingBehaviour == ArtificialIntelligence.DataStructures.MovementBehaviours.SeekEnemy)
 			{
 				// A forced upward mover without alreadyAwareOfPlayer gets a partial awareness of
 				// 0.75 instead of 1.

@@ -798,7 +798,7 @@ public abstract class SceneScript : MonoBehaviour
     {
         // Replaces the brain's whole path. A missing or short timeouts list gives 0 seconds at the
         // points it does not cover.
-        character.AIBrain.MovementBehaviour = MovementBehaviours.Patrolling;
+        character.AIBrain.MovementBehaviour = MovementBehaviours.Patrol;
         character.AIBrain.CurrentMovementPath = new List<MovementVertex>();
         character.AIBrain.currentMovementPath_timeouts = new float[points.Count];
 

@@ -605,7 +605,7 @@ public class SceneScript_e1_l1_1_ringhiera : SceneScript {
 			if (cs != null) {
 				// Each spawner is re-armed with a hunting AI, facing up and with the gun out; the
 				// handler runs each time that spawner fires.
-				cs.startingBehaviour = MovementBehaviours.HuntTarget;
+				cs.startingBehaviour = MovementBehaviours.SeekEnemy;
 				cs.triggered = false;
 				cs.spawnAngle = 90.0f;
 				cs.gunAlreadyDrawn = true;
@@ -675,7 +675,7 @@ public class SceneScript_e1_l1_1_ringhiera : SceneScript {
 				chara.CharacterInput.RestoreFromScriptedMode();
 				chara.CharacterInput.AIBrain.AwarnessMap[playerCharacter.GetInstanceID()] = 0.75f;
 				chara.CharacterInput.Blind = true;
-				chara.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.HuntTarget;
+				chara.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.SeekEnemy;
 				yield break;
 			case 2: // Left reinforcement crazy enemy
 				chara.CharacterInput.SwitchToScriptedMode();
@@ -735,19 +735,19 @@ public class SceneScript_e1_l1_1_ringhiera : SceneScript {
 				SpriteFX.SpawnEffect(SpriteFX.FXType.HitEffect_WoodenPlank,
 					gameObject, scriptedObjects["bathroomDoor"].transform.position + new Vector3(0.6f, -0.5f, 0), 0);
 				AudioHelper.PlaySoundWithParam(AudioHelper.AUDIO_FX_NAME_ENVIRONMENTAL_OBJECTBREAK, scriptedObjects["bathroomDoor"].transform.position, "Material", 2);
-				chara.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.HuntTarget;
+				chara.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.SeekEnemy;
 				chara.CharacterInput.RestoreFromScriptedMode();
 				elapsed = 0;
 				// Keeps running while it is left of the door or still hunting. Once more than 1
 				// unit past the door it stops and listens for 1 second: not seeing the player
 				// makes it cower, seeing them makes it hunt blind.
-				while (chara.transform.position.x < scriptedObjects["bathroomDoor"].transform.position.x || chara.CharacterInput.AIBrain.MovementBehaviour == MovementBehaviours.HuntTarget) {
+				while (chara.transform.position.x < scriptedObjects["bathroomDoor"].transform.position.x || chara.CharacterInput.AIBrain.MovementBehaviour == MovementBehaviours.SeekEnemy) {
 					if(chara.transform.position.x > scriptedObjects["bathroomDoor"].transform.position.x + 1) {
-						chara.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.None;
+						chara.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.StandStill;
 						chara.CharacterInput.AIBrain.AwarnessMap.Clear();
 						yield return new WaitForSeconds(1f);
 						if (!chara.CharacterInput.AIBrain.AwarnessMap.ContainsKey(playerCharacter.GetInstanceID())) {
-							chara.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.CowerAtTarget;
+							chara.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.IdleRotation;
 							chara.CharacterInput.StartCoroutine(chara.CharacterInput.InPlaceIdleRotation(1f, 90.0f));
 						} else {
 							chara.CharacterInput.Blind = true;
@@ -757,12 +757,12 @@ public class SceneScript_e1_l1_1_ringhiera : SceneScript {
 				}
 				// Cowering is capped at 5 seconds, after which it hunts the player again with 0.75
 				// awareness; elapsed only counts from the end of the previous loop.
-				while(chara.CharacterInput.AIBrain.MovementBehaviour == MovementBehaviours.CowerAtTarget && elapsed < 5) {
+				while(chara.CharacterInput.AIBrain.MovementBehaviour == MovementBehaviours.IdleRotation && elapsed < 5) {
 					elapsed += Time.deltaTime;
 					yield return null;
 				}
-				if (chara.CharacterInput.AIBrain.MovementBehaviour == MovementBehaviours.CowerAtTarget) {
-					chara.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.HuntTarget;
+				if (chara.CharacterInput.AIBrain.MovementBehaviour == MovementBehaviours.IdleRotation) {
+					chara.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.SeekEnemy;
 					chara.CharacterInput.AIBrain.AwarnessMap[playerCharacter.GetInstanceID()] = 0.75f;
 				}
 				yield break;
@@ -777,20 +777,20 @@ public class SceneScript_e1_l1_1_ringhiera : SceneScript {
 					yield return null;
 				}
 				yield return new WaitForSeconds(0.5f);
-				chara.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.HuntTarget;
+				chara.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.SeekEnemy;
 				chara.CharacterInput.RestoreFromScriptedMode();
 				// Same pattern for the right reinforcement, but it only stops once past the door
 				// and 0.5 below the back-room door line, waiting 0.6 seconds before cowering.
-				while(chara.transform.position.x < scriptedObjects["bathroomDoor"].transform.position.x || chara.transform.position.y >= scriptedObjects["backRoomDoor"].transform.position.y || chara.CharacterInput.AIBrain.MovementBehaviour == MovementBehaviours.HuntTarget) {
+				while(chara.transform.position.x < scriptedObjects["bathroomDoor"].transform.position.x || chara.transform.position.y >= scriptedObjects["backRoomDoor"].transform.position.y || chara.CharacterInput.AIBrain.MovementBehaviour == MovementBehaviours.SeekEnemy) {
 					if (chara.transform.position.x > scriptedObjects["bathroomDoor"].transform.position.x) {
 						if(chara.transform.position.y < scriptedObjects["backRoomDoor"].transform.position.y - 0.5f) {
-							chara.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.None;
+							chara.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.StandStill;
 							chara.CharacterInput.AIBrain.AwarnessMap.Clear();
 							yield return new WaitForSeconds(0.6f);
 							if (!chara.CharacterInput.AIBrain.AwarnessMap.ContainsKey(playerCharacter.GetInstanceID())) {
 								chara.CharacterInput.Mute = false;
 								chara.CharacterInput.SayQuote(ScriptLocalization.Get(LocCategories.DIALOGUES + "sceneScript_e1_l1_1_ringhiera-08"), 2, false);
-								chara.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.CowerAtTarget;
+								chara.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.IdleRotation;
 								chara.CharacterInput.StartCoroutine(chara.CharacterInput.InPlaceIdleRotation(2f, 90.0f));
 							}
 						}

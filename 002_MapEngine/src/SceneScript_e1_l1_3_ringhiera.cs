@@ -772,7 +772,7 @@ public class SceneScript_e1_l1_3_ringhiera : SceneScript
                         }
                         // In this behaviour mode the boss may aim at the player but at nothing
                         // else. In any other mode he goes back to the walking-direction aim point.
-                        if (boss.CharacterInput.AIBrain.MovementBehaviour == ArtificialIntelligence.DataStructures.MovementBehaviours.MablesMode)
+                        if (boss.CharacterInput.AIBrain.MovementBehaviour == ArtificialIntelligence.DataStructures.MovementBehaviours.AttackStance)
                         {
                             if (boss.CharacterInput.GetAimTarget() != null && !boss.CharacterInput.GetAimTarget().CompareTag(Globals.TagDictionary.PLAYER))
                             {
@@ -909,7 +909,7 @@ public class SceneScript_e1_l1_3_ringhiera : SceneScript
                 // Reactivates both signs either on the forced flag or once both are broken and
                 // their animators rest in the permanent sprite state, provided fewer than five
                 // hits are in.
-                if ((forceSignReactivate && boss.CharacterInput.AIBrain.MovementBehaviour == ArtificialIntelligence.DataStructures.MovementBehaviours.MablesMode) || (!this.scriptedObjects["sign_SE"].GetComponent<MapObject>().ricochetArea.gameObject.activeSelf && !this.scriptedObjects["sign_SW"].GetComponent<MapObject>().ricochetArea.gameObject.activeSelf && this.scriptedObjects["sign_SE"].GetComponent<Animator>().GetCurrentAnimatorStateInfo(0).shortNameHash == Globals.AnimatorHashes.GenericAnimator.States.PermanentSprite && this.scriptedObjects["sign_SW"].GetComponent<Animator>().GetCurrentAnimatorStateInfo(0).shortNameHash == Globals.AnimatorHashes.GenericAnimator.States.PermanentSprite && ricochetHits < 5))
+                if ((forceSignReactivate && boss.CharacterInput.AIBrain.MovementBehaviour == ArtificialIntelligence.DataStructures.MovementBehaviours.AttackStance) || (!this.scriptedObjects["sign_SE"].GetComponent<MapObject>().ricochetArea.gameObject.activeSelf && !this.scriptedObjects["sign_SW"].GetComponent<MapObject>().ricochetArea.gameObject.activeSelf && this.scriptedObjects["sign_SE"].GetComponent<Animator>().GetCurrentAnimatorStateInfo(0).shortNameHash == Globals.AnimatorHashes.GenericAnimator.States.PermanentSprite && this.scriptedObjects["sign_SW"].GetComponent<Animator>().GetCurrentAnimatorStateInfo(0).shortNameHash == Globals.AnimatorHashes.GenericAnimator.States.PermanentSprite && ricochetHits < 5))
                 {
                     if (!this.scriptedObjects["sign_SE"].GetComponent<MapObject>().ricochetArea.gameObject.activeSelf)
                     {

@@ -269,7 +269,7 @@ public class SceneScript_e1_l3_2_darsena : SceneScript
         } else if (convoChara1.Health.HitPoints > 0)
         {
             convoChara1.CharacterInput.RestoreFromScriptedMode();
-            convoChara1.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.SeekDestroyLastLocation;
+            convoChara1.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.SeekEnemy;
         }
 
         // This uses 1.25 here so the second talker stops further out than the first. Meanwhile the
@@ -284,7 +284,7 @@ public class SceneScript_e1_l3_2_darsena : SceneScript
         convoChara2.CharacterInput.currentAxis = Vector2.zero;
         if (convoChara2.Health.HitPoints > 0)
         {
-            convoChara2.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.HoldPosition;
+            convoChara2.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.StandStill;
             convoChara2.CharacterInput.RestoreFromScriptedMode();
             convoChara2.CharacterInput.DisableVisionCone = true;
         }
@@ -316,18 +316,18 @@ public class SceneScript_e1_l3_2_darsena : SceneScript
         {
             convoChara2.CharacterInput.SwitchToScriptedMode();
             convoChara2.CharacterInput.SayQuote(I2.Loc.ScriptLocalization.Get(Globals.Localization.LocCategories.DIALOGUES + "sceneScript_e1_l3_2_darsena-01"), 1.5f, true);
-            convoChara1.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.SurpriseFriend;
+            convoChara1.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.IdleRotation;
             convoChara1.CharacterInput.StartCoroutine(convoChara1.CharacterInput.InPlaceIdleRotation(2f));
             yield return new WaitForSeconds(1f);
         }else if (convoChara2.Health.HitPoints > 0)
         {
             convoChara2.CharacterInput.currentAxis = Vector2.left;
             convoChara2.CharacterInput.RestoreFromScriptedMode();
-            convoChara2.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.SearchNDestroy;
+            convoChara2.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.SeekEnemy;
             // Forcing full awareness makes the first talker hunt the player together with the
             // second.
             convoChara1.CharacterInput.AIBrain.AwarnessMap[playerCharacter.GetInstanceID()] = 1f;
-            convoChara1.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.SearchNDestroy;
+            convoChara1.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.SeekEnemy;
             convoChara2.CharacterInput.SayQuote(I2.Loc.ScriptLocalization.Get(Globals.Localization.LocCategories.DIALOGUES + "sceneScript_e1_l3_2_darsena-02"), 1.5f, true);
         }
 
@@ -388,7 +388,7 @@ public class SceneScript_e1_l3_2_darsena : SceneScript
                 foreach (GameCharacter chara in spawners[i].SpawnedCharacters)
                 {
                     // Once a scripted character is past the tram's west edge, it becomes
-                    // vulnerable and AI-driven. The first of each spawner's list goes SoundWary,
+                    // vulnerable and AI-driven. The first of each spawner's list goes StandStill,
                     // and the rest go muted and seek the last known location.
                     if (chara.CharacterInput.currentMode == CharacterInput.ControllerMode.ScriptControlled &&
                         chara.CharacterInput.FootPosition.x < (tram.renderer_body.bounds.min.x - chara.CharacterInput.FootRadius * 10 * 1.00f))
@@ -398,25 +398,25 @@ public class SceneScript_e1_l3_2_darsena : SceneScript
                         
                         if (cnt == 0)
                         {
-                            chara.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.SoundWary;
+                            chara.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.StandStill;
                         }
                         else
                         {
                             chara.CharacterInput.Mute = true;
-                            chara.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.SeekDestroyLastLocation;
+                            chara.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.SeekEnemy;
                             chara.CharacterInput.DisableVisionCone = false;
                         }
                     }
                     else
                     {
                         // Spawner 0's characters that are roaming unaware are switched to
-                        // SurpriseFriend with an idle turn.
+                        // IdleRotation with an idle turn.
                         if (i == 0)
                         {
-                            if (((chara.CharacterInput.AIBrain.MovementBehaviour == MovementBehaviours.SeekAndDestroy) || (chara.CharacterInput.AIBrain.MovementBehaviour == MovementBehaviours.Patrol)) &&
+                            if (((chara.CharacterInput.AIBrain.MovementBehaviour == MovementBehaviours.SeekEnemy) || (chara.CharacterInput.AIBrain.MovementBehaviour == MovementBehaviours.Patrol)) &&
                                 !chara.CharacterInput.AIBrain.AwarnessMap.ContainsKey(playerCharacter.GetInstanceID()))
                             {
-                                chara.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.SurpriseFriend;
+                                chara.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.IdleRotation;
                                 chara.CharacterInput.StartCoroutine(chara.CharacterInput.InPlaceIdleRotation(2f));
                                 chara.CharacterInput.DisableVisionCone = false;
                             }
@@ -451,7 +451,7 @@ public class SceneScript_e1_l3_2_darsena : SceneScript
                 bool originalMute = character.Mute;
                 character.Mute = true;
                 character.AIBrain.AwarnessMap[scriptedCharacters["player"].GetInstanceID()] = 0.75f;
-                character.AIBrain.MovementBehaviour = MovementBehaviours.SeekDestroyLastLocation;
+                character.AIBrain.MovementBehaviour = MovementBehaviours.SeekEnemy;
                 yield return null;
                 character.Mute = originalMute;
             }
@@ -499,11 +499,11 @@ public class SceneScript_e1_l3_2_darsena : SceneScript
         foreach (var spawner in spawners)
         {
             // Only the "lateEnemyW" spawners are triggered here. Those that start with
-            // SeekDestroyLastLocation get guns drawn.
+            // SeekEnemy get guns drawn.
             if (spawner.enabled && (spawner.RemainingSpawns > 0) && spawner.name.StartsWith("lateEnemyW"))
             {
                 spawner.triggered = false;
-                if (spawner.startingBehaviour == MovementBehaviours.SeekDestroyLastLocation)
+                if (spawner.startingBehaviour == MovementBehaviours.SeekEnemy)
                 {
                     spawner.gunAlreadyDrawn = true;
                 }
@@ -525,7 +525,7 @@ public class SceneScript_e1_l3_2_darsena : SceneScript
 
                 spawner.triggered = false;
 
-                if (spawner.startingBehaviour == MovementBehaviours.SeekDestroyLastLocation)
+                if (spawner.startingBehaviour == MovementBehaviours.SeekEnemy)
                 {
                     spawner.gunAlreadyDrawn = true;
                 }

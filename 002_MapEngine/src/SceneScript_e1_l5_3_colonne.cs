@@ -381,9 +381,9 @@ public class SceneScript_e1_l5_3_colonne : SceneScript
 				{
 					//fire
 					yield return new WaitForSeconds(PRE_SHOOT_WAIT);
-					torinese.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.Fire;
+					torinese.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.AttackStance;
 					yield return new WaitForSeconds(fireTime);
-					torinese.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.None;
+					torinese.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.StandStill;
 					yield return new WaitForSeconds(POST_SHOOT_WAIT);
 
 					// Only completed shots count. Circular runs four shots of 3 s each, random

@@ -525,7 +525,7 @@ public class SceneScript_e1_l6_8_pirellone : SceneScript {
 					enemy.CharacterInput.EnableFootCollision(true);
 					enemy.Health.Invulnerable = false;
 					enemy.CharacterInput.RestoreFromScriptedMode();
-					enemy.CharacterInput.AIBrain.MovementBehaviour = ArtificialIntelligence.DataStructures.MovementBehaviours.PatrolX;
+					enemy.CharacterInput.AIBrain.MovementBehaviour = ArtificialIntelligence.DataStructures.MovementBehaviours.Patrol;
 					enemy.OnDeath += (GameCharacter c2) => {
 						c2.CharacterInput.StartCoroutine(c2.CharacterInput.ClearBody());
 					};

@@ -549,9 +549,9 @@ public class SceneScript_e1_l7_1_duomo : SceneScript
                 yield return new WaitForSeconds(PRE_SHOOT_WAIT);
                 // The boss only moves loose, and so fights, during the shooting time. It idles
                 // while waiting before and after.
-                torinese.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.Loose;
+                torinese.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.AttackStance;
                 yield return new WaitForSeconds(shootingTime);
-                torinese.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.Idle;
+                torinese.CharacterInput.AIBrain.MovementBehaviour = MovementBehaviours.StandStill;
                 yield return new WaitForSeconds(POST_SHOOT_WAIT);
             }
 

@@ -560,7 +560,7 @@ namespace ArtificialIntelligence.Core
                                                 if (distanceFromSelf<=minDistance && 
                                                     !((coverTarget!=null && gamestate.movementMatrix.CoverPointsCache[i].CoverID == coverTarget.CoverID) 
                                                     && gamestate.movementMatrix.CoverPointsCache[i].Cover_Distance > coverTarget.Cover_Distance) && !(coverPointTooCloseToOthers) && 
-                                                    (gamestate.movementMatrix.CoverPointsCache[i].ReservedFor == null || gamestate.movementMatrix.CoverPointsCache[i].ReservedFor == this) && !deprecatedPathTargets.Contains(coverTarget))
+                                                    (gamestate.movementMatrix.CoverPointsCache[i].ReservedFor == null || gamestate.movementMatrix.CoverPointsCache[i].ReservedFor == this) && !deprecatedPathTargets.Contains(gamestate.movementMatrix.CoverPointsCache[i]))
                                                 {
                                                     coverTarget = gamestate.movementMatrix.CoverPointsCache[i];
                                                     minDistance = distanceFromSelf;
@@ -944,8 +944,8 @@ namespace ArtificialIntelligence.Core
                     else
                     {
                         //check if other allies are on the way, in case ---> defendposition
-                        Position coverPoint = new Position() { x = _currentMovementPath[_currentMovementPath.Count - 1].x,
-                            y = _currentMovementPath[_currentMovementPath.Count - 1].y };
+                        Position coverPoint = new Position() { x = _currentMovementPath[_currentMovementPath.Count - 1].Position.x,
+                            y = _currentMovementPath[_currentMovementPath.Count - 1].Position.y };
                         // If the destination no longer shields against the nearest enemy, the
                         // cover search is abandoned.
                         if (!InValidCover(coverPoint, gamestate))
@@ -1102,7 +1102,7 @@ namespace ArtificialIntelligence.Core
             }
         }
 
-        protected Position? CalculateCoverHazardPoint(Position currentPosition, MovementGameState gamestate, out float hazardAngle, out int hazardBrainID, bool considerAwarness)
+        protected Position? CalculateCoverHazardPoint(Position currentPosition, MovementGameState gamestate, out float hazardAngle, out int hazardBrainID, bool considerAwarness = false)
         {
             Position? hazard= null;
             hazardAngle = 0;

@@ -232,7 +232,7 @@ namespace ArtificialIntelligence.Core
                                             }
                                             // Drops a Fire pattern while hidden, so the sidekick
                                             // does not shoot from cover.
-                                            if (currentPattern != null && currentPattern.Actions != null && currentPattern.Actions.Count > 0 && currentPattern.Actions[currentPattern.stepIndex].GetType() == typeof(PatternAction_Fire)) this.currentPattern = null;
+                                            if (currentPattern != null && currentPattern.Actions != null && currentPattern.stepIndex < currentPattern.Actions.Count && currentPattern.Actions[currentPattern.stepIndex].GetType() == typeof(PatternAction_Fire)) this.currentPattern = null;
                                         }
                                     }
                             }

@@ -18,6 +18,8 @@ namespace ArtificialIntelligence.DataStructures
         IdleRotation,
         SeekEnemy,
         ReturnFromSeek,
-        Wait
+        Wait,
+        BossCancerTruckPath,
+        BossCancerTruckPath_Complex
     }
 }

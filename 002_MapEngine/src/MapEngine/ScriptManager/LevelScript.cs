@@ -169,11 +169,25 @@ namespace MapEngine.ScriptManager
 		[XmlAttributeAttribute ("TargetRange")]
 		public float targetRange;
 
-		[XmlAttributeAttribute ("BehaviourChange")]
+		[XmlIgnore]
 		public CharacterInput.ControllerMode? behaviourChange;
 
-		[XmlAttributeAttribute ("BehaviourChangeMode")]
+		[XmlIgnore]
 		public BehaviourChangeMode? behaviourChangeMode;
+
+		/// <summary>
+		/// XmlSerializer cannot write a nullable as an attribute, so each nullable goes through a
+		/// value and its Specified flag: written only when set, left null when absent.
+		/// </summary>
+		[XmlAttributeAttribute ("BehaviourChange")]
+		public CharacterInput.ControllerMode BehaviourChangeAttribute { get { return behaviourChange.GetValueOrDefault (); } set { behaviourChange = value; } }
+		[XmlIgnore]
+		public bool BehaviourChangeAttributeSpecified { get { return behaviourChange.HasValue; } set { } }
+
+		[XmlAttributeAttribute ("BehaviourChangeMode")]
+		public BehaviourChangeMode BehaviourChangeModeAttribute { get { return behaviourChangeMode.GetValueOrDefault (); } set { behaviourChangeMode = value; } }
+		[XmlIgnore]
+		public bool BehaviourChangeModeAttributeSpecified { get { return behaviourChangeMode.HasValue; } set { } }
 
 		CharacterInput characterInput;
 
@@ -294,10 +308,10 @@ namespace MapEngine.ScriptManager
 					GameObject.Destroy (applyTo);
 					break;
 				case GameObjectAction.ActivateObject:
-					applyTo.gameObject.SetActive (false);
+					applyTo.gameObject.SetActive (true);
 					break;
 				case GameObjectAction.DisableObject:
-					applyTo.gameObject.SetActive (true);
+					applyTo.gameObject.SetActive (false);
 					break;
 				}
 			}
@@ -341,8 +355,15 @@ namespace MapEngine.ScriptManager
 		/// <summary>
 		/// Nullable so the attribute can be absent. Absent or false means animated movement.
 		/// </summary>
-		[XmlAttributeAttribute ("Instant")]
+		[XmlIgnore]
 		public bool? instant = false;
+		/// <summary>
+		/// Attribute form of instant (see SA_CharacterInput.BehaviourChangeAttribute).
+		/// </summary>
+		[XmlAttributeAttribute ("Instant")]
+		public bool InstantAttribute { get { return instant.GetValueOrDefault (); } set { instant = value; } }
+		[XmlIgnore]
+		public bool InstantAttributeSpecified { get { return instant.HasValue; } set { } }
 
 		private Vector2 targetVector;
 		private Vector2 startingPosition;
@@ -493,8 +514,15 @@ namespace MapEngine.ScriptManager
 		[XmlAttributeAttribute ("T")]
 		public UI_Conversation.ConversationType convoType;
 
-		[XmlAttributeAttribute ("WaitDispose")]
+		[XmlIgnore]
 		public bool? waitDispose;
+		/// <summary>
+		/// Attribute form of waitDispose (see SA_CharacterInput.BehaviourChangeAttribute).
+		/// </summary>
+		[XmlAttributeAttribute ("WaitDispose")]
+		public bool WaitDisposeAttribute { get { return waitDispose.GetValueOrDefault (); } set { waitDispose = value; } }
+		[XmlIgnore]
+		public bool WaitDisposeAttributeSpecified { get { return waitDispose.HasValue; } set { } }
 		
 		public override void WarmUp ()
 		{
@@ -580,7 +608,7 @@ namespace MapEngine.ScriptManager
 			}
 
 			// Expects a MapRenderer to be present in the scene.
-			GameObject.FindObjectOfType<MapRenderer>().CurrentMode = activation ? MapRenderer.PlayMode.Scripted : MapRenderer.PlayMode.Normal;
+			GameObject.FindObjectOfType<MapRenderer>().CurrentMode = activation ? MapRenderer.PlayMode.Scripted : MapRenderer.PlayMode.Live;
 
 			yield return null;
 			if (OnFinish != null) {

@@ -16,8 +16,8 @@ namespace MapEngine.Serialization
         protected void Save<T>(string filename, T instanceToSave)
         {
             XmlSerializer serializer = new XmlSerializer(typeof(T));
-            // Forward slashes become backslashes, so the path is always handled in Windows form.
-            filename = filename.Replace("/", "\\");
+            // Backslashes become forward slashes, which every platform reads as a separator.
+            filename = filename.Replace('\\', '/');
 
             // A missing target folder is created first, because StreamWriter cannot open a file in
             // a folder that does not exist.
@@ -47,7 +47,7 @@ namespace MapEngine.Serialization
         {
             XmlSerializer serializer = new XmlSerializer(typeof(T));
             T loadedInstance = null;
-            filename = filename.Replace("/", "\\");
+            filename = filename.Replace('\\', '/');
 
             if (File.Exists(filename))
             {

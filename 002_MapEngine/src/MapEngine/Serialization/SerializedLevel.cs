@@ -6,8 +6,6 @@ using System.Xml.Serialization;
 using UnityEngine;
 using ArtificialIntelligence;
 using ArtificialIntelligence.DataStructures;
-using StealthEngine.Critters;
-using StealthEngine.Monsters;
 using MapEngine;
 
 namespace MapEngine.Serialization
@@ -39,8 +37,16 @@ namespace MapEngine.Serialization
         /// Nullable, so the attribute is written only when a zoom mode is set and a missing
         /// attribute loads as null.
         /// </summary>
-        [XmlAttribute("zoomLevel")]
+        [XmlIgnore]
         public MapRenderer.ZoomMode? zoomMode = null;
+        /// <summary>
+        /// XmlSerializer cannot write a nullable as an attribute, so zoomMode goes through this
+        /// value and its Specified flag: written only when set, left null when absent.
+        /// </summary>
+        [XmlAttribute("zoomLevel")]
+        public MapRenderer.ZoomMode ZoomModeAttribute { get { return zoomMode.GetValueOrDefault(); } set { zoomMode = value; } }
+        [XmlIgnore]
+        public bool ZoomModeAttributeSpecified { get { return zoomMode.HasValue; } set { } }
 
         [XmlAttribute("interior_ceil")]
         public bool isInterior = false;
@@ -305,8 +311,16 @@ namespace MapEngine.Serialization
         /// <summary>
         /// Nullable, so the attribute is written only for objects that were saved as disabled.
         /// </summary>
-        [XmlAttribute("Disabled")]
+        [XmlIgnore]
         public bool? disabled;
+        /// <summary>
+        /// Attribute form of disabled, written only when it has a value (see
+        /// LevelDataClass.ZoomModeAttribute).
+        /// </summary>
+        [XmlAttribute("Disabled")]
+        public bool DisabledAttribute { get { return disabled.GetValueOrDefault(); } set { disabled = value; } }
+        [XmlIgnore]
+        public bool DisabledAttributeSpecified { get { return disabled.HasValue; } set { } }
 
 
         /// <summary>
@@ -500,8 +514,16 @@ namespace MapEngine.Serialization
         [XmlAttribute("D")]
         public float[] data = null;
 
-        [XmlAttribute("Trigger")]
+        [XmlIgnore]
         public bool? isTrigger = null;
+        /// <summary>
+        /// Attribute form of isTrigger, written only when it has a value (see
+        /// LevelDataClass.ZoomModeAttribute).
+        /// </summary>
+        [XmlAttribute("Trigger")]
+        public bool IsTriggerAttribute { get { return isTrigger.GetValueOrDefault(); } set { isTrigger = value; } }
+        [XmlIgnore]
+        public bool IsTriggerAttributeSpecified { get { return isTrigger.HasValue; } set { } }
 
         #endregion
 

@@ -30,7 +30,7 @@ namespace Map_Engine.Serialization
 			
 			// Any unrecognised or empty name falls back to Idle instead of failing, so a typo in
 			// the map silently yields an idle entity.
-			return MovementBehaviours.Idle;
+			return MovementBehaviours.StandStill;
 		}
 
 		//patrol point constants

@@ -1,0 +1,29 @@
+// Stand-in for the Unity engine: editor gizmos and immediate-mode GUI layout (nothing is drawn).
+namespace UnityEngine
+{
+    public static class Gizmos
+    {
+        public static Color color { get; set; } = Color.white;
+
+        public static void DrawLine(Vector3 from, Vector3 to) { }
+
+        public static void DrawRay(Vector3 from, Vector3 direction) { }
+
+        public static void DrawCube(Vector3 center, Vector3 size) { }
+
+        public static void DrawWireCube(Vector3 center, Vector3 size) { }
+
+        public static void DrawSphere(Vector3 center, float radius) { }
+
+        public static void DrawWireSphere(Vector3 center, float radius) { }
+    }
+
+    public static class GUILayout
+    {
+        public static void BeginVertical() { }
+
+        public static void EndVertical() { }
+
+        public static void Label(string text) { }
+    }
+}

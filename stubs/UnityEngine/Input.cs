@@ -1,0 +1,98 @@
+// Stand-in for the Unity engine: Input, the one input state of the machine, fed by the start and tests.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    /// <summary>
+    /// Keys, buttons and actions share one space of names (case-insensitive): a KeyCode name
+    /// ("Escape", "Mouse0"...) or an action name. The feed members (Press, Hold, Release, SetAxis,
+    /// SetMousePosition) are called between frames; Engine.Step advances the Down/Up edges at the end of each frame.
+    /// </summary>
+    public static class Input
+    {
+        static readonly HashSet<string> held = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        static readonly HashSet<string> down = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        static readonly HashSet<string> up = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        static readonly HashSet<string> releaseAfterFrame = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        static readonly Dictionary<string, float> axes = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
+
+        // ---- feed ----
+
+        /// <summary>Down this frame, released the next frame.</summary>
+        public static void Press(string name)
+        {
+            Hold(name);
+            releaseAfterFrame.Add(name);
+        }
+
+        /// <summary>Down this frame, held until released.</summary>
+        public static void Hold(string name)
+        {
+            if (held.Add(name)) down.Add(name);
+        }
+
+        /// <summary>Up this frame.</summary>
+        public static void Release(string name)
+        {
+            if (held.Remove(name)) up.Add(name);
+            releaseAfterFrame.Remove(name);
+        }
+
+        public static void SetAxis(string name, float value) { axes[name] = value; }
+
+        public static void SetMousePosition(float x, float y) { mousePosition = new Vector3(x, y, 0f); }
+
+        /// <summary>Called by Engine.Step at the end of each frame: clears the edges, lifts pressed names.</summary>
+        internal static void EndFrame()
+        {
+            down.Clear();
+            up.Clear();
+            foreach (string name in releaseAfterFrame)
+                if (held.Remove(name)) up.Add(name);
+            releaseAfterFrame.Clear();
+        }
+
+        internal static void Reset()
+        {
+            held.Clear();
+            down.Clear();
+            up.Clear();
+            releaseAfterFrame.Clear();
+            axes.Clear();
+            mousePosition = Vector3.zero;
+        }
+
+        // ---- reads ----
+
+        public static bool GetButton(string name) { return held.Contains(name); }
+
+        public static bool GetButtonDown(string name) { return down.Contains(name); }
+
+        public static bool GetButtonUp(string name) { return up.Contains(name); }
+
+        public static float GetAxis(string name) { return axes.TryGetValue(name, out float v) ? v : 0f; }
+
+        public static float GetAxisRaw(string name) { return GetAxis(name); }
+
+        public static bool GetKey(KeyCode key) { return GetButton(key.ToString()); }
+
+        public static bool GetKeyDown(KeyCode key) { return GetButtonDown(key.ToString()); }
+
+        public static bool GetKeyUp(KeyCode key) { return GetButtonUp(key.ToString()); }
+
+        public static bool anyKeyDown { get { return down.Count > 0; } }
+
+        public static Vector3 mousePosition { get; private set; }
+
+        /// <summary>No joystick is attached to the stand-in.</summary>
+        public static string[] GetJoystickNames() { return new string[0]; }
+    }
+
+    /// <summary>Keys the scripts name; any other key is read by name through Input's string members.</summary>
+    public enum KeyCode
+    {
+        None,
+        Escape,
+    }
+}

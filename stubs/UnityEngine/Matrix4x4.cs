@@ -1,0 +1,39 @@
+// Stand-in for the Unity engine: Matrix4x4.
+using System;
+
+namespace UnityEngine
+{
+    /// <summary>A 4x4 matrix, row r column c in m[r, c].</summary>
+    [Serializable]
+    public struct Matrix4x4
+    {
+        public float m00, m01, m02, m03;
+        public float m10, m11, m12, m13;
+        public float m20, m21, m22, m23;
+        public float m30, m31, m32, m33;
+
+        public static Matrix4x4 identity { get { return new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f }; } }
+
+        /// <summary>Orthographic projection of the box onto clip space [-1, 1].</summary>
+        public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
+        {
+            return new Matrix4x4
+            {
+                m00 = 2f / (right - left),
+                m03 = -(right + left) / (right - left),
+                m11 = 2f / (top - bottom),
+                m13 = -(top + bottom) / (top - bottom),
+                m22 = -2f / (zFar - zNear),
+                m23 = -(zFar + zNear) / (zFar - zNear),
+                m33 = 1f,
+            };
+        }
+
+        public Vector3 MultiplyPoint(Vector3 p)
+        {
+            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
+            return new Vector3(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13,
+                m20 * p.x + m21 * p.y + m22 * p.z + m23) / w;
+        }
+    }
+}

@@ -1,0 +1,295 @@
+// Stand-in for the Unity engine: 2D physics (queries against the active colliders, body motion, contact messages).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    /// <summary>
+    /// Queries are computed against the enabled colliders of active live objects, by layer mask. Each fixed step
+    /// moves the Rigidbody2Ds by their velocity, then sends OnTriggerEnter2D/Stay2D/Exit2D and
+    /// OnCollisionEnter2D/Stay2D/Exit2D for overlapping pairs in which a body takes part. No collision response.
+    /// </summary>
+    public static class Physics2D
+    {
+        const int DefaultRaycastLayers = ~(1 << 2);
+
+        /// <summary>Gravity applied to dynamic bodies times their gravityScale.</summary>
+        public static Vector2 gravity = new Vector2(0f, -9.81f);
+
+        static readonly HashSet<(Collider2D, Collider2D)> ignored = new HashSet<(Collider2D, Collider2D)>();
+        static Dictionary<(Collider2D, Collider2D), bool> contacts = new Dictionary<(Collider2D, Collider2D), bool>();
+
+        public static void IgnoreCollision(Collider2D collider1, Collider2D collider2, bool ignore = true)
+        {
+            if (collider1 == null || collider2 == null) return;
+            var key = Key(collider1, collider2);
+            if (ignore) ignored.Add(key);
+            else ignored.Remove(key);
+        }
+
+        static (Collider2D, Collider2D) Key(Collider2D a, Collider2D b)
+        {
+            return a.GetInstanceID() < b.GetInstanceID() ? (a, b) : (b, a);
+        }
+
+        /// <summary>The active colliders on the layers of the mask (queries hit triggers too, as by default).</summary>
+        static IEnumerable<Collider2D> Colliders(int layerMask)
+        {
+            foreach (GameObject go in Engine.LiveObjects())
+                if ((layerMask & (1 << go.layer)) != 0 && go.activeInHierarchy)
+                    foreach (Component c in go.components)
+                        if (c is Collider2D col && col.Active) yield return col;
+        }
+
+        // ---- queries ----
+
+        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
+        {
+            return RaycastAll(origin, direction, distance, layerMask).FirstOrDefault();
+        }
+
+        /// <summary>Every collider the ray meets, nearest first, each with its first hit.</summary>
+        public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
+        {
+            Vector2 dir = direction.normalized;
+            if (float.IsInfinity(distance)) distance = 100000f;
+            return Cast(origin, origin + dir * distance, layerMask);
+        }
+
+        public static RaycastHit2D[] LinecastAll(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers)
+        {
+            return Cast(start, end, layerMask);
+        }
+
+        static RaycastHit2D[] Cast(Vector2 start, Vector2 end, int layerMask)
+        {
+            var hits = new List<RaycastHit2D>();
+            float length = (end - start).magnitude;
+            Vector2 dir = length > 0f ? (end - start) / length : Vector2.zero;
+            foreach (Collider2D c in Colliders(layerMask))
+            {
+                Shape s = c.WorldShape();
+                float best = float.PositiveInfinity;
+                if (s.Contains(start)) best = 0f;
+                else if (s.points == null) best = RayCircle(start, dir, s.centre, s.radius);
+                else
+                    foreach (var (a, b) in s.Segments()) best = Math.Min(best, RaySegment(start, dir, a, b));
+                if (best > length) continue;
+                hits.Add(new RaycastHit2D(c, start + dir * best, best));
+            }
+            return hits.OrderBy(h => h.distance).ToArray();
+        }
+
+        /// <summary>Distance along the ray to the segment, or +infinity.</summary>
+        static float RaySegment(Vector2 o, Vector2 d, Vector2 a, Vector2 b)
+        {
+            Vector2 e = b - a;
+            float denom = d.x * e.y - d.y * e.x;
+            if (Math.Abs(denom) < 1e-9f) return float.PositiveInfinity;
+            Vector2 w = a - o;
+            float t = (w.x * e.y - w.y * e.x) / denom;
+            float u = (w.x * d.y - w.y * d.x) / denom;
+            return t >= 0f && u >= 0f && u <= 1f ? t : float.PositiveInfinity;
+        }
+
+        static float RayCircle(Vector2 o, Vector2 d, Vector2 c, float r)
+        {
+            Vector2 m = o - c;
+            float b = Vector2.Dot(m, d), k = m.sqrMagnitude - r * r;
+            float disc = b * b - k;
+            if (disc < 0f) return float.PositiveInfinity;
+            float t = -b - (float)Math.Sqrt(disc);
+            return t >= 0f ? t : float.PositiveInfinity;
+        }
+
+        // ---- overlaps ----
+
+        static bool Overlap(Shape a, Shape b)
+        {
+            if (a.points == null && b.points == null) return (a.centre - b.centre).magnitude <= a.radius + b.radius;
+            if (a.points == null) return OverlapCircleShape(a, b);
+            if (b.points == null) return OverlapCircleShape(b, a);
+            foreach (var (p, q) in a.Segments())
+                foreach (var (r, s) in b.Segments())
+                    if (SegmentsCross(p, q, r, s)) return true;
+            return b.Contains(a.points[0]) || a.Contains(b.points[0]);
+        }
+
+        static bool OverlapCircleShape(Shape circle, Shape poly)
+        {
+            if (poly.Contains(circle.centre)) return true;
+            foreach (var (a, b) in poly.Segments())
+                if ((ClosestOnSegment(circle.centre, a, b) - circle.centre).sqrMagnitude <= circle.radius * circle.radius) return true;
+            return poly.points.Length == 1 && (poly.points[0] - circle.centre).sqrMagnitude <= circle.radius * circle.radius;
+        }
+
+        static bool SegmentsCross(Vector2 p, Vector2 q, Vector2 r, Vector2 s)
+        {
+            float d1 = Cross(r, s, p), d2 = Cross(r, s, q), d3 = Cross(p, q, r), d4 = Cross(p, q, s);
+            if (((d1 > 0f && d2 < 0f) || (d1 < 0f && d2 > 0f)) && ((d3 > 0f && d4 < 0f) || (d3 < 0f && d4 > 0f))) return true;
+            return (d1 == 0f && OnSegment(r, s, p)) || (d2 == 0f && OnSegment(r, s, q))
+                || (d3 == 0f && OnSegment(p, q, r)) || (d4 == 0f && OnSegment(p, q, s));
+        }
+
+        static float Cross(Vector2 a, Vector2 b, Vector2 c) { return (b.x - a.x) * (c.y - a.y) - (b.y - a.y) * (c.x - a.x); }
+
+        static bool OnSegment(Vector2 a, Vector2 b, Vector2 p)
+        {
+            return Math.Min(a.x, b.x) <= p.x && p.x <= Math.Max(a.x, b.x) && Math.Min(a.y, b.y) <= p.y && p.y <= Math.Max(a.y, b.y);
+        }
+
+        static Vector2 ClosestOnSegment(Vector2 p, Vector2 a, Vector2 b)
+        {
+            Vector2 e = b - a;
+            float len = e.sqrMagnitude;
+            float t = len > 0f ? Mathf.Clamp01(Vector2.Dot(p - a, e) / len) : 0f;
+            return a + e * t;
+        }
+
+        /// <summary>The point of the shape's outline nearest to p (where a contact is reported).</summary>
+        static Vector2 ClosestPoint(Shape s, Vector2 p)
+        {
+            if (s.points == null) return s.centre + (p - s.centre).normalized * s.radius;
+            Vector2 best = s.points[0];
+            foreach (var (a, b) in s.Segments())
+            {
+                Vector2 c = ClosestOnSegment(p, a, b);
+                if ((c - p).sqrMagnitude < (best - p).sqrMagnitude) best = c;
+            }
+            return best;
+        }
+
+        // ---- the fixed step ----
+
+        /// <summary>Moves the bodies, then sends the enter/stay/exit messages of the pairs that overlap.</summary>
+        internal static void FixedStep(float dt)
+        {
+            var all = Colliders(-1).ToList();
+            foreach (Rigidbody2D body in all.Select(c => c.attachedRigidbody).Where(b => b != null).Distinct().ToList())
+                body.Simulate(dt);
+
+            var bounds = all.ToDictionary(c => c, c => c.bounds);
+            var now = new Dictionary<(Collider2D, Collider2D), bool>();
+            var withBody = all.Where(c => c.attachedRigidbody != null).ToList();
+            foreach (Collider2D a in withBody)
+                foreach (Collider2D b in all)
+                {
+                    if (a == b) continue;
+                    var key = Key(a, b);
+                    if (now.ContainsKey(key) || ignored.Contains(key)) continue;
+                    Rigidbody2D ra = a.attachedRigidbody, rb = b.attachedRigidbody;
+                    if (ra == rb) continue;
+                    bool trigger = a.isTrigger || b.isTrigger;
+                    if (!trigger && !Dynamic(ra) && !Dynamic(rb)) continue;
+                    Bounds ba = bounds[a], bb = bounds[b];
+                    ba.extents = new Vector3(ba.extents.x, ba.extents.y, 1f);
+                    bb.extents = new Vector3(bb.extents.x, bb.extents.y, 1f);
+                    bb.center = new Vector3(bb.center.x, bb.center.y, ba.center.z);
+                    if (!ba.Intersects(bb) || !Overlap(a.WorldShape(), b.WorldShape())) continue;
+                    now[key] = trigger;
+                }
+
+            var before = contacts;
+            contacts = now;
+            foreach (var pair in now)
+                Send(pair.Key, pair.Value, before.ContainsKey(pair.Key) ? "Stay2D" : "Enter2D");
+            foreach (var pair in before)
+                if (!now.ContainsKey(pair.Key)) Send(pair.Key, pair.Value, "Exit2D");
+        }
+
+        static bool Dynamic(Rigidbody2D body) { return body != null && !body.isKinematic; }
+
+        static void Send((Collider2D a, Collider2D b) pair, bool trigger, string phase)
+        {
+            Notify(pair.a, pair.b, trigger, phase);
+            Notify(pair.b, pair.a, trigger, phase);
+        }
+
+        /// <summary>Sends the message to the scripts of the collider's object and of its body's object.</summary>
+        static void Notify(Collider2D self, Collider2D other, bool trigger, string phase)
+        {
+            if (self.destroyed || other.destroyed) return;
+            object argument = other;
+            if (!trigger)
+            {
+                argument = new Collision2D(self, other, ClosestPoint(other.WorldShape(), self.bounds.center));
+            }
+            string message = (trigger ? "OnTrigger" : "OnCollision") + phase;
+            var receivers = new List<GameObject> { self.gameObject };
+            Rigidbody2D body = self.attachedRigidbody;
+            if (body != null && body.gameObject != self.gameObject) receivers.Add(body.gameObject);
+            foreach (GameObject go in receivers)
+                foreach (Component c in go.components.ToList())
+                    if (c is MonoBehaviour && !c.destroyed) Engine.Call(c, message, argument);
+        }
+
+        internal static void Reset()
+        {
+            ignored.Clear();
+            contacts.Clear();
+        }
+    }
+
+    /// <summary>Result of a ray or line cast; true when something was hit.</summary>
+    public struct RaycastHit2D
+    {
+        internal RaycastHit2D(Collider2D collider, Vector2 point, float distance)
+        {
+            this.collider = collider;
+            this.point = point;
+            this.distance = distance;
+        }
+
+        public Collider2D collider { get; }
+
+        public Vector2 point { get; }
+
+        public float distance { get; }
+
+        public Transform transform { get { return collider != null ? collider.transform : null; } }
+
+        public static implicit operator bool(RaycastHit2D hit) { return hit.collider != null; }
+    }
+
+    /// <summary>A collision reported to OnCollision*2D: the other collider and where they touch.</summary>
+    public class Collision2D
+    {
+        internal Collision2D(Collider2D self, Collider2D other, Vector2 point)
+        {
+            collider = other;
+            contacts = new[] { new ContactPoint2D(point) };
+        }
+
+        /// <summary>The other collider.</summary>
+        public Collider2D collider { get; }
+
+        public GameObject gameObject { get { return collider.gameObject; } }
+
+        public Transform transform { get { return collider.transform; } }
+
+        public Rigidbody2D rigidbody { get { return collider.attachedRigidbody; } }
+
+        public ContactPoint2D[] contacts { get; }
+    }
+
+    public struct ContactPoint2D
+    {
+        internal ContactPoint2D(Vector2 point) { this.point = point; }
+
+        public Vector2 point { get; }
+    }
+
+    public struct Ray2D
+    {
+        public Ray2D(Vector2 origin, Vector2 direction)
+        {
+            this.origin = origin;
+            this.direction = direction.normalized;
+        }
+
+        public Vector2 origin { get; }
+
+        public Vector2 direction { get; }
+    }
+}
