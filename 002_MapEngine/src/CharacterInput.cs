@@ -1191,7 +1191,7 @@ public class CharacterInput : MonoBehaviour
 	/// <summary>
 	/// Swaps to the gun even if the player wasn't holding one before. Callback for finished swap animation.
 	/// </summary>
-	public void DrawGun (System.Action OnAnimationFinished, bool skipAnimation = false)
+	public void DrawGun (System.Action OnAnimationFinished = null, bool skipAnimation = false)
 	{
 		// Drawing only starts from fully holstered, so calling it while already drawn or drawing
 		// does nothing.
@@ -1209,7 +1209,7 @@ public class CharacterInput : MonoBehaviour
 	/// <summary>
 	/// Swaps to the melee mode from the gun mode. Callback for finished swap animation.
 	/// </summary>
-	public void HolsterGun (System.Action OnAnimationFinished, bool skipAnimation = false)
+	public void HolsterGun (System.Action OnAnimationFinished = null, bool skipAnimation = false)
 	{
 		if (!skipAnimation) {
 			animator.SetTrigger (AnimatorHashes.CharacterAnimator.Parameters.DrawGun);
@@ -1955,7 +1955,7 @@ public class CharacterInput : MonoBehaviour
 	/// <summary>
 	/// Sets the overlay color of the character renderers
 	/// </summary>
-	public void SetOvelayColor (Color color, bool smooth)
+	public void SetOvelayColor (Color color, bool smooth = false)
 	{
 		// A non-smooth call sets the color at once. Either way the target is updated, so the lerp
 		// above has nothing left to do after an immediate set.

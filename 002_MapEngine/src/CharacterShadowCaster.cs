@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.Rendering;
 
 [RequireComponent(typeof(CircleCollider2D))]
 public class CharacterShadowCaster : ShadowCaster

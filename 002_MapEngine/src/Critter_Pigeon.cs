@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections;
-using AudioCalls;
 
 [RequireComponent(typeof(Animator))]
 [RequireComponent(typeof(MapObjectBehaviour))]

@@ -1,6 +1,6 @@
 using UnityEngine;
 using System.Collections;
-using Globals.AnimatorHashes.CharacterAnimator;
+using static Globals.AnimatorHashes.CharacterAnimator;
 using SessionManagement;
 using Globals;
 using ArtificialIntelligence.DataStructures;

@@ -121,7 +121,7 @@ public class MusicPlayer : SingletonMonoBehaviour<MusicPlayer> {
 	/// </summary>
 	/// <param name="musicName">Music name.</param>
 	/// <param name="part">Part of the music to be played. -1 = Ignore.</param>
-	public void FadeInMusic(string musicName, int part, float fadeDuration){
+	public void FadeInMusic(string musicName, int part, float fadeDuration = 3f){
 		StartCoroutine(FadeInMusic_(musicName, part, fadeDuration));
 	}
 
@@ -188,7 +188,7 @@ public class MusicPlayer : SingletonMonoBehaviour<MusicPlayer> {
 	/// <param name="part">Part.</param>
 	/// <param name="saveAsDefault">If set to <c>true</c>, the part setting specified here 
 	/// will be auto-applied the next time it switch music instance or music part.</param>
-	public void ChangeMusicPart(int part, bool saveAsDefault){
+	public void ChangeMusicPart(int part, bool saveAsDefault = false){
 		if (currentMusicInstance != null){
 			currentMusicInstance.setParameterValue("Part", part);
 			if (saveAsDefault){

@@ -2,7 +2,7 @@ using I2.Loc;
 using MotionComic;
 using System.Collections;
 using System.Collections.Generic;
-using UI_LevelSelector;
+using static UI_LevelSelector;
 using UnityEngine;
 using UnityEngine.UI;
 using ArtificialIntelligence.DataStructures;
@@ -115,7 +115,7 @@ public abstract class SceneScript : MonoBehaviour
         yield return InitialSetup();
     }
 
-    protected GameObject[] FindObjectsByName(string[] names)
+    protected GameObject[] FindObjectsByName(params string[] names)
     {
         return FindObjectsByName(names, names);
     }
@@ -357,7 +357,7 @@ public abstract class SceneScript : MonoBehaviour
         return result;
     }
 
-    protected T InstantiateComponent<T>(GameObject original, Vector3 position) where T : Component
+    protected T InstantiateComponent<T>(GameObject original, Vector3 position = default(Vector3)) where T : Component
     {
         var res = InstantiateObject(original, position);
 
@@ -393,7 +393,7 @@ public abstract class SceneScript : MonoBehaviour
     /// Only the first side the spawner lies outside is used. The bottom check allows 0.4 units of
     /// slack. A spawner inside the bounds leaves the direction zero and the collider null.
     /// </summary>
-    protected void HandleOutOfBoundsCharacterSpawner(CharacterSpawner spawner, float borderOffset)
+    protected void HandleOutOfBoundsCharacterSpawner(CharacterSpawner spawner, float borderOffset = 1f)
     {
         Vector2 inboundDirection = Vector2.zero;
         Collider2D ignoredCollider = null;
@@ -650,7 +650,7 @@ public abstract class SceneScript : MonoBehaviour
         }
     }
 
-    protected void GoTo(GameCharacter character, Vector2 position, bool walk, float timeout, System.Action OnFinish)
+    protected void GoTo(GameCharacter character, Vector2 position, bool walk = true, float timeout = 5f, System.Action OnFinish = null)
     {
         StartCoroutine(GoTo_(character, position, walk, timeout, OnFinish));
     }
@@ -953,7 +953,7 @@ public abstract class SceneScript : MonoBehaviour
         }
     }
 
-    protected void EnableCameraCursorTarget(bool enable, bool smoothMovement = false)
+    protected void EnableCameraCursorTarget(bool enable = true, bool smoothMovement = false)
     {
         if (smoothMovement)
         {
@@ -984,7 +984,7 @@ public abstract class SceneScript : MonoBehaviour
         mapEngine.LerpSpeed = originalCameraSpeed;
     }
 
-    protected void MoveCamera(Vector2 target, float speedMultiplier, System.Action OnFinish, float maxTimeout = float.MaxValue, bool disableMapBoundsCheck = false)
+    protected void MoveCamera(Vector2 target, float speedMultiplier, System.Action OnFinish = null, float maxTimeout = float.MaxValue, bool disableMapBoundsCheck = false)
     {
         StartCoroutine(MoveCamera_(target, speedMultiplier, OnFinish, maxTimeout, disableMapBoundsCheck));
     }
@@ -1034,12 +1034,12 @@ public abstract class SceneScript : MonoBehaviour
         }
     }
 
-    protected void ShootToCharacter(GameCharacter shootingCharacter, GameCharacter targetCharacter, BulletManager.BulletType bulletType, bool killImmediately)
+    protected void ShootToCharacter(GameCharacter shootingCharacter, GameCharacter targetCharacter, BulletManager.BulletType bulletType, bool killImmediately = false)
     {
         ShootToCharacter(shootingCharacter.CharacterInput, targetCharacter, bulletType, killImmediately);
     }
 
-    protected void ShootToCharacter(CharacterInput shootingCharacter, GameCharacter targetCharacter, BulletManager.BulletType bulletType, bool killImmediately)
+    protected void ShootToCharacter(CharacterInput shootingCharacter, GameCharacter targetCharacter, BulletManager.BulletType bulletType, bool killImmediately = false)
     {
         shootingCharacter.SetAimTarget((Vector2)targetCharacter.transform.position);
         shootingCharacter.Animator.Play(Globals.AnimatorHashes.CharacterAnimator.States.Shooting, 2);

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using System.Linq;
 using Rewired;
-using PathologicalGames;
 using Random = UnityEngine.Random;
 
 

@@ -7,7 +7,7 @@ using System.Collections;
 using System.Collections.Generic;
 
 using Globals;
-using Globals.Localization;
+using static Globals.Localization;
 
 using MotionComic;
 

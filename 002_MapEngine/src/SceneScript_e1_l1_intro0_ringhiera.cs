@@ -18,7 +18,7 @@ public class SceneScript_e1_l1_intro0_ringhiera : SceneScript
 
         // Started rather than awaited, so the skip listener runs alongside the scripted sequence
         // below.
-        StartCoroutine(ListenForLevelSkip(nextLevelDescriptor));
+        StartCoroutine(ListenForLevelSkip(nextLevelDescriptor, 1));
 
         yield return BikeDismount();
         yield return WaitTorineseApproach();

@@ -20,7 +20,7 @@ public class SceneScript_e1_l1_intro1_ringhiera : SceneScript
     {
         yield return Initialize(Globals.SceneType.FootScene);
 
-        StartCoroutine(ListenForLevelSkip(nextLevelDescriptor));
+        StartCoroutine(ListenForLevelSkip(nextLevelDescriptor, 1));
 
         StartCoroutine(DoorApproach());
 

@@ -1,4 +1,3 @@
-using RPGExtruderXML;
 using System;
 using System.Collections;
 using System.Collections.Generic;

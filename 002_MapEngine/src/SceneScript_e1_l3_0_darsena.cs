@@ -264,7 +264,7 @@ public class SceneScript_e1_l3_0_darsena : SceneScript
             // through this section.
             if (scriptedCharacters["player"].CharacterInput.GunDrawn)
             {
-                scriptedCharacters["player"].CharacterInput.HolsterGun(holsterFinished: null, checkActive: false); ;
+                scriptedCharacters["player"].CharacterInput.HolsterGun(null); ;
             }
         }
         SingletonMonoBehaviour<Tutorial>.instance.HideActivePopup("TutorialPopup_Duck");

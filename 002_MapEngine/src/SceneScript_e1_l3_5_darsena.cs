@@ -2,7 +2,7 @@ using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
 using Globals;
-using Globals.Localization;
+using static Globals.Localization;
 
 public class SceneScript_e1_l3_5_darsena : SceneScript
 {

@@ -1,9 +1,7 @@
 using UnityEngine;
-using GameLogic;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using C18;
 
 /// <summary>
 /// Scenic script for the fifth scene of episode 1.

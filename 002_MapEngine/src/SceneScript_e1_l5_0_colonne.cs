@@ -11,8 +11,6 @@ using UnityEngine.UI;
 using MN = Globals.Localization.LocCategories;
 using MH = Globals.HelperResources;
 using AH = Globals.AnimatorHashes;
-using WeaponTypes;
-using Pathfinding;
 
 
 public class SceneScript_e1_l5_0_colonne : SceneScript

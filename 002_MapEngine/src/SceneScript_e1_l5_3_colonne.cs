@@ -2,16 +2,10 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using System.Collections;
 using System.Collections.Generic;
-using Com.LuisPedroFonseca.ProCamera2D;
-using SignalRPattern;
-using Invector;
 using Globals;
-using Globals.AnimatorHashes;
-using Globals.Physics;
-using ArtificialIntelligence.AIMovementUtils;
+using static Globals.AnimatorHashes;
 using ArtificialIntelligence.DataStructures;
 using ArtificialIntelligence.Core;
-using Tacticsoft;
 using MotionComic;
 
 public class SceneScript_e1_l5_3_colonne : SceneScript

@@ -2,20 +2,13 @@ using UnityEngine;
 using System.Collections;
 using System.Linq;
 using System.Collections.Generic;
-using Events;
-using GameUtility;
 using I2.Loc;
-using MapController;
 using Globals;
 using System;
-using GTGCore;
 using StatsAndAchievements;
-using SpawnSystem;
-using GD.Shared;
 using ArtificialIntelligence.Core;
 using ArtificialIntelligence.Runtime;
 using SessionManagement;
-using GD.Shared.ExtensionMethods;
 
 public class SceneScript_e1_l6_0_pirellone : SceneScript
 {
@@ -176,7 +169,7 @@ public class SceneScript_e1_l6_0_pirellone : SceneScript
 
         // Falls back to (0, -2.1) if no object named "talkingEnemy" was found.
         Vector2 target = scriptedObjects.ContainsKey("talkingEnemy") ? (Vector2)scriptedObjects["talkingEnemy"].transform.position : new Vector2(0, -2.1f);
-        MoveCamera(target, 1f, () => { wait = false; }, 5f, forceLeaveCameraIgnore : true);
+        MoveCamera(target, 1f, () => { wait = false; }, 5f, disableMapBoundsCheck : true);
 
         while(wait) yield return null;
 
@@ -189,7 +182,7 @@ public class SceneScript_e1_l6_0_pirellone : SceneScript
         wait = true;
 
         target = playerCharacter.transform.position;
-        MoveCamera(target, 1f, () => { wait = false; }, 5f, forceLeaveCameraIgnore : true);
+        MoveCamera(target, 1f, () => { wait = false; }, 5f, disableMapBoundsCheck : true);
 
         while(wait) yield return null;
 

@@ -3,7 +3,7 @@ using UnityEngine.UI;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using UI_LevelSelector;
+using static UI_LevelSelector;
 using StatsAndAchievements;
 
 /// <summary>

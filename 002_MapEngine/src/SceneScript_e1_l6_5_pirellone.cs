@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 
 using Globals;
-using Globals.AnimatorHashes;
+using static Globals.AnimatorHashes;
 using StatsAndAchievements;
 using SessionManagement;
 

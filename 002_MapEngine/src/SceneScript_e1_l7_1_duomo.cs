@@ -3,9 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using ArtificialIntelligence.Core;
 using ArtificialIntelligence.DataStructures;
-using UI.Settings.Controls;
 using StatsAndAchievements;
-using LabyrinthTools;
 
 public class SceneScript_e1_l7_1_duomo : SceneScript
 {

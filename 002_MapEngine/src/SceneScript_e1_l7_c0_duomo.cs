@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using FMODUnity;
 using MotionComic;
-using UI_LevelSelector;
+using static UI_LevelSelector;
 using UnityEngine;
 
 /// <summary>

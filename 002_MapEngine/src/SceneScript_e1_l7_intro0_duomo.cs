@@ -1,6 +1,6 @@
 using System.Collections;
 using FMODUnity;
-using UI_LevelSelector;
+using static UI_LevelSelector;
 using UnityEngine;
 
 /// <summary>

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using I2.Loc;
-using Globals = C18.Globals;
-using Anima2D;
 
 public class SceneScript_e1_l7_intro1_duomo : SceneScript
 {

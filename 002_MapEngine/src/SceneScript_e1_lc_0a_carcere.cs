@@ -1,8 +1,5 @@
 using System;
 using System.Collections;
-using BitBenderGames;
-using DarkTonic.MasterAudio;
-using Gamelogic.Extensions;
 using I2.Loc;
 using Rewired;
 using UnityEngine;

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.Rendering;
 using Rewired;
 using I2.Loc;
 public class SceneScript_e1_lc_0b_carcere : SceneScript

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using System;
-using CrazyMinnow.SALSA;
 using Rewired;
 
 public class SceneScript_e1_lc_0f_carcere : SceneScript {

@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections;
-using DarkTonic.MasterAudio;
 
 /// <summary>
 /// Scripted cafeteria scene: intro line, guard blocks and table chatter running in parallel, the

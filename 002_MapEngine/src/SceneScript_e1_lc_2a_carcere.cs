@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections;
-using DarkTonic.MasterAudio;
 
 /// <summary>
 /// Visiting-room scene: guard patrol in the background, the player walks to the visit seat and

@@ -1,10 +1,6 @@
 using UnityEngine;
 using System.Collections;
 using SessionManagement;
-using RPGCore.AI;
-using C18AI;
-using C18AI.HFSM;
-using MonoFSM.Core;
 
 public class SceneScript_e1_lc_2b_carcere : SceneScript {
 	public UI_LevelSelector.LevelLoaderDescription nextLevelDescriptor;

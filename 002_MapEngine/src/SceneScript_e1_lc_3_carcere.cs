@@ -290,7 +290,7 @@ public class SceneScript_e1_lc_3_carcere : SceneScript
 			// Gives the melee layer 2 seconds to come up before its weight is polled, so the loop
 			// does not end on the first frame.
 			yield return new WaitForSeconds(KNIFE_FIGHT_SPAWN_DELAY);
-			while(playerCharacter.CharacterInput.Animator.GetLayerWeight(Globals.AnimatorHashes.CharacterAnimator.Layers.MeleeActions) > 0f && elapsed < KNIFE_CIRCLE_DURATION && playerCharacter.Health.HitPoints > 0)
+			while(playerCharacter.CharacterInput.Animator.GetLayerWeight(Globals.AnimatorHashes.CharacterAnimator.Layers.NoWeapon) > 0f && elapsed < KNIFE_CIRCLE_DURATION && playerCharacter.Health.HitPoints > 0)
 			{
 				elapsed								+= Time.deltaTime;
 				yield return null;
@@ -450,21 +450,21 @@ public class SceneScript_e1_lc_3_carcere : SceneScript
 						// Faces left when the target is at or left of the guard, otherwise right.
 						guard.CharacterInput.SetLookingDirection (target.CharacterInput.FootPosition.x <= guard.CharacterInput.FootPosition.x?	0:	Mathf.PI, false);
 						guard.CharacterInput.enabled		= false;
-						guard.CharacterInput.Animator.SetLayerWeight (Globals.AnimatorHashes.CharacterAnimator.Layers.GunActions, 0);
-						guard.CharacterInput.Animator.SetLayerWeight (Globals.AnimatorHashes.CharacterAnimator.Layers.MeleeActions, 1);
+						guard.CharacterInput.Animator.SetLayerWeight (Globals.AnimatorHashes.CharacterAnimator.Layers.Weapon, 0);
+						guard.CharacterInput.Animator.SetLayerWeight (Globals.AnimatorHashes.CharacterAnimator.Layers.NoWeapon, 1);
 						guard.CharacterInput.Animator.SetFloat (Globals.AnimatorHashes.CharacterAnimator.Parameters.ShootingSpeedMultiplier, 1f);
-						guard.CharacterInput.Animator.Play (Globals.AnimatorHashes.CharacterAnimator.States.Shooting, Globals.AnimatorHashes.CharacterAnimator.Layers.MeleeActions);
+						guard.CharacterInput.Animator.Play (Globals.AnimatorHashes.CharacterAnimator.States.Shooting, Globals.AnimatorHashes.CharacterAnimator.Layers.NoWeapon);
 						// Damage lands at 60% of the swing so it matches the animation.
-						while(guard.CharacterInput.Animator.GetCurrentAnimatorStateInfo(Globals.AnimatorHashes.CharacterAnimator.Layers.MeleeActions).normalizedTime < 0.6f)
+						while(guard.CharacterInput.Animator.GetCurrentAnimatorStateInfo(Globals.AnimatorHashes.CharacterAnimator.Layers.NoWeapon).normalizedTime < 0.6f)
 							yield return null;
 						// 1000 damage is meant to kill outright.
 						target.HitHealth (1000, Vector2.zero, Vector2.zero, true, false);
-						guard.CharacterInput.Animator.SetLayerWeight (Globals.AnimatorHashes.CharacterAnimator.Layers.GunActions, 1);
-						guard.CharacterInput.Animator.SetLayerWeight (Globals.AnimatorHashes.CharacterAnimator.Layers.MeleeActions, 0);
+						guard.CharacterInput.Animator.SetLayerWeight (Globals.AnimatorHashes.CharacterAnimator.Layers.Weapon, 1);
+						guard.CharacterInput.Animator.SetLayerWeight (Globals.AnimatorHashes.CharacterAnimator.Layers.NoWeapon, 0);
 						yield return null;
 						// Plays the holstered state a frame after the layer weights are swapped
 						// back.
-						guard.CharacterInput.Animator.Play (Globals.AnimatorHashes.CharacterAnimator.States.GunHolstered, Globals.AnimatorHashes.CharacterAnimator.Layers.MeleeActions);
+						guard.CharacterInput.Animator.Play (Globals.AnimatorHashes.CharacterAnimator.States.GunHolstered, Globals.AnimatorHashes.CharacterAnimator.Layers.NoWeapon);
 						yield return null;
 						guard.CharacterInput.enabled		= true;												
 					}
@@ -675,7 +675,7 @@ public class SceneScript_e1_lc_3_carcere : SceneScript
 					}
 
 					//--BACK STAB OCCURRED THREAT INCREASE-----
-					if(playerCharacter.CharacterInput.Animator.GetCurrentAnimatorStateInfo(Globals.AnimatorHashes.CharacterAnimator.Layers.MeleeActions).tagHash == Globals.AnimatorHashes.CharacterAnimator.Tags.GunAction)
+					if(playerCharacter.CharacterInput.Animator.GetCurrentAnimatorStateInfo(Globals.AnimatorHashes.CharacterAnimator.Layers.NoWeapon).tagHash == Globals.AnimatorHashes.CharacterAnimator.Tags.GunAction)
 					{
 						
 						//	BACK

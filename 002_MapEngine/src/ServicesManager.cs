@@ -1,6 +1,5 @@
 using Leaderboard;
 using MapEngine.Serialization;
-using MapEngine.Serialization.Xml;
 using StatsAndAchievements;
 using System;
 using System.Collections;

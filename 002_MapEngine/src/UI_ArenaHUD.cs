@@ -3,7 +3,7 @@ using UnityEngine.UI;
 using System.Collections;
 using System.Collections.Generic;
 using Rewired;
-using Globals.AnimatorHashes;
+using static Globals.AnimatorHashes;
 using SessionManagement;
 
 /// <summary>

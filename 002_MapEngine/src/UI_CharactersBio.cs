@@ -3,7 +3,7 @@ using System.Collections;
 using UnityEngine.UI;
 using System;
 using Rewired;
-using Globals.AnimatorHashes;
+using static Globals.AnimatorHashes;
 using SessionManagement;
 
 /// <summary>

@@ -5,7 +5,6 @@ using System.Collections;
 using System.Collections.Generic;
 using SessionManagement;
 using Globals;
-using Modular2DCharacterController;
 using Rewired;
 
 /// <summary>

@@ -1,5 +1,5 @@
 using System.Collections;
-using Globals.Localization;
+using static Globals.Localization;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;

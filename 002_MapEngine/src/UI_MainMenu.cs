@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using UnityEngine.EventSystems;
 using Rewired;
 using I2.Loc;
-using Prosjekt;
 
 
 public class UI_MainMenu

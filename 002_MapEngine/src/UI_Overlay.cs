@@ -1,8 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using System.Collections;
-using CoverShooter;
-using InControl;
 using Rewired;
 using System.Collections.Generic;
 

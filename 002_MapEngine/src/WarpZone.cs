@@ -3,10 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using MapEngine;
 using MapEngine.Serialization;
-using MapEngine.Serialization.SubSerializers;
 using UnityEngine;
-using C18;
-using C18.GameObjectPools;
 using Globals;
 
 /// <summary>

@@ -1,12 +1,10 @@
 using I2.Loc;
-using rt.tools;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using System.Collections;
 using System.Collections.Generic;
 using System;
 using System.Linq;
-using RTSTools;
 
 
 public class SceneScript_e1_l4_7_metro : SceneScript

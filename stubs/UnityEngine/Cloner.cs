@@ -41,7 +41,7 @@ namespace UnityEngine
 
         static GameObject CopyTree(GameObject source, Dictionary<object, object> map)
         {
-            var copy = new GameObject(source.name, false)
+            var copy = new GameObject(source.name)
             {
                 tag = source.tag,
                 layer = source.layer,

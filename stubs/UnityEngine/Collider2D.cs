@@ -12,7 +12,7 @@ namespace UnityEngine
         public Vector2 offset;
 
         /// <summary>The Rigidbody2D on this object or the nearest parent.</summary>
-        public Rigidbody2D attachedRigidbody { get { return GetComponentInParent<Rigidbody2D>(); } }
+        internal Rigidbody2D attachedRigidbody { get { return GetComponentInParent<Rigidbody2D>(); } }
 
         /// <summary>World axis-aligned bounds of the shape.</summary>
         public Bounds bounds

@@ -17,7 +17,7 @@ namespace UnityEngine
     public static class Engine
     {
         /// <summary>Length of one frame in unscaled seconds.</summary>
-        public const float FrameTime = 1f / 60f;
+        const float FrameTime = 1f / 60f;
 
         static readonly List<GameObject> objects = new List<GameObject>();
         static readonly List<Routine> routines = new List<Routine>();

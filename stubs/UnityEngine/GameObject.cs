@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
@@ -15,7 +14,6 @@ namespace UnityEngine
         internal bool template;
         /// <summary>Root kept through scene loads (DontDestroyOnLoad).</summary>
         internal bool keptOnLoad;
-        internal Scene sceneOf;
         /// <summary>Set while Instantiate builds a clone, so no callback runs before the tree is complete.</summary>
         internal bool building;
         string tagName = "Untagged";
@@ -25,13 +23,9 @@ namespace UnityEngine
 
         public GameObject() : this("New Game Object") { }
 
-        public GameObject(string name) : this(name, false) { }
-
-        internal GameObject(string name, bool building)
+        public GameObject(string name)
         {
             this.name = name;
-            this.building = building;
-            sceneOf = SceneManager.GetActiveScene();
             AddComponentInternal(typeof(Transform));
             Engine.Register(this);
         }
@@ -46,18 +40,19 @@ namespace UnityEngine
             set { tagName = string.IsNullOrEmpty(value) ? "Untagged" : value; }
         }
 
-        public Scene scene { get { return keptOnLoad || transform.root.gameObject.keptOnLoad ? SceneManager.DontDestroyScene : transform.root.gameObject.sceneOf; } }
-
         public bool activeSelf { get { return activeSelfFlag; } }
 
         /// <summary>True when this and every parent is active and the object is in the live scene.</summary>
-        public bool activeInHierarchy
+        public bool activeInHierarchy { get { return ActiveChain && IsLive; } }
+
+        /// <summary>This and every parent are active (live or not).</summary>
+        internal bool ActiveChain
         {
             get
             {
-                for (Transform t = transform; t != null; t = t.parent)
+                for (Transform t = transform; t != null; t = t.parentTransform)
                     if (!t.gameObject.activeSelfFlag) return false;
-                return IsLive;
+                return true;
             }
         }
 
@@ -102,6 +97,7 @@ namespace UnityEngine
             Component c = (Component)Activator.CreateInstance(type, true);
             c.owner = this;
             components.Add(c);
+            if (c is Collider2D collider) Physics2D.Track(collider);
             return c;
         }
 
@@ -129,7 +125,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() { return (T)(object)GetComponent(typeof(T)); }
 
-        public Component GetComponent(Type type)
+        internal Component GetComponent(Type type)
         {
             foreach (Component c in components)
                 if (type.IsInstanceOfType(c) && !c.destroyed) return c;
@@ -140,7 +136,7 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>(bool includeInactive = false) { return (T)(object)GetComponentInChildren(typeof(T), includeInactive); }
 
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
+        internal Component GetComponentInChildren(Type type, bool includeInactive = false)
         {
             foreach (GameObject go in Tree(includeInactive))
             {
@@ -157,11 +153,11 @@ namespace UnityEngine
 
         public T GetComponentInParent<T>() { return (T)(object)GetComponentInParent(typeof(T)); }
 
-        public Component GetComponentInParent(Type type)
+        internal Component GetComponentInParent(Type type)
         {
             for (Transform t = transform; t != null; t = t.parent)
             {
-                if (!t.gameObject.activeInHierarchy && t.gameObject.IsLive) continue;
+                if (!t.gameObject.ActiveChain) continue;
                 Component c = t.gameObject.GetComponent(type);
                 if (c != null) return c;
             }
@@ -172,7 +168,7 @@ namespace UnityEngine
         {
             var found = new List<T>();
             for (Transform t = transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy || !t.gameObject.IsLive)
+                if (includeInactive || t.gameObject.ActiveChain)
                     found.AddRange(t.gameObject.ComponentsOf(typeof(T)).Cast<T>());
             return found.ToArray();
         }
@@ -182,11 +178,10 @@ namespace UnityEngine
             return components.Where(c => type.IsInstanceOfType(c) && !c.destroyed);
         }
 
-        /// <summary>This object and its descendants, depth first; inactive branches skipped unless asked
-        /// (this object itself is always included, as the engine does for templates).</summary>
+        /// <summary>This object and its descendants, depth first; inactive branches skipped unless asked.</summary>
         internal IEnumerable<GameObject> Tree(bool includeInactive)
         {
-            if (!includeInactive && IsLive && !activeInHierarchy) yield break;
+            if (!includeInactive && !ActiveChain) yield break;
             yield return this;
             foreach (Transform child in transform.children.ToArray())
                 foreach (GameObject go in child.gameObject.Tree(includeInactive))
@@ -195,20 +190,9 @@ namespace UnityEngine
 
         // ---- lookups ----
 
-        /// <summary>Finds an active live object by name, or by a path "a/b/c" of names from a root.</summary>
+        /// <summary>Finds an active live object by name.</summary>
         public static GameObject Find(string name)
         {
-            if (name.Contains('/'))
-            {
-                string[] parts = name.Trim('/').Split('/');
-                foreach (GameObject root in Engine.LiveObjects().Where(g => g.transform.parent == null && g.name == parts[0]))
-                {
-                    Transform t = root.transform.Find(string.Join("/", parts.Skip(1)));
-                    if (parts.Length == 1) t = root.transform;
-                    if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
-                }
-                return null;
-            }
             return Engine.LiveObjects().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
         }
 

@@ -19,6 +19,10 @@ namespace UnityEngine
 
         static readonly HashSet<(Collider2D, Collider2D)> ignored = new HashSet<(Collider2D, Collider2D)>();
         static Dictionary<(Collider2D, Collider2D), bool> contacts = new Dictionary<(Collider2D, Collider2D), bool>();
+        static readonly List<Collider2D> colliders = new List<Collider2D>();
+
+        /// <summary>Called for every collider made (AddComponent, Instantiate).</summary>
+        internal static void Track(Collider2D collider) { colliders.Add(collider); }
 
         public static void IgnoreCollision(Collider2D collider1, Collider2D collider2, bool ignore = true)
         {
@@ -34,12 +38,10 @@ namespace UnityEngine
         }
 
         /// <summary>The active colliders on the layers of the mask (queries hit triggers too, as by default).</summary>
-        static IEnumerable<Collider2D> Colliders(int layerMask)
+        static List<Collider2D> Colliders(int layerMask)
         {
-            foreach (GameObject go in Engine.LiveObjects())
-                if ((layerMask & (1 << go.layer)) != 0 && go.activeInHierarchy)
-                    foreach (Component c in go.components)
-                        if (c is Collider2D col && col.Active) yield return col;
+            colliders.RemoveAll(c => c.destroyed);
+            return colliders.Where(c => (layerMask & (1 << c.owner.layer)) != 0 && c.Active).ToList();
         }
 
         // ---- queries ----
@@ -165,7 +167,7 @@ namespace UnityEngine
         /// <summary>Moves the bodies, then sends the enter/stay/exit messages of the pairs that overlap.</summary>
         internal static void FixedStep(float dt)
         {
-            var all = Colliders(-1).ToList();
+            var all = Colliders(-1);
             foreach (Rigidbody2D body in all.Select(c => c.attachedRigidbody).Where(b => b != null).Distinct().ToList())
                 body.Simulate(dt);
 

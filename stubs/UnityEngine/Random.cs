@@ -6,7 +6,7 @@ namespace UnityEngine
         static System.Random generator = new System.Random(0);
 
         /// <summary>Restarts the sequence from the seed.</summary>
-        public static void InitState(int seed) { generator = new System.Random(seed); }
+        internal static void InitState(int seed) { generator = new System.Random(seed); }
 
         /// <summary>A float in [min, max].</summary>
         public static float Range(float min, float max) { return min + (float)generator.NextDouble() * (max - min); }

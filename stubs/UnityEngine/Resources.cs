@@ -20,7 +20,7 @@ namespace UnityEngine
         static string Normalize(string path) { return path.Replace('\\', '/').Trim('/'); }
 
         /// <summary>Registers an asset under a path. A GameObject becomes a prefab: it leaves the live scene
-        /// (its callbacks stop; components added to it afterwards run none) and Instantiate clones it.</summary>
+        /// (no more callbacks run on it, so register it before adding its components) and Instantiate clones it.</summary>
         public static void Register(string path, Object asset)
         {
             if (asset is GameObject go) go.template = true;
@@ -94,12 +94,10 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>A text or binary data file.</summary>
+    /// <summary>A data file read as text.</summary>
     public class TextAsset : Object
     {
         readonly byte[] data;
-
-        public TextAsset() : this("") { }
 
         public TextAsset(string text) : this(System.Text.Encoding.UTF8.GetBytes(text)) { }
 
@@ -107,8 +105,6 @@ namespace UnityEngine
 
         /// <summary>The file's text (a byte-order mark picks the encoding, else UTF-8).</summary>
         public string text { get { return new StreamReader(new MemoryStream(data), true).ReadToEnd(); } }
-
-        public override string ToString() { return text; }
     }
 
     /// <summary>An asynchronous load that a coroutine can yield; the stand-in's loads are done at once.</summary>

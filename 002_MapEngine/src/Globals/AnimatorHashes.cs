@@ -17,6 +17,16 @@ namespace Globals
         public struct CharacterAnimator
         {
             /// <summary>
+            /// Layer indices, not hashes: the same values as CharacterInput.ANIMATOR_LAYER_*.
+            /// </summary>
+            public struct Layers
+            {
+                public static int Movement = CharacterInput.ANIMATOR_LAYER_MOVEMENT;
+                public static int NoWeapon = CharacterInput.ANIMATOR_LAYER_NOWEAPON;
+                public static int Weapon   = CharacterInput.ANIMATOR_LAYER_WEAPON;
+            }
+
+            /// <summary>
             /// These are compared with AnimatorStateInfo.shortNameHash, which hashes the bare state
             /// name without its layer or sub-machine path. Same-named states on different layers
             /// therefore match alike, and callers test layerIndex to tell them apart.

@@ -76,6 +76,11 @@ namespace Globals {
 
     }
 		
+	/// <summary>
+	/// Kind of scene a level loads into: a map (foot) scene or a car chase.
+	/// </summary>
+	public enum SceneType { FootScene, CarScene }
+
     public static class AreaTag {
         public static string VERTICAL_SURFACE = "vertical";
         public static string WATER = "water";

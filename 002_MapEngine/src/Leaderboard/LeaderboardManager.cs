@@ -1,5 +1,4 @@
 using Galaxy.Api;
-using Metro;
 using UnityEngine;
 
 namespace Leaderboard {

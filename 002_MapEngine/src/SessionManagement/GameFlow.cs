@@ -81,7 +81,7 @@ namespace SessionManagement
         {
             // Only map scenes reset level, start position and checkpoint state before the new
             // level is set.
-            if (levelDescriptor.sceneType == UI_LevelSelector.LevelLoaderDescription.SceneType.MapScene)
+            if (levelDescriptor.sceneType == Globals.SceneType.FootScene)
             {
                 FootSceneInitializer.lastLoadedLevel = null;
                 FootSceneInitializer.lastLoadedLevel_StartingPosition = null;
@@ -136,7 +136,7 @@ namespace SessionManagement
         /// </summary>
         public static void SimulateWarp(UI_LevelSelector.LevelLoaderDescription levelDescriptor)
         {
-            if (levelDescriptor.sceneType == UI_LevelSelector.LevelLoaderDescription.SceneType.MapScene)
+            if (levelDescriptor.sceneType == Globals.SceneType.FootScene)
             {
                 FootSceneInitializer.lastLoadedLevel = null;
                 FootSceneInitializer.lastLoadedLevel_StartingPosition = null;

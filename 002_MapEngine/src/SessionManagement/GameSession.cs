@@ -9,7 +9,7 @@ using Galaxy.Api;
 using Rewired;
 using MapEngine.Serialization;
 using StatsAndAchievements;
-using CharacterInput;
+using static CharacterInput;
 
 namespace SessionManagement
 {

@@ -163,7 +163,7 @@ namespace StatsAndAchievements {
         /// Same rules as the float overload. An increment of 5 on 10 gives 15, and an absolute
         /// value of 8 on 10 is ignored unless canOnlyIncrement is false.
         /// </summary>
-        public static void SetStat(StatsDictionary.IDs stat, int value, bool valueIsIncrement, bool canOnlyIncrement = true) {
+        public static void SetStat(StatsDictionary.IDs stat, int value, bool valueIsIncrement = true, bool canOnlyIncrement = true) {
             if (intStats != null && intStats.ContainsKey(stat)) {
                 // With integers, adding a large increment can overflow and turn negative, which
                 // fails the "raises the value" test.
@@ -196,7 +196,7 @@ namespace StatsAndAchievements {
         }
 
         // Set achievement status
-        public static void SetAchievementStatus(AchievementDictionary.IDs achievementID, bool achieved, Action<bool> OnFinish) {
+        public static void SetAchievementStatus(AchievementDictionary.IDs achievementID, bool achieved = true, Action<bool> OnFinish = null) {
             if (_connector != null) {
                 _connector.SetAchievementStatus(_connector.GetAchievementName(achievementID), achieved, OnFinish);
             }

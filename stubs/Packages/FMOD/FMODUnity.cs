@@ -1,6 +1,7 @@
 // Stand-in for the FMOD Unity integration (namespace FMODUnity): the runtime manager, event emitter and listener components.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using FMOD;
 using FMOD.Studio;
 using UnityEngine;
@@ -70,22 +71,33 @@ namespace FMODUnity
         }
     }
 
-    /// <summary>Plays the event at path Event on Play, with the parameters set on it; stops it on Stop or, if asked, when destroyed.</summary>
+    /// <summary>A parameter of an emitter's event: its name and value.</summary>
+    [Serializable]
+    public class ParamRef
+    {
+        public string Name;
+        public float Value;
+    }
+
+    /// <summary>
+    /// Plays the event at path Event on Play, with the parameters in Params (SetParameter updates or adds one);
+    /// stops it on Stop or, if StopEvent asks, when destroyed.
+    /// </summary>
     public class StudioEventEmitter : MonoBehaviour
     {
         public string Event = "";
         public EmitterGameEvent StopEvent = EmitterGameEvent.None;
+        public ParamRef[] Params = new ParamRef[0];
         public bool OverrideAttenuation;
         public float OverrideMinDistance;
         public float OverrideMaxDistance;
 
-        readonly Dictionary<string, float> parameters = new Dictionary<string, float>();
         EventInstance instance;
 
         public void Play()
         {
             if (instance == null) instance = RuntimeManager.CreateInstance(Event);
-            foreach (KeyValuePair<string, float> p in parameters) instance.setParameterValue(p.Key, p.Value);
+            foreach (ParamRef param in Params) instance.setParameterValue(param.Name, param.Value);
             instance.set3DAttributes(RuntimeUtils.To3DAttributes(transform.position));
             instance.start();
         }
@@ -104,7 +116,9 @@ namespace FMODUnity
 
         public void SetParameter(string name, float value)
         {
-            parameters[name] = value;
+            ParamRef param = Array.Find(Params, p => p.Name == name);
+            if (param == null) Params = Params.Append(param = new ParamRef { Name = name }).ToArray();
+            param.Value = value;
             if (instance != null) instance.setParameterValue(name, value);
         }
 

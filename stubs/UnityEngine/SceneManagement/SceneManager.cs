@@ -1,6 +1,4 @@
 // Stand-in for the Unity engine: scenes (loaded at the end of the frame by Engine from registered setups).
-using UnityEngine;
-
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }
@@ -15,21 +13,11 @@ namespace UnityEngine.SceneManagement
         public string name { get { return sceneName ?? ""; } }
 
         public int buildIndex { get { return sceneName == null ? -1 : Engine.SceneIndex(sceneName); } }
-
-        public static bool operator ==(Scene a, Scene b) { return a.sceneName == b.sceneName; }
-
-        public static bool operator !=(Scene a, Scene b) { return a.sceneName != b.sceneName; }
-
-        public override bool Equals(object other) { return other is Scene s && s == this; }
-
-        public override int GetHashCode() { return name.GetHashCode(); }
     }
 
     public static class SceneManager
     {
         static Scene active = new Scene("");
-
-        internal static readonly Scene DontDestroyScene = new Scene("DontDestroyOnLoad");
 
         /// <summary>Raised after a scene's setup has run.</summary>
         public static event System.Action<Scene, LoadSceneMode> sceneLoaded;

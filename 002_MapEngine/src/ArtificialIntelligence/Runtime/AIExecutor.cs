@@ -2,7 +2,6 @@ using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
 using ArtificialIntelligence.Core;
-using World.ObjectManagement;
 using System;
 using System.Threading;
 using System.Linq;

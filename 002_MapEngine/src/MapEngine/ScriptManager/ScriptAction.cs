@@ -5,11 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 
 using MapEngine;
-using MapEngine.AssetLoading;
 using MapEngine.Serialization;
-using MapEngine.Serialization.Objects;
-using MapEngine.Serialization.Warps;
-using MapEngine.Serialization.Game;
 
 namespace MapEngine.ScriptManager
 {

@@ -3,7 +3,6 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 using MapEngine;
-using MapEngine.AssetLoading;
 
 namespace MapEngine.ScriptManager
 {
