@@ -1,6 +1,4 @@
 // The start: the setups of the scenes the game loads by name, and the prefabs and assets it loads by path.
-using UnityEngine;
-
 namespace Player
 {
     /// <summary>Registers each scene's setup and the prefabs and assets that the code loads by path.</summary>
@@ -8,6 +6,8 @@ namespace Player
     {
         public static void RegisterAll()
         {
+            MenuScenes.Register();
+            FootScenes.Register();
         }
     }
 }

@@ -70,8 +70,8 @@ public class ArenaScore
 
     public void RegisterKill(GameCharacter killedEnemy)
     {
-        // Enemies killed while in Wander mode give no time, points or bonus.
-        if (killedEnemy.CharacterInput.currentMode != CharacterInput.Mode.Wander)
+        // Enemies killed while still under script control (walking in) give no time, points or bonus.
+        if (killedEnemy.CharacterInput.currentMode != CharacterInput.ControllerMode.ScriptControlled)
         {
             float bounty = killedEnemy.CharacterData.arena_timeBonus * multiplier_speed * killedEnemy.ScoreMultiplier;
             // Example: score 10, bonus 1.21, enemy multiplier 1 gives (int)(10*5*1.21) = 60

@@ -155,7 +155,7 @@ public abstract class ArenaScript : SceneScript
         foreach (Transform t in mapEngine.objectsRoot.transform)
         {
             // Ricochet surfaces are collected here so RestoreSigns can reactivate them later.
-            if (t.GetComponent<MapObject>() != null && t.GetComponent<MapObject>().ricochetType != MapObjectRicochetType.None)
+            if (t.GetComponent<MapObject>() != null && t.GetComponent<MapObject>().ricochetType != RicochetSurface.RicochetSurfaceType.None)
             {
                 signs.Add(t.GetComponent<MapObject>().ricochetArea.GetComponent<RicochetSurface>());
             }
@@ -166,8 +166,8 @@ public abstract class ArenaScript : SceneScript
             WarpZone wz = t.GetComponent<WarpZone>();
             if (wz!=null)
             {
-                // Only Normal warp zones switch to arena mode. Other modes keep their behaviour.
-                if (wz.mode == WarpZoneMode.Normal) 
+                // Only Local warp zones switch to arena mode. Other modes keep their behaviour.
+                if (wz.mode == WarpZone.WarpMode.Local) 
                     wz.arenaMode = true;
             }            
         }
@@ -355,7 +355,7 @@ public abstract class ArenaScript : SceneScript
         while (this.gameObject.activeSelf && playerCharacter.Health.HitPoints > 0)
         {
             Debug.Log(string.Format("[Arena] Starting block {0} ", patternData.blocks[currentPatternBlock].blockName));
-            if (patternData.blocks[currentPatternBlock].musicPartChange != MusicPart.NONE)
+            if (patternData.blocks[currentPatternBlock].musicPartChange != 0)
             {
                 SingletonMonoBehaviour<MusicPlayer>.instance.ChangeMusicPart(patternData.blocks[currentPatternBlock].musicPartChange, false);
             }

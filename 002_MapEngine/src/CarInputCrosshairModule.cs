@@ -114,7 +114,7 @@ public class CarInputCrosshairModule : MonoBehaviour {
 			// area that has the ship at its center), we add the input axis values to the current position making
 			// it possible to freely move the cursor around the play area on its own. 
 
-			if (parentInput.ControlInterface_fire.ControllerMode == ControllerMode.Keyboard) {
+			if (parentInput.ControlInterface_fire.ControllerMode == CharacterInput.ControlInterfaceNames.ControllerClass.KeyboardMouse) {
 				mouseDelta += new Vector3 (
 					parentInput.ControlInterface_fire.RewiredPlayer.GetAxis (parentInput.ControlInterface_fire.CONTROLLERNAME_LOOK_X) * parentInput.transform.localScale.x,
 					parentInput.ControlInterface_fire.RewiredPlayer.GetAxis (parentInput.ControlInterface_fire.CONTROLLERNAME_LOOK_Y),
@@ -187,7 +187,7 @@ public class CarInputCrosshairModule : MonoBehaviour {
 			}
 			// Update global position
 			Bounds mainCameraBounds = GraphicsHelper.OrthographicBounds(UnityEngine.Camera.main);
-			if (parentInput.ControlInterface_fire.ControllerMode == ControllerMode.Keyboard || joypadControlMode == JoypadMode.Normal) {
+			if (parentInput.ControlInterface_fire.ControllerMode == CharacterInput.ControlInterfaceNames.ControllerClass.KeyboardMouse || joypadControlMode == JoypadMode.Normal) {
 				if (aimCrosshair.transform.position.x + mouseDelta.x < mainCameraBounds.min.x) {
 					// Only the part of the delta heading further off screen is dropped, and the
 					// sign is taken relative to the car's facing, since the X input was already
@@ -231,7 +231,7 @@ public class CarInputCrosshairModule : MonoBehaviour {
 				}
 			}
 
-			if (parentInput.ControlInterface_fire.ControllerMode == ControllerMode.Keyboard || joypadControlMode == JoypadMode.Normal) { //if using keyboard mouse
+			if (parentInput.ControlInterface_fire.ControllerMode == CharacterInput.ControlInterfaceNames.ControllerClass.KeyboardMouse || joypadControlMode == JoypadMode.Normal) { //if using keyboard mouse
 				// Limit minimum radius
 				if ((aimCrosshair.transform.localPosition + mouseDelta).magnitude < minRadius) {
 					// The crosshair is pushed out to the minimum radius only for small moves; a
@@ -247,7 +247,7 @@ public class CarInputCrosshairModule : MonoBehaviour {
 					mouseDelta = Vector2.zero;
 					break;
 				case CharacterInput.AimCursorLock.Sticky:
-					float cursorReturnMaxForce = parentInput.ControlInterface_fire.ControllerMode == ControllerMode.Keyboard ? GameSettings.AIM_ASSIST_GLOBAL_VALUE_KEYBOARD : GameSettings.AIM_ASSIST_GLOBAL_VALUE_JOYPAD;
+					float cursorReturnMaxForce = parentInput.ControlInterface_fire.ControllerMode == CharacterInput.ControlInterfaceNames.ControllerClass.KeyboardMouse ? GameSettings.AIM_ASSIST_GLOBAL_VALUE_KEYBOARD : GameSettings.AIM_ASSIST_GLOBAL_VALUE_JOYPAD;
 
 					if (parentInput.ControlInterface_fire.CONTROLLERNAME_CURSOR_RETURN != null && parentInput.ControlInterface_fire.RewiredPlayer.GetButtonDown (parentInput.ControlInterface_fire.CONTROLLERNAME_CURSOR_RETURN)) {
 						// The return button throws a delta larger than the unstick threshold, so
@@ -270,7 +270,7 @@ public class CarInputCrosshairModule : MonoBehaviour {
 						mouseDelta = Vector2.zero;
 						aimCrosshair.transform.localPosition = Vector3.zero;
 					}
-					if(parentInput.ControlInterface_fire.ControllerMode == ControllerMode.Keyboard || joypadControlMode == JoypadMode.Normal){
+					if(parentInput.ControlInterface_fire.ControllerMode == CharacterInput.ControlInterfaceNames.ControllerClass.KeyboardMouse || joypadControlMode == JoypadMode.Normal){
 						aimCrosshair.transform.localPosition += mouseDelta;
 					}else{
 						// A smaller aim distance gives a faster follow, clamped between 4 and 16;
@@ -292,7 +292,7 @@ public class CarInputCrosshairModule : MonoBehaviour {
 						if (parentInput.ControlInterface_fire.RewiredPlayer.GetButton (parentInput.ControlInterface_fire.CONTROLLERNAME_FIRE_GUN) || parentInput.ControlInterface_fire.RewiredPlayer.GetAxisRaw (parentInput.ControlInterface_fire.CONTROLLERNAME_FIRE_GUN) > 0 || (throwableData != null && parentInput.ControlInterface_fire.RewiredPlayer.GetButtonDown (parentInput.ControlInterface_fire.CONTROLLERNAME_THROW))) {
 							// In stick mode firing needs the stick pushed or the crosshair at
 							// least 0.5 from the car, so an idle, centered stick does not shoot.
-							if (parentInput.ControlInterface_fire.ControllerMode == ControllerMode.Keyboard || joypadControlMode == JoypadMode.Normal || (mouseDelta.sqrMagnitude > 0.5f * 0.5f || ((Vector2)aimCrosshair.localPosition).sqrMagnitude > 0.5f * 0.5f)) {
+							if (parentInput.ControlInterface_fire.ControllerMode == CharacterInput.ControlInterfaceNames.ControllerClass.KeyboardMouse || joypadControlMode == JoypadMode.Normal || (mouseDelta.sqrMagnitude > 0.5f * 0.5f || ((Vector2)aimCrosshair.localPosition).sqrMagnitude > 0.5f * 0.5f)) {
 								if (weaponData != null) {
 									FireGun ();
 								} else if (throwableData != null) {

@@ -34,9 +34,9 @@ public class CharacterAnimatorBehaviour : StateMachineBehaviour
                     	cObj.RegisterCharacter(character);
 					}
                 }
-                // Cover visibility is checked only for real Ducking under CHARACTER_CONTROL, never
+                // Cover visibility is checked only for real Ducking under HumanPlayer control, never
                 // for the quick vault check.
-                if(character.currentMode == CharacterInput.PlayerMode.CHARACTER_CONTROL 
+                if(character.currentMode == CharacterInput.ControllerMode.HumanPlayer 
 					&& stateInfo.shortNameHash != AnimatorHashes.CharacterAnimator.States.QuickVaultCheck)
 				{
                     character.CheckCoverVisibilitySituation();

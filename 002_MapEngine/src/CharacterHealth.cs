@@ -86,7 +86,7 @@ public class CharacterHealth
 	// Owner monobehaviour of this CharacterHealth
 	private MonoBehaviour owner = null;
 		
-	public CharacterHealth (MonoBehaviour owner, HealthMode mode, float startingValue, float invulnerabilityWindow, float autoRechargeSpeed, bool allowInstantDeath)
+	public CharacterHealth (MonoBehaviour owner, HealthMode mode, float startingValue, float invulnerabilityWindow, float autoRechargeSpeed, bool allowInstantDeath = false)
 	{
 		this.Mode = mode;
 		this.healthValue = startingValue;

@@ -928,7 +928,7 @@ public class CharacterInput : MonoBehaviour
 					// frame.
 					if (AILookTarget == null || AILookTarget != player.transform) {
 						AILookTarget = player.transform;
-					} else if (GameSettings.DIFFICULTY < GameSettings.Difficulty_Veteran || AILookTarget != player.transform) {
+					} else if (GameSettings.DIFFICULTY < GameSettings.DifficultyLevel.HARDEST_LV1 || AILookTarget != player.transform) {
 						aimAngle = Mathf.Atan2 (AILookTarget.position.y - this.transform.position.y, AILookTarget.position.x - this.transform.position.x);
 					} else {
 						aimAngle = Mathf.Atan2 (player.CharacterInput.coarseCollider.bounds.center.y - transform.position.y, player.CharacterInput.coarseCollider.bounds.center.x - transform.position.x);
@@ -1309,7 +1309,7 @@ public class CharacterInput : MonoBehaviour
 		}	
 
 		if (weaponData != null) {
-			if (weaponData.shellFX != SpriteFX.SpriteFXType.None) {
+			if (weaponData.shellFX != SpriteFX.FXType.None) {
 				if (animator.GetCurrentAnimatorStateInfo (2).shortNameHash == AnimatorHashes.CharacterAnimator.States.Shooting) { // make sure again just to be 100%
 					if (weaponData.shellDelay > 0 && weaponData.shellDelay > animationPercentageShootMoment) {
 						while (animator.GetCurrentAnimatorStateInfo (2).shortNameHash == AnimatorHashes.CharacterAnimator.States.Shooting &&
@@ -2355,7 +2355,7 @@ public class CharacterInput : MonoBehaviour
 	/// </summary>
 	/// <param name="withCollider">With collider.</param>
 	/// <param name="ignore">If set to <c>true</c> ignore.</param>
-	public void IgnoreCollision (Collider2D withCollider, bool ignore)
+	public void IgnoreCollision (Collider2D withCollider, bool ignore = true)
 	{
 		Physics2D.IgnoreCollision (GetComponent<CircleCollider2D> (), withCollider, ignore);
 		Physics2D.IgnoreCollision (movementBumper, withCollider, ignore);
@@ -3339,7 +3339,7 @@ public class CharacterInput : MonoBehaviour
 		}
 	}
 
-	public IEnumerator ClearBody (bool destroyGameObject)
+	public IEnumerator ClearBody (bool destroyGameObject = false)
 	{
 		while (Animator.GetCurrentAnimatorStateInfo (AnimatorHashes.CharacterAnimator.Layers.Movement).shortNameHash != AnimatorHashes.CharacterAnimator.States.Dead) {
 			yield return null;
@@ -3405,8 +3405,8 @@ public class CharacterInput : MonoBehaviour
 	/// <summary>
 	/// Mirrors the character flags by updating them in furutre frames
 	/// </summary>
-	/// <param name="sourceCharacter">Source character.</param>
-	public void MirrorCharacterFlags (CharacterInput sourceCharacter)
+	/// <param name="sourceCharacter">Source character; null stops the mirroring.</param>
+	public void MirrorCharacterFlags (CharacterInput sourceCharacter = null)
 	{
 		characterToMirror = sourceCharacter;
 	}

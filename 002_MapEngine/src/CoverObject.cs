@@ -218,7 +218,7 @@ public class CoverObject : MapObject
                 shadowCaster.RegisterLightSource(null);
             }
 
-			if (destructionFX != SpriteFX.FXType.NONE)
+			if (destructionFX != SpriteFX.FXType.None)
             {
                 SpriteFX.SpawnEffects(destructionFX,
                                       gameObject,

@@ -140,7 +140,7 @@ public class FootSceneInitializer : SingletonMonoBehaviour<FootSceneInitializer>
 		yield return null;
 	}
 
-	public void RestartCurrentScene(bool reset)
+	public void RestartCurrentScene(bool reset = false)
 	{
 		// Resets a paused or slowed timeScale before reloading, since it survives scene loads.
 		Time.timeScale = 1f;
@@ -217,7 +217,7 @@ public class FootSceneInitializer : SingletonMonoBehaviour<FootSceneInitializer>
 			CharacterSpawner [] spawners = mapEngine.objectsRoot.GetComponentsInChildren<CharacterSpawner >();
 			for(int i=0; i<spawners.Length; i++)
 			{
-				if (spawners[i].controllerMode == CharacterSpawner.DynamicControllerMode.User)
+				if (spawners[i].controllerMode == CharacterInput.ControllerMode.HumanPlayer)
 				{
 					// A checkpoint beats the level start; the start position is ignored when the
 					// level forces its own respawn point.
@@ -314,7 +314,7 @@ public class FootSceneInitializer : SingletonMonoBehaviour<FootSceneInitializer>
 					spawner.ForbiddenZone = data.forbidSecondPlayer;
 
 				// Removes an existing sidekick when the new level forbids a second player.
-				PlayerSidekickSpawner.KillSidekick(tryShowDialogue: true, dialogueIfDisabled: false, hideDialogueImmediately: true);
+				PlayerSidekickSpawner.KillSidekick(silent: true, releaseControlInterface: false, allowRejoin: true);
 			}
 		}
 

@@ -103,22 +103,22 @@ public class GameCharacter : MonoBehaviour {
             case CharacterData.ArtificialIntelligenceBrain.Enemy:
                 // Each brain gets a random seed in [0, int.MaxValue) and this object's instance
                 // ID, which also keys its registration below.
-                brain = new EnemyBrain(UnityEngine.Random.Range(0, int.MaxValue), data.factionID, GetInstanceID(), CharacterInput.FootPosition.ToPositionClass(), data.tags); 
+                brain = new EnemyBrain(UnityEngine.Random.Range(0, int.MaxValue), data.factionID, GetInstanceID(), ((Vector2)CharacterInput.FootPosition).ToPositionClass(), data.tags); 
                 break;
 
             case CharacterData.ArtificialIntelligenceBrain.Boss01:
-                brain = new Boss01Brain(UnityEngine.Random.Range(0, int.MaxValue), data.factionID, GetInstanceID(), CharacterInput.FootPosition.ToPositionClass(), data.tags);
+                brain = new Boss01Brain(UnityEngine.Random.Range(0, int.MaxValue), data.factionID, GetInstanceID(), ((Vector2)CharacterInput.FootPosition).ToPositionClass(), data.tags);
                 break;
 
             case CharacterData.ArtificialIntelligenceBrain.Boss02:
-                brain = new Boss02Brain(UnityEngine.Random.Range(0, int.MaxValue), data.factionID, GetInstanceID(), CharacterInput.FootPosition.ToPositionClass(), data.tags);
+                brain = new Boss02Brain(UnityEngine.Random.Range(0, int.MaxValue), data.factionID, GetInstanceID(), ((Vector2)CharacterInput.FootPosition).ToPositionClass(), data.tags);
                 break;
 
             case CharacterData.ArtificialIntelligenceBrain.Idle:
-                brain = new IdleBrain(UnityEngine.Random.Range(0, int.MaxValue), data.factionID, GetInstanceID(), CharacterInput.FootPosition.ToPositionClass(), data.tags);
+                brain = new IdleBrain(UnityEngine.Random.Range(0, int.MaxValue), data.factionID, GetInstanceID(), ((Vector2)CharacterInput.FootPosition).ToPositionClass(), data.tags);
                 break;
 
-            case CharacterData.ArtificialIntelligenceBrain.Brainless:
+            case CharacterData.ArtificialIntelligenceBrain.None:
             default:
                 break;
         }
@@ -171,13 +171,13 @@ public class GameCharacter : MonoBehaviour {
         }
     }
 	
-    public bool HitHealth(int damageValue, Vector2 hitPoint, Vector2 hitDirection, bool ignoreInvulnerabilityWindow, bool showBlood = true) {
+    public bool HitHealth(int damageValue, Vector2 hitPoint, Vector2 hitDirection, bool ignoreInvulnerabilityWindow = false, bool showBlood = true) {
 
         bool killed = false;
         
         // With god mode on, a player-controlled character takes no damage, but blood and the
         // OnPlayerHit callback below still fire.
-        if (!(CharacterInput.currentMode == CharacterInput.ControllerMode.PlayerControlled && GameCheats.instance != null && GameCheats.instance.godMode)) {                            
+        if (!(CharacterInput.currentMode == CharacterInput.ControllerMode.HumanPlayer && GameCheats.instance != null && GameCheats.instance.godMode)) {                            
 
             // Skipping characters already at zero hit points keeps a dead character from dying
             // twice and restarting or reporting again.
@@ -207,7 +207,7 @@ public class GameCharacter : MonoBehaviour {
 
                     }
 
-                    if (CharacterInput.currentMode == CharacterInput.ControllerMode.PlayerControlled) {
+                    if (CharacterInput.currentMode == CharacterInput.ControllerMode.HumanPlayer) {
                         
                             if (GameFlow.CurrentSession != null)
                                 GameFlow.CurrentSession.CurrentLevelDeathCount += 1;                        
@@ -328,7 +328,7 @@ public class GameCharacter : MonoBehaviour {
     IEnumerator HandleBurn_() {
 
         // The player burns for 3 seconds and keeps steering; AI characters burn for 0.75 seconds.
-        float timeToWait = CharacterInput.currentMode == CharacterInput.ControllerMode.PlayerControlled ? 3f : 0.75f;
+        float timeToWait = CharacterInput.currentMode == CharacterInput.ControllerMode.HumanPlayer ? 3f : 0.75f;
 
         if (CharacterInput.HasBrain()) {
             if (CharacterInput.AIBrain.MovementBehaviour == MovementBehaviours.BossCancerTruckPath ||
@@ -361,7 +361,7 @@ public class GameCharacter : MonoBehaviour {
             if (player != null) CharacterInput.ReverseAIVision(playerID, 0.9f, true);            
             elapsed += Time.deltaTime;
 
-            if (CharacterInput.currentMode == CharacterInput.ControllerMode.PlayerControlled) {
+            if (CharacterInput.currentMode == CharacterInput.ControllerMode.HumanPlayer) {
 
                 Vector2 axies = new Vector2(
                     (float)CharacterInput.ControlNames.RewiredPlayer.GetAxis(CharacterInput.ControlNames.CONTROLLERNAME_AXIS_X),

@@ -38,7 +38,7 @@ public class Grenade : ThrowableWeapon
                     // Any non-player controller dies outright; a player dies outright only on its
                     // last hit point and when god mode is off.
                     if (
-                        character.CharacterInput.currentMode != CharacterInput.ControllerMode.Player || (
+                        character.CharacterInput.currentMode != CharacterInput.ControllerMode.HumanPlayer || (
                             character.Health.HitPoints == 1 &&
                             (
                                 SingletonMonoBehaviour<GameCheats>.instance == null ||
@@ -57,7 +57,7 @@ public class Grenade : ThrowableWeapon
                         // Damage steps from 1 to 3 as the blast gets closer to the feet.
                         int startingHitType = 1;
 
-                        var distance = ((Vector2)this.transform.position - character.CharacterInput.FootPosition).magnitude;
+                        var distance = ((Vector2)this.transform.position - (Vector2)character.CharacterInput.FootPosition).magnitude;
                         if(character.CharacterInput.IsRolling)
                         {
                             // Rolling counts as 5% farther away, which can drop the hit one step.
@@ -79,7 +79,7 @@ public class Grenade : ThrowableWeapon
                         // used instead, unless the player has god mode on.
                         if (startingHitType >= character.Health.HitPoints &&
                             (
-                                character.CharacterInput.currentMode != CharacterInput.ControllerMode.Player ||
+                                character.CharacterInput.currentMode != CharacterInput.ControllerMode.HumanPlayer ||
                                 (
                                     SingletonMonoBehaviour<GameCheats>.instance == null ||
                                     (

@@ -322,7 +322,7 @@ public class LineBullet : PooledObject
 							
 							if (bulletType == BulletManager.BulletType.Revolver ||
 							    bulletType == BulletManager.BulletType.MeleeInstantKill ||
-							    (bulletType == BulletManager.BulletType.Melee && owningCharacter.currentMode == CharacterInput.ControllerMode.Player))
+							    (bulletType == BulletManager.BulletType.Melee && owningCharacter.currentMode == CharacterInput.ControllerMode.HumanPlayer))
 							{
 								if (opponent.Health.AllowInstantKill)
 								{
@@ -353,7 +353,7 @@ public class LineBullet : PooledObject
 										}
 									}
 
-									if (owningCharacter.currentMode == CharacterInput.ControllerMode.Player && owningCharacter.CompareTag(Globals.TagDictionary.PLAYER))
+									if (owningCharacter.currentMode == CharacterInput.ControllerMode.HumanPlayer && owningCharacter.CompareTag(Globals.TagDictionary.PLAYER))
 									{
 										if (opponent.Health.AllowInstantKill || damageValue >= opponent.Health.HitPoints)
 										{
@@ -403,7 +403,7 @@ public class LineBullet : PooledObject
 							// invulnerability window.
 							bool wasKilled = opponent.HitHealth(damageValue, rayHit.point, Direction, bulletType == BulletManager.BulletType.RicochetBullet || ignoreInvulnerabilityWindow, bulletType != BulletManager.BulletType.ChaseBullet);
 							
-							if (wasKilled && owningCharacter != null && owningCharacter.currentMode == CharacterInput.ControllerMode.Player && owningCharacter.CompareTag(Globals.TagDictionary.PLAYER))
+							if (wasKilled && owningCharacter != null && owningCharacter.currentMode == CharacterInput.ControllerMode.HumanPlayer && owningCharacter.CompareTag(Globals.TagDictionary.PLAYER))
 							{
 								StatsAndAchievements.StatsManager.SetStat(StatsAndAchievements.StatsDictionary.IDs.KILL_COUNT, 1, true, true);
 								if (bulletType == BulletManager.BulletType.Melee)
@@ -440,7 +440,7 @@ public class LineBullet : PooledObject
 						rayHit.collider.transform.parent.GetComponent<CarInput>().BulletHit(hitPoint);
 						StartCoroutine(ObjectHitFeedback_());
 					}
-					else if (bulletType != BulletManager.BulletType.Revolver || owner.GetComponent<CharacterInput>() != null && owner.GetComponent<CharacterInput>().currentMode != CharacterInput.ControllerMode.Player)
+					else if (bulletType != BulletManager.BulletType.Revolver || owner.GetComponent<CharacterInput>() != null && owner.GetComponent<CharacterInput>().currentMode != CharacterInput.ControllerMode.HumanPlayer)
 					{
 						hit = true;
 						StartCoroutine(ObjectHitFeedback_());
@@ -538,7 +538,7 @@ public class LineBullet : PooledObject
 					
 					// On expert difficulty, outside the arena, an AI's bullets hit cover as hard
 					// as a revolver.
-					if (GameSettings.DIFFICULTY >= GameSettings.DIFFICULTY_LEVEL.EXPERT)
+					if (GameSettings.DIFFICULTY >= GameSettings.DifficultyLevel.HARDEST_LV1)
 					{
 						if (!SingletonMonoBehaviour<FootSceneInitializer>.instance || !SingletonMonoBehaviour<FootSceneInitializer>.instance.IsArena)
 						{

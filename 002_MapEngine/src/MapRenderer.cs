@@ -209,7 +209,7 @@ public class MapRenderer : MonoBehaviour
 			Rect roomBounds = GraphicsHelper.GetBoundsRect(this.backgroundBounds.bounds);
 
             //If player is walking, the camera moves slightly ahead of the player in order to see what's in front of him
-			if(PlayerSidekickSpawner.CurrentSidekick != null && PlayerSidekickSpawner.CurrentSidekick.CharacterInput.currentMode == CharacterInput.InputMode.Normal)
+			if(PlayerSidekickSpawner.CurrentSidekick != null && PlayerSidekickSpawner.CurrentSidekick.CharacterInput.currentMode == CharacterInput.ControllerMode.HumanPlayer)
 			{
 				Vector3 footPos = PlayerSidekickSpawner.CurrentSidekick.CharacterInput.FootPosition;
 				float footRad = PlayerSidekickSpawner.CurrentSidekick.CharacterInput.FootRadius;
@@ -310,7 +310,7 @@ public class MapRenderer : MonoBehaviour
 
 			//This bit is neccesary so camera doesn't cross the threashold even for an instant
 			//We need to crop the bounds using the old camera position if it's usable
-			if(PlayerSidekickSpawner.CurrentSidekick != null && PlayerSidekickSpawner.CurrentSidekick.CharacterInput.currentMode == CharacterInput.InputMode.Normal)
+			if(PlayerSidekickSpawner.CurrentSidekick != null && PlayerSidekickSpawner.CurrentSidekick.CharacterInput.currentMode == CharacterInput.ControllerMode.HumanPlayer)
 			{
 				Vector3 footPos = PlayerSidekickSpawner.CurrentSidekick.CharacterInput.FootPosition;
 				float footRad = PlayerSidekickSpawner.CurrentSidekick.CharacterInput.FootRadius;
@@ -520,7 +520,7 @@ public class MapRenderer : MonoBehaviour
 	}
 
 	#region Shake Effect Methods
-	public void ShakeCamera(int pixels, float speed)
+	public void ShakeCamera(int pixels = 5, float speed = 3f)
 	{
 		// Stopping by name first means a new shake replaces a running one instead of stacking on
 		// it. This only works because the coroutine is started by its string name.
@@ -642,7 +642,7 @@ public class MapRenderer : MonoBehaviour
         return this.StartCoroutine(this.LoadRoutine_(levelData, lightData, propsData, enableWarpers, OnFinish));
     }
 
-    public Coroutine BeginLoadRoutine(TextAsset xmlAsset, bool enableWarpers, System.Action<bool, LevelDataClass> OnFinish)
+    public Coroutine BeginLoadRoutine(TextAsset xmlAsset, bool enableWarpers = true, System.Action<bool, LevelDataClass> OnFinish = null)
     {
 		ObjectDictionary.objectIndex.Clear();
         LevelDataClass levelData = LevelDataClass.Load(xmlAsset);
@@ -1147,7 +1147,7 @@ public class MapRenderer : MonoBehaviour
         }
     }
 
-    public void ChangeBorderBounds(float widthPercentage, float heightPercentage, float xPercentage, float yPercentage)
+    public void ChangeBorderBounds(float widthPercentage = 1f, float heightPercentage = 1f, float xPercentage = 0.5f, float yPercentage = 0.5f)
     {
         this.backgroundBounds.size = new Vector2(this.backgroundImage.bounds.size.x * widthPercentage, this.backgroundImage.bounds.size.y * heightPercentage);
         // The percentages are measured from the sprite's bottom-left corner. Example: x=0.5 and

@@ -28,7 +28,7 @@ public class Molotov : ThrowableWeapon
                 && (character.CompareTag(Globals.TagDictionary.PLAYER) == false || character.CharacterInput.currentMode != CharacterInput.ControllerMode.ScriptControlled))
             {
                 //Non player controlled characters burn straight away, players only on their last hit point
-                if (character.CharacterInput.currentMode != CharacterInput.ControllerMode.PlayerControlled
+                if (character.CharacterInput.currentMode != CharacterInput.ControllerMode.HumanPlayer
                     || (character.Health.HitPoints == 1 && (SingletonMonoBehaviour<GameCheats>.instance == null || SingletonMonoBehaviour<GameCheats>.instance.godMode == false)))
                 {
                     kill = true;
@@ -62,7 +62,7 @@ public class Molotov : ThrowableWeapon
                     // who takes the normal hit instead.
                     if (damage >= character.Health.HitPoints)
                     {
-                        if (character.CharacterInput.currentMode != CharacterInput.ControllerMode.PlayerControlled || SingletonMonoBehaviour<GameCheats>.instance == null || SingletonMonoBehaviour<GameCheats>.instance.godMode == false)
+                        if (character.CharacterInput.currentMode != CharacterInput.ControllerMode.HumanPlayer || SingletonMonoBehaviour<GameCheats>.instance == null || SingletonMonoBehaviour<GameCheats>.instance.godMode == false)
                         {
                             character.SetOnFire();
                             kill = true;

@@ -28,6 +28,14 @@ public class MusicPlayer : SingletonMonoBehaviour<MusicPlayer> {
 	public MapRenderer mapEngine;
 
 	public const string MUSIC_EVENT_ROOT = "event:/Music/";
+
+	/// <summary>
+	/// Named values of the music's "Part" parameter. Intro is the part the menu music moves on to
+	/// once the splash logos are over.
+	/// </summary>
+	public enum MusicPart {
+		Intro = 1,
+	}
 	private static int defaultMusicPart = 0;
 	public bool stopMusicOnDestroy = true;
 

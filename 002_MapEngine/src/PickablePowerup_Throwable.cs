@@ -24,7 +24,7 @@ public class PickablePowerup_Throwable : PickablePowerup {
 				
 			pickingCharacter.CharacterInput.SetThrowableWeapon (weaponData);
 
-			if (pickingCharacter.CharacterInput.currentMode == CharacterInput.ControllerMode.PlayerControllable) {
+			if (pickingCharacter.CharacterInput.currentMode == CharacterInput.ControllerMode.HumanPlayer) {
 				// The colour tag is filled in only when a PlayerSidekickSpawner exists in the
 				// scene. Otherwise the inventory gets an empty string.
 				string player = string.Empty;

@@ -1088,7 +1088,7 @@ public abstract class SceneScript : MonoBehaviour
         {
             AudioHelper.PlaySound(shootingCharacter.WeaponData.sound_shoot, shootingCharacter.transform.position);
 
-            if (shootingCharacter.WeaponData.shellFX != SpriteFX.FXID.NONE)
+            if (shootingCharacter.WeaponData.shellFX != SpriteFX.FXType.None)
             {
                 // The shell spawns at the fire point's ejection offset, lowered by 0.0625 × 2.5 =
                 // 0.15625 units. Its height above the feet is scaled by (1 − z) of that point, so

@@ -140,7 +140,7 @@ public class SceneScript_e1_l1_0_ringhiera : SceneScript {
 	}
 
 	void OnPlayerWarpComplete(string fromID, string toID, WarpZone.WarpMode warpMode, Vector3 pos) {
-		if (warpMode == WarpZone.WarpMode.LoadPrefab) {
+		if (warpMode == WarpZone.WarpMode.Local) {
 			bool updateCheckpoint = true;
 
 			if (updateCheckpoint) {

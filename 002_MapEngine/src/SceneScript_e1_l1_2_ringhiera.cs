@@ -585,7 +585,7 @@ public class SceneScript_e1_l1_2_ringhiera : SceneScript {
 
 			// The player is placed 1 left of and 2.6 below the ally, looking up at her.
 			playerObject.transform.position = (Vector2)lucia.transform.position + new Vector2(-1f,-2.6f);
-			playerCharacter.CharacterInput.SetLookingDirection(90.ConvertToRadians());
+			playerCharacter.CharacterInput.SetLookingDirection(90 * Mathf.Deg2Rad);
 
 			// Cuando se termine de hacer el cambio se muestra la ventana de diálogo (hacer el cambio con el color, fundido un poco al medir)
 			SingletonMonoBehaviour<GameUI>.instance.root_Overlay.HideOverlay(2f);

@@ -1736,7 +1736,7 @@ public class SceneScript_e1_l1_3_ringhiera : SceneScript
         // Time stops during the popup. The wait loop still runs each frame because yield return
         // null does not depend on time scale.
         Time.timeScale = 0f;
-        SingletonMonoBehaviour<GameUI>.instance.root_GameWarnings.ShowWarning(UI_GameWarnings.WarningType.SpotlightTutorial, base.gameObject, default(Vector3), delegate ()
+        SingletonMonoBehaviour<GameUI>.instance.root_GameWarnings.ShowWarning(UI_GameWarnings.WarningType.OverlayIntro, base.gameObject, default(Vector3), delegate ()
         {
             wait = false;
         }, "sign_basic");

@@ -124,6 +124,8 @@ public class SceneScript_e1_l1_c0_ringhiera : SceneScript
 			}
 		}
 
+        // The base registers the player's car as "player"; this script reads it under its tag.
+        scriptedVehicles[Globals.TagDictionary.PLAYER] = scriptedVehicles["player"];
         playerAnimator = scriptedVehicles[Globals.TagDictionary.PLAYER].GetComponent<Animator>();
 
         FindObjectsByName(new string[] { "PoliceCar1", "PoliceCar2" });
@@ -580,7 +582,7 @@ public class SceneScript_e1_l1_c0_ringhiera : SceneScript
 		for (int i = 0; i < 3; i++)
 		{
 			SpriteFX.SpawnEffect(SpriteFX.FXType.HitEffect_MediumExplosion, car.gameObject, 
-										car.GetCenterPosition() + new Vector3(-0.25f + i * 0.2f, Mathf.Sin(i*2) * 0.5f, -0.5f), 
+										(Vector3)car.GetCenterPosition() + new Vector3(-0.25f + i * 0.2f, Mathf.Sin(i*2) * 0.5f, -0.5f), 
 										0f);
 			AudioHelper.PlaySoundAttached(AudioHelper.AUDIO_FX_NAME_WEAPON_EXPLOSION, car.gameObject);
 			yield return new WaitForSeconds(0.1f);
@@ -1237,7 +1239,7 @@ public class SceneScript_e1_l1_c0_ringhiera : SceneScript
 			if(explosionTimeout >= 0.5f)
 			{
 				SpriteFX.SpawnEffect(SpriteFX.FXType.HitEffect_MediumExplosion, van.gameObject, 
-										van.GetCenterPosition() + new Vector3(Random.Range(0, 2), Random.Range(-0.25f, 0.25f), -0.5f), 
+										(Vector3)van.GetCenterPosition() + new Vector3(Random.Range(0, 2), Random.Range(-0.25f, 0.25f), -0.5f), 
 										0f);
 				AudioHelper.PlaySoundAttached(AudioHelper.AUDIO_FX_NAME_WEAPON_EXPLOSION, van.gameObject);
 				explosionTimeout = 0;
@@ -1316,7 +1318,7 @@ public class SceneScript_e1_l1_c0_ringhiera : SceneScript
 			if(fxTimer >= 0.35f){
 				fxTimer = 0f;
 				SpriteFX.SpawnEffect(SpriteFX.FXType.HitEffect_WhiteFlash, van.gameObject, 
-										van.GetCenterPosition() + new Vector3(Random.Range(-1f, 1f), Random.Range(-0.4f, -0.5f), -0.5f), 
+										(Vector3)van.GetCenterPosition() + new Vector3(Random.Range(-1f, 1f), Random.Range(-0.4f, -0.5f), -0.5f), 
 										0f);
 			}
 			yield return null;
@@ -1336,7 +1338,7 @@ public class SceneScript_e1_l1_c0_ringhiera : SceneScript
 		for (int i = 0; i < 15; i++)
 		{
 			SpriteFX.SpawnEffect(SpriteFX.FXType.HitEffect_MediumExplosion, van.gameObject, 
-										van.GetCenterPosition() + new Vector3(-0.75f + i * 0.2f, Mathf.Sin(i*2) * 0.5f, -0.5f), 
+										(Vector3)van.GetCenterPosition() + new Vector3(-0.75f + i * 0.2f, Mathf.Sin(i*2) * 0.5f, -0.5f), 
 										0f);
 			AudioHelper.PlaySoundAttached(AudioHelper.AUDIO_FX_NAME_WEAPON_EXPLOSION, van.gameObject);
 			yield return new WaitForSeconds(0.1f);
@@ -1493,7 +1495,7 @@ public class SceneScript_e1_l1_c0_ringhiera : SceneScript
 		// Extra explosions show once the van has lost a quarter of its health.
 		if(remainingHealth <= 0.75f){
 			SpriteFX.SpawnEffect(SpriteFX.FXType.HitEffect_MediumExplosion, van.gameObject, 
-										van.GetCenterPosition() + new Vector3(Random.Range(0, 2), Random.Range(-0.25f, 0.25f), -0.5f), 
+										(Vector3)van.GetCenterPosition() + new Vector3(Random.Range(0, 2), Random.Range(-0.25f, 0.25f), -0.5f), 
 										0f);
 			AudioHelper.PlaySoundAttached(AudioHelper.AUDIO_FX_NAME_WEAPON_EXPLOSION, van.gameObject);
 		}

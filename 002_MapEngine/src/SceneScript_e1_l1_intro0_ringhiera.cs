@@ -30,7 +30,7 @@ public class SceneScript_e1_l1_intro0_ringhiera : SceneScript
         ForcePlayerGunLock();
         playerCharacter.CharacterInput.ForceWalk = true;
 
-        FindObjectsByName("torinese", "introBike");
+        FindObjectsByName(new string[] { "torinese", "introBike" });
 
         // These static flags belong to the next scene and survive scene loads, so they are cleared
         // here to make every event there play again whenever this scene starts over.

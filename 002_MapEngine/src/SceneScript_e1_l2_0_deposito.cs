@@ -323,7 +323,7 @@ public class SceneScript_e1_l2_0_deposito : SceneScript
 
             Animator animator = pieroBike.GetComponent<Animator>();
 
-            animator.SetInteger(Globals.AnimatorHashes.GenericAnimator.Parameters.LoopSelector, (int)Globals.SpriteList.Animations.SCOOTER_IDLE);
+            animator.SetInteger(Globals.AnimatorHashes.GenericAnimator.Parameters.LoopSelector, 2);
 
             float distance = pieroBike.transform.position.x - finalPosition.x,
                 elapsed = 0f;
@@ -402,7 +402,7 @@ public class SceneScript_e1_l2_0_deposito : SceneScript
             // Playing normally
             animator.Play(Globals.AnimatorHashes.GenericAnimator.States.Idle, 0, 0f);
             animator.SetFloat(Globals.AnimatorHashes.GenericAnimator.Parameters.SpeedMultiplier, 1f);
-            animator.SetInteger(Globals.AnimatorHashes.GenericAnimator.Parameters.LoopSelector, (int)Globals.SpriteList.Animations.SCOOTER_DRIVER_IDLE);
+            animator.SetInteger(Globals.AnimatorHashes.GenericAnimator.Parameters.LoopSelector, 1);
             // Player enters the scooter
             playerObject.transform.position = pieroBike.transform.position + new Vector3(0.1f, 0.1f, 0f);
             // Puts the listener back on the player, after it was moved to the bike during the

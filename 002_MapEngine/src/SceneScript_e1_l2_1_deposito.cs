@@ -89,7 +89,7 @@ public class SceneScript_e1_l2_1_deposito : SceneScript
 
             tony.CharacterInput.EnableFootCollision(false);
             tony.CharacterInput.SwitchToScriptedMode();
-            tony.Faction = CID.Faction.PLAYER_TEAM;
+            tony.Faction = ArtificialIntelligence.Runtime.AIFactions.PLAYER;
 
             // Falls back to a fixed x when the scene has no wall switch object.
             float lightPosition = scriptedObjects.ContainsKey("wallSwitch")? scriptedObjects["wallSwitch"].transform.position.x: -16.3f;
@@ -204,7 +204,7 @@ public class SceneScript_e1_l2_1_deposito : SceneScript
         if(tony == null)
         {
             tony = SpawnSingleCharacter("tonySpawner", "tony", TagDictionary.UNTAGGED);
-            tony.Faction = CID.Faction.PLAYER_TEAM;
+            tony.Faction = ArtificialIntelligence.Runtime.AIFactions.PLAYER;
         }
 
         if(tony != null)

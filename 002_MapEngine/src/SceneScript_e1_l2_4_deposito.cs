@@ -243,14 +243,14 @@ public class SceneScript_e1_l2_4_deposito : SceneScript {
 			if (kg.Key.StartsWith("oil")) {
 				// The oil spots are compared by squared distance to each character's feet, which
 				// avoids square roots and keeps the ordering the same.
-				if ((playerCharacter.CharacterInput.FootPosition - (Vector2)kg.Value.transform.position).sqrMagnitude < minDistance) {
+				if (((Vector2)playerCharacter.CharacterInput.FootPosition - (Vector2)kg.Value.transform.position).sqrMagnitude < minDistance) {
 					bestSpawn = kg.Value.transform.position;
-					minDistance = (playerCharacter.CharacterInput.FootPosition - (Vector2)kg.Value.transform.position).sqrMagnitude;
+					minDistance = ((Vector2)playerCharacter.CharacterInput.FootPosition - (Vector2)kg.Value.transform.position).sqrMagnitude;
 				}
 				if (FindSidekick() != null) {
-					if ((FindSidekick().CharacterInput.FootPosition - (Vector2)kg.Value.transform.position).sqrMagnitude < minDistance2) {
+					if (((Vector2)FindSidekick().CharacterInput.FootPosition - (Vector2)kg.Value.transform.position).sqrMagnitude < minDistance2) {
 						bestSpawn2 = kg.Value.transform.position;
-						minDistance2 = (FindSidekick().CharacterInput.FootPosition - (Vector2)kg.Value.transform.position).sqrMagnitude;
+						minDistance2 = ((Vector2)FindSidekick().CharacterInput.FootPosition - (Vector2)kg.Value.transform.position).sqrMagnitude;
 					}
 				}
 			}
@@ -313,7 +313,7 @@ public class SceneScript_e1_l2_4_deposito : SceneScript {
 	// Coroutines -----------------------------------------------------
 	//---------------------------------------------------------------
 	protected override IEnumerator InitialSetup() {
-		FindObjectsByName("ciroSpawner", "tonyDoor");
+		FindObjectsByName(new string[] { "ciroSpawner", "tonyDoor" });
 		FindObjectsByName("oil", "oil");
 
 		EnableWarpZone("exitPoint", false);
@@ -614,7 +614,7 @@ public class SceneScript_e1_l2_4_deposito : SceneScript {
 		
 		// Sort out ricochet stuff
 		foreach(Transform t in mapEngine.objectsRoot.transform) {
-			if (t.GetComponent<MapObject>() != null && t.GetComponent<MapObject>().ricochetType != MapObject.RicochetType.None && t.GetComponent<MapObject>().ricochetArea != null) {
+			if (t.GetComponent<MapObject>() != null && t.GetComponent<MapObject>().ricochetType != RicochetSurface.RicochetSurfaceType.None && t.GetComponent<MapObject>().ricochetArea != null) {
 				((t.GetComponent<MapObject>().ricochetArea).GetComponent<RicochetSurface>()).AddIgnoredCharacter(dummyCharacter);
 			}
 		}
@@ -708,11 +708,11 @@ public class SceneScript_e1_l2_4_deposito : SceneScript {
 						// On lower difficulties the fire and shooting attacks wait until the
 						// second retreat in a row. takeDistanceCount is reset when a charge
 						// starts.
-						if (GameSettings.DIFFICULTY < 60) {
+						if (GameSettings.DIFFICULTY < GameSettings.DifficultyLevel.Hard) {
 							startingFireMoment = 2;
 						}
 						if (takeDistanceCount >= startingFireMoment) {
-							StartCoroutine(CiroShooting(0f, 4, (GameSettings.DIFFICULTY <= 50) ? BOSS_DRIVER_FIRE_DELAY_BETWEEN_SHOTS : BOSS_DRIVER_FIRE_DELAY_BETWEEN_SHOTS_HARD, new int[] { -2, 0, 2 }, false));
+							StartCoroutine(CiroShooting(0f, 4, (GameSettings.DIFFICULTY <= GameSettings.DifficultyLevel.Medium) ? BOSS_DRIVER_FIRE_DELAY_BETWEEN_SHOTS : BOSS_DRIVER_FIRE_DELAY_BETWEEN_SHOTS_HARD, new int[] { -2, 0, 2 }, false));
 							// This wait pauses the whole fight loop, including the speed and bound
 							// updates.
 							yield return new WaitForSeconds(0.25f);
@@ -750,11 +750,11 @@ public class SceneScript_e1_l2_4_deposito : SceneScript {
 						// Driver shooting after charges begins from the second charge, or from the
 						// third on lower difficulty, and earlier once the tram is below half
 						// health.
-						if (GameSettings.DIFFICULTY < 60) {
+						if (GameSettings.DIFFICULTY < GameSettings.DifficultyLevel.Hard) {
 							kgc = 3;
 						}
 						if (chargeIndex >= kgc || dummyCharacter.Health.Percentage < 0.5f) {
-							StartCoroutine(CiroShooting(1, 20, (GameSettings.DIFFICULTY <= 50) ? BOSS_DRIVER_FIRE_DELAY_BETWEEN_SHOTS : BOSS_DRIVER_FIRE_DELAY_BETWEEN_SHOTS_HARD, new int[] { -2, 0, 5 }, false));
+							StartCoroutine(CiroShooting(1, 20, (GameSettings.DIFFICULTY <= GameSettings.DifficultyLevel.Medium) ? BOSS_DRIVER_FIRE_DELAY_BETWEEN_SHOTS : BOSS_DRIVER_FIRE_DELAY_BETWEEN_SHOTS_HARD, new int[] { -2, 0, 5 }, false));
 						}
 					}
 					break;
@@ -787,7 +787,7 @@ public class SceneScript_e1_l2_4_deposito : SceneScript {
 								yield return null;
 								abortCiroShooting = true;
 							}
-							StartCoroutine(CiroShooting(0, int.MaxValue, (GameSettings.DIFFICULTY <= 50) ? BOSS_DRIVER_FIRE_DELAY_BETWEEN_SHOTS : 0.1f, null, true));
+							StartCoroutine(CiroShooting(0, int.MaxValue, (GameSettings.DIFFICULTY <= GameSettings.DifficultyLevel.Medium) ? BOSS_DRIVER_FIRE_DELAY_BETWEEN_SHOTS : 0.1f, null, true));
 							// fireIndex limits oil fire to once per charge while players stay up
 							// off the road. HandleFireDamage sets it back when the fire ends.
 							if (fireIndex < chargeIndex) {
@@ -811,7 +811,7 @@ public class SceneScript_e1_l2_4_deposito : SceneScript {
 								yield return null;
 								abortCiroShooting = true;
 							}
-							StartCoroutine(CiroShooting(1f, 20, (GameSettings.DIFFICULTY <= 50) ? BOSS_DRIVER_FIRE_DELAY_BETWEEN_SHOTS : BOSS_DRIVER_FIRE_DELAY_BETWEEN_SHOTS_HARD, new int[] { -2, 0, 5 }, false));
+							StartCoroutine(CiroShooting(1f, 20, (GameSettings.DIFFICULTY <= GameSettings.DifficultyLevel.Medium) ? BOSS_DRIVER_FIRE_DELAY_BETWEEN_SHOTS : BOSS_DRIVER_FIRE_DELAY_BETWEEN_SHOTS_HARD, new int[] { -2, 0, 5 }, false));
 						}
 
 						bossPhase = BossPhase.Normal;
@@ -891,7 +891,7 @@ public class SceneScript_e1_l2_4_deposito : SceneScript {
 				yield return new WaitForSeconds(shootsDelay + (shoots % 5 == 0 ? 0.2f : 0));
 				Vector2 firePos = dummyCharacter_ciro.transform.position + new Vector3(-0.2f, -0.05f, 0);
 				// The scatter is ±0.2° at difficulty 50 or lower and ±2° above that.
-				float scatterFactor = GameSettings.DIFFICULTY <= 50 ? 0.2f : 2f;
+				float scatterFactor = GameSettings.DIFFICULTY <= GameSettings.DifficultyLevel.Medium ? 0.2f : 2f;
 				Vector2 fireDir = Quaternion.Euler(0, 0, 180 + angleOffsets[(shoots / 5) % 3] + UnityEngine.Random.Range(-scatterFactor, scatterFactor)) * Vector3.right;
 				SingletonMonoBehaviour<BulletManager>.instance.Fire(dummyCharacter_ciro.gameObject, firePos, firePos + fireDir, 10, BulletManager.BulletType.Pistol, dummyCharacter.CharacterInput.coarseCollider);
 				AudioHelper.PlaySound(AudioHelper.AUDIO_FX_NAME_WEAPON_INGRAM, firePos);
@@ -977,7 +977,7 @@ public class SceneScript_e1_l2_4_deposito : SceneScript {
 		}
 		bossBar = SingletonMonoBehaviour<GameUI>.instance.root_BossHealthBars.ShowBar("ciro", dummyCharacter_ciro);
 
-		StartCoroutine(CiroShooting(0f, int.MaxValue, (GameSettings.DIFFICULTY <= 50) ? BOSS_DRIVER_FIRE_DELAY_BETWEEN_SHOTS : BOSS_DRIVER_FIRE_DELAY_BETWEEN_SHOTS_HARD, new int[] { -5, 0, 10 }, true));
+		StartCoroutine(CiroShooting(0f, int.MaxValue, (GameSettings.DIFFICULTY <= GameSettings.DifficultyLevel.Medium) ? BOSS_DRIVER_FIRE_DELAY_BETWEEN_SHOTS : BOSS_DRIVER_FIRE_DELAY_BETWEEN_SHOTS_HARD, new int[] { -5, 0, 10 }, true));
 		dummyCharacter_ciro.OnPlayerHit += CiroHitFeedBack;
 		// Force drivers to go to this spot
 		if (playerCharacter.CharacterInput.FootPosition.y > UPPER_BOUND) {

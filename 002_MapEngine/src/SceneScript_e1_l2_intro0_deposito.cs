@@ -37,7 +37,7 @@ public class SceneScript_e1_l2_intro0_deposito : SceneScript {
 
 		// Both objects must be found here, because the later steps index scriptedObjects by these
 		// keys with no further check.
-		this.FindObjectsByName("lanzetta", "bartender");
+		this.FindObjectsByName(new string[] { "lanzetta", "bartender" });
 		this.scriptedObjects["lanzetta"].GetComponent<Animator>().Play("Idle", 0);
 		this.scriptedObjects["lanzetta"].GetComponent<Animator>().SetBool("Wait", true);
 

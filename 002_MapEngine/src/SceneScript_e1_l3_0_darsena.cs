@@ -205,8 +205,8 @@ public class SceneScript_e1_l3_0_darsena : SceneScript
         // save twice.
         if (!FootSceneInitializer.LastLoadedLevel_CheckpointPosition.HasValue)
         {
-            FootSceneInitializer.SaveCheckpoint(CHECKPOINT_POS, Globals.GameplayScene.Level);
-            SingletonMonoBehaviour<MusicPlayer>.instance.SaveDefaultMusicPart(MusicParts.CHUNK_03_03);
+            FootSceneInitializer.SaveCheckpoint(CHECKPOINT_POS, 1);
+            SingletonMonoBehaviour<MusicPlayer>.instance.SaveDefaultMusicPart(3);
         }
     }
 
@@ -324,7 +324,7 @@ public class SceneScript_e1_l3_0_darsena : SceneScript
         {
             yield return null;
         }
-        SingletonMonoBehaviour<MusicPlayer>.instance.ChangeMusicPart(MusicParts.CHUNK_03_03, true);
+        SingletonMonoBehaviour<MusicPlayer>.instance.ChangeMusicPart(3, true);
     }
 
     IEnumerator FireTutorial()

@@ -29,7 +29,7 @@ public class SceneScript_e1_l3_1_darsena : SceneScript
         // Skipped when the scene was loaded from a checkpoint.
         if (!FootSceneInitializer.LastLoadedLevel_CheckpointPosition.HasValue)
         {
-            FootSceneInitializer.SaveCheckpoint(CHECKPOINT_POS, Globals.GameplayScene.Level);
+            FootSceneInitializer.SaveCheckpoint(CHECKPOINT_POS, 1);
         }
     }
 }

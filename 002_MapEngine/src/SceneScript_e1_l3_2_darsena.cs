@@ -182,12 +182,12 @@ public class SceneScript_e1_l3_2_darsena : SceneScript
             particle_brakeBottomLeft.transform.localScale = Vector3.one * (tram.speed / TRAM_SPEED);
             particle_brakeBottomRight.transform.localScale = Vector3.one * (tram.speed / TRAM_SPEED);
 
-            scriptedObjects["tram"].GetComponent<VehicleInput>().currentAxis = Vector2.down;
+            tram.currentAxis = Vector2.down;
             yield return null;
         }
 
-        scriptedObjects["tram"].GetComponent<VehicleInput>().currentAxis = Vector2.zero;
-        scriptedObjects["tram"].GetComponent<VehicleInput>().currentMode = VehicleInput.ControllerMode.Idle;
+        tram.currentAxis = Vector2.zero;
+        tram.currentMode = VehicleInput.ControllerMode.Idle;
 
         particle_brakeTopLeft.DestroyPooled();
         particle_brakeTopRight.DestroyPooled();

@@ -66,7 +66,7 @@ public class SceneScript_e1_l3_5_darsena : SceneScript
         scriptedObjects["barge"].GetComponent<MapObjectBehaviour>().FixPosition();
 
         //crates
-        FindObjectsByName("crate1", "crate2");
+        FindObjectsByName(new string[] { "crate1", "crate2" });
 
         CharacterSpawner[] spawners = FindChildObjectsByType<CharacterSpawner>(mapEngine.objectsRoot.transform, "enemySpawner");
 

@@ -435,9 +435,9 @@ public class SceneScript_e1_l3_c0_darsena : SceneScript {
 
 	void CheckpointSetup() {
 		foreach (Transform child in carEngine.carsLayer) {
-			// On a checkpoint, every active vehicle except the barge is hidden and obstacle
-			// spawners are destroyed. This puts the road in its post-approach state.
-			if (child.GetComponent<CarInput>() != null && child.GetComponent<CarInput>().currentMode != CarInput.ControllerMode.None && child.gameObject != scriptedObjects[BARGE_ID]) {
+			// On a checkpoint, every vehicle except the players' and the barge is hidden and
+			// obstacle spawners are destroyed. This puts the road in its post-approach state.
+			if (child.GetComponent<CarInput>() != null && child.GetComponent<CarInput>().currentMode != CarInput.ControllerMode.HumanPlayer && child.gameObject != scriptedObjects[BARGE_ID]) {
 				child.gameObject.SetActive(false);
 			}
 			if (child.GetComponent<StreetObstacleSpawner>() != null) {

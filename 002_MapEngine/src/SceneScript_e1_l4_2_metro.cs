@@ -137,7 +137,7 @@ public class SceneScript_e1_l4_2_metro : SceneScript
 				sidekicks [sidekicks.Count - 1].CharacterInput.IgnoredCollidersWhenFiring.Add (FindSidekick ().CharacterInput.coarseCollider);
 			}
 			sidekicks [sidekicks.Count - 1].CharacterInput.ImplantBrain (new IdleBrain (0, 0, sidekicks [sidekicks.Count - 1].CharacterInput.GetInstanceID (),
-				sidekicks [sidekicks.Count - 1].CharacterInput.FootPosition.ToPositionClass (), null));
+				((Vector2)sidekicks [sidekicks.Count - 1].CharacterInput.FootPosition).ToPositionClass (), null));
 			AIExecutor.RegisteredBrain sk_rb = new AIExecutor.RegisteredBrain ();
 			sk_rb.brain = sidekicks [sidekicks.Count - 1].CharacterInput.AIBrain;
 			sk_rb.character = sidekicks [sidekicks.Count - 1];

@@ -392,7 +392,7 @@ public class SceneScript_e1_l4_c0_metro : SceneScript {
                 crosshairModule = scriptedVehicles["player"].ShootingModule;
                 crosshairModule.weaponData = weaponData_Uzi_2Players;
 
-                if(GameSettings.SHOW_AIM_TRACER != GameSettings.SwitchState.OFF 
+                if(GameSettings.SHOW_AIM_TRACER != GameSettings.TracerOptions.Never 
                     && crosshairModule.aimCrosshair.GetComponent<UI_PlayerAimScope_Chase>() != null
                     && crosshairModule.aimCrosshair.GetComponent<UI_PlayerAimScope_Chase>().tracer != null)
                 {

@@ -9,7 +9,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using MN = Globals.Localization.LocCategories;
-using MH = Globals.HelperResources;
 using AH = Globals.AnimatorHashes;
 
 
@@ -489,7 +488,7 @@ public class SceneScript_e1_l5_0_colonne : SceneScript
         // WaitForSeconds would not finish at a time scale of zero.
         Time.timeScale = 0;
         wait = true;
-        GameUI.instance.root_GameWarnings.ShowWarning( UI_GameWarnings.WarningType.TutorialContinuous, gameObject, new Vector3(), () => { wait = false; }, "sign_continuous" );
+        GameUI.instance.root_GameWarnings.ShowWarning( UI_GameWarnings.WarningType.OverlayIntro, gameObject, new Vector3(), () => { wait = false; }, "sign_continuous" );
 
         while( wait )
             yield return null;

@@ -116,7 +116,7 @@ public class SceneScript_e1_l5_2_colonne : SceneScript
         // behind a column.
         foreach (Transform t in mapEngine.objectsRoot.transform)
         {
-            if (t.GetComponent<MapObject>() != null && t.GetComponent<MapObject>().ricochetType != MapObject.RicochetType.None && t.GetComponent<MapObject>().ricochetArea != null)
+            if (t.GetComponent<MapObject>() != null && t.GetComponent<MapObject>().ricochetType != RicochetSurface.RicochetSurfaceType.None && t.GetComponent<MapObject>().ricochetArea != null)
                 t.GetComponent<MapObject>().ricochetArea.GetComponent<RicochetSurface>().AddIgnoredCharacter(torinese);
         }
         yield return null;
@@ -146,7 +146,7 @@ public class SceneScript_e1_l5_2_colonne : SceneScript
     private IEnumerator BossIntro()
     {
         playerCharacter.CharacterInput.SwitchToScriptedMode();
-        playerCharacter.CharacterInput.SetLookingDirection(Globals.DirectionHashes.UP);
+        playerCharacter.CharacterInput.SetLookingDirection(Mathf.PI * 0.5f);
         var wait = true;
         MoveCamera(torinese.transform.position, 1.0f, () => { wait = false; }, 2, true);
         while (wait) yield return null;
@@ -287,7 +287,7 @@ public class SceneScript_e1_l5_2_colonne : SceneScript
         // lit column.
         torinese.CharacterInput.coarseCollider.enabled = false;
         torinese.CharacterInput.currentAxis = Vector2.right * Mathf.Sign(columnPositions[columnIndex] - torinese.transform.position.x);
-        torinese.CharacterInput.SetLookingDirection(Mathf.Sign(torinese.CharacterInput.currentAxis.x) < 0 ? Globals.DirectionHashes.LEFT : Globals.DirectionHashes.RIGHT);
+        torinese.CharacterInput.SetLookingDirection(Mathf.Sign(torinese.CharacterInput.currentAxis.x) < 0 ? Mathf.PI : 0f);
         var timer = 0f;
         // Fades the overlay alpha from 1 to 0 in about 0.25 s at 4 times delta time, while he
         // walks toward the chosen column.
@@ -408,7 +408,7 @@ public class SceneScript_e1_l5_2_colonne : SceneScript
             if (activeLights > 1 && ((float)activeLights / (float)lightsHealth.Length) > torinese.Health.Percentage)
             {
                 torinese.CharacterInput.SayQuote(ScriptLocalization.Get(Globals.Localization.LocCategories.DIALOGUES + "sceneScript_e1_l5_2_colonne-03"), 2.75f, true);
-                torinese.CharacterInput.SetLookingDirection(Globals.DirectionHashes.UP);
+                torinese.CharacterInput.SetLookingDirection(Mathf.PI * 0.5f);
                 torinese.CharacterInput.Animator.SetTrigger(Globals.AnimatorHashes.CharacterAnimator.Parameters.Shoot);
                 yield return null;
                 var fxTimer = 0f;
@@ -483,7 +483,7 @@ public class SceneScript_e1_l5_2_colonne : SceneScript
         }
 
         if (stranglePlayer) yield break;
-        torinese.CharacterInput.SetLookingDirection(Globals.DirectionHashes.DOWN);
+        torinese.CharacterInput.SetLookingDirection(Mathf.PI * 1.5f);
 
 
         // Walks back up to the behind height, ready for the next column.
@@ -493,7 +493,7 @@ public class SceneScript_e1_l5_2_colonne : SceneScript
             yield return null;
         }
         torinese.CharacterInput.currentAxis = Vector2.zero;
-        torinese.CharacterInput.SetLookingDirection(Globals.DirectionHashes.DOWN);
+        torinese.CharacterInput.SetLookingDirection(Mathf.PI * 1.5f);
     }
 
     /// <summary>
@@ -533,7 +533,7 @@ public class SceneScript_e1_l5_2_colonne : SceneScript
             // Places him next to the inner columns, on the side of x 0 he was on: 1.9 - 0.5 = 1.4,
             // or -1.65 + 0.5 = -1.15.
             torinese.transform.position = new Vector3(torinese.transform.position.x>0?columnPositions[3]-0.5f:columnPositions[2]+0.5f, COLUMN_HEIGHT_BEHIND, torinese.transform.position.z);
-            chara.CharacterInput.SetLookingDirection(torinese.transform.position.x>0?Globals.DirectionHashes.RIGHT: Globals.DirectionHashes.LEFT);
+            chara.CharacterInput.SetLookingDirection(torinese.transform.position.x>0?0f: Mathf.PI);
             SingletonMonoBehaviour<GameUI>.instance.root_GameWarnings.ShowWarning(UI_GameWarnings.WarningType.SpottedByEnemy, chara.gameObject, chara.transform.position);
             // Ignoring collision lets him reach the character's foot circle instead of being
             // pushed off.
@@ -641,7 +641,7 @@ public class SceneScript_e1_l5_2_colonne : SceneScript
             yield return null;
         }
 
-        torinese.CharacterInput.SetLookingDirection(Globals.DirectionHashes.UP);
+        torinese.CharacterInput.SetLookingDirection(Mathf.PI * 0.5f);
         // The callback is not awaited here. The 2 s wait below covers the walk before he is
         // hidden.
         GoTo(torinese, (Vector2)(scriptedObjects["statue"].transform.position + new Vector3(0, 3)), false, 10, () => { wait = false; });
@@ -684,7 +684,7 @@ public class SceneScript_e1_l5_2_colonne : SceneScript
             shootingPassenger.transform.position = tram.transform.position + new Vector3(-0.77f, -0.725f);
             shootingPassenger.CharacterInput.SwitchToScriptedMode();
             shootingPassenger.CharacterInput.DrawGun(null, true);
-            shootingPassenger.CharacterInput.SetLookingDirection(Globals.DirectionHashes.DOWN);
+            shootingPassenger.CharacterInput.SetLookingDirection(Mathf.PI * 1.5f);
             shootingPassenger.CharacterInput.EnableFootCollision(false);
             shootingPassenger.Health.Invulnerable = true;
             shootingPassenger.GetComponent<MapObjectBehaviour>().heightOffset = 1;
@@ -803,7 +803,7 @@ public class SceneScript_e1_l5_2_colonne : SceneScript
             chara.CharacterInput.SwitchToScriptedMode();
             chara.CharacterInput.DrawGun();
             chara.CharacterInput.AIBrain.AwarnessMap[playerCharacter.GetInstanceID()] = 1;
-            chara.CharacterInput.SetLookingDirection(Globals.DirectionHashes.DOWN);
+            chara.CharacterInput.SetLookingDirection(Mathf.PI * 1.5f);
             chara.CharacterInput.EnableFootCollision(false);
             chara.CharacterInput.currentAxis = Vector2.down;
             // A short invulnerability and a raised height while leaving the tram.

@@ -72,7 +72,7 @@ public class SceneScript_e1_l5_c0_colonne : SceneScript
             SingletonMonoBehaviour<GameUI>.instance.GetSmallHealtBar(GameUI.SmallHealthBarType.Player1, scriptedVehicles["player"], new Vector2(0f, 0.6f));
             SingletonMonoBehaviour<GameUI>.instance.GetSmallHealtBar(GameUI.SmallHealthBarType.Player2, scriptedVehicles["sidekick"], new Vector2(0f, 0.6f));
             // tracers
-            if (GameSettings.SHOW_AIM_TRACER != GameSettings.ShowAimTracers.Never)
+            if (GameSettings.SHOW_AIM_TRACER != GameSettings.TracerOptions.Never)
             {
                 UI_PlayerAimScope_Chase rp0 = scriptedVehicles["player"].ShootingModule.aimCrosshair.GetComponent<UI_PlayerAimScope_Chase>();
                 if (rp0 != null && rp0.tracer != null)

@@ -21,8 +21,8 @@ public class SceneScript_e1_l5_intro1_colonne : SceneScript
 
     void OnPlayerWarpComplete(string fromID, string toID, WarpZone.WarpMode warpMode, Vector3 pos)
     {
-        // Only global warps, such as the stairs, trigger the camera pan; local warps are ignored.
-        if (warpMode == WarpZone.WarpMode.GlobalWarp)
+        // Only in-map warps, such as the stairs, trigger the camera pan; map loads are ignored.
+        if (warpMode == WarpZone.WarpMode.Local)
         {
             StartCoroutine(StairsPan());
         }

@@ -470,7 +470,7 @@ public class SceneScript_e1_l5_intro2_colonne : SceneScript
         enemyCars[index].OnCollision += (GameObject collidedObj) =>
             {
                 var player = collidedObj.GetComponent<GameCharacter>();
-                if (player != null && player.CharacterInput.currentMode == GenericCharacterInput.EControlMode.Normal)
+                if (player != null && player.CharacterInput.currentMode == CharacterInput.ControllerMode.HumanPlayer)
                 {
                     bool wasGod = false;
                 // God mode is switched off just for this hit so the 1000 damage always lands, then

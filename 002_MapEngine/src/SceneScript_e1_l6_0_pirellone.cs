@@ -63,7 +63,7 @@ public class SceneScript_e1_l6_0_pirellone : SceneScript
         this.ForcePlayerGunLock();
         playerCharacter.CharacterInput.ForceWalk = true;
 
-        FindObjectsByName("platform", "talkingEnemy");
+        FindObjectsByName(new string[] { "platform", "talkingEnemy" });
         lucia = SpawnSingleCharacter("luciaSpawner", "lucia");
         lucia.CharacterInput.SwitchToScriptedMode();
         lucia.CharacterInput.LockGunDraw = true;
@@ -458,7 +458,7 @@ public class SceneScript_e1_l6_0_pirellone : SceneScript
                         // Waits one frame so the fire animation can leave GunReady, then waits
                         // until the right arm returns to GunReady.
                         yield return null;
-                        while (lucia.CharacterInput.Animator.GetCurrentAnimatorStateInfo((int) CharacterBodyPart.RightArm).shortNameHash != AnimatorHashes.CharacterAnimator.States.GunReady) yield return null;
+                        while (lucia.CharacterInput.Animator.GetCurrentAnimatorStateInfo(AnimatorHashes.CharacterAnimator.Layers.Weapon).shortNameHash != AnimatorHashes.CharacterAnimator.States.GunReady) yield return null;
                         yield return new WaitForSeconds(0.2f);
 
                         lucia.CharacterInput.RestoreFromScriptedMode();

@@ -24,7 +24,7 @@ public class SceneScript_e1_l6_1_pirellone : SceneScript
 	}
 	protected override IEnumerator InitialSetup()
 	{
-		FindObjectsByName("mask","platform");
+		FindObjectsByName(new string[] {"mask","platform"});
 		// The platform's foot area is disabled so the hero cannot walk onto it until the scripted
 		// boarding.
 		scriptedObjects["platform"].GetComponent<MapObject>().footArea.enabled = false;

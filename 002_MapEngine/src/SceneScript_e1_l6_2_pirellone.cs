@@ -193,7 +193,7 @@ public class SceneScript_e1_l6_2_pirellone : SceneScript
         }
         playerCharacter.CharacterInput.SetAimTarget(playerCharacter.transform.position + new Vector3(0.75f, 0.75f, 0));
         playerCharacter.CharacterInput.RestoreFromScriptedMode();
-        EnableCameraCursorTarget(enableTarget: true);
+        EnableCameraCursorTarget(enable: true);
 
         yield return null;
     }

@@ -25,7 +25,7 @@ public class SceneScript_e1_l6_5_pirellone : SceneScript {
     }
 
     protected override IEnumerator InitialSetup() {
-        FindObjectsByName("mask", "platform");
+        FindObjectsByName(new string[] { "mask", "platform" });
         scriptedObjects["platform"].GetComponent<MapObject>().footArea.enabled = false;
         scriptedObjects["platform"].GetComponent<MapObjectBehaviour>().heightOffset = 10f;
         foreach (GameObject enemy in GameObject.FindGameObjectsWithTag(TagDictionary.ENEMY)) {

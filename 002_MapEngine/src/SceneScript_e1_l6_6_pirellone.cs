@@ -70,7 +70,7 @@ public class SceneScript_e1_l6_6_pirellone : SceneScript {
         }
         while (scriptedObjects["platform"].transform.position.y < -3.6f);
 
-        SingletonMonoBehaviour<MusicPlayer>.instance.ChangeMusicPart((int)MusicSelector.JumpscareHuntPart.Combat1);
+        SingletonMonoBehaviour<MusicPlayer>.instance.ChangeMusicPart(4);
 
         if (!playerCharacter.CharacterInput.GunDrawn)
             playerCharacter.CharacterInput.DrawGun();
@@ -170,7 +170,7 @@ public class SceneScript_e1_l6_6_pirellone : SceneScript {
     /// The departure from the room
     /// </summary>
     private IEnumerator Depart() {
-        SingletonMonoBehaviour<MusicPlayer>.instance.ChangeMusicPart((int)MusicSelector.JumpscareHuntPart.Armed);
+        SingletonMonoBehaviour<MusicPlayer>.instance.ChangeMusicPart(3);
 
 		// The player must step into this 1x1 box at the platform to start the departure.
 		Rect activationArea = new Rect() { 

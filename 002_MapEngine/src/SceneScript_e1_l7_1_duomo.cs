@@ -474,7 +474,7 @@ public class SceneScript_e1_l7_1_duomo : SceneScript
             {
                 // The player is frozen if they climb above the fleeing boss, and released once
                 // they are 3 units below it.
-                if(playerCharacter.CharacterInput.currentMode == CharacterInput.ControllerMode.Normal)
+                if(playerCharacter.CharacterInput.currentMode == CharacterInput.ControllerMode.HumanPlayer)
                 {
                     if(playerCharacter.CharacterInput.FootPosition.y > torinese.CharacterInput.FootPosition.y)
                     {

@@ -107,8 +107,8 @@ public class SceneScript_e1_lc_intro0_carcere : SceneScript
         { 
             yield return null;  
         }
-        // PiOver2 turns the player toward the door before control is given back.
-        playerCharacter.CharacterInput.SetLookingDirection(Globals.PiOver2, false);
+        // Looking up (π/2) turns the player toward the door before control is given back.
+        playerCharacter.CharacterInput.SetLookingDirection(Mathf.PI * 0.5f, false);
         playerCharacter.CharacterInput.RestoreFromScriptedMode();
 
         EnableCameraCursorTarget(true);

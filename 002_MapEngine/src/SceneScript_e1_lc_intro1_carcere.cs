@@ -59,7 +59,7 @@ public class SceneScript_e1_lc_intro1_carcere : SceneScript
         playerCharacter.GetComponent<MapObjectBehaviour>().heightOffset = -0.25f;
 
         playerCharacter.CharacterInput.SwitchToScriptedMode();
-        playerCharacter.CharacterInput.SetLookingDirection(Globals.PiOver2, false);
+        playerCharacter.CharacterInput.SetLookingDirection(Mathf.PI * 0.5f, false);
 
         yield return new WaitForSeconds(1);
 
@@ -79,7 +79,7 @@ public class SceneScript_e1_lc_intro1_carcere : SceneScript
 
         yield return new WaitForSeconds(2);
 
-        playerCharacter.CharacterInput.SetLookingDirection(Globals.ThreePiOver2, false);
+        playerCharacter.CharacterInput.SetLookingDirection(Mathf.PI * 1.5f, false);
         AudioHelper.PlaySound(AudioHelper.AUDIO_FX_NAME_ENVIRONMENTAL_DOOR_OPEN, scriptedObjects["door2"].transform.position);
         for (int i = 0; i <= doorHitAnimatioFrames.Length-1; i++)
         {

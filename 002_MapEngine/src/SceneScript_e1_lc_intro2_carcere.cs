@@ -44,7 +44,7 @@ public class SceneScript_e1_lc_intro2_carcere : SceneScript
         scriptedCharacters["policeman3"].CharacterInput.SwitchToScriptedMode();
 
         playerCharacter.CharacterInput.SwitchToScriptedMode();
-        playerCharacter.CharacterInput.SetLookingDirection(Globals.ThreePiOver2, false);
+        playerCharacter.CharacterInput.SetLookingDirection(Mathf.PI * 1.5f, false);
 
         // Only draws the gun when it is not already drawn.
         if (!scriptedCharacters["policeman1"].CharacterInput.GunDrawn)
@@ -53,7 +53,7 @@ public class SceneScript_e1_lc_intro2_carcere : SceneScript
         }
 
         scriptedCharacters["policeman1"].CharacterInput.SetAimTarget(playerCharacter.transform);
-        scriptedCharacters["policeman1"].CharacterInput.SetLookingDirection(Globals.PiOver4, false);
+        scriptedCharacters["policeman1"].CharacterInput.SetLookingDirection(Mathf.PI * 0.25f, false);
 
         // Camera x stays put; y sits 60% of the way from the player toward policeman1. For
         // example, player y 3.34 and officer y 1.34 puts it at 2.14.
@@ -83,14 +83,14 @@ public class SceneScript_e1_lc_intro2_carcere : SceneScript
         // straight down; within 0.25 below, go diagonally down-left; down to 2.25 below, go
         // straight down again; past that, stop.
         float refPos = scriptedCharacters["policeman1"].CharacterInput.FootPosition.y;
-        scriptedCharacters["policeman3"].CharacterInput.SetLookingDirection(Globals.PiOver2, false);
+        scriptedCharacters["policeman3"].CharacterInput.SetLookingDirection(Mathf.PI * 0.5f, false);
         while (!finished)
         { 
             if (playerCharacter.CharacterInput.FootPosition.y > refPos)
             { 
                 // 0.5 × 0.75 gives a walk speed of 0.375 of full axis.
                 playerCharacter.CharacterInput.currentAxis = Vector2.down * 0.5f * 0.75f;
-                playerCharacter.CharacterInput.SetLookingDirection(Globals.ThreePiOver2, false);
+                playerCharacter.CharacterInput.SetLookingDirection(Mathf.PI * 1.5f, false);
 
             }
             else if (playerCharacter.CharacterInput.FootPosition.y > refPos - 0.25f)
@@ -108,7 +108,7 @@ public class SceneScript_e1_lc_intro2_carcere : SceneScript
             else if (playerCharacter.CharacterInput.FootPosition.y > refPos - 2.25f)
             {
                 playerCharacter.CharacterInput.currentAxis = Vector2.down * 0.5f * 0.75f;
-                playerCharacter.CharacterInput.SetLookingDirection(Globals.ThreePiOver2, false);
+                playerCharacter.CharacterInput.SetLookingDirection(Mathf.PI * 1.5f, false);
                 // The camera switches back to following the player once he enters the last band.
                 if (!playerObject.GetComponent<CameraTarget>().enabled)
                 {
@@ -121,7 +121,7 @@ public class SceneScript_e1_lc_intro2_carcere : SceneScript
                 else
                 {
                     scriptedCharacters["policeman2"].CharacterInput.currentAxis = new Vector2(0, -1) * 0.5f * 0.75f;
-                    scriptedCharacters["policeman2"].CharacterInput.SetLookingDirection(Globals.ThreePiOver2, false);
+                    scriptedCharacters["policeman2"].CharacterInput.SetLookingDirection(Mathf.PI * 1.5f, false);
                 }
                 // policeman1 holsters and follows once the player is more than 1 unit below him;
                 // GunDrawn keeps this to a single holster.
@@ -129,12 +129,12 @@ public class SceneScript_e1_lc_intro2_carcere : SceneScript
                 {
                     scriptedCharacters["policeman1"].CharacterInput.HolsterGun();
                     scriptedCharacters["policeman1"].CharacterInput.currentAxis = new Vector2(0, -1) * 0.5f * 0.75f;
-                    scriptedCharacters["policeman1"].CharacterInput.SetLookingDirection(Globals.ThreePiOver2, false);
+                    scriptedCharacters["policeman1"].CharacterInput.SetLookingDirection(Mathf.PI * 1.5f, false);
                 }
                 if (playerCharacter.CharacterInput.FootPosition.y < scriptedCharacters["policeman3"].CharacterInput.FootPosition.y + 0.8f)
                 {
                     scriptedCharacters["policeman3"].CharacterInput.currentAxis = new Vector2(0, -1) * 0.5f * 0.75f;
-                    scriptedCharacters["policeman3"].CharacterInput.SetLookingDirection(Globals.ThreePiOver2, false);
+                    scriptedCharacters["policeman3"].CharacterInput.SetLookingDirection(Mathf.PI * 1.5f, false);
                 }
             }
             else

@@ -196,7 +196,7 @@ public abstract class ThrowableWeapon : PooledObject
                         VehicleInput vehicle = obj.GetComponent<VehicleInput>();
                         if (gCharacter != null)
                         {
-                            Vector2 relativePosition = gCharacter.CharacterInput.FootPosition - (Vector2)transform.position;
+                            Vector2 relativePosition = (Vector2)gCharacter.CharacterInput.FootPosition - (Vector2)transform.position;
 
                             if (damagesCharacters && relativePosition.magnitude <= splashDamageRange)
                             {
@@ -218,7 +218,7 @@ public abstract class ThrowableWeapon : PooledObject
                                     {
                                         hitCounter++;
                                         //Score for player kills
-                                        if (owner.GetComponent<CharacterInput>() != null && owner.GetComponent<CharacterInput>().currentMode == CharacterInput.ControllerMode.PlayerControlled)
+                                        if (owner.GetComponent<CharacterInput>() != null && owner.GetComponent<CharacterInput>().currentMode == CharacterInput.ControllerMode.HumanPlayer)
                                         {
                                             if (hitCounter >= 2)
                                             {
@@ -277,7 +277,7 @@ public abstract class ThrowableWeapon : PooledObject
                                         {
                                             hitCounter++;
                                             //Score for player kills
-                                            if (hitCounter >= 2 && owner.GetComponent<CharacterInput>() != null && owner.GetComponent<CharacterInput>().currentMode == CharacterInput.ControllerMode.PlayerControlled)
+                                            if (hitCounter >= 2 && owner.GetComponent<CharacterInput>() != null && owner.GetComponent<CharacterInput>().currentMode == CharacterInput.ControllerMode.HumanPlayer)
                                             {
                                                 SingletonMonoBehaviour<GameUI>.instance.root_GameWarnings.ShowWarning(UI_GameWarnings.WarningType.Score_RevolverMultiplier, subGC.gameObject, subGC.transform.position + Vector3.up, null, hitCounter.ToString());
                                                 subGC.ScoreMultiplier = hitCounter;

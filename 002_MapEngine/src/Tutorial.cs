@@ -330,7 +330,7 @@ public class Tutorial : SingletonMonoBehaviour<Tutorial> {
         }
     }
 
-    public IEnumerator DuckTutorial(GameCharacter player, Vector2 target, float activationDistance, CoverObject cover, System.Action<bool> OnCompletion) {
+    public IEnumerator DuckTutorial(GameCharacter player, Vector2 target, float activationDistance, CoverObject cover = null, System.Action<bool> OnCompletion = null) {
         float duckTime = 0;
         bool completed = false;
         while (((Vector2)player.CharacterInput.FootPosition - target).magnitude > activationDistance) {
@@ -356,7 +356,7 @@ public class Tutorial : SingletonMonoBehaviour<Tutorial> {
 
     }
 
-    public IEnumerator RollTutorial(GameCharacter player, Vector2 target, float activationDistance, CoverObject cover, System.Action<bool> OnCompletion) {
+    public IEnumerator RollTutorial(GameCharacter player, Vector2 target, float activationDistance, CoverObject cover = null, System.Action<bool> OnCompletion = null) {
         bool completed = false;
         while (((Vector2)player.CharacterInput.FootPosition - target).magnitude > activationDistance) {
             yield return null;
@@ -364,6 +364,9 @@ public class Tutorial : SingletonMonoBehaviour<Tutorial> {
         float headOffset = player.renderer_top.bounds.extents.y * 1.2f;
         while (((Vector2)player.CharacterInput.FootPosition - target).magnitude <= activationDistance * 1.5f) {
             instance.ShowPopup("TutorialPopup_Roll", target + Vector2.up * headOffset);
+            if (player.CharacterInput.IsRolling) {
+                completed = true;
+            }
             yield return null;
         }
 
@@ -421,7 +424,7 @@ public class Tutorial : SingletonMonoBehaviour<Tutorial> {
         }
     }
 
-    public IEnumerator FireTutorial_Small(GameCharacter player, GameCharacter target, Vector3 popupPosition, System.Action OnActivation, System.Action<int> OnCompletion) {
+    public IEnumerator FireTutorial_Small(GameCharacter player, GameCharacter target, Vector3 popupPosition, System.Action OnActivation = null, System.Action<int> OnCompletion = null) {
         while (!player.CharacterInput.GunDrawn) {
             yield return null;
         }

@@ -131,7 +131,7 @@ public class UI_LevelSelector : MonoBehaviour
 
         // While the leaderboard is showing, all menu input is skipped but the film keeps
         // animating.
-        if(leaderboardViewer != null && leaderboardViewer.CurrentStatus != UI_LeaderboardViewer.ViewerStatus.HIDDEN)
+        if(leaderboardViewer != null && leaderboardViewer.CurrentStatus != UI_LeaderboardViewer.Status.Closed)
             intercept = true;
 
         if(!intercept)

@@ -324,7 +324,7 @@ public class UI_MainMenu
             if (levels[lvl].root.GetComponent<UI_LevelSelector>() != null && string.IsNullOrEmpty(levels[lvl].root.GetComponent<UI_LevelSelector>().menuTag))
             {
               FootSceneInitializer.SetLevelLoadOverride(levels[lvl].root.GetComponent<UI_LevelSelector>().descriptions[0].levelToLoad, levels[lvl].root.GetComponent<UI_LevelSelector>().descriptions[0].preludeToLoad);
-              SceneManager.LoadScene("Footscene");
+              SceneManager.LoadScene("FootScene");
             }
           }
           firstBoot = false;

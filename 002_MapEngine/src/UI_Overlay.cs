@@ -20,7 +20,7 @@ public class UI_Overlay : MonoBehaviour
 
     public Text cornerText;
 
-    public void ShowOverlay(OverlayType type, Color color, float speedMultiplier)
+    public void ShowOverlay(OverlayType type, Color color, float speedMultiplier = 1f)
     {
         switch (type)
         {

@@ -74,7 +74,7 @@ public class UI_PlayerAimScope : MonoBehaviour
 
         // Nothing is created unless the owner is in control, which leaves UIRenderer null; Update
         // and Hide use it without a check.
-        if (owner != null && owner.currentMode == CharacterInput.GameplayMode.in_control)
+        if (owner != null && owner.currentMode == CharacterInput.ControllerMode.HumanPlayer)
         {
             // Index 1 is the sidekick renderer and index 0 the normal one, so rendererPrefabs
             // needs at least two entries whenever a sidekick registers.
@@ -163,7 +163,7 @@ public class UI_PlayerAimScope : MonoBehaviour
             }
             
 
-            float kfc = owner.ControlNames.ControllerMode == Rewired.ControllerType.Keyboard ? GameSettings.AIM_ASSIST_GLOBAL_VALUE_KEYBOARD : GameSettings.AIM_ASSIST_GLOBAL_VALUE_JOYPAD;
+            float kfc = owner.ControlNames.ControllerMode == CharacterInput.ControlInterfaceNames.ControllerClass.KeyboardMouse ? GameSettings.AIM_ASSIST_GLOBAL_VALUE_KEYBOARD : GameSettings.AIM_ASSIST_GLOBAL_VALUE_JOYPAD;
             // The hold breaks when the target or the player moves more than 75% of the grab radius
             // from where the lock started. With a setting of 1 that is 1.785 * 0.75 ≈ 1.34 units.
             float unassistDistance = ASSISTED_AIM_DISTANCE * kfc * 0.75f;
@@ -325,7 +325,7 @@ public class UI_PlayerAimScope : MonoBehaviour
         {
             float dis = ((Vector2)transform.position - (Vector2)assistedAimTarget_last.transform.position).magnitude;
 
-            float kfl = owner.ControlNames.ControllerMode == Rewired.ControllerType.Keyboard ? GameSettings.AIM_ASSIST_GLOBAL_VALUE_KEYBOARD : GameSettings.AIM_ASSIST_GLOBAL_VALUE_JOYPAD;
+            float kfl = owner.ControlNames.ControllerMode == CharacterInput.ControlInterfaceNames.ControllerClass.KeyboardMouse ? GameSettings.AIM_ASSIST_GLOBAL_VALUE_KEYBOARD : GameSettings.AIM_ASSIST_GLOBAL_VALUE_JOYPAD;
             if (dis > ASSISTED_AIM_DISTANCE * kfl * 0.15f)
             {
                 // The timer builds up only while the scope is past the 15% ring, and is reset
@@ -419,7 +419,7 @@ public class UI_PlayerAimScope : MonoBehaviour
     {
         float dis = ((Vector2)transform.position - (Vector2)target.transform.position).magnitude;
 
-        float kfm = owner.ControlNames.ControllerMode == Rewired.ControllerType.Keyboard ? GameSettings.AIM_ASSIST_GLOBAL_VALUE_KEYBOARD : GameSettings.AIM_ASSIST_GLOBAL_VALUE_JOYPAD;
+        float kfm = owner.ControlNames.ControllerMode == CharacterInput.ControlInterfaceNames.ControllerClass.KeyboardMouse ? GameSettings.AIM_ASSIST_GLOBAL_VALUE_KEYBOARD : GameSettings.AIM_ASSIST_GLOBAL_VALUE_JOYPAD;
         // The target must be within the grab radius and must not be the one just released.
         if (dis < ASSISTED_AIM_DISTANCE * kfm && target != assistedAimTarget_last) // assisted aiming
         {

@@ -13,7 +13,7 @@ public class UI_PlayerInfo : MonoBehaviour
 	
 	private IEnumerator Start()
 	{
-		// Polls once per frame until a character in Driving mode exists; if several match, the
+		// Polls once per frame until a character in HumanPlayer mode exists; if several match, the
 		// last one found wins.
 		while (player == null)
 		{
@@ -22,7 +22,7 @@ public class UI_PlayerInfo : MonoBehaviour
 				GameCharacter[] characters = FindObjectsOfType<GameCharacter>();
 				foreach (GameCharacter character in characters)
 				{
-					if (character.CharacterInput.currentMode == CharacterInput.Mode.Driving)
+					if (character.CharacterInput.currentMode == CharacterInput.ControllerMode.HumanPlayer)
 					{
 						player = character;
 					}

@@ -183,6 +183,6 @@ public class UI_SplashSequence : MonoBehaviour
 		}
 		while (state != FMOD.Studio.PLAYBACK_STATE.PLAYING);
 		
-		MusicPlayer.instance.ChangeMusicPart( (int) Settings.Music.MusicPart.Intro);
+		MusicPlayer.instance.ChangeMusicPart( (int) MusicPlayer.MusicPart.Intro);
 	}
 }

@@ -48,8 +48,9 @@ namespace UnityEngine
 
         internal static string SceneName(int index) { return index >= 0 && index < sceneOrder.Count ? sceneOrder[index] : null; }
 
-        /// <summary>Runs one frame: fixed steps and physics, Start, Update, invokes, coroutines, LateUpdate,
-        /// end of frame (coroutines, destroys, scene load), then the input edges.</summary>
+        /// <summary>Runs one frame of 1/60 s (times Time.timeScale): Start, fixed steps with physics, Update, invokes,
+        /// coroutines, animators and other timed parts, LateUpdate, end of frame (coroutines, destroys, scene load),
+        /// then the input edges.</summary>
         public static void Step()
         {
             Time.frameCount++;

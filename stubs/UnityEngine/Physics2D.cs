@@ -149,6 +149,14 @@ namespace UnityEngine
             return a + e * t;
         }
 
+        /// <summary>The shape's axis-aligned box.</summary>
+        static Rect Box(Shape s)
+        {
+            if (s.points == null) return new Rect(s.centre.x - s.radius, s.centre.y - s.radius, s.radius * 2f, s.radius * 2f);
+            float x0 = s.points.Min(p => p.x), y0 = s.points.Min(p => p.y);
+            return new Rect(x0, y0, s.points.Max(p => p.x) - x0, s.points.Max(p => p.y) - y0);
+        }
+
         /// <summary>The point of the shape's outline nearest to p (where a contact is reported).</summary>
         static Vector2 ClosestPoint(Shape s, Vector2 p)
         {
@@ -168,28 +176,24 @@ namespace UnityEngine
         internal static void FixedStep(float dt)
         {
             var all = Colliders(-1);
-            foreach (Rigidbody2D body in all.Select(c => c.attachedRigidbody).Where(b => b != null).Distinct().ToList())
-                body.Simulate(dt);
+            var body = all.ToDictionary(c => c, c => c.attachedRigidbody);
+            foreach (Rigidbody2D moving in body.Values.Where(r => r != null).Distinct().ToList())
+                moving.Simulate(dt);
 
-            var bounds = all.ToDictionary(c => c, c => c.bounds);
+            var shape = all.ToDictionary(c => c, c => c.WorldShape());
+            var box = shape.ToDictionary(p => p.Key, p => Box(p.Value));
             var now = new Dictionary<(Collider2D, Collider2D), bool>();
-            var withBody = all.Where(c => c.attachedRigidbody != null).ToList();
-            foreach (Collider2D a in withBody)
+            foreach (Collider2D a in all.Where(c => body[c] != null))
                 foreach (Collider2D b in all)
                 {
-                    if (a == b) continue;
+                    if (a == b || body[a] == body[b]) continue;
                     var key = Key(a, b);
                     if (now.ContainsKey(key) || ignored.Contains(key)) continue;
-                    Rigidbody2D ra = a.attachedRigidbody, rb = b.attachedRigidbody;
-                    if (ra == rb) continue;
                     bool trigger = a.isTrigger || b.isTrigger;
-                    if (!trigger && !Dynamic(ra) && !Dynamic(rb)) continue;
-                    Bounds ba = bounds[a], bb = bounds[b];
-                    ba.extents = new Vector3(ba.extents.x, ba.extents.y, 1f);
-                    bb.extents = new Vector3(bb.extents.x, bb.extents.y, 1f);
-                    bb.center = new Vector3(bb.center.x, bb.center.y, ba.center.z);
-                    if (!ba.Intersects(bb) || !Overlap(a.WorldShape(), b.WorldShape())) continue;
-                    now[key] = trigger;
+                    if (!trigger && !Dynamic(body[a]) && !Dynamic(body[b])) continue;
+                    Rect ra = box[a], rb = box[b];
+                    if (ra.xMax < rb.xMin || rb.xMax < ra.xMin || ra.yMax < rb.yMin || rb.yMax < ra.yMin) continue;
+                    if (Overlap(shape[a], shape[b])) now[key] = trigger;
                 }
 
             var before = contacts;

@@ -249,7 +249,8 @@ namespace MotionComic
 		/// <param name="mode">Running mode of the motion comic</param>
 		/// <param name="backgroundColor">Comic's background color, used in different ways depending on the running mode</param>
 		/// <param name="startImmediately">If set to <c>true</c>, the first frame is played right away. You'll manually need to start the transition otherwise</param>
-		public void Initialize(MotionComicData comicData, MotionComicController.MotionComicOnScreenMode mode, Color backgroundColor, bool startImmediately = true)
+		/// <param name="forceAudioOn">If set to <c>true</c>, sound left muted (e.g. by a pause before a scene reload) is turned back on</param>
+		public void Initialize(MotionComicData comicData, MotionComicController.MotionComicOnScreenMode mode, Color backgroundColor, bool startImmediately = true, bool forceAudioOn = false)
 		{	
 			data = comicData;
 			StopAllCoroutines();
@@ -397,6 +398,11 @@ namespace MotionComic
             if (!gameObject.activeSelf)
             {
                 gameObject.SetActive(true);
+            }
+
+            if (forceAudioOn)
+            {
+                AudioHelper.Mute(false);
             }
 
             // play this comic's background music, if it's specified
@@ -681,7 +687,7 @@ namespace MotionComic
 	                        StartCoroutine(ListenForFrameSkip_(CurrentIndex));
                         }
                     }
-                }), 0);
+                }, 0));
                 if (canSkipLabels)   // in any case, unless the comic is dialoguing, allow a frame skip
                 {
                     StartCoroutine(ListenForTotalSkip_(CurrentIndex));
@@ -1323,9 +1329,9 @@ namespace MotionComic
 			}
 		}
       			
-		public void FlashEffect(float duration, bool overlay, Color color)
+		public void FlashEffect(float duration, bool overlay = true, Color? color = null)
 		{
-			StartCoroutine(FlashEffect_(duration, overlay, color));
+			StartCoroutine(FlashEffect_(duration, overlay, color ?? Color.white));
 		}	
 		
 		/// <summary>

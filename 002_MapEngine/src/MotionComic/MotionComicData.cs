@@ -48,6 +48,9 @@ namespace MotionComic
 			// Do not allow user interaction to skip to next frame,
 			// but allow it if there are more choices to pick
 			NotSkippable,	
+			// Skipping plays this frame and the following FrameWindow
+			// frames instantly, then goes to the first frame after them
+			FrameWindow,
 		}
 	
 		[System.Serializable]

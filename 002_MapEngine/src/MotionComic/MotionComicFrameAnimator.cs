@@ -12,7 +12,7 @@ namespace MotionComic
 	{
 		public SkeletonAnimation animator { get; private set; }
 
-		public new MeshRenderer renderer { get; private set; }
+		public MeshRenderer renderer { get; private set; }
 
 		/// <summary>
 		/// Screen areas of the choices of a choice frame, in the order of the choices.

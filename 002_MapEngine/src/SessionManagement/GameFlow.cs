@@ -77,7 +77,7 @@ namespace SessionManagement
         /// <summary>
         /// New level load routine
         /// </summary>
-        public static void LoadLevel(UI_LevelSelector.LevelLoaderDescription levelDescriptor, bool showLoadingScreen, bool stopMusic = true)
+        public static void LoadLevel(UI_LevelSelector.LevelLoaderDescription levelDescriptor, bool showLoadingScreen = false, bool stopMusic = true)
         {
             // Only map scenes reset level, start position and checkpoint state before the new
             // level is set.
@@ -114,7 +114,7 @@ namespace SessionManagement
             }
 
             // The loading screen scene takes the descriptor and loads the level itself; otherwise
-            // the override scene is used, falling back to "Footscene".
+            // the override scene is used, falling back to "FootScene".
             if (showLoadingScreen)
             {
                 UI_LoadingScreen.levelToLoad = levelDescriptor;
@@ -122,7 +122,7 @@ namespace SessionManagement
             }
             else if (string.IsNullOrEmpty(levelDescriptor.sceneOverride))
             {
-                UnityEngine.SceneManagement.SceneManager.LoadScene("Footscene");
+                UnityEngine.SceneManagement.SceneManager.LoadScene("FootScene");
             }
             else
             {

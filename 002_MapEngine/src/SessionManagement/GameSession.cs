@@ -65,7 +65,7 @@ namespace SessionManagement
 				_currentLevelIndex = value;
 			}
 		}
-		public void SetStoryLevelStart(int levelIndex, bool startedFromBegin)
+		public void SetStoryLevelStart(int levelIndex, bool startedFromBegin = true)
 		{
 			bool newLevelStart = _currentLevelIndex !=  levelIndex;
 			_currentLevelIndex = levelIndex;

@@ -276,7 +276,7 @@ namespace ArtificialIntelligence.Runtime
                         // Avoid unwalkables
                         foreach (MapArea nodes in mapEngine.areasRoot.GetComponentsInChildren<MapArea>())
                         {
-                            if (nodes.areaType == AreaType.UNWALKABLE && nodes.bounds.Contains(nodePosition))
+                            if (nodes.areaType == MapArea.AreaType.NoWalk && nodes.bounds.Contains(nodePosition))
                             {
                                 isColliding = true;
                             }
@@ -457,7 +457,7 @@ namespace ArtificialIntelligence.Runtime
                         // Do not place nodes within the unwalkables
                         foreach (MapArea nodes in mapEngine.areasRoot.GetComponentsInChildren<MapArea>())
                         {
-                            if (nodes.areaType == AreaType.UNWALKABLE && nodes.bounds.Contains(nodePosition))
+                            if (nodes.areaType == MapArea.AreaType.NoWalk && nodes.bounds.Contains(nodePosition))
                             {
                                 isColliding = true;
                             }

@@ -1,0 +1,228 @@
+// The start: the prefabs and assets the on-foot scene loads by path or references (characters, spawners, vehicles, scene scripts, pool items).
+using System;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Player
+{
+    /// <summary>
+    /// Registers, in their plainest working form, the prefabs the foot scene loads by Resources path:
+    /// character and vehicle spawners (Prefabs/Spawners/...), one SceneScript_&lt;level&gt; per scene script
+    /// class, the ricochet area; and makes the prefabs the scene's fields and pools point at.
+    /// </summary>
+    public static class FootPrefabs
+    {
+        public const string SPAWNERS = "Prefabs/Spawners/";
+
+        public static GameCharacter Character { get; private set; }
+        public static PlayerSidekickSpawner SidekickSpawner { get; private set; }
+        public static PooledObject Bullet, Molotov, Grenade, GrenadeChase, SpriteEffect, ParticleEffect;
+        public static PooledObject Balloon, Label, QuoteBalloon, HealthBar;
+
+        static bool registered;
+
+        public static void Register()
+        {
+            if (registered) return;
+            registered = true;
+
+            Character = MakeCharacter();
+            WeaponData pistol = Asset<WeaponData>("pistol");
+            pistol.range = 8f;
+            pistol.maxAmmo = 6;
+            pistol.bulletReloadedPerClick = 6;
+            pistol.fireRate = 3f;
+            pistol.burstCount = 1;
+            pistol.bulletType = BulletManager.BulletType.Pistol;
+            WeaponData uzi = Asset<WeaponData>("uzi");
+            uzi.range = 7f;
+            uzi.maxAmmo = 20;
+            uzi.bulletReloadedPerClick = 20;
+            uzi.fireRate = 10f;
+            uzi.burstCount = 1;
+            uzi.allowAutomatic = true;
+            uzi.bulletType = BulletManager.BulletType.Pistol;
+
+            CharacterSpawner(SPAWNERS + "spawner_player", Data("player", pistol, CharacterData.ArtificialIntelligenceBrain.None), CharacterInput.ControllerMode.HumanPlayer);
+            CharacterSpawner(SPAWNERS + "spawner_npc", Data("npc", null, CharacterData.ArtificialIntelligenceBrain.None), CharacterInput.ControllerMode.AI);
+            CharacterSpawner(SPAWNERS + "spawner_enemy_pistol", Data("enemy_pistol", pistol, CharacterData.ArtificialIntelligenceBrain.Enemy), CharacterInput.ControllerMode.AI);
+            CharacterSpawner(SPAWNERS + "spawner_sidekick01_uzi", Data("sidekick01_uzi", uzi, CharacterData.ArtificialIntelligenceBrain.None), CharacterInput.ControllerMode.HumanPlayer);
+            SidekickSpawner = Prefab(SPAWNERS + "spawner_sidekick01", "spawner_sidekick01").AddComponent<PlayerSidekickSpawner>();
+            Fill(SidekickSpawner, Data("sidekick01", pistol, CharacterData.ArtificialIntelligenceBrain.None), CharacterInput.ControllerMode.HumanPlayer);
+
+            GameObject car = Prefab("Prefabs/Vehicles/car", "car");
+            VehicleInput carInput = car.AddComponent<VehicleInput>();
+            car.GetComponent<Rigidbody2D>().gravityScale = 0f;
+            carInput.speed = 3f;
+            carInput.renderer_body = car.AddComponent<SpriteRenderer>();
+            BoxCollider2D carFoot = car.AddComponent<BoxCollider2D>();
+            carFoot.size = new Vector2(2.5f, 0.6f);
+            carInput.footCollider = carFoot;
+            car.AddComponent<Animator>();
+            car.AddComponent<MapObjectBehaviour>().footArea = carFoot;
+            car.AddComponent<FMODUnity.StudioEventEmitter>().Params = new[] { new FMODUnity.ParamRef { Name = "rpm", Value = 1f } };
+            Child(car, "ExhaustSmoke").AddComponent<ParticleSystem>();
+            VehicleSpawner carSpawner = Prefab(SPAWNERS + "spawner_vehicle_car", "spawner_vehicle_car").AddComponent<VehicleSpawner>();
+            carSpawner.vehiclePrefabs = new[] { carInput };
+
+            GameObject ricochet = Prefab("Prefabs/Game Logic/RicochetArea", "RicochetArea");
+            ricochet.AddComponent<SpriteRenderer>();
+            ricochet.AddComponent<RicochetSurface>();
+
+            // One prefab per scene script class, found by ScriptExecutor as SceneScript_<level name>.
+            var addComponent = typeof(GameObject).GetMethod("AddComponent", Type.EmptyTypes);
+            foreach (Type type in typeof(SceneScript).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(SceneScript)) && !t.IsAbstract))
+                addComponent.MakeGenericMethod(type).Invoke(Prefab("Prefabs/Game Logic/SceneScripts/" + type.Name, type.Name), null);
+
+            Bullet = Item<LineBullet>("Bullet");
+            Bullet.gameObject.AddComponent<MeshRenderer>();
+            ((LineBullet)Bullet).bulletRenderer = Bullet.gameObject.AddComponent<MeshFilter>();
+            ((LineBullet)Bullet).scaleCurve = AnimationCurve.Linear(0f, 1f, 1f, 1f);
+            Molotov = Item<Molotov>("Molotov");
+            Grenade = Item<Grenade>("Grenade");
+            GrenadeChase = Item<Grenade_Chase>("Grenade_Chase");
+            SpriteEffect = Item<PooledObject>("SpriteEffect");
+            SpriteEffect.gameObject.AddComponent<SpriteRenderer>();
+            SpriteEffect.gameObject.AddComponent<Animator>();
+            ParticleEffect = Item<PooledObject>("ParticleEffect");
+            ParticleEffect.gameObject.AddComponent<ParticleSystem>();
+            Balloon = Item<PooledObject>("Balloon");
+            Balloon.gameObject.AddComponent<RectTransform>();
+            Balloon.gameObject.AddComponent<Animator>();
+            Label = Item<PooledObject>("Label");
+            Label.gameObject.AddComponent<RectTransform>();
+            Label.gameObject.AddComponent<Text>();
+            QuoteBalloon = Item<PooledObject>("QuoteBalloon");
+            QuoteBalloon.gameObject.AddComponent<RectTransform>();
+            UI_QuoteBalloon quote = QuoteBalloon.gameObject.AddComponent<UI_QuoteBalloon>();
+            quote.body = UI(QuoteBalloon.gameObject, "Body").GetComponent<RectTransform>();
+            quote.label = UI(quote.body.gameObject, "Text").AddComponent<Text>();
+            quote.pointers = Enumerable.Range(0, 8).Select(i => UI(QuoteBalloon.gameObject, "Pointer" + i).GetComponent<RectTransform>()).ToArray();
+            HealthBar = Item<PooledObject>("HealthBar");
+            HealthBar.gameObject.AddComponent<RectTransform>();
+            HealthBar.gameObject.AddComponent<UI_HealthBar>();
+            UI(HealthBar.gameObject, "Fill").AddComponent<Image>();
+            UI(HealthBar.gameObject, "Fill_Ghost").AddComponent<Image>();
+        }
+
+        /// <summary>A blank art asset of the type (material, sprite…), as Resources gives for missing art.</summary>
+        public static T Blank<T>(string name) where T : UnityEngine.Object
+        {
+            return Resources.Load<T>("Blank/" + name);
+        }
+
+        /// <summary>
+        /// The character every spawner makes: GameCharacter, CharacterInput (foot circle first), Animator with a
+        /// controller, renderers, the coarse hit box and the bumper as children, the camera target and the
+        /// player's aim scope with its tracer.
+        /// </summary>
+        static GameCharacter MakeCharacter()
+        {
+            GameObject go = Prefab("Prefabs/Characters/Character", "Character");
+            CircleCollider2D foot = go.AddComponent<CircleCollider2D>();
+            foot.radius = 0.15f;
+            foot.offset = new Vector2(0f, -0.3f);
+            go.AddComponent<Rigidbody2D>().gravityScale = 0f;
+            go.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController { name = "Character" };
+            GameCharacter character = go.AddComponent<GameCharacter>();
+            CharacterInput input = go.GetComponent<CharacterInput>();
+            go.GetComponent<MapObjectBehaviour>().footArea = foot;
+            go.AddComponent<CameraTarget>();
+            character.renderer_top = Child(go, "Top").AddComponent<SpriteRenderer>();
+            input.renderer_Legs = Child(go, "Legs").AddComponent<SpriteRenderer>();
+            input.renderer_Torso = Child(go, "Torso").AddComponent<SpriteRenderer>();
+            input.coarseCollider = Child(go, "CoarseCollider").AddComponent<BoxCollider2D>();
+            input.coarseCollider.isTrigger = true;
+            input.coarseCollider.size = new Vector2(0.4f, 0.8f);
+            input.movementBumper = Child(go, "Bumper").AddComponent<CircleCollider2D>();
+            input.movementVectorPoint = Child(go, "MovementVectorPoint").transform;
+
+            GameObject scope = Child(go, "AimCrosshair");
+            UI_PlayerAimScope aim = scope.AddComponent<UI_PlayerAimScope>();
+            aim.owner = input;
+            GameObject tracer = Child(scope, "Tracer");
+            aim.tracer = tracer.AddComponent<LineTracer>();
+            aim.tracer.meshFilter = tracer.AddComponent<MeshFilter>();
+            aim.tracer.meshRenderer = tracer.AddComponent<MeshRenderer>();
+            aim.rendererPrefabs = new[] { ScopeRenderer("ScopeRenderer"), ScopeRenderer("ScopeRenderer_blue") };
+            input.aimCrosshair = scope.transform;
+            return character;
+        }
+
+        static UI_PlayerAimScopeRenderer ScopeRenderer(string name)
+        {
+            GameObject go = Prefab("Prefabs/UI/" + name, name);
+            go.AddComponent<RectTransform>();
+            UI_PlayerAimScopeRenderer scope = go.AddComponent<UI_PlayerAimScopeRenderer>();
+            scope.animator = go.AddComponent<Animator>();
+            scope.mainSprite = UI(go, "Main").AddComponent<Image>();
+            scope.ammoCounter = UI(go, "AmmoCounter").AddComponent<Image>();
+            scope.warnIcon = UI(go, "WarnIcon").AddComponent<Image>();
+            return scope;
+        }
+
+        static CharacterData Data(string name, WeaponData weapon, CharacterData.ArtificialIntelligenceBrain brain)
+        {
+            CharacterData data = Asset<CharacterData>(name);
+            data.weaponData = weapon;
+            data.AIBrain = brain;
+            data.AIPsicology = new ArtificialIntelligence.Core.BrainPsicology();
+            data.allowedPatterns = new CharacterData.AllowedPatterns[0];
+            data.tags = new string[0];
+            data.DuckingColliderBound = new Rect(0f, -0.2f, 0.4f, 0.4f);
+            data.animatorControllers = new[] { new AnimatorOverrideController { name = name, runtimeAnimatorController = Character.CharacterInput.Animator.runtimeAnimatorController } };
+            return data;
+        }
+
+        static void CharacterSpawner(string path, CharacterData data, CharacterInput.ControllerMode mode)
+        {
+            Fill(Prefab(path, path.Substring(path.LastIndexOf('/') + 1)).AddComponent<CharacterSpawner>(), data, mode);
+        }
+
+        /// <summary>A spawner: its character, data and mode, and the editor's "Preview" child it hides.</summary>
+        static void Fill(CharacterSpawner spawner, CharacterData data, CharacterInput.ControllerMode mode)
+        {
+            spawner.characterPrefab = Character;
+            spawner.characterData = data;
+            spawner.controllerMode = mode;
+            spawner.characterName = data.name;
+            Child(spawner.gameObject, "Preview").AddComponent<SpriteRenderer>();
+        }
+
+        static T Asset<T>(string name) where T : ScriptableObject
+        {
+            T asset = ScriptableObject.CreateInstance<T>();
+            asset.name = name;
+            return asset;
+        }
+
+        /// <summary>A pooled item prefab (the pools make copies of it on demand).</summary>
+        static T Item<T>(string name) where T : PooledObject
+        {
+            return Prefab("Prefabs/Pooled/" + name, name).AddComponent<T>();
+        }
+
+        /// <summary>A prefab: registered first, so its components never run in the live scene.</summary>
+        static GameObject Prefab(string path, string name)
+        {
+            var go = new GameObject(name);
+            Resources.Register(path, go);
+            return go;
+        }
+
+        static GameObject Child(GameObject parent, string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent.transform, false);
+            return go;
+        }
+
+        static GameObject UI(GameObject parent, string name)
+        {
+            GameObject go = Child(parent, name);
+            go.AddComponent<RectTransform>();
+            return go;
+        }
+    }
+}

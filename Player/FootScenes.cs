@@ -1,0 +1,252 @@
+// The start: the on-foot scene ("FootScene") and the interface scene it loads ("UIScene"), as their scripts read them.
+using System.Collections.Generic;
+using ArtificialIntelligence.Runtime;
+using MapEngine.ScriptManager;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Player
+{
+    /// <summary>
+    /// Registers the FootScene and UIScene setups (GameUI.LoadUI loads the interface additively) and,
+    /// through FootPrefabs, the prefabs and assets they load by path.
+    /// </summary>
+    public static class FootScenes
+    {
+        /// <summary>The level FootSceneInitializer loads when no level was chosen: the first story level.</summary>
+        public const string FIRST_LEVEL = "Serialized/LevelData/e1_l0_0_bar";
+
+        static readonly List<GameObject> roots = new List<GameObject>();
+
+        public static void Register()
+        {
+            FootPrefabs.Register();
+            Engine.RegisterScene("FootScene", () => Build(FootScene));
+            Engine.RegisterScene("UIScene", () => Build(UIScene));
+        }
+
+        /// <summary>Builds the roots inactive, so every field is set before Awake, then wakes them in order.</summary>
+        static void Build(System.Action setup)
+        {
+            roots.Clear();
+            setup();
+            foreach (GameObject root in roots) root.SetActive(true);
+        }
+
+        static void FootScene()
+        {
+            GameObject cameraObject = Root("Main Camera");
+            cameraObject.tag = "MainCamera";
+            Camera mapCamera = cameraObject.AddComponent<Camera>();
+            cameraObject.AddComponent<ImagePostProcess>().material = FootPrefabs.Blank<Material>("PostProcess");
+            Camera auxCamera = Root("Aux Camera").AddComponent<Camera>();
+            auxCamera.tag = "AuxCamera";
+
+            GameObject mapObject = Root("MapRenderer");
+            MapRenderer map = mapObject.AddComponent<MapRenderer>();
+            map.MapCamera = mapCamera;
+            map.MaskCamera = Child(cameraObject, "Mask Camera").AddComponent<Camera>();
+            map.DynamicLightCamera = Child(cameraObject, "Dynamic Light Camera").AddComponent<Camera>();
+            map.BulletsCamera = Child(cameraObject, "Bullets Camera").AddComponent<Camera>();
+            map.LerpSpeed = 5f;
+            map.MaterialsDictionary = new[]
+            {
+                new MapRenderer.NamedImage { name = MapRenderer.MaterialDictionaryType.Objects, mat = FootPrefabs.Blank<Material>("Objects") },
+                new MapRenderer.NamedImage { name = MapRenderer.MaterialDictionaryType.MaskableObject, mat = FootPrefabs.Blank<Material>("MaskableObject") },
+            };
+            map.backgroundImage = Child(mapObject, "Background").AddComponent<SpriteRenderer>();
+            GameObject foreground = Child(mapObject, "Foreground");
+            map.foregroundImage = foreground.AddComponent<SpriteRenderer>();
+            foreground.AddComponent<ForegroundParallax>().mapCamera = mapCamera;
+            GameObject bounds = Child(mapObject, "Bounds");
+            map.backgroundBounds = bounds.AddComponent<BoxCollider2D>();
+            map.backgroundBounds.isTrigger = true;
+            // North, east, south, west: the order CreateBorderBounds places them in.
+            foreach (string side in new[] { "Bound_T", "Bound_R", "Bound_B", "Bound_L" })
+            {
+                GameObject edge = Child(bounds, side);
+                edge.layer = LayerMask.NameToLayer(Globals.LayerDictionary.FOOT_COLLIDERS);
+                edge.isStatic = true;
+                edge.AddComponent<EdgeCollider2D>();
+            }
+            map.objectsRoot = Child(mapObject, "Objects");
+            map.propsRoot = Child(mapObject, "Props");
+            map.staticCollidersRoot = Child(mapObject, "StaticColliders");
+            map.areasRoot = Child(mapObject, "Areas");
+            map.lightSourcesRoot = Child(mapObject, "LightSources");
+
+            // The prelude comic: FootSceneInitializer hides its root when there is no prelude to show.
+            GameObject comic = Root("MotionComic");
+            var comicEngine = comic.AddComponent<MotionComic.MotionComicController>();
+            comicEngine.rootObject = comic;
+            comic.AddComponent<CanvasScaler>().gameObject.AddComponent<Canvas>();
+            comicEngine.scaler = comic.GetComponent<CanvasScaler>();
+
+            var initializer = Root("FootSceneInitializer").AddComponent<FootSceneInitializer>();
+            initializer.dontDestroyOnLoad = false;
+            initializer.mapEngine = map;
+            initializer.comicEngine = comicEngine;
+            initializer.levelToLoad = Resources.Load<TextAsset>(FIRST_LEVEL);
+            initializer.sidekickSpawner = new[] { new FootSceneInitializer.SidekickSpawnerData { id = "", spawner = FootPrefabs.SidekickSpawner } };
+
+            var scripts = Root("ScriptExecutor").AddComponent<ScriptExecutor>();
+            scripts.dontDestroyOnLoad = false;
+            scripts.mapEngine = map;
+
+            var ai = Root("AIExecutor").AddComponent<AIExecutor>();
+            ai.dontDestroyOnLoad = false;
+            ai.mapEngine = map;
+            ai.executionMode = AIExecutor.ExecMode.Coroutine;
+            ai.defaultcharacterPrefab = FootPrefabs.Character;
+
+            var music = Root("MusicPlayer").AddComponent<MusicPlayer>();
+            music.dontDestroyOnLoad = false;
+            music.mapEngine = map;
+
+            Root("PauseManager").AddComponent<PauseManager>();
+
+            GameObject bulletsObject = Root("BulletManager");
+            var bullets = bulletsObject.AddComponent<BulletManager>();
+            bullets.dontDestroyOnLoad = false;
+            bullets.bulletPool = Pool(bulletsObject, "Bullets", FootPrefabs.Bullet);
+            bullets.molotovPool = Pool(bulletsObject, "Molotovs", FootPrefabs.Molotov);
+            bullets.grenadePool = Pool(bulletsObject, "Grenades", FootPrefabs.Grenade);
+            bullets.extraPool = Pool(bulletsObject, "Extra", FootPrefabs.GrenadeChase);
+
+            // Pools found by name: SpriteFX's "HitEffects/BloodSpray" for HitEffect_BloodSpray and so on.
+            GameObject spriteFXObject = Root("SpriteFX");
+            var spriteFX = spriteFXObject.AddComponent<SpriteFX>();
+            spriteFX.dontDestroyOnLoad = false;
+            spriteFX.mapRenderer = map;
+            foreach (SpriteFX.FXType type in System.Enum.GetValues(typeof(SpriteFX.FXType)))
+                if (type != SpriteFX.FXType.None) FXPool(spriteFXObject, type.ToString(), FootPrefabs.SpriteEffect);
+            GameObject particleFXObject = Root("ParticleFX");
+            var particleFX = particleFXObject.AddComponent<ParticleFX>();
+            particleFX.dontDestroyOnLoad = false;
+            particleFX.mapRenderer = map;
+            FXPool(particleFXObject, "HitEffect_Ricochet", FootPrefabs.ParticleEffect);
+            FXPool(particleFXObject, "Loop_Sparkles1", FootPrefabs.ParticleEffect);
+        }
+
+        /// <summary>The interface GameUI.LoadUI waits for: the "UI Camera" and the GameUI parts it and the game read.</summary>
+        static void UIScene()
+        {
+            Camera uiCamera = Root("UI Camera").AddComponent<Camera>();
+            GameObject canvas = Root("Canvas");
+            canvas.AddComponent<RectTransform>().sizeDelta = new Vector2(MapRenderer.REFERENCE_RESOLUTION_W, MapRenderer.REFERENCE_RESOLUTION_H * 2);
+            CanvasScaler scaler = canvas.AddComponent<CanvasScaler>();
+            var ui = canvas.AddComponent<GameUI>();
+            ui.dontDestroyOnLoad = false;
+            ui.mainCanvas = canvas.AddComponent<Canvas>();
+
+            ui.root_RoamScene = UI(canvas, "RoamScene");
+            foreach (string mask in new[] { "HitMask_Full", "HitMask_Half_L", "HitMask_Half_R" })
+                UI(ui.root_RoamScene, mask).AddComponent<Animator>().gameObject.AddComponent<UI_HitMask>();
+            ui.root_RoamScene.transform.Find("HitMask_Half_R").GetComponent<UI_HitMask>().playerTag = Globals.TagDictionary.PLAYER_SIDEKICK;
+            ui.root_CarScene = UI(canvas, "CarScene");
+
+            GameObject overlay = UI(canvas, "Overlay");
+            ui.root_Overlay = overlay.AddComponent<UI_Overlay>();
+            ui.root_Overlay.animator = overlay.AddComponent<Animator>();
+            ui.root_Overlay.cornerText = UI(overlay, "CornerText").AddComponent<Text>();
+            UI(overlay, "SolidCover").AddComponent<Image>();
+            GameObject loading = UI(overlay, "LoadingScreen");
+            loading.SetActive(false);
+            UI(loading, "CenterText").AddComponent<Text>();
+            UI(loading, "Background").AddComponent<Animator>();
+
+            GameObject warnings = UI(canvas, "GameWarnings");
+            ui.root_GameWarnings = warnings.AddComponent<UI_GameWarnings>();
+            ui.root_GameWarnings.UICamera = uiCamera;
+            ui.root_GameWarnings.Balloons_Spotted = Pool(warnings, "Balloons_Spotted", FootPrefabs.Balloon);
+            ui.root_GameWarnings.Balloons_Doubt = Pool(warnings, "Balloons_Doubt", FootPrefabs.Balloon);
+            ui.root_GameWarnings.Score_RevolverMultiplier = Pool(warnings, "Score_RevolverMultiplier", FootPrefabs.Label);
+
+            GameObject conversations = UI(canvas, "Conversations");
+            ui.root_Conversations = conversations.AddComponent<UI_Conversation>();
+            ui.root_Conversations.UIcamera = uiCamera;
+            ui.root_Conversations.canvasScaler = scaler;
+            ui.root_Conversations.localizedFonts = new UI_Conversation.LocalizedFont[0];
+            ui.root_Conversations.fullscreenConvoAlphaCurve = AnimationCurve.Linear(0f, 0f, 1f, 1f);
+            ui.root_Conversations.charactersQuotesPool = Pool(conversations, "Quotes", FootPrefabs.QuoteBalloon);
+            ui.root_Conversations.fullscreenConvo = UI(conversations, "FullscreenConvo");
+            ui.root_Conversations.fullscreenConvo.SetActive(false);
+            UI(ui.root_Conversations.fullscreenConvo, "Overlay").AddComponent<Image>();
+            UI(ui.root_Conversations.fullscreenConvo, "Text").AddComponent<Text>();
+
+            GameObject credits = UI(canvas, "IntroCredits");
+            credits.SetActive(false);
+            credits.AddComponent<CanvasGroup>();
+            ui.root_IntroCredits = credits.AddComponent<UI_IntroCredits>();
+            ui.root_IntroCredits.label_top = UI(credits, "Top").AddComponent<Text>();
+            ui.root_IntroCredits.label_middle = UI(credits, "Middle").AddComponent<Text>();
+            ui.root_IntroCredits.label_bottom = UI(credits, "Bottom").AddComponent<Text>();
+
+            GameObject healthBars = UI(canvas, "HealthBars");
+            ui.root_HealthBars = healthBars.GetComponent<RectTransform>();
+            foreach (string bar in new[] { "C", "R", "P1", "P2" }) Pool(healthBars, bar, FootPrefabs.HealthBar);
+
+            GameObject infoTexts = UI(canvas, "InfoTexts");
+            ui.root_InfoTexts = infoTexts.GetComponent<RectTransform>();
+            foreach (GameUI.InfoTextIndex index in System.Enum.GetValues(typeof(GameUI.InfoTextIndex)))
+                UI(infoTexts, index.ToString()).AddComponent<Text>().gameObject.SetActive(false);
+            infoTexts.SetActive(false);
+
+            ui.root_playerCrosshair = UI(canvas, "PlayerCrosshair").GetComponent<RectTransform>();
+
+            // Shown on demand (pause, inventory, arena, bosses): present and hidden.
+            ui.root_InGameMenu = Hidden<UI_InGameMenu>(canvas, "InGameMenu");
+            ui.root_Inventory = Hidden<UI_Inventory>(canvas, "Inventory");
+            ui.root_ArenaHUD = Hidden<UI_ArenaHUD>(canvas, "ArenaHUD");
+            ui.root_BossHealthBars = Hidden<UI_BossHealthBar>(canvas, "BossHealthBars");
+        }
+
+        // ---- building blocks ----
+
+        static GameObject Root(string name)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            roots.Add(go);
+            return go;
+        }
+
+        static GameObject Child(GameObject parent, string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent.transform, false);
+            return go;
+        }
+
+        static GameObject UI(GameObject parent, string name)
+        {
+            GameObject go = Child(parent, name);
+            go.AddComponent<RectTransform>();
+            return go;
+        }
+
+        static T Hidden<T>(GameObject parent, string name) where T : Component
+        {
+            GameObject go = UI(parent, name);
+            go.SetActive(false);
+            return go.AddComponent<T>();
+        }
+
+        /// <summary>A pool child that makes its items from the prefab on demand.</summary>
+        static GameobjectPool Pool(GameObject parent, string name, PooledObject prefab)
+        {
+            GameobjectPool pool = Child(parent, name).AddComponent<GameobjectPool>();
+            pool.prefab = prefab;
+            return pool;
+        }
+
+        /// <summary>An effect pool at the path its type names: "HitEffect_Ricochet" is "HitEffects/Ricochet".</summary>
+        static void FXPool(GameObject owner, string type, PooledObject prefab)
+        {
+            int split = type.IndexOf('_');
+            string group = type.Substring(0, split) + "s";
+            Transform groupObject = owner.transform.Find(group) ?? Child(owner, group).transform;
+            Pool(groupObject.gameObject, type.Substring(split + 1), prefab);
+        }
+    }
+}
