@@ -114,12 +114,11 @@ public class FootSceneInitializer : SingletonMonoBehaviour<FootSceneInitializer>
 							comicEngine.OnCompletion += InitializeMapRenderer;
 							registeredWithMotionComicCompletion = true;
 						}
-					}
 
-					// Marked shown even when comicEngine is null, in which case showPrelude is
-					// true but nothing loads the map.
-					preludeAlreadyShown = true;
-					showPrelude = true;
+						preludeAlreadyShown = true;
+						showPrelude = true;
+					}
+					// Without a comic engine the prelude is skipped and the map loads at once.
 				}
 			}
 		}
@@ -127,7 +126,7 @@ public class FootSceneInitializer : SingletonMonoBehaviour<FootSceneInitializer>
 		if(!showPrelude)
 		{
 			//disable comics, was previously enabled
-			if (comicEngine.rootObject.gameObject.activeSelf)
+			if (comicEngine != null && comicEngine.rootObject.gameObject.activeSelf)
 				comicEngine.rootObject.gameObject.SetActive(false);
 			InitializeMapRenderer();
 		}

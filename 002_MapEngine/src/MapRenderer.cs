@@ -684,9 +684,9 @@ public class MapRenderer : MonoBehaviour
         DynamicLightCamera.cullingMask = originalLightCameraCullingMask;
         DynamicLightCamera.enabled = false;
 
-		// The && binds tighter than ||, so in edit mode a level with no zoom still resets a
-		// non-native zoom.
-		if (Application.isPlaying && (levelData.zoomMode.HasValue && levelData.zoomMode != this.zoomMode) || (!levelData.zoomMode.HasValue && this.zoomMode != ZoomMode.Native))
+		// When playing, a level's zoom (Native when it sets none) replaces a different current one.
+		// A missing level (null) changes nothing and fails below.
+		if (Application.isPlaying && levelData != null && ((levelData.zoomMode.HasValue && levelData.zoomMode != this.zoomMode) || (!levelData.zoomMode.HasValue && this.zoomMode != ZoomMode.Native)))
 		{
 			if (levelData.zoomMode.HasValue)
 				this.ChangeCameraZoom (levelData.zoomMode.Value);
