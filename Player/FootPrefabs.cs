@@ -28,26 +28,13 @@ namespace Player
             registered = true;
 
             Character = MakeCharacter();
-            WeaponData pistol = Asset<WeaponData>("pistol");
-            pistol.range = 8f;
-            pistol.maxAmmo = 6;
-            pistol.bulletReloadedPerClick = 6;
-            pistol.fireRate = 3f;
-            pistol.burstCount = 1;
-            pistol.bulletType = BulletManager.BulletType.Pistol;
-            WeaponData uzi = Asset<WeaponData>("uzi");
-            uzi.range = 7f;
-            uzi.maxAmmo = 20;
-            uzi.bulletReloadedPerClick = 20;
-            uzi.fireRate = 10f;
-            uzi.burstCount = 1;
+            WeaponData pistol = Weapon("pistol", 6, 3f, 8f);
+            WeaponData uzi = Weapon("uzi", 20, 10f, 7f);
             uzi.allowAutomatic = true;
-            uzi.bulletType = BulletManager.BulletType.Pistol;
 
-            CharacterSpawner(SPAWNERS + "spawner_player", Data("player", pistol, CharacterData.ArtificialIntelligenceBrain.None), CharacterInput.ControllerMode.HumanPlayer);
-            CharacterSpawner(SPAWNERS + "spawner_npc", Data("npc", null, CharacterData.ArtificialIntelligenceBrain.None), CharacterInput.ControllerMode.AI);
-            CharacterSpawner(SPAWNERS + "spawner_enemy_pistol", Data("enemy_pistol", pistol, CharacterData.ArtificialIntelligenceBrain.Enemy), CharacterInput.ControllerMode.AI);
-            CharacterSpawner(SPAWNERS + "spawner_sidekick01_uzi", Data("sidekick01_uzi", uzi, CharacterData.ArtificialIntelligenceBrain.None), CharacterInput.ControllerMode.HumanPlayer);
+            Spawner(SPAWNERS + "spawner_player", Data("player", pistol, CharacterData.ArtificialIntelligenceBrain.None), CharacterInput.ControllerMode.HumanPlayer);
+            Spawner(SPAWNERS + "spawner_npc", Data("npc", null, CharacterData.ArtificialIntelligenceBrain.None), CharacterInput.ControllerMode.AI);
+            Spawner(SPAWNERS + "spawner_sidekick01_uzi", Data("sidekick01_uzi", uzi, CharacterData.ArtificialIntelligenceBrain.None), CharacterInput.ControllerMode.HumanPlayer);
             SidekickSpawner = Prefab(SPAWNERS + "spawner_sidekick01", "spawner_sidekick01").AddComponent<PlayerSidekickSpawner>();
             Fill(SidekickSpawner, Data("sidekick01", pistol, CharacterData.ArtificialIntelligenceBrain.None), CharacterInput.ControllerMode.HumanPlayer);
 
@@ -62,9 +49,15 @@ namespace Player
             car.AddComponent<Animator>();
             car.AddComponent<MapObjectBehaviour>().footArea = carFoot;
             car.AddComponent<FMODUnity.StudioEventEmitter>().Params = new[] { new FMODUnity.ParamRef { Name = "rpm", Value = 1f } };
+            GameObject body = Child(car, "Body");
+            body.layer = LayerMask.NameToLayer(Globals.LayerDictionary.SOLID_OBJECTS);
+            body.AddComponent<BoxCollider2D>().size = new Vector2(2.5f, 1.2f);
             Child(car, "ExhaustSmoke").AddComponent<ParticleSystem>();
             VehicleSpawner carSpawner = Prefab(SPAWNERS + "spawner_vehicle_car", "spawner_vehicle_car").AddComponent<VehicleSpawner>();
             carSpawner.vehiclePrefabs = new[] { carInput };
+
+            // The first level's background: blank art the size of the level (20 x 8 units at 64 pixels a unit).
+            Resources.Register("Graphics/Level_Backgrounds/e1_l0_0_bar", Sprite.Create(new Texture2D(1280, 512), new Rect(0f, 0f, 1280f, 512f), new Vector2(0.5f, 0.5f), 64f));
 
             GameObject ricochet = Prefab("Prefabs/Game Logic/RicochetArea", "RicochetArea");
             ricochet.AddComponent<SpriteRenderer>();
@@ -162,6 +155,22 @@ namespace Player
             return scope;
         }
 
+        /// <summary>A pistol-bullet weapon with its eight fire points, clockwise from the left (as CalculateFirePoint indexes them).</summary>
+        static WeaponData Weapon(string name, int ammo, float fireRate, float range)
+        {
+            WeaponData weapon = Asset<WeaponData>(name);
+            weapon.maxAmmo = weapon.bulletReloadedPerClick = ammo;
+            weapon.fireRate = fireRate;
+            weapon.range = range;
+            weapon.burstCount = 1;
+            weapon.bulletType = BulletManager.BulletType.Pistol;
+            weapon.firePoints = Enumerable.Range(0, 8).Select(i => new FirePointInfo
+            {
+                firePoint = new Vector2(Mathf.Cos(Mathf.PI - i * Mathf.PI / 4f), Mathf.Sin(Mathf.PI - i * Mathf.PI / 4f) + 1f) * 0.35f,
+            }).ToArray();
+            return weapon;
+        }
+
         static CharacterData Data(string name, WeaponData weapon, CharacterData.ArtificialIntelligenceBrain brain)
         {
             CharacterData data = Asset<CharacterData>(name);
@@ -171,11 +180,11 @@ namespace Player
             data.allowedPatterns = new CharacterData.AllowedPatterns[0];
             data.tags = new string[0];
             data.DuckingColliderBound = new Rect(0f, -0.2f, 0.4f, 0.4f);
-            data.animatorControllers = new[] { new AnimatorOverrideController { name = name, runtimeAnimatorController = Character.CharacterInput.Animator.runtimeAnimatorController } };
+            data.animatorControllers = new[] { new AnimatorOverrideController { name = name, runtimeAnimatorController = Character.GetComponent<Animator>().runtimeAnimatorController } };
             return data;
         }
 
-        static void CharacterSpawner(string path, CharacterData data, CharacterInput.ControllerMode mode)
+        static void Spawner(string path, CharacterData data, CharacterInput.ControllerMode mode)
         {
             Fill(Prefab(path, path.Substring(path.LastIndexOf('/') + 1)).AddComponent<CharacterSpawner>(), data, mode);
         }

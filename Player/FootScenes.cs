@@ -61,6 +61,7 @@ namespace Player
             GameObject bounds = Child(mapObject, "Bounds");
             map.backgroundBounds = bounds.AddComponent<BoxCollider2D>();
             map.backgroundBounds.isTrigger = true;
+            map.backgroundBounds.size = new Vector2(20f, 8f);
             // North, east, south, west: the order CreateBorderBounds places them in.
             foreach (string side in new[] { "Bound_T", "Bound_R", "Bound_B", "Bound_L" })
             {
@@ -140,8 +141,13 @@ namespace Player
             ui.mainCanvas = canvas.AddComponent<Canvas>();
 
             ui.root_RoamScene = UI(canvas, "RoamScene");
-            foreach (string mask in new[] { "HitMask_Full", "HitMask_Half_L", "HitMask_Half_R" })
-                UI(ui.root_RoamScene, mask).AddComponent<Animator>().gameObject.AddComponent<UI_HitMask>();
+            foreach (string name in new[] { "HitMask_Full", "HitMask_Half_L", "HitMask_Half_R" })
+            {
+                UI_HitMask mask = UI(ui.root_RoamScene, name).AddComponent<Animator>().gameObject.AddComponent<UI_HitMask>();
+                // One damage level a hit point lost, from full health.
+                mask.grayscaleValues = new[] { 0f, 0.33f, 0.66f, 1f };
+                mask.colorTint = new[] { Color.white, new Color(1f, 0.8f, 0.8f), new Color(1f, 0.6f, 0.6f), new Color(1f, 0.4f, 0.4f) };
+            }
             ui.root_RoamScene.transform.Find("HitMask_Half_R").GetComponent<UI_HitMask>().playerTag = Globals.TagDictionary.PLAYER_SIDEKICK;
             ui.root_CarScene = UI(canvas, "CarScene");
 
@@ -194,11 +200,25 @@ namespace Player
 
             ui.root_playerCrosshair = UI(canvas, "PlayerCrosshair").GetComponent<RectTransform>();
 
-            // Shown on demand (pause, inventory, arena, bosses): present and hidden.
+            GameObject inventory = UI(canvas, "Inventory");
+            ui.root_Inventory = inventory.AddComponent<UI_Inventory>();
+            ui.root_Inventory.leftImage = UI(inventory, "Left").AddComponent<Image>();
+            ui.root_Inventory.rightImage = UI(inventory, "Right").AddComponent<Image>();
+            ui.root_Inventory.leftImage.gameObject.SetActive(false);
+            ui.root_Inventory.rightImage.gameObject.SetActive(false);
+            ui.root_Inventory.leftImages = ui.root_Inventory.rightImages = new UI_Inventory.ThrowableImage[0];
+
+            // Shown on demand (pause menu, boss bars, arena): present and hidden.
             ui.root_InGameMenu = Hidden<UI_InGameMenu>(canvas, "InGameMenu");
-            ui.root_Inventory = Hidden<UI_Inventory>(canvas, "Inventory");
-            ui.root_ArenaHUD = Hidden<UI_ArenaHUD>(canvas, "ArenaHUD");
+            ui.root_InGameMenu.optionLabels = System.Array.ConvertAll(System.Enum.GetNames(typeof(UI_InGameMenu.Option)), option => UI(ui.root_InGameMenu.gameObject, option).AddComponent<Text>());
             ui.root_BossHealthBars = Hidden<UI_BossHealthBar>(canvas, "BossHealthBars");
+            GameObject bossBar = UI(ui.root_BossHealthBars.gameObject, "Bar");
+            bossBar.SetActive(false);
+            bossBar.AddComponent<CanvasGroup>();
+            UI(bossBar, "Fill").AddComponent<Image>();
+            UI(bossBar, "Fill_Ghost").AddComponent<Image>();
+            ui.root_BossHealthBars.bars = new[] { new UI_BossHealthBar.BossHealthBarInfo { id = "", bar = bossBar.AddComponent<UI_HealthBar>() } };
+            ui.root_ArenaHUD = Hidden<UI_ArenaHUD>(canvas, "ArenaHUD");
         }
 
         // ---- building blocks ----

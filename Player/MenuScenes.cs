@@ -1,5 +1,6 @@
 // The start: the setups of the menu scenes (MenuScene, LoadingScreenScene): the objects and real components they hold.
 using System;
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Events;
@@ -59,6 +60,7 @@ namespace Player
             RectTransform canvas = canvasRoot.AddComponent<RectTransform>();
             canvas.sizeDelta = new Vector2(640f, 360f);
             canvasRoot.AddComponent<CanvasScaler>().referenceResolution = canvas.sizeDelta;
+            Canvas canvasComponent = canvasRoot.AddComponent<Canvas>();
 
             // main menu: background, version label, the five menus as UI_MainMenu finds them by name
             RectTransform menuNode = Node(canvas, "MainMenu", false);
@@ -66,7 +68,7 @@ namespace Player
             menu.container = menuNode;
             menuNode.sizeDelta = canvas.sizeDelta;
             menu.eventSystem = eventSystem;
-            menu.canvas = canvasRoot.AddComponent<Canvas>();
+            menu.canvas = canvasComponent;
             menu.backgroundAnimator = Add<Animator>(menuNode, "Background");
             foreach (string layer in new[] { "Layer2", "Layer3", "Layer4" }) Add<Image>(menu.backgroundAnimator, layer);
             menu.backgroundRenderer = Add<Image>(menu.backgroundAnimator, "Scroller");
@@ -121,11 +123,12 @@ namespace Player
                 ("options", optionsNode), ("extra", extraNode) }
                 .Select(l => new UI_MainMenu.MenuLevelData { name = l.Item1, root = l.Item2 }).ToArray();
 
-            // splash: three logos, then the main menu
+            // splash: three logos (each switched on by the splash in turn), then the main menu
             UI_SplashSequence splash = Add<UI_SplashSequence>(canvas, "Splash");
-            splash.IxtevexLogo = Add<Animator>(splash, "Logo_Ixtevex").GetComponent<RectTransform>();
-            splash.LorvoDorLogo = Add<Animator>(splash, "Logo_LorvoDor").GetComponent<RectTransform>();
-            splash.MilanoirLogo = Add<Animator>(splash, "Logo_Milanoir").GetComponent<RectTransform>();
+            RectTransform Logo(string name) { RectTransform logo = Node(splash, name, false); logo.gameObject.AddComponent<Animator>(); return logo; }
+            splash.IxtevexLogo = Logo("Logo_1");
+            splash.LorvoDorLogo = Logo("Logo_2");
+            splash.MilanoirLogo = Logo("Logo_3");
             splash.MainMenu = menu;
             splash.music = new MusicData { name = "mus_menu", part = 0 };
 

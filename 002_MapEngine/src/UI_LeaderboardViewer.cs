@@ -204,9 +204,7 @@ public class UI_LeaderboardViewer : MonoBehaviour
 			this.leaderboardContainer.GetComponent<CanvasGroup>().alpha -= Time.deltaTime * 2f;
 			yield return null;
 		}
-		// The container is set active here, not hidden, so after closing it stays active at alpha
-		// 0.
-		this.leaderboardContainer.gameObject.SetActive(true);
+		this.leaderboardContainer.gameObject.SetActive(false);
 		while (this.levelSelector.filmSelector.anchoredPosition.x > 0f && this.CurrentStatus == UI_LeaderboardViewer.Status.Closing)
 		{
 			// Slides back 15 units per frame, then the pointer is snapped to zero to remove any

@@ -8,7 +8,13 @@ namespace UnityEngine
 
     public static class Application
     {
-        static string persistentPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MapEngineData");
+        static string persistentPath = Path.Combine(DataFolder(), "MapEngineData");
+
+        static string DataFolder()
+        {
+            string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
+            return local == "" ? Path.GetTempPath() : local;
+        }
 
         /// <summary>The game is always playing (never in the editor).</summary>
         public static bool isPlaying { get { return true; } }

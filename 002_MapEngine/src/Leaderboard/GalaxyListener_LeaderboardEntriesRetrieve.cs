@@ -27,9 +27,9 @@ namespace Leaderboard {
                 callback(false, results);
             }
 
-            this.Dispose();
-
             SingletonMonoBehaviour<GOGManager>.instance.listenerRegistrar.Unregister(GalaxyTypeAwareListenerLeaderboardEntriesRetrieve.GetListenerType(), this);
+
+            this.Dispose();
         }
 
         /// <summary>
@@ -67,9 +67,9 @@ namespace Leaderboard {
                 callback(true, results);
             }
 
-            this.Dispose();
-
             SingletonMonoBehaviour<GOGManager>.instance.listenerRegistrar.Unregister(GalaxyTypeAwareListenerLeaderboardEntriesRetrieve.GetListenerType(), this);
+
+            this.Dispose();
         }
     }
 }

@@ -40,9 +40,11 @@ namespace SessionManagement
 		public GameSession(string username, GameSession inheritedSession)
 		{
 			CurrentUserID = username;
-			this.MotionComicChoices = new Dictionary<string, int>();
-			this.CharactersIntroShown = new Dictionary<string, bool>();
-			this.TutorialCompleted_Vault = new Dictionary<int, bool>();
+			this.MotionComicChoices = inheritedSession == null? new Dictionary<string, int>() : new Dictionary<string, int>(inheritedSession.MotionComicChoices);
+			this.CharactersIntroShown = inheritedSession == null? new Dictionary<string, bool>() : new Dictionary<string, bool>(inheritedSession.CharactersIntroShown);
+			this.TutorialCompleted_Vault = inheritedSession == null? new Dictionary<int, bool>() : new Dictionary<int, bool>(inheritedSession.TutorialCompleted_Vault);
+			this.TutorialCompleted_Reload = inheritedSession != null && inheritedSession.TutorialCompleted_Reload;
+			this.TutorialCompleted_Molotov = inheritedSession != null && inheritedSession.TutorialCompleted_Molotov;
 
 			this.storyProgress = inheritedSession == null? GameLevelProgressData.GenerateStoryLevelData() : inheritedSession.storyProgress;
 		}
@@ -68,7 +70,7 @@ namespace SessionManagement
 		public void SetStoryLevelStart(int levelIndex, bool startedFromBegin = true)
 		{
 			bool newLevelStart = _currentLevelIndex !=  levelIndex;
-			_currentLevelIndex = levelIndex;
+			CurrentLevelIndex = levelIndex;
 			_currentLevelstartedFromBegin = startedFromBegin;
 
 			// send analytics events
@@ -322,7 +324,7 @@ namespace SessionManagement
 					}
 				}
 
-				if (saveSession != null)
+				if (saveSession != null && GalaxyInstance.Storage() != null)
 				{
 					// Use a MemoryStream for serializing data - no need to use arrays directly when we can just do this.
 					using (MemoryStream stream = new MemoryStream())
@@ -440,7 +442,7 @@ namespace SessionManagement
 			}
 
 
-			return new GameSession(username, inputSession); // new session, inheriting the loaded story progress if any
+			return new GameSession(username, inputSession); // new session, inheriting the loaded progress, tutorials, intros and choices if any
 		}
 
 		public static void DeleteSaveGame(string username)

@@ -182,7 +182,11 @@ namespace StatsAndAchievements {
         /// </summary>
         public void SetAchievementStatus(string achievementID, bool achieved, Action<bool> OnFinish) {
             if (loggedIn) {
-                GalaxyInstance.Stats().SetAchievement(achievementID);
+                if (achieved) {
+                    GalaxyInstance.Stats().SetAchievement(achievementID);
+                } else {
+                    GalaxyInstance.Stats().ClearAchievement(achievementID);
+                }
             }
 
             Commit(OnFinish);
@@ -211,10 +215,22 @@ namespace StatsAndAchievements {
             }
         }
 
+        /// <summary>
+        /// The service resets stats and achievements together; without achievements each stat is
+        /// set back to zero instead.
+        /// </summary>
         public void Reset(bool includeAchievements) {
-            GalaxyInstance.Stats().ResetStatsAndAchievements();
+            if (includeAchievements) {
+                GalaxyInstance.Stats().ResetStatsAndAchievements();
+            } else {
+                foreach (StatsDictionary.IDs stat in Enum.GetValues(typeof(StatsDictionary.IDs))) {
+                    GalaxyInstance.Stats().SetStatInt(GetStatName(stat), 0);
+                }
 
-            StatsManager.Log(string.Format("Resetting GOG stats (include achievements {0}).", true));
+                GalaxyInstance.Stats().StoreStatsAndAchievements();
+            }
+
+            StatsManager.Log(string.Format("Resetting GOG stats (include achievements {0}).", includeAchievements));
         }
 
         /// <summary>

@@ -135,6 +135,8 @@ namespace Galaxy.Api
             if (!achievements.ContainsKey(name)) achievements[name] = (uint)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         }
 
+        public void ClearAchievement(string name) { achievements.Remove(name); }
+
         /// <summary>Stats live in memory for the run: nothing to send.</summary>
         public void StoreStatsAndAchievements() { }
 
