@@ -58,6 +58,8 @@ namespace Player
 
             // The first level's background: blank art the size of the level (20 x 8 units at 64 pixels a unit).
             Resources.Register("Graphics/Level_Backgrounds/e1_l0_0_bar", Sprite.Create(new Texture2D(1280, 512), new Rect(0f, 0f, 1280f, 512f), new Vector2(0.5f, 0.5f), 64f));
+            // The bar inside (e1_l0_1_bar): 16 x 8 units; its walls keep the room to 12 x 7.
+            Resources.Register("Graphics/Level_Backgrounds/e1_l0_1_bar", Sprite.Create(new Texture2D(1024, 512), new Rect(0f, 0f, 1024f, 512f), new Vector2(0.5f, 0.5f), 64f));
 
             GameObject ricochet = Prefab("Prefabs/Game Logic/RicochetArea", "RicochetArea");
             ricochet.AddComponent<SpriteRenderer>();
@@ -67,6 +69,10 @@ namespace Player
             var addComponent = typeof(GameObject).GetMethod("AddComponent", Type.EmptyTypes);
             foreach (Type type in typeof(SceneScript).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(SceneScript)) && !t.IsAbstract))
                 addComponent.MakeGenericMethod(type).Invoke(Prefab("Prefabs/Game Logic/SceneScripts/" + type.Name, type.Name), null);
+
+            // The tutorial popups Tutorial.ShowPopup loads by id: a rect and the animator whose "PlatformIndex" picks the keyboard or pad art.
+            foreach (string popup in new[] { "Aim_R", "Duck", "Fire", "FireSmall", "Fire_R", "Mash", "Molotov", "Push", "Reload", "Ricochet", "Ricochet_R", "Roll", "Strangle", "StranglePush", "Vault" })
+                Prefab("Prefabs/TutorialPopup/TutorialPopup_" + popup, "TutorialPopup_" + popup).AddComponent<RectTransform>().gameObject.AddComponent<Animator>();
 
             Bullet = Item<LineBullet>("Bullet");
             Bullet.gameObject.AddComponent<MeshRenderer>();
@@ -97,6 +103,8 @@ namespace Player
             HealthBar.gameObject.AddComponent<UI_HealthBar>();
             UI(HealthBar.gameObject, "Fill").AddComponent<Image>();
             UI(HealthBar.gameObject, "Fill_Ghost").AddComponent<Image>();
+            FootCombatPrefabs.Register(uzi);
+            FootAIPrefabs.Register(pistol);
         }
 
         /// <summary>A blank art asset of the type (material, sprite…), as Resources gives for missing art.</summary>
@@ -127,9 +135,11 @@ namespace Player
             input.renderer_Torso = Child(go, "Torso").AddComponent<SpriteRenderer>();
             input.coarseCollider = Child(go, "CoarseCollider").AddComponent<BoxCollider2D>();
             input.coarseCollider.isTrigger = true;
+            input.coarseCollider.gameObject.layer = LayerMask.NameToLayer(Globals.LayerDictionary.SOLID_OBJECTS);
             input.coarseCollider.size = new Vector2(0.4f, 0.8f);
             input.movementBumper = Child(go, "Bumper").AddComponent<CircleCollider2D>();
             input.movementVectorPoint = Child(go, "MovementVectorPoint").transform;
+            input.visionCone = Child(go, "VisionCone").AddComponent<MeshFilter>();
 
             GameObject scope = Child(go, "AimCrosshair");
             UI_PlayerAimScope aim = scope.AddComponent<UI_PlayerAimScope>();
@@ -171,7 +181,7 @@ namespace Player
             return weapon;
         }
 
-        static CharacterData Data(string name, WeaponData weapon, CharacterData.ArtificialIntelligenceBrain brain)
+        internal static CharacterData Data(string name, WeaponData weapon, CharacterData.ArtificialIntelligenceBrain brain)
         {
             CharacterData data = Asset<CharacterData>(name);
             data.weaponData = weapon;
@@ -184,7 +194,7 @@ namespace Player
             return data;
         }
 
-        static void Spawner(string path, CharacterData data, CharacterInput.ControllerMode mode)
+        internal static void Spawner(string path, CharacterData data, CharacterInput.ControllerMode mode)
         {
             Fill(Prefab(path, path.Substring(path.LastIndexOf('/') + 1)).AddComponent<CharacterSpawner>(), data, mode);
         }

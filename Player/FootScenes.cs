@@ -77,17 +77,14 @@ namespace Player
             map.lightSourcesRoot = Child(mapObject, "LightSources");
 
             // The prelude comic: FootSceneInitializer hides its root when there is no prelude to show.
-            GameObject comic = Root("MotionComic");
-            var comicEngine = comic.AddComponent<MotionComic.MotionComicController>();
-            comicEngine.rootObject = comic;
-            comic.AddComponent<CanvasScaler>().gameObject.AddComponent<Canvas>();
-            comicEngine.scaler = comic.GetComponent<CanvasScaler>();
+            var comicEngine = ComicAssets.MakeEngine(Root("MotionComic"), Root("RPGConvo"));
 
             var initializer = Root("FootSceneInitializer").AddComponent<FootSceneInitializer>();
             initializer.dontDestroyOnLoad = false;
             initializer.mapEngine = map;
             initializer.comicEngine = comicEngine;
             initializer.levelToLoad = Resources.Load<TextAsset>(FIRST_LEVEL);
+            initializer.preludeData = ComicAssets.Prelude;
             initializer.sidekickSpawner = new[] { new FootSceneInitializer.SidekickSpawnerData { id = "", spawner = FootPrefabs.SidekickSpawner } };
 
             var scripts = Root("ScriptExecutor").AddComponent<ScriptExecutor>();
@@ -149,6 +146,9 @@ namespace Player
                 mask.colorTint = new[] { Color.white, new Color(1f, 0.8f, 0.8f), new Color(1f, 0.6f, 0.6f), new Color(1f, 0.4f, 0.4f) };
             }
             ui.root_RoamScene.transform.Find("HitMask_Half_R").GetComponent<UI_HitMask>().playerTag = Globals.TagDictionary.PLAYER_SIDEKICK;
+            // The half masks show only in two-player mode (GameUI.SwitchToTwoPlayerMode).
+            ui.root_RoamScene.transform.Find("HitMask_Half_L").gameObject.SetActive(false);
+            ui.root_RoamScene.transform.Find("HitMask_Half_R").gameObject.SetActive(false);
             ui.root_CarScene = UI(canvas, "CarScene");
 
             GameObject overlay = UI(canvas, "Overlay");
@@ -188,6 +188,13 @@ namespace Player
             ui.root_IntroCredits.label_middle = UI(credits, "Middle").AddComponent<Text>();
             ui.root_IntroCredits.label_bottom = UI(credits, "Bottom").AddComponent<Text>();
 
+            // The scene scripts' tutorial popups open under it; the path arrows come from its pool.
+            Tutorial tutorial = UI(canvas, "Tutorial").AddComponent<Tutorial>();
+            tutorial.dontDestroyOnLoad = false;
+            tutorial.UICamera = uiCamera;
+            tutorial.canvas = ui.mainCanvas;
+            tutorial.pathArrowsPool = Pool(tutorial.gameObject, "PathArrows", FootPrefabs.Balloon);
+
             GameObject healthBars = UI(canvas, "HealthBars");
             ui.root_HealthBars = healthBars.GetComponent<RectTransform>();
             foreach (string bar in new[] { "C", "R", "P1", "P2" }) Pool(healthBars, bar, FootPrefabs.HealthBar);
@@ -196,6 +203,10 @@ namespace Player
             ui.root_InfoTexts = infoTexts.GetComponent<RectTransform>();
             foreach (GameUI.InfoTextIndex index in System.Enum.GetValues(typeof(GameUI.InfoTextIndex)))
                 UI(infoTexts, index.ToString()).AddComponent<Text>().gameObject.SetActive(false);
+            // The level-intro skip prompt blinks, and fills while the skip button is held (SceneScript.ListenForLevelSkip).
+            GameObject introSkip = infoTexts.transform.Find(GameUI.InfoTextIndex.LevelIntroSkip.ToString()).gameObject;
+            introSkip.AddComponent<LabelFilledProgress>().filledTextMaterial = FootPrefabs.Blank<Material>("FilledText");
+            introSkip.AddComponent<LabelBlinker>();
             infoTexts.SetActive(false);
 
             ui.root_playerCrosshair = UI(canvas, "PlayerCrosshair").GetComponent<RectTransform>();
@@ -218,7 +229,7 @@ namespace Player
             UI(bossBar, "Fill").AddComponent<Image>();
             UI(bossBar, "Fill_Ghost").AddComponent<Image>();
             ui.root_BossHealthBars.bars = new[] { new UI_BossHealthBar.BossHealthBarInfo { id = "", bar = bossBar.AddComponent<UI_HealthBar>() } };
-            ui.root_ArenaHUD = Hidden<UI_ArenaHUD>(canvas, "ArenaHUD");
+            ui.root_ArenaHUD = ArenaPrefabs.HUD(Hidden<UI_ArenaHUD>(canvas, "ArenaHUD"));
         }
 
         // ---- building blocks ----

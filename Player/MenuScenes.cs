@@ -1,4 +1,4 @@
-// The start: the setups of the menu scenes (MenuScene, LoadingScreenScene): the objects and real components they hold.
+// The start: the setups of the menu scenes (MenuScene, LoadingScreenScene, ClosingCreditsScene): the objects and real components they hold.
 using System;
 using System.IO;
 using System.Linq;
@@ -36,6 +36,7 @@ namespace Player
         {
             Engine.RegisterScene("MenuScene", MenuScene);
             Engine.RegisterScene("LoadingScreenScene", LoadingScreenScene);
+            Engine.RegisterScene("ClosingCreditsScene", ClosingCreditsScene);
         }
 
         static void MenuScene()
@@ -47,6 +48,8 @@ namespace Player
             StandaloneInputModule module = events.AddComponent<StandaloneInputModule>();
             module.horizontalAxis = UI_OptionElement.CONTROLLERNAME_HORIZONTAL;
             module.verticalAxis = "VerticalMenu";
+            // one key confirms and joins (as the level selector and the first Start read it): the keyboard's join action
+            module.submitButton = "Join" + CharacterInput.ControlInterfaceNames.SUFFIX_KEYBOARD;
 
             GameObject services = Root("ServicesManager");
             services.AddComponent<SteamManager>();
@@ -150,6 +153,24 @@ namespace Player
             Add<UI_LoadingScreen>(canvas, "LoadingScreen").overlayRoot = overlay;
             camera.SetActive(true);
             canvasRoot.SetActive(true);
+        }
+
+        static void ClosingCreditsScene()
+        {
+            GameObject camera = MainCamera();
+            GameObject music = Root("MusicPlayer");
+            music.AddComponent<MusicPlayer>();
+            GameObject canvasRoot = Root("Canvas");
+            RectTransform canvas = canvasRoot.AddComponent<RectTransform>();
+            canvas.sizeDelta = new Vector2(640f, 360f);
+            UI_ClosingCredits credits = Add<UI_ClosingCredits>(canvas, "ClosingCredits");
+            credits.canvas = canvasRoot.AddComponent<Canvas>();
+            credits.speed = 60f;
+            credits.scroll = Node(credits, "Scroll");
+            credits.scroll.sizeDelta = new Vector2(640f, 720f);
+            Label(credits.scroll, "Text");
+            credits.overlay = Add<Image>(canvas, "Overlay");
+            foreach (GameObject root in new[] { camera, music, canvasRoot }) root.SetActive(true);
         }
 
         // ---- parts ----

@@ -17,6 +17,8 @@ namespace Player
         public static int Main(string[] args)
         {
             Scenes.RegisterAll();
+            // A second argument names the level the foot scene loads (under Serialized/LevelData), as the level select does.
+            if (args.Length > 1) FootSceneInitializer.SetLevelLoadOverride(Resources.Load<TextAsset>("Serialized/LevelData/" + args[1]));
             SceneManager.LoadScene(args.Length > 0 ? args[0] : "MenuScene");
             Engine.Step();
             string line;

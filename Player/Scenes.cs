@@ -8,6 +8,9 @@ namespace Player
         {
             MenuScenes.Register();
             FootScenes.Register();
+            ArenaPrefabs.Register();
+            ComicAssets.Register();
+            ChaseScenes.Register();
         }
     }
 }

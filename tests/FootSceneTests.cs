@@ -1,4 +1,5 @@
 // Tests: the on-foot scene loaded through the start's setups.
+using System.IO;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -35,5 +36,108 @@ public class FootSceneTests
         float start = walker.position.x;
         for (int frame = 0; frame < 60; frame++) Engine.Step();
         Assert.True(walker.position.x > start);
+    }
+
+    /// <summary>Loads FootScene on the level (as the level selector does, no prelude) with no checkpoint or warp start kept.</summary>
+    static GameObject Load(string level)
+    {
+        Engine.Reset();
+        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "FootSceneTests_" + Path.GetRandomFileName());
+        Player.Scenes.RegisterAll();
+        ForgetProgress();
+        FootSceneInitializer.SetLevelLoadOverride(Resources.Load<TextAsset>("Serialized/LevelData/" + level));
+        SceneManager.LoadScene("FootScene");
+        return NextPlayer(null);
+    }
+
+    static GameObject NextPlayer(GameObject previous)
+    {
+        GameObject player = null;
+        for (int frame = 0; frame < 600 && (player == null || player == previous); frame++)
+        {
+            Engine.Step();
+            player = GameObject.FindGameObjectWithTag(Globals.TagDictionary.PLAYER);
+        }
+        return player;
+    }
+
+    /// <summary>The static progress outlives scenes (and tests): cleared through the game's own calls.</summary>
+    static void ForgetProgress()
+    {
+        FootSceneInitializer.ClearCheckpoint();
+        FootSceneInitializer.lastLoadedLevel_StartingPosition = null;
+        FootSceneInitializer.lastLoadedLevel_PickedPowerups.Clear();
+    }
+
+    static void Step(int frames)
+    {
+        for (int frame = 0; frame < frames; frame++) Engine.Step();
+    }
+
+    [Fact]
+    public void Level_PlacesItsObjectsCollidersAndSpawners_AndRunsItsScript()
+    {
+        GameObject player = Load("e1_l0_1_bar");
+        Step(30);
+        MapRenderer map = Object.FindObjectOfType<MapRenderer>();
+
+        Assert.Equal(new Vector3(0f, -2f, 0f), (Vector3)(Vector2)player.transform.position);
+        Assert.Equal(new Vector2(-4f, 1.5f), (Vector2)map.objectsRoot.transform.Find("greenDoor").position);
+        Assert.Equal(new Vector2(3f, 0.5f), (Vector2)map.objectsRoot.transform.Find("bartender").position);
+        Assert.Equal(new Vector2(4.5f, -2f), (Vector2)map.objectsRoot.transform.Find("patron").position);
+        BoxCollider2D wall = map.staticCollidersRoot.transform.Find("Solid Collider").GetComponent<BoxCollider2D>();
+        Assert.Equal(new Vector2(0f, 3.25f), wall.offset);
+        Assert.Equal(new Vector2(12f, 0.5f), wall.size);
+        // The room's own bounds replace the background's, and the border edges follow them.
+        Assert.Equal(new Vector2(12f, 7f), map.backgroundBounds.size);
+        Assert.Equal(-6f, map.backgroundBounds.transform.Find("Bound_L").position.x);
+        Assert.Equal(WarpZone.WarpMode.Local, map.areasRoot.transform.Find("toiletDoor").GetComponent<WarpZone>().mode);
+
+        // The level's scene script keeps the toilet door shut until the player reaches the green door.
+        Assert.NotNull(Object.FindObjectOfType<SceneScript_e1_l0_1_bar>());
+        Assert.False(map.areasRoot.transform.Find("toiletDoor").gameObject.activeSelf);
+        ForgetProgress();
+    }
+
+    [Fact]
+    public void Warps_LoadTheBar_ThenMoveThePlayerToTheToilet()
+    {
+        GameObject player = Load("e1_l0_0_bar");
+        // The warp stops time and waits for the overlay's wipe to reach its end, an animation only the
+        // (absent) controller plays; here the overlay animator's one state must be a second old.
+        Step(60);
+        player.transform.position = new Vector3(4f, 0.75f, 0f);
+        Step(30);
+
+        Assert.Equal("e1_l0_1_bar", FootSceneInitializer.lastLoadedLevel.levelName);
+        Assert.Null(Object.FindObjectOfType<SceneScript_e1_l0_0_bar>());
+        Assert.NotNull(Object.FindObjectOfType<SceneScript_e1_l0_1_bar>());
+        Assert.Same(player, GameObject.FindGameObjectWithTag(Globals.TagDictionary.PLAYER));
+        Assert.InRange(player.transform.position.x, -0.75f, 0.75f);
+        Assert.InRange(player.transform.position.y, -3.5f, -1.5f);
+
+        // At the green door the script opens the toilet door, a Local warp to the zone "toilet".
+        player.transform.position = new Vector3(-4f, 1.2f, 0f);
+        Step(60);
+        Assert.InRange(((Vector2)player.transform.position - new Vector2(-1.5f, 1.2f)).magnitude, 0.4f, 1.2f);
+        ForgetProgress();
+    }
+
+    [Fact]
+    public void Death_RestartsTheLevelFromTheCheckpoint_WithoutTheSpawnersBehindIt()
+    {
+        GameObject player = Load("e1_l0_1_bar");
+        FootSceneInitializer.SaveCheckpoint(new Vector3(1f, -1f, 0f), 1);
+        GameCharacter character = player.GetComponent<GameCharacter>();
+        character.HitHealth(character.Health.HitPoints, player.transform.position, Vector2.down, true);
+        GameObject respawned = NextPlayer(player);
+        Step(30);
+
+        Assert.Equal("e1_l0_1_bar", FootSceneInitializer.lastLoadedLevel.levelName);
+        Assert.Equal(new Vector2(1f, -1f), (Vector2)respawned.transform.position);
+        MapRenderer map = Object.FindObjectOfType<MapRenderer>();
+        Assert.NotNull(map.objectsRoot.transform.Find("bartender"));
+        Assert.Null(map.objectsRoot.transform.Find("patron"));
+        ForgetProgress();
     }
 }

@@ -94,7 +94,7 @@ public class ArenaPatterns
 					}
 				}
 
-				for (int rep = 0; rep < Mathf.Max(1, patternInfo[i].repetitions); rep++) {
+				for (int rep = 0; patternInfo[i].repetitions == -1 || rep < Mathf.Max(1, patternInfo[i].repetitions); rep++) {
 
 					Debug.Log("[Arena] Starting repetition " + rep + " of pattern " + patternInfo[i].patternName + " ");
 

@@ -33,7 +33,7 @@ public class ArenaScore
     public bool UpdateTimer(float elapsed)
     {
         RemainingSeconds -= elapsed;
-        ElapsedTime += Time.deltaTime;
+        ElapsedTime += elapsed;
 
         if (multiplier_speed > 1)
         {

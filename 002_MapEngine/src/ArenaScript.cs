@@ -78,6 +78,10 @@ public abstract class ArenaScript : SceneScript
         {
             // StopCoroutine with a string only stops coroutines that were started by that name.
             chara.StopCoroutine("Restart");
+            // The run ends once: a death after time up or after the other player's death sends
+            // nothing more.
+            if (SingletonMonoBehaviour<GameUI>.instance.root_ArenaHUD.gameOverScreen.activeSelf)
+                return;
             SingletonMonoBehaviour<GameUI>.instance.root_ArenaHUD.ShowGameOverScreen(arenaScore, UI_ArenaHUD.ArenaGameOverReason.Dead);
             int arenaIndex = ArenaScript.GetCurrentArenaIndex();
 
@@ -98,6 +102,8 @@ public abstract class ArenaScript : SceneScript
             FindSidekick().OnDeath += (GameCharacter chara) =>
             {
                 FindSidekick().StopCoroutine("Restart");
+                if (SingletonMonoBehaviour<GameUI>.instance.root_ArenaHUD.gameOverScreen.activeSelf)
+                    return;
                 SingletonMonoBehaviour<GameUI>.instance.root_ArenaHUD.ShowGameOverScreen(arenaScore, UI_ArenaHUD.ArenaGameOverReason.Dead);
                 int arenaIndex = ArenaScript.GetCurrentArenaIndex();
 
@@ -338,8 +344,9 @@ public abstract class ArenaScript : SceneScript
 
     IEnumerator UpdateArenaTime()
     {
-        // The loop ends when UpdateTimer reports that time has run out.
-        while (!arenaScore.UpdateTimer(Time.deltaTime))
+        // The loop ends when UpdateTimer reports that time has run out, or once a death has
+        // shown the game-over screen.
+        while (!SingletonMonoBehaviour<GameUI>.instance.root_ArenaHUD.gameOverScreen.activeSelf && !arenaScore.UpdateTimer(Time.deltaTime))
         {
             SingletonMonoBehaviour<GameUI>.instance.root_ArenaHUD.SetTimer(arenaScore.RemainingSeconds);
             yield return null;
@@ -367,14 +374,15 @@ public abstract class ArenaScript : SceneScript
             if (patternData.blocks[currentPatternBlock].nextBlocks.Length > 0)
             {
                 float probabilityTarget = 0f;
-                float dice = UnityEngine.Random.Range(0f, probabilityTarget);
+                float dice = UnityEngine.Random.Range(0f, 1f);
 
                 string nextBlockName = string.Empty;
-                // A later entry whose probability is at least the dice roll overrides an earlier
-                // one.
-                for (int i = 0; i < patternData.blocks[currentPatternBlock].nextBlocks.Length; i++)
+                // Each entry takes the next slice of [0, 1] as wide as its probability; the first
+                // slice holding the dice roll wins, and a roll past them all picks none.
+                for (int i = 0; i < patternData.blocks[currentPatternBlock].nextBlocks.Length && string.IsNullOrEmpty(nextBlockName); i++)
                 {
-                    if (dice <= (patternData.blocks[currentPatternBlock].nextBlocks[i].probability))
+                    probabilityTarget += patternData.blocks[currentPatternBlock].nextBlocks[i].probability;
+                    if (dice <= probabilityTarget)
                     {
                         nextBlockName = patternData.blocks[currentPatternBlock].nextBlocks[i].blockName;
                     }

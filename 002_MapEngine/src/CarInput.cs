@@ -642,12 +642,12 @@ public class CarInput : MonoBehaviour
                                     currentAxis.x = 0.5f;
 
                                     //close the gap
-                                    if ((targetCar.targetCar.transform.position.y < transform.position.y) && (GetBottomBound() <= targetCar.GetTopBound()) &&
+                                    if ((targetCar.transform.position.y < transform.position.y) && (GetBottomBound() <= targetCar.GetTopBound()) &&
                                         ((sceneRenderer.street.localScale.y * 0.5f - targetCar.GetTopBound()) > (boundaries.bounds.size.y)))
                                     {
                                         currentAxis.y = 0.5f;
                                     }
-                                    else if ((targetCar.targetCar.transform.position.y > transform.position.y) && (GetTopBound() >= targetCar.GetBottomBound()) &&
+                                    else if ((targetCar.transform.position.y > transform.position.y) && (GetTopBound() >= targetCar.GetBottomBound()) &&
                                              ((targetCar.GetBottomBound() - sceneRenderer.street.localScale.y * -0.5f) > (boundaries.bounds.size.y)))
                                     {
                                         currentAxis.y = -0.5f;

@@ -254,7 +254,6 @@ public class CarInputCrosshairModule : MonoBehaviour {
 						// the check below always frees the cursor on the same frame.
 						mouseDelta = (transform.position - aimCrosshair.transform.position).normalized * (1.785f * cursorReturnMaxForce + 1f);
 						aimCrosshair.transform.localPosition = Vector3.zero;
-						aimCrosshair.GetComponent<UI_PlayerAimScope> ().ClearAssistedAimTarget ();
 					}
 
 					// A sticky cursor breaks free once the input exceeds the aim assist strength
@@ -321,9 +320,9 @@ public class CarInputCrosshairModule : MonoBehaviour {
 
 				if (reloadRequest && weaponData != null) {
 					// A reload waits until the driver is idle, so a request made mid-shot is held
-					// until then. Ammo is set to the per-click amount, not added to it.
+					// until then.
 					if (parentAnimator.GetCurrentAnimatorStateInfo(Globals.AnimatorHashes.CarAnimator.Layers.Driver).tagHash == Globals.AnimatorHashes.CarAnimator.Tags.Idle) {
-						AmmoCount = weaponData.bulletReloadedPerClick;
+						AmmoCount = Mathf.Clamp (AmmoCount + weaponData.bulletReloadedPerClick, 0, weaponData.maxAmmo);
 						OnAmmoChange.Invoke(AmmoCount);
 						parentAnimator.Play (Globals.AnimatorHashes.CarAnimator.States.Driver_Reload);
 						AudioHelper.PlaySound (weaponData.sound_reload, transform.position);

@@ -1483,7 +1483,7 @@ public class CharacterInput : MonoBehaviour
 										// allies below 0.75 suspicious at exactly 0.75. They then
 										// look toward the target for 2.5 s.
 										if (!ci.AIBrain.AwarnessMap.ContainsKey (pgc.GetInstanceID ()) || ci.AIBrain.AwarnessMap [pgc.GetInstanceID ()] < 0.75f) {
-											suspectLookPosition = pgc.transform;
+											ci.suspectLookPosition = pgc.transform;
 											ci.timer_suspectLookTimeout = CharacterInput.AI_VISION_SUSPECT_LOOK_TIMEOUT;
 											ci.AIBrain.AwarnessMap [pgc.GetInstanceID ()] = 0.75f;
 										}
@@ -1501,7 +1501,7 @@ public class CharacterInput : MonoBehaviour
 									Vector2 distVector = (Vector2)g.transform.position - (Vector2)firePoint;
 									if (distance < PhysicsHelper.PerspectiveDistance (CharacterInput.AI_HEARING_DISTANCE, Mathf.Atan2 (distVector.y, distVector.x))) {
 										if (!ci.AIBrain.AwarnessMap.ContainsKey (pgc.GetInstanceID ()) || ci.AIBrain.AwarnessMap [pgc.GetInstanceID ()] < 0.75f) {
-											suspectLookPosition = pgc.transform;
+											ci.suspectLookPosition = pgc.transform;
 											ci.timer_suspectLookTimeout = CharacterInput.AI_VISION_SUSPECT_LOOK_TIMEOUT;
 											ci.AIBrain.AwarnessMap [pgc.GetInstanceID ()] = 0.75f;
 										}

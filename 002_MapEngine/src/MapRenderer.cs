@@ -749,6 +749,7 @@ public class MapRenderer : MonoBehaviour
                         Destroy(this.backgroundBounds);
 
                     this.backgroundBounds = levelData.mapBounds.AddToGameObject(prevBoundGo) as BoxCollider2D;
+                    this.CreateBorderBounds();
                 }
 
 				//Prepare tagged area list

@@ -1242,7 +1242,7 @@ public abstract class SceneScript : MonoBehaviour
     /// Unsubscribes from the static warp event and the menu event so neither calls back into a
     /// destroyed script.
     /// </summary>
-    private void OnDestroy()
+    protected virtual void OnDestroy()
     {
         if (this.eventRegistered_OnWarp)
         {

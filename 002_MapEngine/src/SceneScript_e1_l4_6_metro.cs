@@ -24,8 +24,9 @@ public class SceneScript_e1_l4_6_metro : SceneScript
 		yield return null;
 	}
 
-    private void OnDestroy()
+    protected override void OnDestroy()
     {
+        base.OnDestroy();
         AudioHelper.KillSavedInstance("metro_B");
     }
 

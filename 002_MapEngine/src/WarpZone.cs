@@ -471,7 +471,7 @@ public class WarpZone : MonoBehaviour
                         BulletManager.instance.Clear();
                     }
 
-                    var levelXml = Resources.Load<TextAsset>(@"Serialized\LevelData/"+this.mapTarget);
+                    var levelXml = Resources.Load<TextAsset>("Serialized/LevelData/"+this.mapTarget);
                     var character = objectToWarp.GetComponent<CharacterInput>();
                     if (character != null)
                     {

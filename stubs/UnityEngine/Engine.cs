@@ -49,7 +49,7 @@ namespace UnityEngine
         internal static string SceneName(int index) { return index >= 0 && index < sceneOrder.Count ? sceneOrder[index] : null; }
 
         /// <summary>Runs one frame of 1/60 s (times Time.timeScale): Start, fixed steps with physics, Update, invokes,
-        /// coroutines, animators and other timed parts, LateUpdate, end of frame (coroutines, destroys, scene load),
+        /// coroutines, animators and other timed parts, LateUpdate, OnGUI, end of frame (coroutines, destroys, scene load),
         /// then the input edges.</summary>
         public static void Step()
         {
@@ -78,6 +78,8 @@ namespace UnityEngine
                 if (c is Animator animator && Runs(animator)) animator.Advance(delta);
             Ticking?.Invoke(delta);
             CallAll("LateUpdate");
+            // The player draws its immediate-mode GUI after LateUpdate; gizmo callbacks are the editor's, never the player's.
+            CallAll("OnGUI");
             ResumeRoutines(Wait.EndOfFrame);
 
             foreach (var d in destroys.Where(d => d.due <= Time.time).ToList())

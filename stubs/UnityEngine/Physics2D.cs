@@ -177,7 +177,8 @@ namespace UnityEngine
         {
             var all = Colliders(-1);
             var body = all.ToDictionary(c => c, c => c.attachedRigidbody);
-            foreach (Rigidbody2D moving in body.Values.Where(r => r != null).Distinct().ToList())
+            // Every body of an active live object moves, also one whose colliders are all off.
+            foreach (Rigidbody2D moving in Object.FindObjectsOfType<Rigidbody2D>())
                 moving.Simulate(dt);
 
             var shape = all.ToDictionary(c => c, c => c.WorldShape());

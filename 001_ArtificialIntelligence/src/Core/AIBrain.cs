@@ -105,6 +105,9 @@ namespace ArtificialIntelligence.Core
                 // The timeout array is sized from value.Count, so assigning null throws here. Use
                 // ResetCurrentPath or ClearCurrentPath to drop the path.
                 currentMovementPath_timeouts = new float[value.Count];
+                // As in CalculatePath: the executor restarts a path set from outside at its first
+                // point.
+                currentMovementPathVersion++;
             }
         }
         private Dictionary<int, float> awarnessMap;

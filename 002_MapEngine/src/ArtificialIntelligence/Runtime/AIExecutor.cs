@@ -147,6 +147,7 @@ namespace ArtificialIntelligence.Runtime
             switch (executionMode)
             {
                 case ExecMode.Coroutine:
+                    continueThread = true;
                     StartCoroutine(ReasoningRoutine_());
                     break;
                 case ExecMode.SeparateThread:
@@ -835,6 +836,13 @@ namespace ArtificialIntelligence.Runtime
         {
             while (true)
             {
+                // Dead brains are dropped between passes, as the thread does on a clean cycle.
+                if (cleanCycle)
+                {
+                    registeredBrains.RemoveAll(b => b.brain != null && !b.brain.Alive);
+                    cleanCycle = false;
+                }
+
                 if (!pauseThread)
                 {
                     // Brains are walked in reverse, and one brain is handled per frame. The first

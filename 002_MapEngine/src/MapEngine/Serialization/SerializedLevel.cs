@@ -65,12 +65,8 @@ namespace MapEngine.Serialization
         [XmlElement("Music")]
         public MusicData musicData;
 
-        /// <summary>
-        /// Stays null when the file has no PatrolData element, unlike the object lists, which start
-        /// out empty.
-        /// </summary>
         [XmlArray("PatrolData"), XmlArrayItem("PatrolPath")]
-        public List<PatrolPathData> patrolData = null;
+        public List<PatrolPathData> patrolData = new List<PatrolPathData>();
 
         [XmlArray("WarpAreas"), XmlArrayItem("Warp")]
         public List<SerializedMapObject<WarpZone>> warpZones = new List<SerializedMapObject<WarpZone>>();

@@ -262,7 +262,9 @@ namespace MapEngine.Serialization
             warp.outboundDirectionOverride = outboundDirectionOverride;
             warp.showTutorialArrow = showTutorialArrow;
             warp.arrowTimeout = arrowTimeout;
-            warp.arrowOffset = new Vector2(arrowOffset[0], arrowOffset[1]);
+            // XmlSerializer leaves the array null when the attribute is absent.
+            if (arrowOffset != null)
+                warp.arrowOffset = new Vector2(arrowOffset[0], arrowOffset[1]);
 
             return created;
         }

@@ -28,7 +28,7 @@ namespace Map_Engine.Serialization
 			else if(behaviourName.Equals("idleRotation", System.StringComparison.OrdinalIgnoreCase)) return MovementBehaviours.IdleRotation;
 			else if(behaviourName.Equals("seekEnemy", System.StringComparison.OrdinalIgnoreCase)) return MovementBehaviours.SeekEnemy;
 			
-			// Any unrecognised or empty name falls back to Idle instead of failing, so a typo in
+			// Any unrecognised or empty name falls back to StandStill instead of failing, so a typo in
 			// the map silently yields an idle entity.
 			return MovementBehaviours.StandStill;
 		}

@@ -1,0 +1,87 @@
+// The start: the combat prefabs and data the on-foot scene places (cover, weapon and throwable pickups) and the throwables' blast ranges.
+using UnityEngine;
+
+namespace Player
+{
+    /// <summary>
+    /// Registers, in their plainest working form, the combat pieces the level data and scene scripts place:
+    /// a wooden cover box, an uzi pickup, a grenade pickup with its throwable data; gives the pooled
+    /// grenade and molotov their blast range and effects.
+    /// </summary>
+    public static class FootCombatPrefabs
+    {
+        public const string COVER = "Prefabs/Covers/cover_box";
+        public const string POWERUP_UZI = "Prefabs/Powerups/powerup_uzi";
+        public const string POWERUP_GRENADE = "Prefabs/Powerups/powerup_grenade";
+
+        public static ThrowableData GrenadeData { get; private set; }
+
+        public static void Register(WeaponData uzi)
+        {
+            // A unit of blast radius around the landing point, as the throwables' splashDamageRange.
+            Throwable((ThrowableWeapon)FootPrefabs.Grenade, SpriteFX.FXType.HitEffect_MediumExplosion);
+            Throwable((ThrowableWeapon)FootPrefabs.Molotov, SpriteFX.FXType.HitEffect_MolotovExplosion);
+            ((LineBullet)FootPrefabs.Bullet).material = FootPrefabs.Blank<Material>("Bullet");
+
+            GrenadeData = ScriptableObject.CreateInstance<ThrowableData>();
+            GrenadeData.name = "grenade";
+            GrenadeData.range = 5f;
+            GrenadeData.throwableType = BulletManager.ThrowableType.Grenade;
+            GrenadeData.throwPoints = new ThrowPointInfo[8];
+
+            // A cover one unit wide: foot box on the ground, solid box (tagged Cover) standing on it.
+            GameObject cover = Prefab(COVER, "cover_box");
+            // Tagged Cover like its solid box: the graph builder finds covers by the tag, a broken cover drops it.
+            cover.tag = Globals.TagDictionary.COVER;
+            cover.AddComponent<SpriteRenderer>().sprite = Sprite.Create(new Texture2D(64, 64), new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0f), 64f);
+            CoverObject coverObject = cover.AddComponent<CoverObject>();
+            coverObject.sprites = new Sprite[0];
+            coverObject.destroyable = true;
+            coverObject.activationArea = new Bounds(Vector3.zero, new Vector3(1.6f, 1f, 0f));
+            BoxCollider2D foot = Child(cover, "Foot").AddComponent<BoxCollider2D>();
+            foot.size = new Vector2(1f, 0.4f);
+            coverObject.footArea = foot;
+            GameObject solid = Child(cover, "Solid");
+            solid.tag = Globals.TagDictionary.COVER;
+            BoxCollider2D solidBox = solid.AddComponent<BoxCollider2D>();
+            solidBox.size = new Vector2(1f, 1f);
+            solidBox.offset = new Vector2(0f, 0.5f);
+            coverObject.solidArea = solidBox;
+
+            PickablePowerup_Weapon uziPickup = Pickup<PickablePowerup_Weapon>(POWERUP_UZI, "powerup_uzi");
+            uziPickup.weaponData = uzi;
+            uziPickup.animatorOverride = uziPickup.animatorOverride_sidekick = new AnimatorOverrideController { name = "uzi", runtimeAnimatorController = FootPrefabs.Character.GetComponent<Animator>().runtimeAnimatorController };
+            Pickup<PickablePowerup_Throwable>(POWERUP_GRENADE, "powerup_grenade").weaponData = GrenadeData;
+        }
+
+        static void Throwable(ThrowableWeapon throwable, SpriteFX.FXType explosion)
+        {
+            throwable.splashDamageRange = 1f;
+            throwable.impactEffect_floor = throwable.impactEffect_wall = explosion;
+        }
+
+        static T Pickup<T>(string path, string name) where T : PickablePowerup
+        {
+            GameObject go = Prefab(path, name);
+            go.AddComponent<CircleCollider2D>().isTrigger = true;
+            go.GetComponent<CircleCollider2D>().radius = 0.25f;
+            T pickup = go.AddComponent<T>();
+            pickup.spriteRenderer = go.AddComponent<SpriteRenderer>();
+            return pickup;
+        }
+
+        static GameObject Prefab(string path, string name)
+        {
+            var go = new GameObject(name);
+            Resources.Register(path, go);
+            return go;
+        }
+
+        static GameObject Child(GameObject parent, string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent.transform, false);
+            return go;
+        }
+    }
+}

@@ -1,0 +1,95 @@
+// Tests: the car chase scenes loaded through the start's setups and fed typed input.
+using System.IO;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+/// <summary>
+/// The first chase (ChaseScene_1_Ringhiera) as the start builds it: the road rolls left, the player's car
+/// steers from the movement axis, pursuers wait off screen, an obstacle spawner waits ahead.
+/// </summary>
+[Collection("Engine")]
+public class ChaseTests
+{
+    static CarInput Load()
+    {
+        Engine.Reset();
+        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "ChaseTests_" + Path.GetRandomFileName());
+        Player.Scenes.RegisterAll();
+        // A first try: the static checkpoint of the last run is dropped, so the intro plays.
+        GameFlow_ReturnedToMenu();
+        SceneManager.LoadScene("ChaseScene_1_Ringhiera");
+        // The police cars of the intro overtake and leave; the player's car is then handed to the player.
+        Run("wait 300");
+        return GameObject.FindGameObjectWithTag(Globals.TagDictionary.PLAYER).GetComponent<CarInput>();
+    }
+
+    /// <summary>Returning to the menu from a chase forgets the last scene script, as the game does.</summary>
+    static void GameFlow_ReturnedToMenu()
+    {
+        CarSceneRenderer.lastLoadedScriptName = null;
+    }
+
+    static void Run(string command)
+    {
+        Player.Program.Run(command, TextWriter.Null);
+    }
+
+    [Fact]
+    public void PlayerCar_SteersFromTheAxis_WhileTheRoadScrolls()
+    {
+        CarInput player = Load();
+        CarSceneRenderer chase = Object.FindObjectOfType<CarSceneRenderer>();
+        float y = player.GetCenterPosition().y;
+        float offset = chase.street.GetComponent<MeshRenderer>().material.mainTextureOffset.x;
+
+        Run("axis Vertical 1");
+        Run("wait 30");
+
+        Assert.Equal(CarInput.ControllerMode.HumanPlayer, player.currentMode);
+        Assert.True(player.GetCenterPosition().y > y + 0.2f);
+        // Rolling left moves the street's texture the other way.
+        Assert.True(chase.street.GetComponent<MeshRenderer>().material.mainTextureOffset.x < offset);
+    }
+
+    [Fact]
+    public void Pursuer_TwoChaseBulletsASecondApart_DestroyIt()
+    {
+        CarInput player = Load();
+        CarInput pursuer = GameObject.Find("Pursuer_0").GetComponent<CarInput>();
+        Assert.True(pursuer.EverEnteredScene);
+
+        // The shot the crosshair module fires once the driver's animation reaches the loop (see FireGun_).
+        Vector3 from = player.solidArea.bounds.center;
+        BulletManager.instance.Fire(player.gameObject, from, pursuer.solidArea.bounds.center, 20f, BulletManager.BulletType.ChaseBullet, player.solidArea);
+        Run("wait 2");
+        Assert.Equal(1f - pursuer.bulletDamage, pursuer.Health.Percentage, 3);
+
+        // A second hit inside the invulnerability window is ignored; one after it destroys the car.
+        BulletManager.instance.Fire(player.gameObject, from, pursuer.solidArea.bounds.center, 20f, BulletManager.BulletType.ChaseBullet, player.solidArea);
+        Run("wait 2");
+        Assert.Equal(1f - pursuer.bulletDamage, pursuer.Health.Percentage, 3);
+        Run("wait 60");
+        BulletManager.instance.Fire(player.gameObject, from, pursuer.solidArea.bounds.center, 20f, BulletManager.BulletType.ChaseBullet, player.solidArea);
+        Run("wait 2");
+        Assert.True(pursuer.Health.Percentage <= 0f);
+        Assert.Equal(CarInput.ControllerMode.Static, pursuer.currentMode);
+        Run("wait 300");
+        Assert.False(pursuer.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void Obstacle_HitsThePlayerCarOnce_DamagingAndPushingItBack()
+    {
+        CarInput player = Load();
+        StreetObstacleSpawner spawner = Object.FindObjectOfType<StreetObstacleSpawner>();
+        spawner.transform.position = (Vector3)player.GetCenterPosition() + Vector3.left * 3f;
+        spawner.Spawn();
+        float x = player.GetCenterPosition().x;
+
+        // The obstacle rolls with the road into the car, then on past it.
+        Run("wait 60");
+        Assert.Equal(1f - 1f / player.hitPoints / 2.99f, player.Health.Percentage, 3);
+        Assert.True(player.GetCenterPosition().x > x);
+    }
+}

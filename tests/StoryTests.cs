@@ -1,0 +1,105 @@
+// Tests: the story levels' scene scripts, through the start's foot scene.
+using System.Collections;
+using System.IO;
+using SessionManagement;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+/// <summary>
+/// A level's script talks, its tutorials show the player's control variant, and LevelCompletion
+/// saves the progress and loads the next level. In the "Engine" collection: the engine stand-in is static.
+/// </summary>
+[Collection("Engine")]
+public class StoryTests
+{
+    static GameObject Load(string level)
+    {
+        Engine.Reset();
+        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "StoryTests_" + Path.GetRandomFileName());
+        Player.Scenes.RegisterAll();
+        FootSceneInitializer.ClearCheckpoint();
+        FootSceneInitializer.lastLoadedLevel_StartingPosition = null;
+        FootSceneInitializer.SetLevelLoadOverride(Resources.Load<TextAsset>("Serialized/LevelData/" + level));
+        SceneManager.LoadScene("FootScene");
+        GameObject player = null;
+        for (int frame = 0; frame < 600 && player == null; frame++)
+        {
+            Engine.Step();
+            player = GameObject.FindGameObjectWithTag(Globals.TagDictionary.PLAYER);
+        }
+        Step(30);
+        return player;
+    }
+
+    static void Step(int frames)
+    {
+        for (int frame = 0; frame < frames; frame++) Engine.Step();
+    }
+
+    [Fact]
+    public void Bartender_TalksWhenThePlayerComesUp_AndTheConversationClosesOnInput()
+    {
+        GameObject player = Load("e1_l0_1_bar");
+        MotionComicRPGConvo convo = Object.FindObjectOfType<MotionComicRPGConvo>();
+        player.transform.position = new Vector3(2.2f, 0.6f, 0f);
+        Step(300);
+
+        Assert.True(convo.leftRoot.gameObject.activeSelf);
+        Assert.Equal(CharacterInput.ControllerMode.ScriptControlled, player.GetComponent<CharacterInput>().currentMode);
+        Input.Press("Submit");
+        Step(2);
+        Assert.True(convo.rightRoot.gameObject.activeSelf);
+        Input.Press("Submit");
+        Step(2);
+
+        Assert.False(convo.leftRoot.gameObject.activeSelf || convo.rightRoot.gameObject.activeSelf);
+        Assert.Equal(CharacterInput.ControllerMode.HumanPlayer, player.GetComponent<CharacterInput>().currentMode);
+    }
+
+    /// <summary>Ends its level at once, as the chapters' last scripts do after their sequence.</summary>
+    class LevelEnd : SceneScript
+    {
+        public UI_LevelSelector.LevelLoaderDescription next;
+
+        IEnumerator Start()
+        {
+            yield return Initialize(Globals.SceneType.FootScene);
+            yield return LevelCompletion(0, next);
+        }
+
+        protected override IEnumerator InitialSetup() { yield return null; }
+    }
+
+    [Fact]
+    public void LevelCompletion_SavesTheProgress_AndLoadsTheNextLevel()
+    {
+        Load("e1_l0_0_bar");
+        GameFlow.StartNewGame();
+        new GameObject("LevelEnd").AddComponent<LevelEnd>().next = new UI_LevelSelector.LevelLoaderDescription
+        {
+            sceneType = Globals.SceneType.FootScene,
+            levelToLoad = Resources.Load<TextAsset>("Serialized/LevelData/e1_l0_1_bar"),
+        };
+        for (int frame = 0; frame < 900 && FootSceneInitializer.lastLoadedLevel?.levelName != "e1_l0_1_bar"; frame++) Engine.Step();
+
+        Assert.Equal("e1_l0_1_bar", FootSceneInitializer.lastLoadedLevel.levelName);
+        GameSession saved = GameSession.LoadSession(GameFlow.CurrentSession.CurrentUserID, GameSession.SaveMode.GogCloud);
+        Assert.True(saved.storyProgress[0].completed);
+        Assert.False(saved.storyProgress[1].locked);
+    }
+
+    [Fact]
+    public void TutorialPopup_ShowsThePadVariant_ForAPlayerOnAPad()
+    {
+        CharacterInput.ControlInterfaceNames.Clear();
+        CharacterInput.ControlInterfaceNames.ReserveSuffix(CharacterInput.ControlInterfaceNames.SUFFIX_JOYPAD_1, Globals.TagDictionary.PLAYER);
+        GameCharacter player = Load("e1_l0_0_bar").GetComponent<GameCharacter>();
+        Tutorial.instance.StartCoroutine(Tutorial.instance.DuckTutorial(player, player.CharacterInput.FootPosition, 1f));
+        Step(2);
+        CharacterInput.ControlInterfaceNames.Clear();
+
+        Assert.Equal("TutorialPopup_Duck(Clone)", Tutorial.instance.GetActivePopup().name);
+        Assert.Equal(1, Tutorial.instance.GetActivePopup().GetComponent<Animator>().GetInteger("PlatformIndex"));
+    }
+}
