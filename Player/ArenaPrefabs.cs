@@ -1,6 +1,7 @@
 // The start: what the arena levels load and read (the first arena's background, enemy waves and timer; the arena HUD's parts).
 using UnityEngine;
 using UnityEngine.UI;
+using static Player.Scenes;
 
 namespace Player
 {
@@ -135,14 +136,6 @@ namespace Player
         static Text Label(GameObject parent, string name)
         {
             return UI(parent, name).AddComponent<Text>();
-        }
-
-        static GameObject UI(GameObject parent, string name)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent.transform, false);
-            go.AddComponent<RectTransform>();
-            return go;
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using FMODUnity;
 using UnityEngine;
+using static Player.Scenes;
 
 namespace Player
 {
@@ -326,19 +327,7 @@ namespace Player
             return go;
         }
 
-        static GameObject Child(GameObject parent, string name)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent.transform, false);
-            return go;
-        }
 
-        static GameobjectPool Pool(GameObject parent, string name, PooledObject prefab)
-        {
-            GameobjectPool pool = Child(parent, name).AddComponent<GameobjectPool>();
-            pool.prefab = prefab;
-            return pool;
-        }
 
         /// <summary>An effect pool at the path its type names: "HitEffect_BulletHit" is "HitEffects/BulletHit".</summary>
         static void FXPool(GameObject owner, string type, PooledObject prefab)

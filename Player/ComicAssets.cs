@@ -4,6 +4,7 @@ using MotionComic;
 using Spine.Unity;
 using UnityEngine;
 using UnityEngine.UI;
+using static Player.Scenes;
 
 namespace Player
 {
@@ -156,20 +157,6 @@ namespace Player
             GameobjectPool pool = go.AddComponent<GameobjectPool>();
             pool.prefab = prefab;
             return pool;
-        }
-
-        static GameObject Child(GameObject parent, string name)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent.transform, false);
-            return go;
-        }
-
-        static GameObject UI(GameObject parent, string name)
-        {
-            GameObject go = Child(parent, name);
-            go.AddComponent<RectTransform>();
-            return go;
         }
     }
 }

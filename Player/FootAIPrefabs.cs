@@ -3,6 +3,7 @@ using System.Linq;
 using ArtificialIntelligence.DataStructures;
 using ArtificialIntelligence.Runtime;
 using UnityEngine;
+using static Player.Scenes;
 
 namespace Player
 {

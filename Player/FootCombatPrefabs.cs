@@ -1,5 +1,6 @@
 // The start: the combat prefabs and data the on-foot scene places (cover, weapon and throwable pickups) and the throwables' blast ranges.
 using UnityEngine;
+using static Player.Scenes;
 
 namespace Player
 {
@@ -68,20 +69,6 @@ namespace Player
             T pickup = go.AddComponent<T>();
             pickup.spriteRenderer = go.AddComponent<SpriteRenderer>();
             return pickup;
-        }
-
-        static GameObject Prefab(string path, string name)
-        {
-            var go = new GameObject(name);
-            Resources.Register(path, go);
-            return go;
-        }
-
-        static GameObject Child(GameObject parent, string name)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent.transform, false);
-            return go;
         }
     }
 }

@@ -3,6 +3,7 @@ using System;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
+using static Player.Scenes;
 
 namespace Player
 {
@@ -220,28 +221,6 @@ namespace Player
         static T Item<T>(string name) where T : PooledObject
         {
             return Prefab("Prefabs/Pooled/" + name, name).AddComponent<T>();
-        }
-
-        /// <summary>A prefab: registered first, so its components never run in the live scene.</summary>
-        static GameObject Prefab(string path, string name)
-        {
-            var go = new GameObject(name);
-            Resources.Register(path, go);
-            return go;
-        }
-
-        static GameObject Child(GameObject parent, string name)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent.transform, false);
-            return go;
-        }
-
-        static GameObject UI(GameObject parent, string name)
-        {
-            GameObject go = Child(parent, name);
-            go.AddComponent<RectTransform>();
-            return go;
         }
     }
 }

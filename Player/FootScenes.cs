@@ -4,6 +4,7 @@ using ArtificialIntelligence.Runtime;
 using MapEngine.ScriptManager;
 using UnityEngine;
 using UnityEngine.UI;
+using static Player.Scenes;
 
 namespace Player
 {
@@ -242,19 +243,7 @@ namespace Player
             return go;
         }
 
-        static GameObject Child(GameObject parent, string name)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent.transform, false);
-            return go;
-        }
 
-        static GameObject UI(GameObject parent, string name)
-        {
-            GameObject go = Child(parent, name);
-            go.AddComponent<RectTransform>();
-            return go;
-        }
 
         static T Hidden<T>(GameObject parent, string name) where T : Component
         {
@@ -263,13 +252,6 @@ namespace Player
             return go.AddComponent<T>();
         }
 
-        /// <summary>A pool child that makes its items from the prefab on demand.</summary>
-        static GameobjectPool Pool(GameObject parent, string name, PooledObject prefab)
-        {
-            GameobjectPool pool = Child(parent, name).AddComponent<GameobjectPool>();
-            pool.prefab = prefab;
-            return pool;
-        }
 
         /// <summary>An effect pool at the path its type names: "HitEffect_Ricochet" is "HitEffects/Ricochet".</summary>
         static void FXPool(GameObject owner, string type, PooledObject prefab)

@@ -300,8 +300,9 @@ public abstract class ArenaScript : SceneScript
     /// This runs only if the arena disabled god mode itself, so a player who never had it on does
     /// not get it.
     /// </summary>
-    private void OnDestroy()
+    protected override void OnDestroy()
     {
+        base.OnDestroy();
         if (restoreGodModeOnLeave && SingletonMonoBehaviour<GameCheats>.instance != null)
         {
             SingletonMonoBehaviour<GameCheats>.instance.godMode = true;
