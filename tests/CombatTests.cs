@@ -74,6 +74,16 @@ public class CombatTests
     }
 
     [Fact]
+    public void Hit_OnACharacterWithoutBrain_DoesNotThrow()
+    {
+        LoadFootScene();
+        GameCharacter walker = GameObject.Find("walkingDude").GetComponent<GameCharacter>();
+
+        Assert.Null(walker.CharacterInput.AIBrain);
+        Assert.Null(Record.Exception(() => walker.HitHealth(1, walker.transform.position, Vector2.left)));
+    }
+
+    [Fact]
     public void Grenade_HurtsInRange_NotBeyond()
     {
         LoadFootScene();

@@ -231,9 +231,9 @@ public class GameCharacter : MonoBehaviour {
                 }
             }
 
-            // Any hit on an AI raises its awareness of the current player to at least 1, even when
-            // it took no damage.
-            if (CharacterInput.currentMode == CharacterInput.ControllerMode.AI) {
+            // Any hit on an AI with a brain raises its awareness of the current player to at least
+            // 1, even when it took no damage.
+            if (CharacterInput.currentMode == CharacterInput.ControllerMode.AI && CharacterInput.AIBrain != null) {
 
                 if (!CharacterInput.AIBrain.AwarnessMap.ContainsKey(Globals.Globals.currentPlayerInstanceID) || CharacterInput.AIBrain.AwarnessMap[Globals.Globals.currentPlayerInstanceID] < 1)
                     CharacterInput.AIBrain.AwarnessMap[Globals.Globals.currentPlayerInstanceID] = 1;
