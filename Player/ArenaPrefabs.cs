@@ -22,8 +22,8 @@ namespace Player
             if (registered) return;
             registered = true;
 
-            // 20 x 8 units at 64 pixels a unit, as the level's bounds.
-            Resources.Register("Graphics/Level_Backgrounds/e1_a1_ringhiera", Sprite.Create(new Texture2D(1280, 512), new Rect(0f, 0f, 1280f, 512f), new Vector2(0.5f, 0.5f), 64f));
+            // 20 x 8 units, as the level's bounds.
+            FootPrefabs.Background("e1_a1_ringhiera", 1280);
 
             CharacterData enemy = Object.Instantiate(Resources.Load<CharacterSpawner>(FootPrefabs.SPAWNERS + "spawner_enemy").characterData);
             enemy.name = "enemy_arena";
@@ -117,8 +117,7 @@ namespace Player
         /// <summary>A popup prefab: a text that drifts up and fades, back to its pool.</summary>
         static UI_TimerDeltaText DeltaText(string name)
         {
-            var go = new GameObject(name);
-            Resources.Register("Prefabs/UI/" + name, go);
+            GameObject go = Prefab("Prefabs/UI/" + name);
             go.AddComponent<RectTransform>();
             Text text = go.AddComponent<Text>();
             UI_TimerDeltaText delta = go.AddComponent<UI_TimerDeltaText>();

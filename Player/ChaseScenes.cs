@@ -1,7 +1,6 @@
 // The start: the car chase scenes ("ChaseScene_*"), each a scrolling street with the player's car, the
 // pursuers and obstacles its scene script drives, and the prefabs those scripts spawn.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using FMODUnity;
 using UnityEngine;
@@ -25,7 +24,6 @@ namespace Player
         public static StreetObstacle Obstacle;
         public static VehicleInput Tram;
 
-        static readonly List<GameObject> roots = new List<GameObject>();
         static bool registered;
 
         public static void Register()
@@ -127,19 +125,13 @@ namespace Player
         {
             T script = Resources.Load<T>("Prefabs/Game Logic/SceneScripts/" + typeof(T).Name);
             fill(script);
-            Engine.RegisterScene(name, () =>
-            {
-                roots.Clear();
-                ChaseScene(script, direction, addCars);
-                foreach (GameObject root in roots) root.SetActive(true);
-            });
+            Engine.RegisterScene(name, () => Build(() => ChaseScene(script, direction, addCars)));
         }
 
         static void ChaseScene(SceneScript script, CarSceneRenderer.Direction direction, Action<CarSceneRenderer, CarInput> addCars)
         {
-            GameObject cameraObject = Root("Main Camera");
-            cameraObject.tag = "MainCamera";
-            Camera camera = cameraObject.AddComponent<Camera>();
+            Camera camera = MainCamera();
+            GameObject cameraObject = camera.gameObject;
             camera.orthographicSize = STREET_SCALE.x / (16f / 9f * 2f);
             cameraObject.AddComponent<ImagePostProcess>().material = FootPrefabs.Blank<Material>("PostProcess");
             Child(cameraObject, "Listener").AddComponent<StudioListener>();
@@ -201,20 +193,8 @@ namespace Player
             music.dontDestroyOnLoad = false;
             Root("PauseManager").AddComponent<PauseManager>();
 
-            GameObject bulletsObject = Root("BulletManager");
-            var bullets = bulletsObject.AddComponent<BulletManager>();
-            bullets.dontDestroyOnLoad = false;
-            bullets.bulletPool = Pool(bulletsObject, "Bullets", FootPrefabs.Bullet);
-            bullets.molotovPool = Pool(bulletsObject, "Molotovs", FootPrefabs.Molotov);
-            bullets.grenadePool = Pool(bulletsObject, "Grenades", FootPrefabs.Grenade);
-            bullets.extraPool = Pool(bulletsObject, "Extra", FootPrefabs.GrenadeChase);
-
-            GameObject spriteFXObject = Root("SpriteFX");
-            var spriteFX = spriteFXObject.AddComponent<SpriteFX>();
-            spriteFX.dontDestroyOnLoad = false;
-            spriteFX.carSceneRenderer = chase;
-            foreach (SpriteFX.FXType type in Enum.GetValues(typeof(SpriteFX.FXType)))
-                if (type != SpriteFX.FXType.None) FXPool(spriteFXObject, type.ToString(), FootPrefabs.SpriteEffect);
+            Bullets();
+            SpriteEffects().carSceneRenderer = chase;
         }
 
         /// <summary>
@@ -310,32 +290,6 @@ namespace Player
             go.AddComponent<MeshRenderer>().sharedMaterial = material;
             go.AddComponent<MeshFilter>();
             return go.transform;
-        }
-
-        static GameObject Prefab(string path)
-        {
-            var go = new GameObject(path.Substring(path.LastIndexOf('/') + 1));
-            Resources.Register(path, go);
-            return go;
-        }
-
-        static GameObject Root(string name)
-        {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            roots.Add(go);
-            return go;
-        }
-
-
-
-        /// <summary>An effect pool at the path its type names: "HitEffect_BulletHit" is "HitEffects/BulletHit".</summary>
-        static void FXPool(GameObject owner, string type, PooledObject prefab)
-        {
-            int split = type.IndexOf('_');
-            string group = type.Substring(0, split) + "s";
-            Transform groupObject = owner.transform.Find(group) ?? Child(owner, group).transform;
-            Pool(groupObject.gameObject, type.Substring(split + 1), prefab);
         }
     }
 }

@@ -32,8 +32,7 @@ namespace Player
             if (registered) return;
             registered = true;
 
-            var frame = new GameObject("FrameAnimator");
-            Resources.Register("Prefabs/MotionComic/FrameAnimator", frame);
+            GameObject frame = Prefab("Prefabs/MotionComic/FrameAnimator");
             frame.AddComponent<MeshRenderer>();
             frame.AddComponent<SkeletonAnimation>();
             FrameAnimator = frame.AddComponent<MotionComicFrameAnimator>();

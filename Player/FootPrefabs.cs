@@ -57,10 +57,10 @@ namespace Player
             VehicleSpawner carSpawner = Prefab(SPAWNERS + "spawner_vehicle_car", "spawner_vehicle_car").AddComponent<VehicleSpawner>();
             carSpawner.vehiclePrefabs = new[] { carInput };
 
-            // The first level's background: blank art the size of the level (20 x 8 units at 64 pixels a unit).
-            Resources.Register("Graphics/Level_Backgrounds/e1_l0_0_bar", Sprite.Create(new Texture2D(1280, 512), new Rect(0f, 0f, 1280f, 512f), new Vector2(0.5f, 0.5f), 64f));
+            // The first level's background: blank art the size of the level (20 x 8 units).
+            Background("e1_l0_0_bar", 1280);
             // The bar inside (e1_l0_1_bar): 16 x 8 units; its walls keep the room to 12 x 7.
-            Resources.Register("Graphics/Level_Backgrounds/e1_l0_1_bar", Sprite.Create(new Texture2D(1024, 512), new Rect(0f, 0f, 1024f, 512f), new Vector2(0.5f, 0.5f), 64f));
+            Background("e1_l0_1_bar", 1024);
 
             GameObject ricochet = Prefab("Prefabs/Game Logic/RicochetArea", "RicochetArea");
             ricochet.AddComponent<SpriteRenderer>();
@@ -112,6 +112,12 @@ namespace Player
         public static T Blank<T>(string name) where T : UnityEngine.Object
         {
             return Resources.Load<T>("Blank/" + name);
+        }
+
+        /// <summary>A level's background: blank art width pixels wide and 512 high, at 64 pixels a unit.</summary>
+        internal static void Background(string level, int width)
+        {
+            Resources.Register("Graphics/Level_Backgrounds/" + level, Sprite.Create(new Texture2D(width, 512), new Rect(0f, 0f, width, 512f), new Vector2(0.5f, 0.5f), 64f));
         }
 
         /// <summary>
@@ -197,7 +203,7 @@ namespace Player
 
         internal static void Spawner(string path, CharacterData data, CharacterInput.ControllerMode mode)
         {
-            Fill(Prefab(path, path.Substring(path.LastIndexOf('/') + 1)).AddComponent<CharacterSpawner>(), data, mode);
+            Fill(Prefab(path).AddComponent<CharacterSpawner>(), data, mode);
         }
 
         /// <summary>A spawner: its character, data and mode, and the editor's "Preview" child it hides.</summary>

@@ -1,5 +1,4 @@
 // The start: the on-foot scene ("FootScene") and the interface scene it loads ("UIScene"), as their scripts read them.
-using System.Collections.Generic;
 using ArtificialIntelligence.Runtime;
 using MapEngine.ScriptManager;
 using UnityEngine;
@@ -17,8 +16,6 @@ namespace Player
         /// <summary>The level FootSceneInitializer loads when no level was chosen: the first story level.</summary>
         public const string FIRST_LEVEL = "Serialized/LevelData/e1_l0_0_bar";
 
-        static readonly List<GameObject> roots = new List<GameObject>();
-
         public static void Register()
         {
             FootPrefabs.Register();
@@ -26,19 +23,10 @@ namespace Player
             Engine.RegisterScene("UIScene", () => Build(UIScene));
         }
 
-        /// <summary>Builds the roots inactive, so every field is set before Awake, then wakes them in order.</summary>
-        static void Build(System.Action setup)
-        {
-            roots.Clear();
-            setup();
-            foreach (GameObject root in roots) root.SetActive(true);
-        }
-
         static void FootScene()
         {
-            GameObject cameraObject = Root("Main Camera");
-            cameraObject.tag = "MainCamera";
-            Camera mapCamera = cameraObject.AddComponent<Camera>();
+            Camera mapCamera = MainCamera();
+            GameObject cameraObject = mapCamera.gameObject;
             cameraObject.AddComponent<ImagePostProcess>().material = FootPrefabs.Blank<Material>("PostProcess");
             Camera auxCamera = Root("Aux Camera").AddComponent<Camera>();
             auxCamera.tag = "AuxCamera";
@@ -104,21 +92,8 @@ namespace Player
 
             Root("PauseManager").AddComponent<PauseManager>();
 
-            GameObject bulletsObject = Root("BulletManager");
-            var bullets = bulletsObject.AddComponent<BulletManager>();
-            bullets.dontDestroyOnLoad = false;
-            bullets.bulletPool = Pool(bulletsObject, "Bullets", FootPrefabs.Bullet);
-            bullets.molotovPool = Pool(bulletsObject, "Molotovs", FootPrefabs.Molotov);
-            bullets.grenadePool = Pool(bulletsObject, "Grenades", FootPrefabs.Grenade);
-            bullets.extraPool = Pool(bulletsObject, "Extra", FootPrefabs.GrenadeChase);
-
-            // Pools found by name: SpriteFX's "HitEffects/BloodSpray" for HitEffect_BloodSpray and so on.
-            GameObject spriteFXObject = Root("SpriteFX");
-            var spriteFX = spriteFXObject.AddComponent<SpriteFX>();
-            spriteFX.dontDestroyOnLoad = false;
-            spriteFX.mapRenderer = map;
-            foreach (SpriteFX.FXType type in System.Enum.GetValues(typeof(SpriteFX.FXType)))
-                if (type != SpriteFX.FXType.None) FXPool(spriteFXObject, type.ToString(), FootPrefabs.SpriteEffect);
+            Bullets();
+            SpriteEffects().mapRenderer = map;
             GameObject particleFXObject = Root("ParticleFX");
             var particleFX = particleFXObject.AddComponent<ParticleFX>();
             particleFX.dontDestroyOnLoad = false;
@@ -235,31 +210,11 @@ namespace Player
 
         // ---- building blocks ----
 
-        static GameObject Root(string name)
-        {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            roots.Add(go);
-            return go;
-        }
-
-
-
         static T Hidden<T>(GameObject parent, string name) where T : Component
         {
             GameObject go = UI(parent, name);
             go.SetActive(false);
             return go.AddComponent<T>();
-        }
-
-
-        /// <summary>An effect pool at the path its type names: "HitEffect_Ricochet" is "HitEffects/Ricochet".</summary>
-        static void FXPool(GameObject owner, string type, PooledObject prefab)
-        {
-            int split = type.IndexOf('_');
-            string group = type.Substring(0, split) + "s";
-            Transform groupObject = owner.transform.Find(group) ?? Child(owner, group).transform;
-            Pool(groupObject.gameObject, type.Substring(split + 1), prefab);
         }
     }
 }

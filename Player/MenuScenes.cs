@@ -35,14 +35,14 @@ namespace Player
 
         public static void Register()
         {
-            Engine.RegisterScene("MenuScene", MenuScene);
-            Engine.RegisterScene("LoadingScreenScene", LoadingScreenScene);
-            Engine.RegisterScene("ClosingCreditsScene", ClosingCreditsScene);
+            Engine.RegisterScene("MenuScene", () => Build(MenuScene));
+            Engine.RegisterScene("LoadingScreenScene", () => Build(LoadingScreenScene));
+            Engine.RegisterScene("ClosingCreditsScene", () => Build(ClosingCreditsScene));
         }
 
         static void MenuScene()
         {
-            GameObject camera = MainCamera();
+            MainCamera();
 
             GameObject events = Root("EventSystem");
             EventSystem eventSystem = events.AddComponent<EventSystem>();
@@ -135,13 +135,11 @@ namespace Player
             splash.MilanoirLogo = Logo("Logo_3");
             splash.MainMenu = menu;
             splash.music = new MusicData { name = "mus_menu", part = 0 };
-
-            foreach (GameObject root in new[] { camera, events, services, music, canvasRoot }) root.SetActive(true);
         }
 
         static void LoadingScreenScene()
         {
-            GameObject camera = MainCamera();
+            MainCamera();
             GameObject canvasRoot = Root("Canvas");
             RectTransform canvas = canvasRoot.AddComponent<RectTransform>();
             canvasRoot.AddComponent<Canvas>();
@@ -152,13 +150,11 @@ namespace Player
             Label(screen, "CenterText");
             Add<Animator>(screen, "Background");
             Add<UI_LoadingScreen>(canvas, "LoadingScreen").overlayRoot = overlay;
-            camera.SetActive(true);
-            canvasRoot.SetActive(true);
         }
 
         static void ClosingCreditsScene()
         {
-            GameObject camera = MainCamera();
+            MainCamera();
             GameObject music = Root("MusicPlayer");
             music.AddComponent<MusicPlayer>();
             GameObject canvasRoot = Root("Canvas");
@@ -171,18 +167,9 @@ namespace Player
             credits.scroll.sizeDelta = new Vector2(640f, 720f);
             Label(credits.scroll, "Text");
             credits.overlay = Add<Image>(canvas, "Overlay");
-            foreach (GameObject root in new[] { camera, music, canvasRoot }) root.SetActive(true);
         }
 
         // ---- parts ----
-
-        static GameObject MainCamera()
-        {
-            GameObject camera = Root("Main Camera");
-            camera.tag = "MainCamera";
-            camera.AddComponent<Camera>();
-            return camera;
-        }
 
         /// <summary>A menu button one row below the previous, clicking with UI_MenuButton's sound and the handler.</summary>
         static Button MenuButton(Component parent, string name, UnityAction click)
@@ -302,21 +289,12 @@ namespace Player
 
         // ---- nodes ----
 
-        /// <summary>A scene root, inactive until the setup has set everything under it.</summary>
-        static GameObject Root(string name)
-        {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            return go;
-        }
-
         /// <summary>A UI node (RectTransform) under the parent.</summary>
         static RectTransform Node(Component parent, string name, bool active = true)
         {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent.transform, false);
+            GameObject go = UI(parent.gameObject, name);
             go.SetActive(active);
-            return go.AddComponent<RectTransform>();
+            return go.GetComponent<RectTransform>();
         }
 
         static T Add<T>(Component parent, string name) where T : Component

@@ -1,3 +1,4 @@
+// Tests: the AI core (001) through its own classes.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -16,9 +16,7 @@ public class AIPlayTests
 {
     static GameCharacter LoadGuard()
     {
-        Engine.Reset();
-        Application.persistentDataPath = System.IO.Directory.CreateTempSubdirectory().FullName;
-        Player.Scenes.RegisterAll();
+        Start.Fresh();
         FootSceneInitializer.lastLoadedLevel = null;
         FootSceneInitializer.SetLevelLoadOverride(Resources.Load<TextAsset>("Serialized/LevelData/ai_test"));
         SceneManager.LoadScene("FootScene");

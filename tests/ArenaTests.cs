@@ -18,15 +18,12 @@ public class ArenaTests
     /// selector does; runs until the first wave's enemy is in.</summary>
     static UI_ArenaHUD LoadArena()
     {
-        Engine.Reset();
-        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "ArenaTests_" + Path.GetRandomFileName());
-        Player.Scenes.RegisterAll();
+        Start.Fresh();
         new GameObject("GOGManager").AddComponent<GOGManager>();
         for (int frame = 0; frame < 30 && !GOGManager.instance.SignedIn; frame++) Engine.Step();
         LeaderboardManager.Initialize();
         for (int frame = 0; frame < 10; frame++) Engine.Step();
-        FootSceneInitializer.ClearCheckpoint();
-        FootSceneInitializer.lastLoadedLevel_StartingPosition = null;
+        Start.ForgetProgress();
         FootSceneInitializer.SetLevelLoadOverride(Resources.Load<TextAsset>("Serialized/LevelData/e1_a1_ringhiera"));
         SceneManager.LoadScene("FootScene");
         for (int frame = 0; frame < 600 && GameObject.Find("enemy_arena") == null; frame++) Engine.Step();

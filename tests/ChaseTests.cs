@@ -1,5 +1,4 @@
 // Tests: the car chase scenes loaded through the start's setups and fed typed input.
-using System.IO;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -13,14 +12,12 @@ public class ChaseTests
 {
     static CarInput Load()
     {
-        Engine.Reset();
-        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "ChaseTests_" + Path.GetRandomFileName());
-        Player.Scenes.RegisterAll();
+        Start.Fresh();
         // A first try: the static checkpoint of the last run is dropped, so the intro plays.
         GameFlow_ReturnedToMenu();
         SceneManager.LoadScene("ChaseScene_1_Ringhiera");
         // The police cars of the intro overtake and leave; the player's car is then handed to the player.
-        Run("wait 300");
+        Start.Type("wait 300");
         return GameObject.FindGameObjectWithTag(Globals.TagDictionary.PLAYER).GetComponent<CarInput>();
     }
 
@@ -28,11 +25,6 @@ public class ChaseTests
     static void GameFlow_ReturnedToMenu()
     {
         CarSceneRenderer.lastLoadedScriptName = null;
-    }
-
-    static void Run(string command)
-    {
-        Player.Program.Run(command, TextWriter.Null);
     }
 
     [Fact]
@@ -43,8 +35,8 @@ public class ChaseTests
         float y = player.GetCenterPosition().y;
         float offset = chase.street.GetComponent<MeshRenderer>().material.mainTextureOffset.x;
 
-        Run("axis Vertical 1");
-        Run("wait 30");
+        Start.Type("axis Vertical 1");
+        Start.Type("wait 30");
 
         Assert.Equal(CarInput.ControllerMode.HumanPlayer, player.currentMode);
         Assert.True(player.GetCenterPosition().y > y + 0.2f);
@@ -62,19 +54,19 @@ public class ChaseTests
         // The shot the crosshair module fires once the driver's animation reaches the loop (see FireGun_).
         Vector3 from = player.solidArea.bounds.center;
         BulletManager.instance.Fire(player.gameObject, from, pursuer.solidArea.bounds.center, 20f, BulletManager.BulletType.ChaseBullet, player.solidArea);
-        Run("wait 2");
+        Start.Type("wait 2");
         Assert.Equal(1f - pursuer.bulletDamage, pursuer.Health.Percentage, 3);
 
         // A second hit inside the invulnerability window is ignored; one after it destroys the car.
         BulletManager.instance.Fire(player.gameObject, from, pursuer.solidArea.bounds.center, 20f, BulletManager.BulletType.ChaseBullet, player.solidArea);
-        Run("wait 2");
+        Start.Type("wait 2");
         Assert.Equal(1f - pursuer.bulletDamage, pursuer.Health.Percentage, 3);
-        Run("wait 60");
+        Start.Type("wait 60");
         BulletManager.instance.Fire(player.gameObject, from, pursuer.solidArea.bounds.center, 20f, BulletManager.BulletType.ChaseBullet, player.solidArea);
-        Run("wait 2");
+        Start.Type("wait 2");
         Assert.True(pursuer.Health.Percentage <= 0f);
         Assert.Equal(CarInput.ControllerMode.Static, pursuer.currentMode);
-        Run("wait 300");
+        Start.Type("wait 300");
         Assert.False(pursuer.gameObject.activeSelf);
     }
 
@@ -88,7 +80,7 @@ public class ChaseTests
         float x = player.GetCenterPosition().x;
 
         // The obstacle rolls with the road into the car, then on past it.
-        Run("wait 60");
+        Start.Type("wait 60");
         Assert.Equal(1f - 1f / player.hitPoints / 2.99f, player.Health.Percentage, 3);
         Assert.True(player.GetCenterPosition().x > x);
     }

@@ -1,7 +1,5 @@
 // Tests: combat on foot (bullets, throwables, cover, pickups) in the FootScene the start builds.
-using System.IO;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 /// <summary>
@@ -17,18 +15,8 @@ public class CombatTests
 
     static void LoadFootScene()
     {
-        Engine.Reset();
-        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "CombatTests_" + Path.GetRandomFileName());
-        Player.Scenes.RegisterAll();
-        FootSceneInitializer.lastLoadedLevel = null;
-        SceneManager.LoadScene("FootScene");
-        GameObject found = null;
-        for (int frame = 0; frame < 300 && found == null; frame++)
-        {
-            Engine.Step();
-            found = GameObject.FindGameObjectWithTag(Globals.TagDictionary.PLAYER);
-        }
-        player = found.GetComponent<GameCharacter>();
+        Start.Fresh();
+        player = Start.FootScene().GetComponent<GameCharacter>();
         map = Object.FindObjectOfType<MapRenderer>();
     }
 

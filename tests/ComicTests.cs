@@ -1,6 +1,5 @@
 // Tests: motion comics played by the comic engine the start puts in the FootScene.
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using MotionComic;
 using UnityEngine;
@@ -17,9 +16,7 @@ public class ComicTests
     /// <summary>Loads the FootScene as the level selector does, with the prelude; returns its comic engine once loaded.</summary>
     static MotionComicController LoadFootSceneWithPrelude()
     {
-        Engine.Reset();
-        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "ComicTests_" + Path.GetRandomFileName());
-        Player.Scenes.RegisterAll();
+        Start.Fresh();
         FootSceneInitializer.SetLevelLoadOverride(Resources.Load<TextAsset>(Player.FootScenes.FIRST_LEVEL), Player.ComicAssets.Prelude);
         SceneManager.LoadScene("FootScene");
         Engine.Step();

@@ -5,7 +5,6 @@ using ArtificialIntelligence.DataStructures;
 using ArtificialIntelligence.Runtime;
 using MapEngine.Serialization;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 /// <summary>
@@ -25,30 +24,15 @@ public class EditorToolsTests
 
     static GameCharacter Load(string levelXml)
     {
-        FootSceneInitializer.lastLoadedLevel = null;
-        FootSceneInitializer.SetLevelLoadOverride(new TextAsset(levelXml));
-        SceneManager.LoadScene("FootScene");
-        GameObject player = null;
-        for (int frame = 0; frame < 300 && player == null; frame++)
-        {
-            Engine.Step();
-            player = GameObject.FindGameObjectWithTag(Globals.TagDictionary.PLAYER);
-        }
+        GameObject player = Start.FootScene(new TextAsset(levelXml));
         Assert.NotNull(player);
         return player.GetComponent<GameCharacter>();
-    }
-
-    static void Start()
-    {
-        Engine.Reset();
-        Application.persistentDataPath = Directory.CreateTempSubdirectory().FullName;
-        Player.Scenes.RegisterAll();
     }
 
     [Fact]
     public void MovementGraph_BuiltFromTheLoadedMap_PathsAroundItsWall_AndMarksTheCover()
     {
-        Start();
+        Start.Fresh();
         Load(WALLED_MAP);
         MovementMatrix graph = AIExecutor.CreateMovementGraph(Object.FindObjectOfType<MapRenderer>(), 1f);
 
@@ -66,7 +50,7 @@ public class EditorToolsTests
     [Fact]
     public void MapObject_SavedToTheLevelFormat_LoadsBackEqual()
     {
-        Start();
+        Start.Fresh();
         Load(WALLED_MAP);
         CoverObject crate = GameObject.Find("crate").GetComponent<CoverObject>();
         Collider2D wall = GameObject.FindGameObjectWithTag(Globals.TagDictionary.MAPSTATICCOLLIDER).GetComponent<Collider2D>();
@@ -92,7 +76,7 @@ public class EditorToolsTests
     [Fact]
     public void GodMode_KeepsThePlayerAlive()
     {
-        Start();
+        Start.Fresh();
         GameCharacter player = Load(WALLED_MAP);
         GameCheats cheats = new GameObject("GameCheats").AddComponent<GameCheats>();
         cheats.godMode = true;

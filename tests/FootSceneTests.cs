@@ -1,7 +1,5 @@
 // Tests: the on-foot scene loaded through the start's setups.
-using System.IO;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 /// <summary>
@@ -14,16 +12,8 @@ public class FootSceneTests
     [Fact]
     public void FootScene_LoadsFirstLevel_WithPlayerSpawned()
     {
-        Engine.Reset();
-        Player.Scenes.RegisterAll();
-        FootSceneInitializer.lastLoadedLevel = null;
-        SceneManager.LoadScene("FootScene");
-        GameObject player = null;
-        for (int frame = 0; frame < 300 && player == null; frame++)
-        {
-            Engine.Step();
-            player = GameObject.FindGameObjectWithTag(Globals.TagDictionary.PLAYER);
-        }
+        Start.Fresh();
+        GameObject player = Start.FootScene();
 
         Assert.NotNull(player);
         Assert.Equal("e1_l0_0_bar", FootSceneInitializer.lastLoadedLevel.levelName);
@@ -34,51 +24,23 @@ public class FootSceneTests
         // The scene script walks the passer-by to the right.
         Transform walker = map.objectsRoot.transform.Find("walkingDude");
         float start = walker.position.x;
-        for (int frame = 0; frame < 60; frame++) Engine.Step();
+        Start.Step(60);
         Assert.True(walker.position.x > start);
     }
 
     /// <summary>Loads FootScene on the level (as the level selector does, no prelude) with no checkpoint or warp start kept.</summary>
     static GameObject Load(string level)
     {
-        Engine.Reset();
-        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "FootSceneTests_" + Path.GetRandomFileName());
-        Player.Scenes.RegisterAll();
-        ForgetProgress();
-        FootSceneInitializer.SetLevelLoadOverride(Resources.Load<TextAsset>("Serialized/LevelData/" + level));
-        SceneManager.LoadScene("FootScene");
-        return NextPlayer(null);
-    }
-
-    static GameObject NextPlayer(GameObject previous)
-    {
-        GameObject player = null;
-        for (int frame = 0; frame < 600 && (player == null || player == previous); frame++)
-        {
-            Engine.Step();
-            player = GameObject.FindGameObjectWithTag(Globals.TagDictionary.PLAYER);
-        }
-        return player;
-    }
-
-    /// <summary>The static progress outlives scenes (and tests): cleared through the game's own calls.</summary>
-    static void ForgetProgress()
-    {
-        FootSceneInitializer.ClearCheckpoint();
-        FootSceneInitializer.lastLoadedLevel_StartingPosition = null;
-        FootSceneInitializer.lastLoadedLevel_PickedPowerups.Clear();
-    }
-
-    static void Step(int frames)
-    {
-        for (int frame = 0; frame < frames; frame++) Engine.Step();
+        Start.Fresh();
+        Start.ForgetProgress();
+        return Start.FootScene(level);
     }
 
     [Fact]
     public void Level_PlacesItsObjectsCollidersAndSpawners_AndRunsItsScript()
     {
         GameObject player = Load("e1_l0_1_bar");
-        Step(30);
+        Start.Step(30);
         MapRenderer map = Object.FindObjectOfType<MapRenderer>();
 
         Assert.Equal(new Vector3(0f, -2f, 0f), (Vector3)(Vector2)player.transform.position);
@@ -96,7 +58,7 @@ public class FootSceneTests
         // The level's scene script keeps the toilet door shut until the player reaches the green door.
         Assert.NotNull(Object.FindObjectOfType<SceneScript_e1_l0_1_bar>());
         Assert.False(map.areasRoot.transform.Find("toiletDoor").gameObject.activeSelf);
-        ForgetProgress();
+        Start.ForgetProgress();
     }
 
     [Fact]
@@ -105,9 +67,9 @@ public class FootSceneTests
         GameObject player = Load("e1_l0_0_bar");
         // The warp stops time and waits for the overlay's wipe to reach its end, an animation only the
         // (absent) controller plays; here the overlay animator's one state must be a second old.
-        Step(60);
+        Start.Step(60);
         player.transform.position = new Vector3(4f, 0.75f, 0f);
-        Step(30);
+        Start.Step(30);
 
         Assert.Equal("e1_l0_1_bar", FootSceneInitializer.lastLoadedLevel.levelName);
         Assert.Null(Object.FindObjectOfType<SceneScript_e1_l0_0_bar>());
@@ -118,9 +80,9 @@ public class FootSceneTests
 
         // At the green door the script opens the toilet door, a Local warp to the zone "toilet".
         player.transform.position = new Vector3(-4f, 1.2f, 0f);
-        Step(60);
+        Start.Step(60);
         Assert.InRange(((Vector2)player.transform.position - new Vector2(-1.5f, 1.2f)).magnitude, 0.4f, 1.2f);
-        ForgetProgress();
+        Start.ForgetProgress();
     }
 
     [Fact]
@@ -130,14 +92,14 @@ public class FootSceneTests
         FootSceneInitializer.SaveCheckpoint(new Vector3(1f, -1f, 0f), 1);
         GameCharacter character = player.GetComponent<GameCharacter>();
         character.HitHealth(character.Health.HitPoints, player.transform.position, Vector2.down, true);
-        GameObject respawned = NextPlayer(player);
-        Step(30);
+        GameObject respawned = Start.NextPlayer(player);
+        Start.Step(30);
 
         Assert.Equal("e1_l0_1_bar", FootSceneInitializer.lastLoadedLevel.levelName);
         Assert.Equal(new Vector2(1f, -1f), (Vector2)respawned.transform.position);
         MapRenderer map = Object.FindObjectOfType<MapRenderer>();
         Assert.NotNull(map.objectsRoot.transform.Find("bartender"));
         Assert.Null(map.objectsRoot.transform.Find("patron"));
-        ForgetProgress();
+        Start.ForgetProgress();
     }
 }

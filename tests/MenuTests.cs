@@ -1,5 +1,4 @@
 // Tests: the menu scene loaded through the start's setups.
-using System.IO;
 using I2.Loc;
 using SessionManagement;
 using UnityEngine;
@@ -18,9 +17,7 @@ public class MenuTests
     [Fact]
     public void MenuScene_SplashGivesWayToMainMenu()
     {
-        Engine.Reset();
-        Player.Scenes.RegisterAll();
-        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "MenuTests_" + Path.GetRandomFileName());
+        Start.Fresh();
         SceneManager.LoadScene("MenuScene");
         for (int frame = 0; frame < 400; frame++) Engine.Step();
 
@@ -37,19 +34,19 @@ public class MenuTests
         StartMenu();
         Assert.Equal("mus_menu", MusicPlayer.CurrentMusicName);
         GameFlow.CurrentSession.SetStoryLevelCompletion(0, false); // a later run: the prelude was played
-        Type("press Join_Keyboard", "wait 60");
+        Start.Type("press Join_Keyboard", "wait 60");
         UI_LevelSelector story = Object.FindObjectOfType<UI_LevelSelector>();
         Assert.Equal("Menu_1_levelSelect", story.name);
         Assert.Equal(1, story.selectionIndex);
 
         // the film has to settle on the chapter before a confirm is taken
-        Type("axis VerticalMenu 1", "wait 2", "axis VerticalMenu 0", "wait 200", "press Join_Keyboard", "wait 70");
+        Start.Type("axis VerticalMenu 1", "wait 2", "axis VerticalMenu 0", "wait 200", "press Join_Keyboard", "wait 70");
         string title = ScriptLocalization.Get("levels/menu_levelSelect_levelTitle_0");
         Assert.Equal(title, GameObject.Find("CenterText").GetComponent<Text>().text);
         // the join press that confirmed reserved its device for the player
         Assert.Equal(CharacterInput.ControlInterfaceNames.SUFFIX_KEYBOARD, CharacterInput.ControlInterfaceNames.GetSuffixForTag(Globals.TagDictionary.PLAYER));
 
-        Type("wait 200");
+        Start.Type("wait 200");
         Assert.Equal("e1_l0_0_bar", FootSceneInitializer.lastLoadedLevel.levelName);
         Assert.Equal(title, FootSceneInitializer.LoadedLevel_Title);
         Assert.Equal(ScriptLocalization.Get("levels/menu_levelSelect_levelDesc_0"), FootSceneInitializer.LoadedLevel_Subtitle);
@@ -60,11 +57,11 @@ public class MenuTests
     {
         StartMenu();
         GameFlow.CurrentSession.SetStoryLevelCompletion(0, false);
-        Type("press Join_Keyboard", "wait 60");
+        Start.Type("press Join_Keyboard", "wait 60");
         UI_LevelSelector story = Object.FindObjectOfType<UI_LevelSelector>();
         // chapter 2 gets level data: only its lock stands in the way
         story.descriptions[2].levelToLoad = story.descriptions[0].levelToLoad;
-        Type("axis VerticalMenu -1", "wait 2", "axis VerticalMenu 0", "wait 200", "press Join_Keyboard", "wait 90");
+        Start.Type("axis VerticalMenu -1", "wait 2", "axis VerticalMenu 0", "wait 200", "press Join_Keyboard", "wait 90");
 
         Assert.Equal(2, story.selectionIndex);
         Assert.True(story.isActiveAndEnabled);
@@ -80,7 +77,7 @@ public class MenuTests
         string english = label.text;
         Assert.Equal(ScriptLocalization.Get("menu/menu_option_LANGUAGE"), english);
 
-        Type("axis HorizontalMenu 1", "wait 2", "axis HorizontalMenu 0", "wait 2");
+        Start.Type("axis HorizontalMenu 1", "wait 2", "axis HorizontalMenu 0", "wait 2");
         Assert.Equal(GameSettings.SupportedLanguages.Italian, GameSettings.LANGUAGE);
         Assert.Equal("it", LocalizationManager.CurrentLanguageCode);
         Assert.NotEqual(english, label.text);
@@ -93,7 +90,7 @@ public class MenuTests
     {
         StartMenu();
         OpenOptions();
-        Type("axis VerticalMenu -1", "wait 2", "axis VerticalMenu 0", "wait 2", "axis HorizontalMenu 1", "wait 2", "axis HorizontalMenu 0", "wait 2", "press Cancel", "wait 2");
+        Start.Type("axis VerticalMenu -1", "wait 2", "axis VerticalMenu 0", "wait 2", "axis HorizontalMenu 1", "wait 2", "axis HorizontalMenu 0", "wait 2", "press Cancel", "wait 2");
         Assert.True(Object.FindObjectOfType<UI_MainMenu>().levels[0].root.gameObject.activeSelf);
 
         // a new start: the defaults, then what the splash loads at boot
@@ -108,13 +105,11 @@ public class MenuTests
     /// <summary>A first start on fresh data: default options, the splash skipped key by key, the main menu shown.</summary>
     static void StartMenu()
     {
-        Engine.Reset();
-        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "MenuTests_" + Path.GetRandomFileName());
-        Player.Scenes.RegisterAll();
+        Start.Fresh();
         Defaults();
         UI_SplashSequence.AlreadyShown = false;
         SceneManager.LoadScene("MenuScene");
-        Type("wait 2", "press Space", "wait 2", "press Space", "wait 120");
+        Start.Type("wait 2", "press Space", "wait 2", "press Space", "wait 120");
     }
 
     /// <summary>The options' defaults, applied (other tests read the language and difficulty).</summary>
@@ -127,13 +122,8 @@ public class MenuTests
     /// <summary>Down twice to Options, confirmed: the options container.</summary>
     static Transform OpenOptions()
     {
-        Type("axis VerticalMenu -1", "wait 2", "axis VerticalMenu 0", "wait 2", "axis VerticalMenu -1", "wait 2", "axis VerticalMenu 0", "wait 2",
+        Start.Type("axis VerticalMenu -1", "wait 2", "axis VerticalMenu 0", "wait 2", "axis VerticalMenu -1", "wait 2", "axis VerticalMenu 0", "wait 2",
             "press Join_Keyboard", "wait 60");
         return Object.FindObjectOfType<UI_OptionsMenu>().container;
-    }
-
-    static void Type(params string[] lines)
-    {
-        foreach (string line in lines) Player.Program.Run(line, TextWriter.Null);
     }
 }

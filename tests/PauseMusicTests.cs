@@ -1,7 +1,5 @@
 // Tests: pause and its in-game menu, the level's music and the HUD's health bar, through the start's setups and typed input.
-using System.IO;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
@@ -16,35 +14,23 @@ public class PauseMusicTests
     /// <summary>Loads FootScene with the level (null: the first story level) and runs until the player is out.</summary>
     static GameCharacter LoadLevel(string level)
     {
-        Engine.Reset();
-        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "PauseMusicTests_" + Path.GetRandomFileName());
-        Player.Scenes.RegisterAll();
-        FootSceneInitializer.lastLoadedLevel = null;
-        if (level != null) FootSceneInitializer.SetLevelLoadOverride(Resources.Load<TextAsset>("Serialized/LevelData/" + level));
-        SceneManager.LoadScene("FootScene");
-        GameObject player = null;
-        for (int frame = 0; frame < 1200 && player == null; frame++)
-        {
-            Engine.Step();
-            player = GameObject.FindGameObjectWithTag(Globals.TagDictionary.PLAYER);
-        }
+        Start.Fresh();
+        GameObject player = level != null ? Start.FootScene(level) : Start.FootScene();
         Assert.NotNull(player);
         return player.GetComponent<GameCharacter>();
     }
-
-    static void Type(string line) { Player.Program.Run(line, TextWriter.Null); }
 
     [Fact]
     public void Pause_StopsTimeBrainsAndInput_CancelResumes()
     {
         LoadLevel("ai_test");
-        Type("wait 90");
+        Start.Type("wait 90");
         GameCharacter guard = GameObject.Find("guard").GetComponent<GameCharacter>();
         UI_InGameMenu menu = GameUI.instance.root_InGameMenu;
 
-        Type("press Pause");
+        Start.Type("press Pause");
         Vector3 guardAt = guard.transform.position;
-        Type("wait 30");
+        Start.Type("wait 30");
         Assert.Equal(0f, Time.timeScale);
         Assert.True(guard.CharacterInput.AIBrain.Paused);
         Assert.False(guard.CharacterInput.enabled);
@@ -52,7 +38,7 @@ public class PauseMusicTests
         Assert.True(menu.gameObject.activeSelf);
         Assert.True(AudioHelper.IsMuted());
 
-        Type("press Cancel");
+        Start.Type("press Cancel");
         Assert.Equal(1f, Time.timeScale);
         Assert.False(guard.CharacterInput.AIBrain.Paused);
         Assert.True(guard.CharacterInput.enabled);
@@ -76,19 +62,19 @@ public class PauseMusicTests
     public void Hit_LowersHealthBar_GhostDrainsAfter()
     {
         GameCharacter player = LoadLevel(null);
-        Type("wait 60");
+        Start.Type("wait 60");
         UI_HealthBar bar = GameUI.instance.GetSmallHealtBar(GameUI.SmallHealthBarType.Centered, player, new Vector2(0f, 0.1f));
         Image fill = bar.transform.Find("Fill").GetComponent<Image>();
         Image ghost = bar.transform.Find("Fill_Ghost").GetComponent<Image>();
         Assert.Equal(1f, fill.fillAmount);
 
         player.HitHealth(1, player.transform.position, Vector2.right);
-        Type("wait 1");
+        Start.Type("wait 1");
         Assert.Equal(player.Health.Percentage, fill.fillAmount);
         Assert.True(fill.fillAmount < 1f);
         Assert.Equal(1f, ghost.fillAmount);
 
-        Type("wait 120");
+        Start.Type("wait 120");
         Assert.Equal(fill.fillAmount, ghost.fillAmount);
     }
 }

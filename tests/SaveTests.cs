@@ -14,18 +14,10 @@ using Xunit;
 [Collection("Engine")]
 public class SaveTests
 {
-    /// <summary>A clean engine with its persistent data in a new temp folder; returns the folder.</summary>
-    static string Fresh()
-    {
-        Engine.Reset();
-        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "SaveTests_" + Path.GetRandomFileName());
-        return Application.persistentDataPath;
-    }
-
     [Fact]
     public void Save_LocalCopyKeepsWhatTheSessionHolds()
     {
-        string folder = Fresh();
+        string folder = Start.Fresh();
         GameFlow.StartNewGame();
         GameSession played = GameFlow.CurrentSession;
         played.TutorialCompleted_Molotov = true;
@@ -51,7 +43,7 @@ public class SaveTests
     [Fact]
     public void Save_CloudStorageMergesWithWhatWasStoredAndIsReadFirst()
     {
-        string folder = Fresh();
+        string folder = Start.Fresh();
         GalaxyInstance.Init(new InitParams("", ""));
         try
         {
@@ -77,7 +69,7 @@ public class SaveTests
     [Fact]
     public void Load_CorruptSaveFallsBackToTheBackup()
     {
-        string folder = Fresh();
+        string folder = Start.Fresh();
         GameFlow.StartNewGame();
         GameFlow.CurrentSession.SetStoryLevelCompletion(1);
         GameFlow.CurrentSession.SetStoryLevelCompletion(2); // the first save becomes savedata.bak
@@ -91,8 +83,7 @@ public class SaveTests
     [Fact]
     public void Completion_UnlocksTheNextChapterInTheLevelSelector()
     {
-        Fresh();
-        Player.Scenes.RegisterAll();
+        Start.Fresh();
         GameFlow.StartNewGame();
         GameFlow.CurrentSession.SetStoryLevelCompletion(1);
         GameFlow.ReturnToMenu("levelSelect");
@@ -113,8 +104,7 @@ public class SaveTests
     [Fact]
     public void Completion_SetsNoDeathAchievementsAndTheLowestDifficultyCompleted()
     {
-        Fresh();
-        Player.Scenes.RegisterAll();
+        Start.Fresh();
         SceneManager.LoadScene("MenuScene");
         for (int frame = 0; frame < 30; frame++) Engine.Step(); // the services sign in and connect the stats
         GalaxyInstance.Stats().ResetStatsAndAchievements();

@@ -1,5 +1,4 @@
 // Tests: services started by the menu scene: stats and achievements, leaderboards and their viewer.
-using System.IO;
 using I2.Loc;
 using Leaderboard;
 using SessionManagement;
@@ -15,14 +14,6 @@ using Xunit;
 [Collection("Engine")]
 public class ServicesTests
 {
-    /// <summary>A clean engine with its persistent data in a new temp folder and the start's scenes.</summary>
-    static void Fresh()
-    {
-        Engine.Reset();
-        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "ServicesTests_" + Path.GetRandomFileName());
-        Player.Scenes.RegisterAll();
-    }
-
     /// <summary>Loads the menu (at the arena menu when asked), runs until the user is signed in, and
     /// clears the stats of earlier runs before the stats request is answered.</summary>
     static void SignedInMenu(string levelToOpen = null)
@@ -48,7 +39,7 @@ public class ServicesTests
     [Fact]
     public void Stats_KillIsCommittedOnSceneLoadAndReadBack()
     {
-        Fresh();
+        Start.Fresh();
         SignedInMenu();
 
         StatsManager.SetStat(StatsDictionary.IDs.KILL_COUNT, 1, true, true); // as a bullet's kill counts it
@@ -64,7 +55,7 @@ public class ServicesTests
     [Fact]
     public void Achievements_SetOnceStaysSet()
     {
-        Fresh();
+        Start.Fresh();
         SignedInMenu();
         Assert.False(StatsManager.GetAchievementStatus(AchievementDictionary.IDs.COOP_PLAY));
 
@@ -77,7 +68,7 @@ public class ServicesTests
     [Fact]
     public void Leaderboard_SentScoreIsShownInTheTopEntries()
     {
-        Fresh();
+        Start.Fresh();
         SignedInMenu("arenaSelect");
         Assert.True(LeaderboardManager.Connected);
 
@@ -108,7 +99,7 @@ public class ServicesTests
     [Fact]
     public void Leaderboard_ViewerShowsTheErrorWithoutSignIn()
     {
-        Fresh();
+        Start.Fresh();
         // A GOG manager on another object that never starts the SDK: the menu's ServicesManager then
         // removes itself and nobody signs in.
         GameObject other = new GameObject("OtherGOGManager");

@@ -1,9 +1,7 @@
 // Tests: the story levels' scene scripts, through the start's foot scene.
 using System.Collections;
-using System.IO;
 using SessionManagement;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 /// <summary>
@@ -15,26 +13,11 @@ public class StoryTests
 {
     static GameObject Load(string level)
     {
-        Engine.Reset();
-        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "StoryTests_" + Path.GetRandomFileName());
-        Player.Scenes.RegisterAll();
-        FootSceneInitializer.ClearCheckpoint();
-        FootSceneInitializer.lastLoadedLevel_StartingPosition = null;
-        FootSceneInitializer.SetLevelLoadOverride(Resources.Load<TextAsset>("Serialized/LevelData/" + level));
-        SceneManager.LoadScene("FootScene");
-        GameObject player = null;
-        for (int frame = 0; frame < 600 && player == null; frame++)
-        {
-            Engine.Step();
-            player = GameObject.FindGameObjectWithTag(Globals.TagDictionary.PLAYER);
-        }
-        Step(30);
+        Start.Fresh();
+        Start.ForgetProgress();
+        GameObject player = Start.FootScene(level);
+        Start.Step(30);
         return player;
-    }
-
-    static void Step(int frames)
-    {
-        for (int frame = 0; frame < frames; frame++) Engine.Step();
     }
 
     [Fact]
@@ -43,15 +26,15 @@ public class StoryTests
         GameObject player = Load("e1_l0_1_bar");
         MotionComicRPGConvo convo = Object.FindObjectOfType<MotionComicRPGConvo>();
         player.transform.position = new Vector3(2.2f, 0.6f, 0f);
-        Step(300);
+        Start.Step(300);
 
         Assert.True(convo.leftRoot.gameObject.activeSelf);
         Assert.Equal(CharacterInput.ControllerMode.ScriptControlled, player.GetComponent<CharacterInput>().currentMode);
         Input.Press("Submit");
-        Step(2);
+        Start.Step(2);
         Assert.True(convo.rightRoot.gameObject.activeSelf);
         Input.Press("Submit");
-        Step(2);
+        Start.Step(2);
 
         Assert.False(convo.leftRoot.gameObject.activeSelf || convo.rightRoot.gameObject.activeSelf);
         Assert.Equal(CharacterInput.ControllerMode.HumanPlayer, player.GetComponent<CharacterInput>().currentMode);
@@ -96,7 +79,7 @@ public class StoryTests
         CharacterInput.ControlInterfaceNames.ReserveSuffix(CharacterInput.ControlInterfaceNames.SUFFIX_JOYPAD_1, Globals.TagDictionary.PLAYER);
         GameCharacter player = Load("e1_l0_0_bar").GetComponent<GameCharacter>();
         Tutorial.instance.StartCoroutine(Tutorial.instance.DuckTutorial(player, player.CharacterInput.FootPosition, 1f));
-        Step(2);
+        Start.Step(2);
         CharacterInput.ControlInterfaceNames.Clear();
 
         Assert.Equal("TutorialPopup_Duck(Clone)", Tutorial.instance.GetActivePopup().name);

@@ -883,7 +883,6 @@ public class CharacterInput : MonoBehaviour
 
 			// These calm behaviours move at half speed.
 			if (AIBrain.MovementBehaviour == MovementBehaviours.Roam ||
-				AIBrain.MovementBehaviour == MovementBehaviours.Roam ||
 				AIBrain.MovementBehaviour == MovementBehaviours.LookForCover ||
 				AIBrain.MovementBehaviour == MovementBehaviours.ReturnFromSeek ||
 				AIBrain.MovementBehaviour == MovementBehaviours.Patrol) {
@@ -1042,7 +1041,7 @@ public class CharacterInput : MonoBehaviour
 							_aibrain.ResetCurrentPath ();
 							if (_aibrain.MovementBehaviour == MovementBehaviours.LookForCover) {
 								_aibrain.MovementBehaviour = MovementBehaviours.KeepCover;
-							} else if (_aibrain.MovementBehaviour != MovementBehaviours.Roam) {
+							} else {
 								_aibrain.MovementBehaviour = MovementBehaviours.DefendPosition;
 							}
 						} else {
@@ -2521,7 +2520,6 @@ public class CharacterInput : MonoBehaviour
 						if (AIBrain.MovementBehaviour == MovementBehaviours.IdleRotation ||
 							AIBrain.MovementBehaviour == MovementBehaviours.DefendPosition ||
 							AIBrain.MovementBehaviour == MovementBehaviours.Roam ||
-							AIBrain.MovementBehaviour == MovementBehaviours.Roam ||
 							(AIBrain.MovementBehaviour == MovementBehaviours.StandStill && ((Vector2)transform.position - (Vector2)gameCharacter.transform.position).magnitude <= AI_VISION_DISTANCE * 0.4f)) {
 							if (timer_visionDelay < AI_VISION_CONE_ACTIVATION_VALUE) {
 								timer_visionDelay = AI_VISION_CONE_ACTIVATION_VALUE;
@@ -2914,7 +2912,7 @@ public class CharacterInput : MonoBehaviour
 	private void HandleBehaviourChange (MovementBehaviours from, MovementBehaviours to, float playerAwarnessLevel)
 	{
 		if (to == MovementBehaviours.SeekEnemy && Random.Range(0, 1) < 0.2f) {
-			if (from == MovementBehaviours.Roam || from == MovementBehaviours.IdleRotation || from == MovementBehaviours.StandStill || from == MovementBehaviours.Roam) {
+			if (from == MovementBehaviours.Roam || from == MovementBehaviours.IdleRotation || from == MovementBehaviours.StandStill) {
 				if (!_aibrain.Psicology.status.quoteDiscriminator_everSeenPlayer) {
 					int randomQuoteNumber = Random.Range (0, 5);
 					string quoteID = string.Format ("quote_behaviourChange_toSeekEnemy-{0}{1}", randomQuoteNumber < 10 ? "0" : string.Empty, randomQuoteNumber.ToString ());

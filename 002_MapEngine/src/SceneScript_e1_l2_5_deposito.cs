@@ -1320,7 +1320,7 @@ public class SceneScript_e1_l2_5_deposito : SceneScript
 
             // The hit-mask animator is disabled for the tinted sequence and is never turned back
             // on here.
-            hitmask.GetComponent<Animator>().enabled = false;
+            hitmask.animator.enabled = false;
         }
 
 

@@ -23,6 +23,11 @@ public class UI_HitMask : MonoBehaviour
     /// </summary>
     public CharacterHealth linkedHealth { get; private set; }
 
+    public Animator animator
+    {
+        get { return GetComponent<Animator>(); }
+    }
+
     private int level = 0;
 
     void Update()
@@ -80,7 +85,6 @@ public class UI_HitMask : MonoBehaviour
             return;
         }
 
-        Animator animator = GetComponent<Animator>();
         animator.SetInteger("Index", newLevel);
         // The levels are spread evenly over the animation, e.g. with 4 tints level 2 stops at 2/3.
         animator.SetFloat("AnimationTarget", (colorTint.Length > 1) ? newLevel / (float)(colorTint.Length - 1) : 1f);

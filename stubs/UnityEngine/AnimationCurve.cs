@@ -10,8 +10,6 @@ namespace UnityEngine
     [Serializable]
     public struct Keyframe
     {
-        public Keyframe(float time, float value) : this(time, value, 0f, 0f) { }
-
         public Keyframe(float time, float value, float inTangent, float outTangent)
         {
             this.time = time;
@@ -45,10 +43,6 @@ namespace UnityEngine
             get { return (Keyframe[])keyframes.Clone(); }
             set { keyframes = (value ?? new Keyframe[0]).OrderBy(k => k.time).ToArray(); }
         }
-
-        public int length { get { return keyframes.Length; } }
-
-        public Keyframe this[int index] { get { return keyframes[index]; } }
 
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {

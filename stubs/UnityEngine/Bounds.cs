@@ -24,7 +24,7 @@ namespace UnityEngine
             centre = min + ext;
         }
 
-        public void Encapsulate(Vector3 point) { SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point)); }
+        internal void Encapsulate(Vector3 point) { SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point)); }
 
         public void Expand(float amount) { ext += new Vector3(amount, amount, amount) * 0.5f; }
 

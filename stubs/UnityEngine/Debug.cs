@@ -13,6 +13,6 @@ namespace UnityEngine
 
         public static void LogError(object message) { Console.Error.WriteLine("Error: " + message); }
 
-        public static void LogException(Exception exception) { Console.Error.WriteLine("Exception: " + exception); }
+        internal static void LogException(Exception exception) { Console.Error.WriteLine("Exception: " + exception); }
     }
 }

@@ -132,7 +132,7 @@ namespace UnityEngine
             return null;
         }
 
-        public T[] GetComponents<T>() { return ComponentsOf(typeof(T)).Cast<T>().ToArray(); }
+        internal T[] GetComponents<T>() { return ComponentsOf(typeof(T)).Cast<T>().ToArray(); }
 
         public T GetComponentInChildren<T>(bool includeInactive = false) { return (T)(object)GetComponentInChildren(typeof(T), includeInactive); }
 
@@ -151,7 +151,7 @@ namespace UnityEngine
             return Tree(includeInactive).SelectMany(go => go.ComponentsOf(typeof(T))).Cast<T>().ToArray();
         }
 
-        public T GetComponentInParent<T>() { return (T)(object)GetComponentInParent(typeof(T)); }
+        internal T GetComponentInParent<T>() { return (T)(object)GetComponentInParent(typeof(T)); }
 
         internal Component GetComponentInParent(Type type)
         {
@@ -164,7 +164,7 @@ namespace UnityEngine
             return null;
         }
 
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
+        internal T[] GetComponentsInParent<T>(bool includeInactive = false)
         {
             var found = new List<T>();
             for (Transform t = transform; t != null; t = t.parent)

@@ -75,11 +75,7 @@ namespace UnityEngine
 
         public static float GetAxisRaw(string name) { return GetAxis(name); }
 
-        public static bool GetKey(KeyCode key) { return GetButton(key.ToString()); }
-
         public static bool GetKeyDown(KeyCode key) { return GetButtonDown(key.ToString()); }
-
-        public static bool GetKeyUp(KeyCode key) { return GetButtonUp(key.ToString()); }
 
         public static bool anyKeyDown { get { return down.Count > 0; } }
 

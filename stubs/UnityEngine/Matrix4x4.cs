@@ -12,7 +12,7 @@ namespace UnityEngine
         public float m20, m21, m22, m23;
         public float m30, m31, m32, m33;
 
-        public static Matrix4x4 identity { get { return new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f }; } }
+        internal static Matrix4x4 identity { get { return new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f }; } }
 
         /// <summary>Orthographic projection of the box onto clip space [-1, 1].</summary>
         public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)

@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine: MonoBehaviour (coroutines, Invoke) and the yield instructions.
-using System;
 using System.Collections;
 
 namespace UnityEngine
@@ -19,8 +18,6 @@ namespace UnityEngine
         public void StopCoroutine(string methodName) { Engine.StopCoroutine(this, methodName); }
 
         public void StopAllCoroutines() { Engine.StopAllCoroutines(this); }
-
-        public void Invoke(string methodName, float time) { Engine.AddInvoke(this, methodName, time, -1f); }
 
         public void InvokeRepeating(string methodName, float time, float repeatRate) { Engine.AddInvoke(this, methodName, time, repeatRate); }
 
@@ -72,14 +69,5 @@ namespace UnityEngine
         public WaitForSecondsRealtime(float time) { until = Time.realtimeSinceStartup + time; }
 
         public override bool keepWaiting { get { return Time.realtimeSinceStartup < until; } }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-
-        public override bool keepWaiting { get { return !predicate(); } }
     }
 }

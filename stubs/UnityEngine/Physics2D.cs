@@ -15,7 +15,7 @@ namespace UnityEngine
         const int DefaultRaycastLayers = ~(1 << 2);
 
         /// <summary>Gravity applied to dynamic bodies times their gravityScale.</summary>
-        public static Vector2 gravity = new Vector2(0f, -9.81f);
+        internal static Vector2 gravity = new Vector2(0f, -9.81f);
 
         static readonly HashSet<(Collider2D, Collider2D)> ignored = new HashSet<(Collider2D, Collider2D)>();
         static Dictionary<(Collider2D, Collider2D), bool> contacts = new Dictionary<(Collider2D, Collider2D), bool>();

@@ -14,13 +14,13 @@ namespace UnityEngine
 
         public static float unscaledDeltaTime { get; internal set; }
 
-        public static float realtimeSinceStartup { get { return unscaledTime; } }
+        internal static float realtimeSinceStartup { get { return unscaledTime; } }
 
         public static float timeSinceLevelLoad { get { return time - levelLoadTime; } }
 
         public static float fixedDeltaTime { get; set; } = 0.02f;
 
-        public static int frameCount { get; internal set; }
+        internal static int frameCount { get; set; }
 
         public static float timeScale
         {

@@ -74,8 +74,6 @@ namespace Galaxy.Api
         public GalaxyID(ulong id) { this.id = id; }
 
         public ulong ToUint64() { return id; }
-
-        public override string ToString() { return id.ToString(); }
     }
 
     /// <summary>The local user: signing in needs no account.</summary>

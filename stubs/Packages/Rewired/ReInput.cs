@@ -15,18 +15,16 @@ namespace Rewired
         public static readonly ControllerHelper controllers = new ControllerHelper();
 
         /// <summary>
-        /// The configured players, "Player" (id 0) and "PlayerSidekick" (id 1), and the system player.
-        /// Player 0 and the system player read the plain action name, player k > 0 reads "k:" + name.
+        /// The configured players, "Player" and "PlayerSidekick", and the system player.
+        /// "Player" and the system player read the plain action name, "PlayerSidekick" reads "1:" + name.
         /// </summary>
         public sealed class PlayerHelper
         {
-            readonly Player systemPlayer = new Player(9999999, "SystemPlayer", "");
-            readonly List<Player> all = new List<Player> { new Player(0, "Player", ""), new Player(1, "PlayerSidekick", "1:") };
+            readonly Player systemPlayer = new Player("SystemPlayer", "");
+            readonly List<Player> all = new List<Player> { new Player("Player", ""), new Player("PlayerSidekick", "1:") };
 
             /// <summary>The players, without the system player.</summary>
             public IList<Player> Players { get { return all; } }
-
-            public Player GetPlayer(int playerId) { return all.FirstOrDefault(p => p.id == playerId); }
 
             /// <summary>The player of that name, or null.</summary>
             public Player GetPlayer(string name) { return all.FirstOrDefault(p => p.name == name); }
@@ -60,15 +58,12 @@ namespace Rewired
     {
         readonly string prefix;
 
-        internal Player(int id, string name, string prefix)
+        internal Player(string name, string prefix)
         {
-            this.id = id;
             this.name = name;
             this.prefix = prefix;
             controllers = new ControllerHelper(this);
         }
-
-        public int id { get; }
 
         public string name { get; }
 

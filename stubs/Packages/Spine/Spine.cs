@@ -101,8 +101,6 @@ namespace Spine
     {
         internal readonly Animation animation;
         internal readonly bool loop;
-        internal TrackEntry next;
-        internal float delay;
         internal int completions;
 
         /// <summary>Seconds played; a looping entry goes on past endTime.</summary>
@@ -122,7 +120,7 @@ namespace Spine
     /// <summary>
     /// Plays animations on tracks as Update advances them. Complete is raised each time a track's time passes a
     /// multiple of its duration (once for an entry that does not loop; a zero-length animation completes on its
-    /// first update). A queued entry takes the track once the current one has played its delay.
+    /// first update).
     /// </summary>
     public class AnimationState
     {
@@ -130,8 +128,6 @@ namespace Spine
         readonly List<TrackEntry> tracks = new List<TrackEntry>();
 
         public AnimationState(SkeletonData data) { this.data = data; }
-
-        public float TimeScale { get; set; } = 1f;
 
         public event CompleteDelegate Complete;
 
@@ -145,21 +141,10 @@ namespace Spine
             return entry;
         }
 
-        /// <summary>Queues an animation after the track's last entry: a delay of 0 or less counts from that entry's end.</summary>
-        public TrackEntry AddAnimation(int trackIndex, string animationName, bool loop, float delay)
-        {
-            TrackEntry last = GetCurrent(trackIndex);
-            if (last == null) return SetAnimation(trackIndex, animationName, loop);
-            while (last.next != null) last = last.next;
-            last.next = new TrackEntry(data.FindAnimation(animationName), loop) { delay = delay <= 0f ? last.endTime + delay : delay };
-            return last.next;
-        }
-
         public void ClearTracks() { tracks.Clear(); }
 
         public void Update(float delta)
         {
-            delta *= TimeScale;
             for (int i = 0; i < tracks.Count; i++)
             {
                 TrackEntry entry = tracks[i];
@@ -171,12 +156,6 @@ namespace Spine
                 {
                     entry.completions = reached;
                     Complete?.Invoke(this, i, reached);
-                    if (i >= tracks.Count || tracks[i] != entry) continue;
-                }
-                if (entry.next != null && entry.time >= entry.next.delay)
-                {
-                    entry.next.time = entry.time - entry.next.delay;
-                    tracks[i] = entry.next;
                 }
             }
         }

@@ -43,7 +43,7 @@ namespace UnityEngine
 
         public int pixelHeight { get { return Mathf.RoundToInt(rect.height * TargetSize().y); } }
 
-        public Rect pixelRect
+        Rect pixelRect
         {
             get
             {
@@ -73,13 +73,14 @@ namespace UnityEngine
             targetTexture = other.targetTexture;
             projectionMatrix = other.projectionMatrix;
             aspectSet = other.aspectSet;
-            transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
+            transform.position = other.transform.position;
+            transform.rotation = other.transform.rotation;
         }
 
         /// <summary>Does nothing: the stand-in draws nothing.</summary>
         public void Render() { }
 
-        public Vector3 WorldToScreenPoint(Vector3 position)
+        Vector3 WorldToScreenPoint(Vector3 position)
         {
             Vector3 local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
             Rect area = pixelRect;

@@ -9,6 +9,5 @@ namespace UnityEngine
     {
         public float alpha = 1f;
         public bool interactable = true;
-        public bool ignoreParentGroups;
     }
 }

@@ -47,6 +47,6 @@ namespace UnityEngine
 
         public void SetTexture(string name, Texture value) { values[name] = value; }
 
-        public Texture GetTexture(string name) { return values.TryGetValue(name, out object v) ? (Texture)v : null; }
+        Texture GetTexture(string name) { return values.TryGetValue(name, out object v) ? (Texture)v : null; }
     }
 }

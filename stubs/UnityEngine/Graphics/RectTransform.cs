@@ -43,17 +43,6 @@ namespace UnityEngine
             }
         }
 
-        public Vector2 offsetMax
-        {
-            get { return anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot); }
-            set
-            {
-                Vector2 change = value - offsetMax;
-                sizeDelta += change;
-                anchoredPosition += Vector2.Scale(change, pivot);
-            }
-        }
-
         Rect ParentRect() { return parent is RectTransform p ? p.rect : Rect.zero; }
 
         /// <summary>Where the anchors put the pivot in the parent's local space.</summary>

@@ -12,7 +12,6 @@ namespace UnityEngine
 
         public bool enabled = true;
         public int sortingOrder;
-        public string sortingLayerName = "Default";
 
         public Material sharedMaterial
         {
@@ -58,19 +57,18 @@ namespace UnityEngine
         internal virtual Bounds LocalBounds() { return new Bounds(Vector3.zero, Vector3.zero); }
     }
 
-    /// <summary>Draws a sprite, tinted and possibly mirrored.</summary>
+    /// <summary>Draws a sprite, tinted and possibly mirrored left to right.</summary>
     public class SpriteRenderer : Renderer
     {
         public Sprite sprite;
         public Color color = Color.white;
         public bool flipX;
-        public bool flipY;
 
         internal override Bounds LocalBounds()
         {
             if (sprite == null) return base.LocalBounds();
             Bounds b = sprite.bounds;
-            b.center = new Vector3(flipX ? -b.center.x : b.center.x, flipY ? -b.center.y : b.center.y, b.center.z);
+            b.center = new Vector3(flipX ? -b.center.x : b.center.x, b.center.y, b.center.z);
             return b;
         }
     }
@@ -114,7 +112,7 @@ namespace UnityEngine
 
         public int vertexCount { get { return vertices.Count; } }
 
-        public Bounds bounds
+        internal Bounds bounds
         {
             get
             {

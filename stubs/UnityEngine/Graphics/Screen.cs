@@ -25,8 +25,6 @@ namespace UnityEngine
             new Resolution { width = 1920, height = 1080 },
         };
 
-        public static Resolution currentResolution { get { return new Resolution { width = width, height = height }; } }
-
         public static void SetResolution(int width, int height, bool fullscreen)
         {
             Screen.width = width;

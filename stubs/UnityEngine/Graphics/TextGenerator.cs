@@ -7,7 +7,6 @@ namespace UnityEngine
     public struct TextGenerationSettings
     {
         public int fontSize;
-        public Vector2 generationExtents;
     }
 
     /// <summary>Measures text without a font: each character is half the font size wide.</summary>

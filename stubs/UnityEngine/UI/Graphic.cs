@@ -36,7 +36,7 @@ namespace UnityEngine.UI
 
         public TextGenerationSettings GetGenerationSettings(Vector2 extents)
         {
-            return new TextGenerationSettings { fontSize = fontSize, generationExtents = extents };
+            return new TextGenerationSettings { fontSize = fontSize };
         }
     }
 

@@ -24,11 +24,8 @@ namespace UnityEngine.UI
         public bool IsInteractable()
         {
             if (!interactable) return false;
-            foreach (CanvasGroup group in GetComponentsInParent<CanvasGroup>())
-            {
+            foreach (CanvasGroup group in gameObject.GetComponentsInParent<CanvasGroup>())
                 if (!group.interactable) return false;
-                if (group.ignoreParentGroups) break;
-            }
             return true;
         }
 
@@ -47,22 +44,15 @@ namespace UnityEngine.UI
             Selectable next = null;
             switch (eventData.moveDir)
             {
-                case MoveDirection.Up: next = FindSelectableOnUp(); break;
-                case MoveDirection.Down: next = FindSelectableOnDown(); break;
-                case MoveDirection.Left: next = FindSelectableOnLeft(); break;
-                case MoveDirection.Right: next = FindSelectableOnRight(); break;
+                case MoveDirection.Up: next = FindOn(navigation.selectOnUp, Vector3.up, Navigation.Mode.Vertical); break;
+                case MoveDirection.Down: next = FindOn(navigation.selectOnDown, Vector3.down, Navigation.Mode.Vertical); break;
+                case MoveDirection.Left: next = FindOn(null, Vector3.left, Navigation.Mode.Horizontal); break;
+                case MoveDirection.Right: next = FindOn(null, Vector3.right, Navigation.Mode.Horizontal); break;
             }
             if (next != null && next.isActiveAndEnabled) next.Select();
         }
 
-        public Selectable FindSelectableOnUp() { return FindOn(navigation.selectOnUp, Vector3.up, Navigation.Mode.Vertical); }
-
-        public Selectable FindSelectableOnDown() { return FindOn(navigation.selectOnDown, Vector3.down, Navigation.Mode.Vertical); }
-
-        public Selectable FindSelectableOnLeft() { return FindOn(navigation.selectOnLeft, Vector3.left, Navigation.Mode.Horizontal); }
-
-        public Selectable FindSelectableOnRight() { return FindOn(navigation.selectOnRight, Vector3.right, Navigation.Mode.Horizontal); }
-
+        /// <summary>The explicit neighbour in Explicit mode (the game sets them only up and down), else the nearest on the axis.</summary>
         Selectable FindOn(Selectable explicitTarget, Vector3 direction, Navigation.Mode axis)
         {
             if (navigation.mode == Navigation.Mode.Explicit) return explicitTarget;
@@ -70,7 +60,7 @@ namespace UnityEngine.UI
         }
 
         /// <summary>The enabled, interactable selectable lying most nearly in that direction, nearer ones first.</summary>
-        public Selectable FindSelectable(Vector3 direction)
+        Selectable FindSelectable(Vector3 direction)
         {
             Selectable best = null;
             float bestScore = 0f;
@@ -100,10 +90,8 @@ namespace UnityEngine.UI
         public Mode mode;
         public Selectable selectOnUp;
         public Selectable selectOnDown;
-        public Selectable selectOnLeft;
-        public Selectable selectOnRight;
 
-        public static Navigation defaultNavigation { get { return new Navigation { mode = Mode.Automatic }; } }
+        internal static Navigation defaultNavigation { get { return new Navigation { mode = Mode.Automatic }; } }
     }
 
     /// <summary>The tints of a selectable's states.</summary>
@@ -112,7 +100,7 @@ namespace UnityEngine.UI
         public Color normalColor;
         public Color highlightedColor;
 
-        public static ColorBlock defaultColorBlock
+        internal static ColorBlock defaultColorBlock
         {
             get { return new ColorBlock { normalColor = Color.white, highlightedColor = new Color(0.96f, 0.96f, 0.96f, 1f) }; }
         }
