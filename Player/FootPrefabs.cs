@@ -132,7 +132,7 @@ namespace Player
             foot.radius = 0.15f;
             foot.offset = new Vector2(0f, -0.3f);
             go.AddComponent<Rigidbody2D>().gravityScale = 0f;
-            go.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController { name = "Character" };
+            go.AddComponent<Animator>().runtimeAnimatorController = Controllers.Character;
             GameCharacter character = go.AddComponent<GameCharacter>();
             CharacterInput input = go.GetComponent<CharacterInput>();
             go.GetComponent<MapObjectBehaviour>().footArea = foot;
@@ -181,6 +181,8 @@ namespace Player
             weapon.range = range;
             weapon.burstCount = 1;
             weapon.bulletType = BulletManager.BulletType.Pistol;
+            // No sound (an asset's empty strings).
+            weapon.sound_shoot = weapon.sound_reload = weapon.sound_noAmmo = "";
             weapon.firePoints = Enumerable.Range(0, 8).Select(i => new FirePointInfo
             {
                 firePoint = new Vector2(Mathf.Cos(Mathf.PI - i * Mathf.PI / 4f), Mathf.Sin(Mathf.PI - i * Mathf.PI / 4f) + 1f) * 0.35f,

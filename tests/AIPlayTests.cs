@@ -49,6 +49,8 @@ public class AIPlayTests
         GameCharacter player = GameObject.FindGameObjectWithTag(Globals.TagDictionary.PLAYER).GetComponent<GameCharacter>();
         Assert.IsType<ArtificialIntelligence.Core.EnemyBrain>(input.AIBrain);
         Assert.Contains(MovementBehaviours.CombatStance, input.AIBrain.Psicology.ForbiddenBehaviours);
+        // The player takes its shots and lives on, so the guard goes on through its behaviours.
+        player.Health.Invulnerable = true;
 
         // The patrol's second point, where the guard waits a second, out of sight of the player.
         Assert.True(RunUntil(() => ((Vector2)input.FootPosition - new Vector2(-3f, -1f)).magnitude < 0.1f, 600));
@@ -59,8 +61,13 @@ public class AIPlayTests
         Assert.Equal(1f, input.AIBrain.AwarnessMap[player.GetInstanceID()]);
         Assert.True(((Vector2)player.transform.position - (Vector2)guard.transform.position).magnitude <= 5f);
         Assert.True(RunUntil(() => input.AIBrain.MovementBehaviour != MovementBehaviours.Roam, 3000));
+        // It aims at him once its gun is out.
         Vector2 toPlayer = player.transform.position - guard.transform.position;
-        Assert.True(Mathf.Cos(input.AimAngle - Mathf.Atan2(toPlayer.y, toPlayer.x)) > 0.99f);
+        Assert.True(RunUntil(() => input.GunDrawn && Mathf.Cos(input.AimAngle - Mathf.Atan2(toPlayer.y, toPlayer.x)) > 0.99f, 120));
+
+        // Its pattern fires at him.
+        int ammo = input.AmmoCount;
+        Assert.True(RunUntil(() => input.AmmoCount < ammo, 3000));
 
         // It looks for cover and keeps it at the cover vertex, which shields it from the player's side.
         Assert.True(RunUntil(() => input.AIBrain.MovementBehaviour == MovementBehaviours.KeepCover, 20000));
@@ -68,8 +75,7 @@ public class AIPlayTests
         Assert.True(standing.IsCover);
         Assert.True(((Vector2)input.FootPosition - standing.Position.ToVector2()).magnitude < 0.1f);
 
-        // Its pattern asks to draw and shoot. The shot itself waits for the weapon layer's "Gun Ready"
-        // state, which only the animator controller's draw transition plays.
+        // Its pattern still asks to draw and shoot from there.
         Assert.True(RunUntil(() => input.AIActionParameters.shoot, 3000));
         Assert.True(input.AIActionParameters.drawGun);
     }

@@ -77,6 +77,9 @@ public class ArenaTests
         long earlier = Best("arena_0_1p");
         LeaderboardManager.enableLog = true; // the menu's ServicesManager turns the log off: each send is logged
         Kill(GameObject.Find("enemy_arena").GetComponent<GameCharacter>());
+        // the next waves shoot back: the player holds out until time is up
+        GameCharacter player = GameObject.FindGameObjectWithTag(Globals.TagDictionary.PLAYER).GetComponent<GameCharacter>();
+        player.Health.Invulnerable = true;
         TextWriter console = System.Console.Out;
         var log = new StringWriter();
         System.Console.SetOut(log);
@@ -85,7 +88,8 @@ public class ArenaTests
             for (int frame = 0; frame < 3000 && !hud.gameOverScreen.activeSelf; frame++) Engine.Step();
             Assert.True(hud.gameOverScreen.activeSelf);
             // a death in the slow-down after time up ends nothing more
-            GameObject.FindGameObjectWithTag(Globals.TagDictionary.PLAYER).GetComponent<GameCharacter>().HitHealth(1000, Vector2.zero, Vector2.right, true);
+            player.Health.Invulnerable = false;
+            player.HitHealth(1000, Vector2.zero, Vector2.right, true);
             for (int frame = 0; frame < 120; frame++) Engine.Step();
         }
         finally { System.Console.SetOut(console); }

@@ -47,6 +47,20 @@ public class CombatTests
     }
 
     [Fact]
+    public void Moving_DrawsTheGun_ReadyAfterTheDrawingClip()
+    {
+        Start.Fresh();
+        player = Start.FootScene("ai_test").GetComponent<GameCharacter>();
+        CharacterInput input = player.CharacterInput;
+
+        Start.Type("axis Horizontal 1", "wait 10");
+        Assert.True(input.IsDrawingGun);
+        Start.Type("wait 20");
+
+        Assert.True(input.GunReady);
+    }
+
+    [Fact]
     public void Shot_TakesHealth_AndKillsAtZero()
     {
         LoadFootScene();

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: Animator, controllers and state machine behaviours (states set by Play, no transitions).
+// Stand-in for the Unity engine: Animator, running the state machine of its controller (AnimatorController.cs).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,17 +6,22 @@ using System.Text;
 
 namespace UnityEngine
 {
+    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
+
     /// <summary>
-    /// Keeps its parameters and, per layer, the current state set by Play. A state change takes
-    /// effect at the animator's next update (after Update), where the controller's StateMachineBehaviours get
-    /// OnStateExit/OnStateEnter; normalizedTime advances with time over the length of the controller's clip
-    /// named as the state (1 s when there is none). There are no transitions: controllers are art.
+    /// Runs its controller's layers once a frame, after Update: each layer starts at its default state,
+    /// its time advances by the state's speed (times its speed parameter and the animator's speed, sign kept),
+    /// then the first transition whose conditions hold (any-state ones first) moves it to another state.
+    /// Play sets a state at the next update. The states' StateMachineBehaviours, this animator's own copies,
+    /// get OnStateEnter (the new state's, first), OnStateExit and OnStateUpdate.
     /// </summary>
     public class Animator : Behaviour
     {
         sealed class Layer
         {
             public int state;
+            public AnimatorState definition;
+            public bool entered;
             public float seconds;
             public float weight;
             public int? pending;
@@ -25,10 +30,12 @@ namespace UnityEngine
 
         readonly Dictionary<int, object> values = new Dictionary<int, object>();
         readonly List<Layer> layers = new List<Layer> { new Layer { weight = 1f } };
+        readonly Dictionary<StateMachineBehaviour, StateMachineBehaviour> behaviourCopies = new Dictionary<StateMachineBehaviour, StateMachineBehaviour>();
         RuntimeAnimatorController controller;
-        [NonSerialized] StateMachineBehaviour[] behaviourCopies;
 
         public float speed = 1f;
+
+        public AnimatorUpdateMode updateMode;
 
         /// <summary>CRC-32 of the name, as the engine hashes state and parameter names.</summary>
         public static int StringToHash(string name)
@@ -42,26 +49,30 @@ namespace UnityEngine
             return unchecked((int)~crc);
         }
 
-        /// <summary>Setting a controller restarts the layers and makes this animator's copies of its behaviours.</summary>
+        /// <summary>Setting a controller restarts the layers at their default states (parameters keep their values).</summary>
         public RuntimeAnimatorController runtimeAnimatorController
         {
             get { return controller; }
             set
             {
                 controller = value;
-                foreach (Layer l in layers) { l.state = 0; l.seconds = 0f; l.pending = null; }
-                behaviourCopies = null;
+                behaviourCopies.Clear();
+                Restart();
             }
         }
 
-        /// <summary>This animator's own copies of the controller's behaviours, made on first use.</summary>
-        StateMachineBehaviour[] behaviours
+        /// <summary>Every layer back to its default state, entered at the next update.</summary>
+        internal void Restart()
         {
-            get
+            IReadOnlyList<AnimatorControllerLayer> definitions = controller?.Layers ?? new AnimatorControllerLayer[0];
+            for (int i = 0; i < Math.Max(layers.Count, definitions.Count); i++)
             {
-                if (behaviourCopies == null)
-                    behaviourCopies = controller == null ? new StateMachineBehaviour[0] : controller.AllBehaviours().Select(b => Instantiate(b)).ToArray();
-                return behaviourCopies;
+                Layer l = LayerAt(i);
+                l.definition = i < definitions.Count ? definitions[i].defaultState : null;
+                l.state = l.definition?.nameHash ?? 0;
+                l.entered = false;
+                l.seconds = 0f;
+                l.pending = null;
             }
         }
 
@@ -70,19 +81,20 @@ namespace UnityEngine
         public void SetBool(string name, bool value) { SetBool(StringToHash(name), value); }
         public void SetBool(int id, bool value) { values[id] = value; }
         public bool GetBool(string name) { return GetBool(StringToHash(name)); }
-        public bool GetBool(int id) { return values.TryGetValue(id, out object v) && v is bool b && b; }
+        /// <summary>True for a bool set true or a trigger that is set.</summary>
+        public bool GetBool(int id) { return Value(id) is bool b ? b : Value(id) is Trigger; }
 
         public void SetFloat(string name, float value) { SetFloat(StringToHash(name), value); }
         public void SetFloat(int id, float value) { values[id] = value; }
         public float GetFloat(string name) { return GetFloat(StringToHash(name)); }
-        public float GetFloat(int id) { return values.TryGetValue(id, out object v) && v is float f ? f : 0f; }
+        public float GetFloat(int id) { return Value(id) is float f ? f : 0f; }
 
         public void SetInteger(string name, int value) { SetInteger(StringToHash(name), value); }
         public void SetInteger(int id, int value) { values[id] = value; }
         public int GetInteger(string name) { return GetInteger(StringToHash(name)); }
-        public int GetInteger(int id) { return values.TryGetValue(id, out object v) && v is int i ? i : 0; }
+        public int GetInteger(int id) { return Value(id) is int i ? i : 0; }
 
-        /// <summary>A trigger stays set until reset (no transition consumes it).</summary>
+        /// <summary>A trigger stays set until a transition takes it or it is reset.</summary>
         public void SetTrigger(string name) { SetTrigger(StringToHash(name)); }
         public void SetTrigger(int id) { values[id] = new Trigger(); }
         public void ResetTrigger(string name) { ResetTrigger(StringToHash(name)); }
@@ -90,13 +102,20 @@ namespace UnityEngine
 
         sealed class Trigger { }
 
-        /// <summary>The parameters set so far.</summary>
+        /// <summary>The value set, else the controller's default for the parameter.</summary>
+        object Value(int id)
+        {
+            if (values.TryGetValue(id, out object v)) return v;
+            return controller?.Parameters.FirstOrDefault(p => p.nameHash == id)?.DefaultValue;
+        }
+
+        /// <summary>A condition's parameter as a number: an int or a float.</summary>
+        float Number(int id) { return Value(id) is int i ? i : GetFloat(id); }
+
+        /// <summary>The controller's parameters.</summary>
         public AnimatorControllerParameter[] parameters
         {
-            get
-            {
-                return values.Keys.Select(hash => new AnimatorControllerParameter { nameHash = hash }).ToArray();
-            }
+            get { return controller == null ? new AnimatorControllerParameter[0] : controller.Parameters.ToArray(); }
         }
 
         // ---- layers and states ----
@@ -116,63 +135,121 @@ namespace UnityEngine
             Play(StringToHash(stateName), layer, normalizedTime);
         }
 
-        /// <summary>Sets the layer's state at the next update; the same state restarts only with a given time.</summary>
+        /// <summary>Sets the state at the next update, on the given layer or (-1) the layer that holds it;
+        /// the same state restarts only with a given time.</summary>
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
         {
+            if (layer < 0 && controller != null)
+                for (int i = 0; i < controller.Layers.Count && layer < 0; i++)
+                    if (controller.Layers[i].Find(stateNameHash) != null) layer = i;
             Layer l = LayerAt(Math.Max(0, layer));
             if (float.IsNegativeInfinity(normalizedTime) && (l.pending ?? l.state) == stateNameHash) return;
             l.pending = stateNameHash;
-            l.pendingTime = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime;
+            l.pendingTime = normalizedTime;
         }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {
             Layer l = LayerAt(layerIndex);
-            return new AnimatorStateInfo(l.state, l.seconds / StateLength(l.state), speed);
+            return new AnimatorStateInfo(l.state, l.definition?.tagHash ?? 0, l.seconds / Length(l.definition), Speed(l.definition));
         }
 
-        /// <summary>Length in seconds of the controller's clip named as the state, else 1.</summary>
-        float StateLength(int state)
+        static float Length(AnimatorState state)
         {
-            AnimationClip clip = controller?.animationClips.FirstOrDefault(c => c != null && StringToHash(c.name) == state);
-            return clip != null && clip.length > 0f ? clip.length : 1f;
+            return state?.motion != null && state.motion.length > 0f ? state.motion.length : 1f;
         }
 
-        /// <summary>Advances the animator by the seconds given (scaled by speed): applies pending state changes,
-        /// runs the behaviours' OnStateExit/OnStateEnter/OnStateUpdate.</summary>
+        /// <summary>The state's speed times its speed parameter and the animator's speed.</summary>
+        float Speed(AnimatorState state)
+        {
+            if (state == null) return speed;
+            return state.speed * (state.speedParameter != null ? GetFloat(state.speedParameter) : 1f) * speed;
+        }
+
+        /// <summary>Advances the animator by a frame's seconds (unscaled ones where its update mode asks): applies
+        /// Play, enters default states, moves each layer's time, takes a transition whose conditions hold,
+        /// and runs the behaviours.</summary>
         internal void Advance(float deltaTime)
         {
-            for (int i = 0; i < layers.Count; i++)
+            if (updateMode == AnimatorUpdateMode.UnscaledTime) deltaTime = Time.unscaledDeltaTime;
+            var taken = new List<AnimatorCondition>();
+            for (int i = 0; i < layers.Count && enabledFlag && !destroyed; i++)
             {
                 Layer l = layers[i];
+                AnimatorControllerLayer definition = controller != null && i < controller.Layers.Count ? controller.Layers[i] : null;
                 if (l.pending.HasValue)
                 {
                     int next = l.pending.Value;
                     l.pending = null;
-                    if (l.state != 0) Notify("OnStateExit", i);
-                    l.state = next;
-                    l.seconds = l.pendingTime * StateLength(next);
-                    Notify("OnStateEnter", i);
+                    Enter(i, next, definition?.Find(next), l.pendingTime);
+                }
+                else if (!l.entered)
+                {
+                    Enter(i, l.state, l.definition, float.NegativeInfinity);
                 }
                 else
                 {
-                    l.seconds += deltaTime * speed;
-                    if (l.state != 0) Notify("OnStateUpdate", i);
+                    l.seconds += deltaTime * Speed(l.definition);
+                    AnimatorStateTransition transition = definition?.anyStateTransitions.FirstOrDefault(t => t.destinationState != l.definition && Holds(t, l))
+                        ?? l.definition?.transitions.FirstOrDefault(t => Holds(t, l));
+                    if (transition != null)
+                    {
+                        taken.AddRange(transition.conditions);
+                        Enter(i, transition.destinationState.nameHash, transition.destinationState, float.NegativeInfinity);
+                    }
+                    else if (l.definition != null) Notify(l.definition, i, (b, info) => b.OnStateUpdate(this, info, i));
                 }
-                if (!enabledFlag || destroyed) return;
             }
+            // Every layer sees a trigger this update; the transitions that took it reset it after.
+            foreach (AnimatorCondition c in taken) ResetTrigger(c.parameter);
         }
 
-        void Notify(string message, int layer)
+        bool Holds(AnimatorStateTransition t, Layer l)
         {
-            AnimatorStateInfo info = GetCurrentAnimatorStateInfo(layer);
-            foreach (StateMachineBehaviour b in behaviours)
+            if (t.hasExitTime && l.seconds / Length(l.definition) < t.exitTime) return false;
+            foreach (AnimatorCondition c in t.conditions)
             {
+                bool holds;
+                switch (c.mode)
+                {
+                    case AnimatorConditionMode.If: holds = GetBool(c.parameter); break;
+                    case AnimatorConditionMode.IfNot: holds = !GetBool(c.parameter); break;
+                    case AnimatorConditionMode.Greater: holds = Number(c.parameter) > c.threshold; break;
+                    case AnimatorConditionMode.Less: holds = Number(c.parameter) < c.threshold; break;
+                    case AnimatorConditionMode.Equals: holds = Number(c.parameter) == c.threshold; break;
+                    default: holds = Number(c.parameter) != c.threshold; break;
+                }
+                if (!holds) return false;
+            }
+            return true;
+        }
+
+        /// <summary>Makes the state current at the time given (none: its cycle offset), then runs the new state's
+        /// OnStateEnter and the left state's OnStateExit, in that order, as the engine does.</summary>
+        void Enter(int index, int hash, AnimatorState state, float normalizedTime)
+        {
+            Layer l = layers[index];
+            AnimatorState left = l.entered ? l.definition : null;
+            AnimatorStateInfo leftInfo = GetCurrentAnimatorStateInfo(index);
+            l.state = hash;
+            l.definition = state;
+            l.entered = true;
+            if (float.IsNegativeInfinity(normalizedTime))
+                normalizedTime = state?.cycleOffsetParameter != null ? GetFloat(state.cycleOffsetParameter) : 0f;
+            l.seconds = normalizedTime * Length(state);
+            if (state != null) Notify(state, index, (b, info) => b.OnStateEnter(this, info, index));
+            if (left != null && enabledFlag && !destroyed) Notify(left, index, (b, info) => b.OnStateExit(this, leftInfo, index));
+        }
+
+        void Notify(AnimatorState state, int layer, Action<StateMachineBehaviour, AnimatorStateInfo> message)
+        {
+            foreach (StateMachineBehaviour original in state.behaviours)
+            {
+                if (!behaviourCopies.TryGetValue(original, out StateMachineBehaviour copy))
+                    behaviourCopies[original] = copy = Instantiate(original);
                 try
                 {
-                    if (message == "OnStateEnter") b.OnStateEnter(this, info, layer);
-                    else if (message == "OnStateExit") b.OnStateExit(this, info, layer);
-                    else b.OnStateUpdate(this, info, layer);
+                    message(copy, GetCurrentAnimatorStateInfo(layer));
                 }
                 catch (Exception e)
                 {
@@ -185,56 +262,24 @@ namespace UnityEngine
     /// <summary>The state of an animator layer.</summary>
     public struct AnimatorStateInfo
     {
-        internal AnimatorStateInfo(int hash, float normalizedTime, float speed)
+        internal AnimatorStateInfo(int hash, int tagHash, float normalizedTime, float speed)
         {
             shortNameHash = hash;
+            this.tagHash = tagHash;
             this.normalizedTime = normalizedTime;
             this.speed = speed;
         }
 
         public int shortNameHash { get; }
 
-        /// <summary>States have no tags here (controllers are art).</summary>
-        public int tagHash { get { return 0; } }
+        public int tagHash { get; }
 
-        public bool IsTag(string tag) { return false; }
+        public bool IsTag(string tag) { return tagHash != 0 && Animator.StringToHash(tag) == tagHash; }
 
         public float normalizedTime { get; }
 
+        /// <summary>The state's playing speed, negative when it plays backwards.</summary>
         public float speed { get; }
-    }
-
-    public class AnimatorControllerParameter
-    {
-        public int nameHash;
-    }
-
-    /// <summary>A controller asset. Stand-in: its clips name the states and give their lengths; its behaviours
-    /// get every state change of the animators that use it.</summary>
-    public class RuntimeAnimatorController : Object
-    {
-        public AnimationClip[] animationClips { get; set; } = new AnimationClip[0];
-
-        public readonly List<StateMachineBehaviour> behaviours = new List<StateMachineBehaviour>();
-
-        internal virtual IEnumerable<StateMachineBehaviour> AllBehaviours() { return behaviours; }
-    }
-
-    /// <summary>A controller that reuses another's states with its own clips.</summary>
-    public class AnimatorOverrideController : RuntimeAnimatorController
-    {
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-
-        internal override IEnumerable<StateMachineBehaviour> AllBehaviours()
-        {
-            return runtimeAnimatorController == null ? behaviours : behaviours.Concat(runtimeAnimatorController.AllBehaviours());
-        }
-    }
-
-    /// <summary>An animation clip asset: its name and length.</summary>
-    public class AnimationClip : Object
-    {
-        public float length { get; set; } = 1f;
     }
 
     /// <summary>A script attached to controller states; the animator calls it on state changes.</summary>

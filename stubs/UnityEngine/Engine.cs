@@ -226,6 +226,8 @@ namespace UnityEngine
                 {
                     c.enableNotified = false;
                     if (c is MonoBehaviour) Call(c, "OnDisable", null);
+                    // An animator starts again from its default states when its object is active again.
+                    if (c is Animator animator) animator.Restart();
                 }
             routines.RemoveAll(r => r.owner.owner == go && Stop(r));
         }
