@@ -83,7 +83,6 @@ namespace Player
             var ai = Root("AIExecutor").AddComponent<AIExecutor>();
             ai.dontDestroyOnLoad = false;
             ai.mapEngine = map;
-            ai.executionMode = AIExecutor.ExecMode.Coroutine;
             ai.defaultcharacterPrefab = FootPrefabs.Character;
 
             var music = Root("MusicPlayer").AddComponent<MusicPlayer>();

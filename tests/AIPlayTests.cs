@@ -8,7 +8,7 @@ using Xunit;
 
 /// <summary>
 /// FootScene as the start builds it, loading ai_test: the guard's spawner gives it the enemy brain, the
-/// level's patrol walks it along the movement graph, the AIExecutor coroutine reasons for it. Brains time
+/// level's patrol walks it along the movement graph, the AIExecutor's thread reasons for it. Brains time
 /// their choices on the wall clock, so the loops run frames until a state is reached, within a cap.
 /// </summary>
 [Collection("Engine")]

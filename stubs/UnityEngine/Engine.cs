@@ -12,7 +12,7 @@ namespace UnityEngine
 {
     /// <summary>
     /// Runs the player loop one fixed frame at a time. The start program and the tests call
-    /// <see cref="RegisterScene"/>, <see cref="Step"/>, <see cref="Reset"/> and <see cref="PrintHierarchy"/>.
+    /// <see cref="RegisterScene"/>, <see cref="Step"/>, <see cref="Reset"/>, <see cref="Shutdown"/> and <see cref="PrintHierarchy"/>.
     /// </summary>
     public static class Engine
     {
@@ -95,8 +95,7 @@ namespace UnityEngine
         /// time back to 0, input cleared. Registered scenes and Resources registrations stay.</summary>
         public static void Reset()
         {
-            foreach (GameObject go in objects.Where(g => g.IsLive && g.transform.parent == null).ToList())
-                DestroyNow(go);
+            Shutdown();
             objects.RemoveAll(g => g.destroyed);
             routines.Clear();
             invokes.Clear();
@@ -110,6 +109,13 @@ namespace UnityEngine
             PlayerPrefs.Reload();
             Random.InitState(0);
             SceneManager.Reset();
+        }
+
+        /// <summary>Ends the run as the player does when it quits: every live object is destroyed (OnDisable, OnDestroy).</summary>
+        public static void Shutdown()
+        {
+            foreach (GameObject go in objects.Where(g => g.IsLive && g.transform.parent == null).ToList())
+                DestroyNow(go);
         }
 
         /// <summary>Prints the live objects, indented by depth, with world position and active state.</summary>

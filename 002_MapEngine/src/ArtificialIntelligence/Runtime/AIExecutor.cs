@@ -908,8 +908,9 @@ namespace ArtificialIntelligence.Runtime
         {
             if (execThread != null)
             {
-                // Thread.Abort is used when a thread already exists before a new one is started.
-                execThread.Abort();
+                // A thread that already exists is stopped through its loop flag, and waited for, before a new one is started.
+                continueThread = false;
+                execThread.Join();
             }
 
             execThread = new Thread(() => ReasoningRoutine_t(ThreadExceptionHandler));
