@@ -202,19 +202,20 @@ public class AICoreTests
     }
 
     [Fact]
-    public void PathGoesAroundBlockedCellsWithinTheWalkLimitOnly()
+    public void PathGoesAroundAWallToATargetWithinTheWalkLimit()
     {
         MovementMatrix open = Grid(5, 5, (2, 0), (2, 1), (2, 2), (2, 3));
         MovementMatrix walled = Grid(5, 5, (2, 0), (2, 1), (2, 2), (2, 3), (2, 4));
 
-        List<MovementVertex> path = open.ComputeAstarPath(open.Matrix[0, 0], open.Matrix[4, 0], 10f);
+        // The limit AIExecutor.FindPath passes: the straight distance, 4; the way round the wall walks farther.
+        List<MovementVertex> path = open.ComputeAstarPath(open.Matrix[0, 0], open.Matrix[4, 0], 4f);
 
         Assert.Same(open.Matrix[0, 0], path.First());
         Assert.Same(open.Matrix[4, 0], path.Last());
         Assert.Contains(open.Matrix[2, 4], path);
         for (int i = 1; i < path.Count; i++)
             Assert.Contains(path[i - 1].ConnectedEdges, e => e.Other(path[i - 1]) == path[i]);
-        Assert.Null(open.ComputeAstarPath(open.Matrix[0, 0], open.Matrix[4, 0], 4f));
+        Assert.Null(open.ComputeAstarPath(open.Matrix[0, 0], open.Matrix[4, 0], 3.9f));
         Assert.Null(walled.ComputeAstarPath(walled.Matrix[0, 0], walled.Matrix[4, 0], 100f));
         Assert.Null(open.FindNearestVertexToPosition(P(20, 20)));
     }

@@ -160,12 +160,13 @@ namespace ArtificialIntelligence.DataStructures
         }
 
         /// <summary>
-        /// Shortest path by A*, start and target included, or null when there is none. The
-        /// search enters no vertex farther than maxWalkDistance, in a straight line, from start.
+        /// Shortest path by A*, start and target included, or null when there is none or when
+        /// target lies farther than maxWalkDistance, in a straight line, from start. The way there
+        /// may go around whatever lies between (AIExecutor.FindPath passes the straight distance).
         /// </summary>
         public List<MovementVertex> ComputeAstarPath(MovementVertex start, MovementVertex target, float maxWalkDistance)
         {
-            if (start == null || target == null)
+            if (start == null || target == null || PositionHelper.CalculateDistance(start.Position, target.Position) > maxWalkDistance)
                 return null;
 
             // Search state lives here, not on the vertices, so brains on other threads can
@@ -196,8 +197,7 @@ namespace ArtificialIntelligence.DataStructures
                     MovementVertex next = e.Other(current);
                     float nextCost = cost[current] + e.Weight;
                     float known;
-                    if ((cost.TryGetValue(next, out known) && known <= nextCost) ||
-                        PositionHelper.CalculateDistance(start.Position, next.Position) > maxWalkDistance)
+                    if (cost.TryGetValue(next, out known) && known <= nextCost)
                         continue;
 
                     cost[next] = nextCost;
