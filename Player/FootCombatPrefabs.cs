@@ -6,7 +6,7 @@ namespace Player
 {
     /// <summary>
     /// Registers, in their plainest working form, the combat pieces the level data and scene scripts place:
-    /// a wooden cover box, an uzi pickup, a grenade pickup with its throwable data; gives the pooled
+    /// a wooden cover box, an uzi pickup, grenade and molotov pickups with their throwable data; gives the pooled
     /// grenade and molotov their blast range and effects.
     /// </summary>
     public static class FootCombatPrefabs
@@ -14,8 +14,10 @@ namespace Player
         public const string COVER = "Prefabs/Covers/cover_box";
         public const string POWERUP_UZI = "Prefabs/Powerups/powerup_uzi";
         public const string POWERUP_GRENADE = "Prefabs/Powerups/powerup_grenade";
+        public const string POWERUP_MOLOTOV = "Prefabs/Powerups/powerup_molotov";
 
         public static ThrowableData GrenadeData { get; private set; }
+        public static ThrowableData MolotovData { get; private set; }
 
         public static void Register(WeaponData uzi)
         {
@@ -24,11 +26,8 @@ namespace Player
             Throwable((ThrowableWeapon)FootPrefabs.Molotov, SpriteFX.FXType.HitEffect_MolotovExplosion);
             ((LineBullet)FootPrefabs.Bullet).material = FootPrefabs.Blank<Material>("Bullet");
 
-            GrenadeData = ScriptableObject.CreateInstance<ThrowableData>();
-            GrenadeData.name = "grenade";
-            GrenadeData.range = 5f;
-            GrenadeData.throwableType = BulletManager.ThrowableType.Grenade;
-            GrenadeData.throwPoints = new ThrowPointInfo[8];
+            GrenadeData = ThrowableData("grenade", BulletManager.ThrowableType.Grenade);
+            MolotovData = ThrowableData("molotov", BulletManager.ThrowableType.Molotov);
 
             // A cover one unit wide: foot box on the ground, solid box (tagged Cover) standing on it.
             GameObject cover = Prefab(COVER, "cover_box");
@@ -53,6 +52,18 @@ namespace Player
             uziPickup.weaponData = uzi;
             uziPickup.animatorOverride = uziPickup.animatorOverride_sidekick = new AnimatorOverrideController { name = "uzi", runtimeAnimatorController = FootPrefabs.Character.GetComponent<Animator>().runtimeAnimatorController };
             Pickup<PickablePowerup_Throwable>(POWERUP_GRENADE, "powerup_grenade").weaponData = GrenadeData;
+            Pickup<PickablePowerup_Throwable>(POWERUP_MOLOTOV, "powerup_molotov").weaponData = MolotovData;
+        }
+
+        /// <summary>A throwable of 5 units' range, one a pickup, released from the hand at the throw's start in all eight directions.</summary>
+        static ThrowableData ThrowableData(string name, BulletManager.ThrowableType type)
+        {
+            ThrowableData data = ScriptableObject.CreateInstance<ThrowableData>();
+            data.name = name;
+            data.range = 5f;
+            data.throwableType = type;
+            data.throwPoints = new ThrowPointInfo[8];
+            return data;
         }
 
         static void Throwable(ThrowableWeapon throwable, SpriteFX.FXType explosion)

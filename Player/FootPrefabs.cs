@@ -195,6 +195,7 @@ namespace Player
             CharacterData data = Asset<CharacterData>(name);
             data.weaponData = weapon;
             data.AIBrain = brain;
+            data.specialAction = CharacterInput.SpecialAction.Roll;
             data.AIPsicology = new ArtificialIntelligence.Core.BrainPsicology();
             data.allowedPatterns = new CharacterData.AllowedPatterns[0];
             data.tags = new string[0];
