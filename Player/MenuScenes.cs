@@ -57,8 +57,8 @@ namespace Player
             services.AddComponent<GOGManager>().enabled = false;
             services.AddComponent<ServicesManager>();
 
-            GameObject music = Root("MusicPlayer");
-            music.AddComponent<MusicPlayer>();
+            // kept to its scene, as the level's: the next scene's own MusicPlayer takes over and plays its music
+            Root("MusicPlayer").AddComponent<MusicPlayer>().dontDestroyOnLoad = false;
 
             GameObject canvasRoot = Root("Canvas");
             RectTransform canvas = canvasRoot.AddComponent<RectTransform>();
@@ -91,6 +91,8 @@ namespace Player
 
             UI_LevelSelector story = LevelSelector(menuNode, "Menu_1_levelSelect", "", StoryLevels, "menu_levelSelect_level");
             story.AutoGoToNextLevel = true;
+            // the first chapter opens with its comic
+            story.descriptions[0].preludeToLoad = ComicAssets.Prelude;
             story.subSelector = Node(story, "SubSelector", false);
             for (int i = 0; i < StoryLevels.Length; i++)
             {
@@ -155,8 +157,7 @@ namespace Player
         static void ClosingCreditsScene()
         {
             MainCamera();
-            GameObject music = Root("MusicPlayer");
-            music.AddComponent<MusicPlayer>();
+            Root("MusicPlayer").AddComponent<MusicPlayer>().dontDestroyOnLoad = false;
             GameObject canvasRoot = Root("Canvas");
             RectTransform canvas = canvasRoot.AddComponent<RectTransform>();
             canvas.sizeDelta = new Vector2(640f, 360f);

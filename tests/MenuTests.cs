@@ -46,7 +46,8 @@ public class MenuTests
         // the join press that confirmed reserved its device for the player
         Assert.Equal(CharacterInput.ControlInterfaceNames.SUFFIX_KEYBOARD, CharacterInput.ControlInterfaceNames.GetSuffixForTag(Globals.TagDictionary.PLAYER));
 
-        Start.Type("wait 200");
+        // the chapter's prelude comic plays before the map loads
+        Start.Type("wait 500");
         Assert.Equal("e1_l0_0_bar", FootSceneInitializer.lastLoadedLevel.levelName);
         Assert.Equal(title, FootSceneInitializer.LoadedLevel_Title);
         Assert.Equal(ScriptLocalization.Get("levels/menu_levelSelect_levelDesc_0"), FootSceneInitializer.LoadedLevel_Subtitle);
