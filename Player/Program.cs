@@ -9,7 +9,7 @@ namespace Player
 {
     /// <summary>
     /// Loads a scene, then runs frames on a fixed step, fed by typed commands, one a line:
-    /// press A, hold A, release A, axis A V, mouse X Y, wait N, hierarchy, quit.
+    /// press A, hold A, release A, axis A V, mouse X Y, joystick NAME, wait N, hierarchy, quit.
     /// At the end of the input it runs on until Application.Quit.
     /// </summary>
     public static class Program
@@ -40,6 +40,7 @@ namespace Player
                 case "release": Input.Release(words[1]); Engine.Step(); break;
                 case "axis": Input.SetAxis(words[1], Number(words[2])); break;
                 case "mouse": Input.SetMousePosition(Number(words[1]), Number(words[2])); break;
+                case "joystick": Input.PlugJoystick(line.Trim().Substring(words[0].Length).Trim()); break;
                 case "wait":
                     for (int i = int.Parse(words[1], CultureInfo.InvariantCulture); i > 0 && !Engine.QuitRequested; i--) Engine.Step();
                     break;

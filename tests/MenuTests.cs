@@ -54,6 +54,29 @@ public class MenuTests
     }
 
     [Fact]
+    public void LevelSelector_TwoPlayersWithAJoystick_SpawnsTheSidekick()
+    {
+        StartMenu();
+        GameFlow.CurrentSession.SetStoryLevelCompletion(0, false);
+        // up to the first chapter, right to two players, confirmed on the keyboard
+        Start.Type("joystick Pad", "press Join_Keyboard", "wait 60", "axis VerticalMenu 1", "wait 2", "axis VerticalMenu 0", "wait 2",
+            "axis HorizontalMenu 1", "wait 2", "axis HorizontalMenu 0", "wait 200", "press Join_Keyboard");
+        GameObject sidekick = null;
+        for (int frame = 0; frame < 2000 && sidekick == null; frame++)
+        {
+            Engine.Step();
+            sidekick = GameObject.FindGameObjectWithTag(Globals.TagDictionary.PLAYER_SIDEKICK);
+        }
+        string sidekickSuffix = CharacterInput.ControlInterfaceNames.GetSuffixForTag(Globals.TagDictionary.PLAYER_SIDEKICK);
+        // the two-player choice outlives the scene: back to one player for the other tests
+        GameFlow.ReturnToMenu();
+        CharacterInput.ControlInterfaceNames.Clear();
+
+        Assert.NotNull(sidekick);
+        Assert.Equal(CharacterInput.ControlInterfaceNames.SUFFIX_JOYPAD_1, sidekickSuffix);
+    }
+
+    [Fact]
     public void LevelSelector_LockedChapter_RefusesToLoad()
     {
         StartMenu();

@@ -7,7 +7,7 @@ namespace UnityEngine
     /// <summary>
     /// Keys, buttons and actions share one space of names (case-insensitive): a KeyCode name
     /// ("Escape", "Mouse0"...) or an action name. The feed members (Press, Hold, Release, SetAxis,
-    /// SetMousePosition) are called between frames; Engine.Step advances the Down/Up edges at the end of each frame.
+    /// SetMousePosition, PlugJoystick) are called between frames; Engine.Step advances the Down/Up edges at the end of each frame.
     /// </summary>
     public static class Input
     {
@@ -16,6 +16,7 @@ namespace UnityEngine
         static readonly HashSet<string> up = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         static readonly HashSet<string> releaseAfterFrame = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         static readonly Dictionary<string, float> axes = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
+        static readonly List<string> joysticks = new List<string>();
 
         // ---- feed ----
 
@@ -43,6 +44,9 @@ namespace UnityEngine
 
         public static void SetMousePosition(float x, float y) { mousePosition = new Vector3(x, y, 0f); }
 
+        /// <summary>Plugs in a joystick of that name, in the next slot.</summary>
+        public static void PlugJoystick(string name) { joysticks.Add(name); }
+
         /// <summary>Called by Engine.Step at the end of each frame: clears the edges, lifts pressed names.</summary>
         internal static void EndFrame()
         {
@@ -60,6 +64,7 @@ namespace UnityEngine
             up.Clear();
             releaseAfterFrame.Clear();
             axes.Clear();
+            joysticks.Clear();
             mousePosition = Vector3.zero;
         }
 
@@ -81,8 +86,8 @@ namespace UnityEngine
 
         public static Vector3 mousePosition { get; private set; }
 
-        /// <summary>No joystick is attached to the stand-in.</summary>
-        public static string[] GetJoystickNames() { return new string[0]; }
+        /// <summary>The joysticks plugged in, by slot.</summary>
+        public static string[] GetJoystickNames() { return joysticks.ToArray(); }
     }
 
     /// <summary>Keys the scripts name; any other key is read by name through Input's string members.</summary>
