@@ -197,7 +197,7 @@ namespace Player
 
             // Shown on demand (pause menu, boss bars, arena): present and hidden.
             ui.root_InGameMenu = Hidden<UI_InGameMenu>(canvas, "InGameMenu");
-            ui.root_InGameMenu.optionLabels = System.Array.ConvertAll(System.Enum.GetNames(typeof(UI_InGameMenu.Option)), option => UI(ui.root_InGameMenu.gameObject, option).AddComponent<Text>());
+            ui.root_InGameMenu.optionLabels = System.Array.ConvertAll(System.Enum.GetNames(typeof(UI_InGameMenu.Option)), option => Term(UI(ui.root_InGameMenu.gameObject, option).AddComponent<Text>(), "menu_inGameMenu_" + option));
             ui.root_BossHealthBars = Hidden<UI_BossHealthBar>(canvas, "BossHealthBars");
             GameObject bossBar = UI(ui.root_BossHealthBars.gameObject, "Bar");
             bossBar.SetActive(false);

@@ -172,11 +172,13 @@ namespace Player
 
         // ---- parts ----
 
-        /// <summary>A menu button one row below the previous, clicking with UI_MenuButton's sound and the handler.</summary>
+        /// <summary>A menu button "Button_X" one row below the previous, labelled with the term "menu_main_X",
+        /// clicking with UI_MenuButton's sound and the handler.</summary>
         static Button MenuButton(Component parent, string name, UnityAction click)
         {
             RectTransform node = Node(parent, name);
             node.anchoredPosition = new Vector2(0f, -20f * (node.parent.childCount - 1));
+            Term(Label(node, "Text"), "menu_main_" + name.Substring("Button_".Length));
             node.gameObject.AddComponent<Animator>();
             Button button = node.gameObject.AddComponent<Button>();
             button.onClick.AddListener(node.gameObject.AddComponent<UI_MenuButton>().PlayClickSound);
@@ -201,8 +203,9 @@ namespace Player
             selector.overlay = Add<Image>(root, "Overlay");
             selector.overlay.gameObject.SetActive(false);
             selector.twoPlayersSelector = Node(root, "PlayersSelector");
-            Label(selector.twoPlayersSelector, "1P");
-            Label(selector.twoPlayersSelector, "2P");
+            // the leaderboard's words for one and two players
+            Term(Label(selector.twoPlayersSelector, "1P"), "menu_arenafilter_oneplayer");
+            Term(Label(selector.twoPlayersSelector, "2P"), "menu_arenafilter_twoplayers");
             selector.descriptions = levels.Select((level, i) => new UI_LevelSelector.LevelLoaderDescription
             {
                 sceneType = Globals.SceneType.FootScene,

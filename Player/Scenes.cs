@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace Player
 {
@@ -57,6 +58,13 @@ namespace Player
             var go = new GameObject(name ?? path.Substring(path.LastIndexOf('/') + 1));
             Resources.Register(path, go);
             return go;
+        }
+
+        /// <summary>The label shows the term "menu/" + id in the current language, through LabelLocalizer as the menus' labels do.</summary>
+        internal static Text Term(Text label, string id)
+        {
+            label.gameObject.AddComponent<LabelLocalizer>().localizationID = id;
+            return label;
         }
 
         /// <summary>A pool child that makes its items from the prefab on demand.</summary>
