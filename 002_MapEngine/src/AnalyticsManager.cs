@@ -1,17 +1,21 @@
+using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Analytics;
 
 /// <summary>
-/// Game events for an analytics service. No service is linked into this build, so every event
-/// is dropped; the calls stay so the game reports the same moments when one is.
+/// Game events sent through the engine's analytics: each a name and its parameters, named as the
+/// arguments are.
 /// </summary>
 public static class AnalyticsManager
 {
     public static void SendEvent(string eventName)
     {
+        Analytics.CustomEvent(eventName, new Dictionary<string, object>());
     }
 
     public static void SendMilanoirEvent_GameStartup(string screenResolution)
     {
+        Analytics.CustomEvent("GameStartup", new Dictionary<string, object> { { "screenResolution", screenResolution } });
     }
 
     /// <summary>
@@ -19,22 +23,29 @@ public static class AnalyticsManager
     /// </summary>
     public static void SendMilanoirEvent_LevelStart(int levelIndex, string playerInterface, string sidekickInterface)
     {
+        Analytics.CustomEvent("LevelStart", new Dictionary<string, object> { { "levelIndex", levelIndex }, { "playerInterface", playerInterface }, { "sidekickInterface", sidekickInterface } });
     }
 
     public static void SendMilanoirEvent_LevelUnlock(int levelIndex, string playerInterface, string sidekickInterface, int deathCount, int difficulty)
     {
+        Analytics.CustomEvent("LevelUnlock", new Dictionary<string, object> { { "levelIndex", levelIndex }, { "playerInterface", playerInterface }, { "sidekickInterface", sidekickInterface },
+            { "deathCount", deathCount }, { "difficulty", difficulty } });
     }
 
     public static void SendMilanoirEvent_ControllerID(string controllerName)
     {
+        Analytics.CustomEvent("ControllerID", new Dictionary<string, object> { { "controllerName", controllerName } });
     }
 
     public static void SendMilanoirEvent_ScenarioLoaded(string levelName, string playerInterface, string sidekickInterface)
     {
+        Analytics.CustomEvent("ScenarioLoaded", new Dictionary<string, object> { { "levelName", levelName }, { "playerInterface", playerInterface }, { "sidekickInterface", sidekickInterface } });
     }
 
     public static void SendMilanoirEvent_PlayerDeath_Footscene(int levelIndex, string levelName, Vector3 position, string characterTag, int difficulty)
     {
+        Analytics.CustomEvent("PlayerDeath_Footscene", new Dictionary<string, object> { { "levelIndex", levelIndex }, { "levelName", levelName }, { "position_x", position.x }, { "position_y", position.y },
+            { "characterTag", characterTag }, { "difficulty", difficulty } });
     }
 
     /// <summary>
@@ -42,9 +53,12 @@ public static class AnalyticsManager
     /// </summary>
     public static void SendMilanoirEvent_PlayerDeath_Arena(int arenaIndex, Vector3 position, string characterTag, int score, string cause)
     {
+        Analytics.CustomEvent("PlayerDeath_Arena", new Dictionary<string, object> { { "arenaIndex", arenaIndex }, { "position_x", position.x }, { "position_y", position.y },
+            { "characterTag", characterTag }, { "score", score }, { "cause", cause } });
     }
 
     public static void SendMilanoirEvent_PlayerDeath_ChaseScene(string sceneName, float scrollDistance)
     {
+        Analytics.CustomEvent("PlayerDeath_ChaseScene", new Dictionary<string, object> { { "sceneName", sceneName }, { "scrollDistance", scrollDistance } });
     }
 }
