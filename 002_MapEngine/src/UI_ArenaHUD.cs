@@ -104,9 +104,8 @@ public class UI_ArenaHUD : MonoBehaviour {
         int secondsout = (int)seconds - minutes * 60;
         timer[0].text = string.Format("{0}{1}", minutes < 10 ? "0": string.Empty, minutes);
         timer[1].text = string.Format("{0}{1}", secondsout < 10 ? "0" : string.Empty, secondsout);
-        // The hundredths come from the text after the decimal point of fraction formatted as
-        // "0.00". The extra "0" is keyed on the whole value being under 0.1, not on the fraction.
-        timer[2].text = string.Format("{0}{1}", seconds<0.1F ? "0" : string.Empty, fraction.ToString("0.00").Split('.')[1] );
+        // The hundredths are the two digits after the decimal point of fraction formatted as "0.00".
+        timer[2].text = fraction.ToString("0.00").Split('.')[1];
     }
 
     public void SetScore(int value)
@@ -280,8 +279,8 @@ public class UI_ArenaHUD : MonoBehaviour {
 
 		//Elapsed time
 		FillScoreValue(ListTransform.Find("1"), I2.Loc.ScriptLocalization.Get(Globals.Localization.LocCategories.MENU + "menu_totalTime"),
-		string.Format ("{0}{1}:{2}{3}:{4}{5}", minutes < 10 ? "0": string.Empty, minutes, 
-		seconds < 10 ? "0" : string.Empty, seconds, fraction < 0.1F ? "0" : string.Empty, fraction.ToString("0.00").Split('.')[1] ));
+		string.Format ("{0}{1}:{2}{3}:{4}", minutes < 10 ? "0": string.Empty, minutes, 
+		seconds < 10 ? "0" : string.Empty, seconds, fraction.ToString("0.00").Split('.')[1] ));
 
 		//Kills
 		FillScoreValue(ListTransform.Find("2"), I2.Loc.ScriptLocalization.Get(Globals.Localization.LocCategories.MENU + "menu_kills"), finalScore.TotalKills.ToString());
