@@ -52,7 +52,10 @@ namespace Player
             car.AddComponent<FMODUnity.StudioEventEmitter>().Params = new[] { new FMODUnity.ParamRef { Name = "rpm", Value = 1f } };
             GameObject body = Child(car, "Body");
             body.layer = LayerMask.NameToLayer(Globals.LayerDictionary.SOLID_OBJECTS);
-            body.AddComponent<BoxCollider2D>().size = new Vector2(2.5f, 1.2f);
+            // The area bullets hit: only the foot collider stops the car (the first level's car drives in with it off).
+            BoxCollider2D bodyBox = body.AddComponent<BoxCollider2D>();
+            bodyBox.size = new Vector2(2.5f, 1.2f);
+            bodyBox.isTrigger = true;
             Child(car, "ExhaustSmoke").AddComponent<ParticleSystem>();
             VehicleSpawner carSpawner = Prefab(SPAWNERS + "spawner_vehicle_car", "spawner_vehicle_car").AddComponent<VehicleSpawner>();
             carSpawner.vehiclePrefabs = new[] { carInput };

@@ -62,6 +62,19 @@ public class FootSceneTests
     }
 
     [Fact]
+    public void Player_WalkingIntoAWall_StopsAtIt()
+    {
+        GameObject player = Load("e1_l0_1_bar");
+        BoxCollider2D wall = Object.FindObjectOfType<MapRenderer>().staticCollidersRoot.transform.Find("Solid Collider").GetComponent<BoxCollider2D>();
+
+        // Twenty seconds walking up would take the player far past the room's top wall: its feet stop under the wall.
+        Start.Type("axis Vertical 1", "wait 1200");
+
+        Assert.Equal(wall.bounds.min.y, player.GetComponent<CircleCollider2D>().bounds.max.y, 2);
+        Start.ForgetProgress();
+    }
+
+    [Fact]
     public void Warps_LoadTheBar_ThenMoveThePlayerToTheToilet()
     {
         GameObject player = Load("e1_l0_0_bar");

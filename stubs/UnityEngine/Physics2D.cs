@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: 2D physics (queries against the active colliders, body motion, contact messages).
+// Stand-in for the Unity engine: 2D physics (queries against the active colliders, body motion, solid colliders pushing bodies out, contact messages).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,8 +7,9 @@ namespace UnityEngine
 {
     /// <summary>
     /// Queries are computed against the enabled colliders of active live objects, by layer mask. Each fixed step
-    /// moves the Rigidbody2Ds by their velocity, then sends OnTriggerEnter2D/Stay2D/Exit2D and
-    /// OnCollisionEnter2D/Stay2D/Exit2D for overlapping pairs in which a body takes part. No collision response.
+    /// moves the Rigidbody2Ds by their velocity and pushes the dynamic ones out of the solid colliders they overlap, then
+    /// sends OnTriggerEnter2D/Stay2D/Exit2D and OnCollisionEnter2D/Stay2D/Exit2D for the pairs with a body in them that
+    /// overlapped after the move. No friction, restitution or rotation.
     /// </summary>
     public static class Physics2D
     {
@@ -170,13 +171,54 @@ namespace UnityEngine
             return best;
         }
 
+        /// <summary>
+        /// The shortest move taking shape a out of shape b (zero when they do not overlap): the least overlap along the
+        /// edge normals of both and, for a circle, the line to the other's centre or nearest point. Exact for boxes,
+        /// circles, convex polygons and single edges.
+        /// </summary>
+        static Vector2 Separation(Shape a, Shape b)
+        {
+            var axes = new List<Vector2>();
+            foreach (Shape s in new[] { a, b })
+                if (s.points != null)
+                    foreach (var (p, q) in s.Segments()) axes.Add(new Vector2(q.y - p.y, p.x - q.x));
+            if (a.points == null) axes.Add(a.centre - (b.points == null ? b.centre : ClosestPoint(b, a.centre)));
+            else if (b.points == null) axes.Add(ClosestPoint(a, b.centre) - b.centre);
+            Vector2 best = Vector2.zero;
+            float least = float.PositiveInfinity;
+            foreach (Vector2 axis in axes)
+            {
+                Vector2 n = axis.normalized;
+                if (n == Vector2.zero) continue;
+                var (a0, a1) = Project(a, n);
+                var (b0, b1) = Project(b, n);
+                float forward = b1 - a0, back = a1 - b0;
+                if (forward <= 0f || back <= 0f) return Vector2.zero;
+                if (Math.Min(forward, back) < least)
+                {
+                    least = Math.Min(forward, back);
+                    best = forward < back ? n * forward : n * -back;
+                }
+            }
+            return best;
+        }
+
+        /// <summary>The shape's extent along the unit axis n.</summary>
+        static (float, float) Project(Shape s, Vector2 n)
+        {
+            if (s.points == null) return (Vector2.Dot(s.centre, n) - s.radius, Vector2.Dot(s.centre, n) + s.radius);
+            return (s.points.Min(p => Vector2.Dot(p, n)), s.points.Max(p => Vector2.Dot(p, n)));
+        }
+
         // ---- the fixed step ----
 
-        /// <summary>Moves the bodies, then sends the enter/stay/exit messages of the pairs that overlap.</summary>
+        /// <summary>Moves the bodies, pushes the solid pairs that overlap apart, then sends the enter/stay/exit messages of the
+        /// pairs that overlapped.</summary>
         internal static void FixedStep(float dt)
         {
-            var all = Colliders(-1);
-            var body = all.ToDictionary(c => c, c => c.attachedRigidbody);
+            var body = Colliders(-1).ToDictionary(c => c, c => c.attachedRigidbody);
+            // A body left out of the simulation takes part in no contact.
+            var all = body.Keys.Where(c => body[c] == null || body[c].simulated).ToList();
             // Every body of an active live object moves, also one whose colliders are all off.
             foreach (Rigidbody2D moving in Object.FindObjectsOfType<Rigidbody2D>())
                 moving.Simulate(dt);
@@ -196,6 +238,8 @@ namespace UnityEngine
                     if (ra.xMax < rb.xMin || rb.xMax < ra.xMin || ra.yMax < rb.yMin || rb.yMax < ra.yMin) continue;
                     if (Overlap(shape[a], shape[b])) now[key] = trigger;
                 }
+            foreach (var pair in now)
+                if (!pair.Value) Push(pair.Key.Item1, pair.Key.Item2, body, shape);
 
             var before = contacts;
             contacts = now;
@@ -206,6 +250,28 @@ namespace UnityEngine
         }
 
         static bool Dynamic(Rigidbody2D body) { return body != null && !body.isKinematic; }
+
+        /// <summary>Pushes a solid pair apart: a dynamic body out of a static or kinematic collider wholly, two dynamic
+        /// bodies each by its share (the other's part of their mass).</summary>
+        static void Push(Collider2D a, Collider2D b, Dictionary<Collider2D, Rigidbody2D> body, Dictionary<Collider2D, Shape> shape)
+        {
+            Vector2 apart = Separation(shape[a], shape[b]);
+            if (apart == Vector2.zero) return;
+            float share = !Dynamic(body[b]) ? 1f : !Dynamic(body[a]) ? 0f : body[b].mass / (body[a].mass + body[b].mass);
+            Move(body[a], apart * share, body, shape);
+            Move(body[b], apart * (share - 1f), body, shape);
+        }
+
+        /// <summary>Moves the body along the axes its constraints leave free; its colliders' shapes follow.</summary>
+        static void Move(Rigidbody2D moved, Vector2 by, Dictionary<Collider2D, Rigidbody2D> body, Dictionary<Collider2D, Shape> shape)
+        {
+            if (by == Vector2.zero) return;
+            if ((moved.constraints & RigidbodyConstraints2D.FreezePositionX) != 0) by.x = 0f;
+            if ((moved.constraints & RigidbodyConstraints2D.FreezePositionY) != 0) by.y = 0f;
+            moved.transform.position += (Vector3)by;
+            foreach (Collider2D c in shape.Keys.ToList())
+                if (body[c] == moved) shape[c] = c.WorldShape();
+        }
 
         static void Send((Collider2D a, Collider2D b) pair, bool trigger, string phase)
         {

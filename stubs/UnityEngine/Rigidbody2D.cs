@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: Rigidbody2D and ConstantForce2D (velocity moves the body; no collision response).
+// Stand-in for the Unity engine: Rigidbody2D and ConstantForce2D (velocity moves the body; Physics2D pushes it out of solid colliders).
 namespace UnityEngine
 {
     public enum RigidbodyInterpolation2D { None, Interpolate, Extrapolate }
