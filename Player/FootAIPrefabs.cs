@@ -9,8 +9,8 @@ namespace Player
 {
     /// <summary>
     /// Registers, in their plainest working form, the spawners of characters with a brain: an enemy with a
-    /// pistol that holds cover and fires a one-second pattern in its combat behaviours, and an idle walker for scene
-    /// scripts to send to a point.
+    /// pistol that holds cover and fires a one-second pattern in its combat behaviours, the two bosses with their brains,
+    /// and an idle walker for scene scripts to send to a point.
     /// </summary>
     public static class FootAIPrefabs
     {
@@ -27,6 +27,15 @@ namespace Player
             // It holds its ground: it takes cover or defends its position rather than advancing or backing off.
             enemy.forbiddenBehaviours = new[] { MovementBehaviours.AttackStance, MovementBehaviours.CombatStance };
             FootPrefabs.Spawner(FootPrefabs.SPAWNERS + "spawner_enemy", enemy, CharacterInput.ControllerMode.AI);
+
+            // The two bosses: the enemy's gun and patterns, each with its own brain.
+            foreach (var (name, brain) in new[] { ("boss01", CharacterData.ArtificialIntelligenceBrain.Boss01), ("boss02", CharacterData.ArtificialIntelligenceBrain.Boss02) })
+            {
+                CharacterData boss = FootPrefabs.Data(name, pistol, brain);
+                boss.factionID = AIFactions.ENEMIES_1;
+                boss.allowedPatterns = enemy.allowedPatterns;
+                FootPrefabs.Spawner(FootPrefabs.SPAWNERS + "spawner_" + name, boss, CharacterInput.ControllerMode.AI);
+            }
 
             CharacterData idle = FootPrefabs.Data("idle", null, CharacterData.ArtificialIntelligenceBrain.Idle);
             idle.factionID = AIFactions.CIVILIAN;

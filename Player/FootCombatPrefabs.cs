@@ -46,6 +46,8 @@ namespace Player
             BoxCollider2D solidBox = solid.AddComponent<BoxCollider2D>();
             solidBox.size = new Vector2(1f, 1f);
             solidBox.offset = new Vector2(0f, 0.5f);
+            // Its height, for bullets: the feet stop at the foot box.
+            solidBox.isTrigger = true;
             coverObject.solidArea = solidBox;
 
             PickablePowerup_Weapon uziPickup = Pickup<PickablePowerup_Weapon>(POWERUP_UZI, "powerup_uzi");
