@@ -32,6 +32,8 @@ namespace UnityEngine
         readonly List<Layer> layers = new List<Layer> { new Layer { weight = 1f } };
         readonly Dictionary<StateMachineBehaviour, StateMachineBehaviour> behaviourCopies = new Dictionary<StateMachineBehaviour, StateMachineBehaviour>();
         RuntimeAnimatorController controller;
+        /// <summary>The controller the layers were last set up for (none on a copy made by Instantiate).</summary>
+        [NonSerialized] RuntimeAnimatorController layersFor;
 
         public float speed = 1f;
 
@@ -64,10 +66,12 @@ namespace UnityEngine
         /// <summary>Every layer back to its default state, entered at the next update.</summary>
         internal void Restart()
         {
+            layersFor = controller;
             IReadOnlyList<AnimatorControllerLayer> definitions = controller?.Layers ?? new AnimatorControllerLayer[0];
-            for (int i = 0; i < Math.Max(layers.Count, definitions.Count); i++)
+            while (layers.Count < definitions.Count) layers.Add(new Layer());
+            for (int i = 0; i < layers.Count; i++)
             {
-                Layer l = LayerAt(i);
+                Layer l = layers[i];
                 l.definition = i < definitions.Count ? definitions[i].defaultState : null;
                 l.state = l.definition?.nameHash ?? 0;
                 l.entered = false;
@@ -122,6 +126,7 @@ namespace UnityEngine
 
         Layer LayerAt(int index)
         {
+            if (layersFor != controller) Restart();
             while (layers.Count <= index) layers.Add(new Layer());
             return layers[index];
         }
@@ -172,6 +177,7 @@ namespace UnityEngine
         internal void Advance(float deltaTime)
         {
             if (updateMode == AnimatorUpdateMode.UnscaledTime) deltaTime = Time.unscaledDeltaTime;
+            if (layersFor != controller) Restart();
             var taken = new List<AnimatorCondition>();
             for (int i = 0; i < layers.Count && enabledFlag && !destroyed; i++)
             {
