@@ -1,3 +1,4 @@
+using System.Collections;
 using FMODUnity;
 using UnityEngine;
 
@@ -67,6 +68,29 @@ public class VehicleInput : MonoBehaviour
                     }
                 };
             }
+        }
+    }
+
+    /// <summary>
+    /// Removes the vehicle once it has driven off the map: the first frame on its run that its body, which was
+    /// on the map, lies wholly outside it. Scripts that take a vehicle over stop this with StopAllCoroutines.
+    /// </summary>
+    private IEnumerator Start()
+    {
+        MapRenderer map = FindObjectOfType<MapRenderer>();
+        bool entered = false;
+        while (map != null && map.backgroundBounds != null)
+        {
+            Bounds body = renderer_body != null ? renderer_body.bounds : new Bounds(transform.position, Vector3.zero);
+            Bounds area = map.backgroundBounds.bounds;
+            bool onMap = body.max.x > area.min.x && body.min.x < area.max.x && body.max.y > area.min.y && body.min.y < area.max.y;
+            if (entered && !onMap && currentMode == ControllerMode.StraightMove)
+            {
+                Destroy(gameObject);
+                yield break;
+            }
+            entered |= onMap;
+            yield return null;
         }
     }
 
