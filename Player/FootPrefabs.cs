@@ -213,7 +213,7 @@ namespace Player
         }
 
         /// <summary>A spawner: its character, data and mode, and the editor's "Preview" child it hides.</summary>
-        static void Fill(CharacterSpawner spawner, CharacterData data, CharacterInput.ControllerMode mode)
+        internal static void Fill(CharacterSpawner spawner, CharacterData data, CharacterInput.ControllerMode mode)
         {
             spawner.characterPrefab = Character;
             spawner.characterData = data;

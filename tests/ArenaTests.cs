@@ -16,7 +16,7 @@ public class ArenaTests
 {
     /// <summary>Signs in and connects the boards as the menu's ServicesManager does, then loads the arena as the arena
     /// selector does; runs until the first wave's enemy is in.</summary>
-    static UI_ArenaHUD LoadArena()
+    static UI_ArenaHUD LoadArena(string level = "e1_a1_ringhiera")
     {
         Start.Fresh();
         new GameObject("GOGManager").AddComponent<GOGManager>();
@@ -24,7 +24,7 @@ public class ArenaTests
         LeaderboardManager.Initialize();
         for (int frame = 0; frame < 10; frame++) Engine.Step();
         Start.ForgetProgress();
-        FootSceneInitializer.SetLevelLoadOverride(Resources.Load<TextAsset>("Serialized/LevelData/e1_a1_ringhiera"));
+        FootSceneInitializer.SetLevelLoadOverride(Resources.Load<TextAsset>("Serialized/LevelData/" + level));
         SceneManager.LoadScene("FootScene");
         for (int frame = 0; frame < 600 && GameObject.Find("enemy_arena") == null; frame++) Engine.Step();
         return Object.FindObjectOfType<UI_ArenaHUD>();
@@ -100,5 +100,30 @@ public class ArenaTests
         Assert.Single(Regex.Matches(log.ToString(), "Sending score"));
         Assert.Contains("Sending score 150 to arena_0_1p", log.ToString());
         Assert.Equal(System.Math.Max(150, earlier), Best("arena_0_1p"));
+    }
+
+    [Fact]
+    public void Metro_LetsOutItsEnemies_IsGoneOnceOffTheMap()
+    {
+        UI_ArenaHUD hud = LoadArena("e1_a5_metro");
+        GameObject.FindGameObjectWithTag(Globals.TagDictionary.PLAYER).GetComponent<GameCharacter>().Health.Invulnerable = true;
+        int fromTrain = 0;
+        // the waves' enemies fall as they come, until the train has let out its four on the far platform (y 1) and left
+        for (int frame = 0; frame < 6000 && (fromTrain < 4 || Object.FindObjectsOfType<VehicleInput>().Length > 0); frame++)
+        {
+            Engine.Step();
+            foreach (GameObject enemy in GameObject.FindGameObjectsWithTag(Globals.TagDictionary.ENEMY))
+            {
+                GameCharacter character = enemy.GetComponent<GameCharacter>();
+                if (character.Health.HitPoints <= 0 || character.CharacterInput.currentMode == CharacterInput.ControllerMode.ScriptControlled) continue;
+                if (enemy.transform.position.y > 0f) fromTrain++;
+                Kill(character);
+            }
+        }
+
+        Assert.Equal(4, fromTrain);
+        // the script removes the train's engine only once its last wagon has driven off the map
+        Assert.Empty(Object.FindObjectsOfType<VehicleInput>());
+        Assert.False(hud.gameOverScreen.activeSelf);
     }
 }
