@@ -224,7 +224,8 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>Makes the state current at the time given (none: its cycle offset), then runs the new state's
+        /// <summary>Makes the state current at the time given (none: its cycle offset), switches the children its
+        /// clip animates from the left state's to its own, then runs the new state's
         /// OnStateEnter and the left state's OnStateExit, in that order, as the engine does.</summary>
         void Enter(int index, int hash, AnimatorState state, float normalizedTime)
         {
@@ -235,10 +236,19 @@ namespace UnityEngine
             l.definition = state;
             l.entered = true;
             if (float.IsNegativeInfinity(normalizedTime))
-                normalizedTime = state?.cycleOffsetParameter != null ? GetFloat(state.cycleOffsetParameter) : 0f;
+                normalizedTime = state?.cycleOffsetParameter != null ? GetFloat(state.cycleOffsetParameter) : state?.cycleOffset ?? 0f;
             l.seconds = normalizedTime * Length(state);
+            SetChildrenActive(left, false);
+            SetChildrenActive(state, true);
             if (state != null) Notify(state, index, (b, info) => b.OnStateEnter(this, info, index));
             if (left != null && enabledFlag && !destroyed) Notify(left, index, (b, info) => b.OnStateExit(this, leftInfo, index));
+        }
+
+        /// <summary>Switches the children the state's clip animates on or off.</summary>
+        void SetChildrenActive(AnimatorState state, bool active)
+        {
+            foreach (string path in state?.motion?.activeChildren ?? new string[0])
+                transform.Find(path)?.gameObject.SetActive(active);
         }
 
         void Notify(AnimatorState state, int layer, Action<StateMachineBehaviour, AnimatorStateInfo> message)

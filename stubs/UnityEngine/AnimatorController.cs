@@ -110,7 +110,7 @@ namespace UnityEngine
         internal AnimatorState Find(int hash) { return states.FirstOrDefault(s => s.nameHash == hash); }
     }
 
-    /// <summary>A state: its clip, tag, speed (times an optional float parameter), cycle offset parameter,
+    /// <summary>A state: its clip, tag, speed (times an optional float parameter), cycle offset (or its parameter),
     /// behaviours and outgoing transitions.</summary>
     public class AnimatorState
     {
@@ -119,6 +119,8 @@ namespace UnityEngine
         public AnimationClip motion;
         public float speed = 1f;
         public string speedParameter;
+        /// <summary>Where the state starts, in normalized time, unless the cycle offset parameter is set.</summary>
+        public float cycleOffset;
         public string cycleOffsetParameter;
         public readonly List<StateMachineBehaviour> behaviours = new List<StateMachineBehaviour>();
         public readonly List<AnimatorStateTransition> transitions = new List<AnimatorStateTransition>();
@@ -181,9 +183,13 @@ namespace UnityEngine
         public float threshold;
     }
 
-    /// <summary>An animation clip asset: its name and length.</summary>
+    /// <summary>An animation clip asset: its name, length and the children it switches on.</summary>
     public class AnimationClip : Object
     {
         public float length { get; set; } = 1f;
+
+        /// <summary>Children (paths under the animator's object) the clip keeps active while its state plays;
+        /// they go back to inactive when the state is left.</summary>
+        public string[] activeChildren = new string[0];
     }
 }
