@@ -99,7 +99,7 @@ namespace Player
 
             hud.gameOverScreen = UI(hud.gameObject, "GameOver");
             hud.gameOverScreen.SetActive(false);
-            hud.gameOverScreen.AddComponent<Animator>();
+            hud.gameOverScreen.AddComponent<Animator>().runtimeAnimatorController = Controllers.Generic;
             GameObject scoreList = UI(hud.gameOverScreen, "ScoreList");
             Label(UI(scoreList, "Button_Quit"), "Label");
             Label(UI(scoreList, "Button_Retry"), "Label");

@@ -133,7 +133,7 @@ namespace Player
         static RectTransform ConvoSide(GameObject convo, string name)
         {
             GameObject side = UI(convo, name);
-            side.AddComponent<Animator>();
+            side.AddComponent<Animator>().runtimeAnimatorController = Controllers.ConvoSide;
             UI(side, "Portrait").AddComponent<Image>();
             UI(side, "Text").AddComponent<Text>();
             side.SetActive(false);
@@ -143,7 +143,7 @@ namespace Player
         static Image ContinueButton(GameObject canvas, string name)
         {
             GameObject button = UI(canvas, name);
-            button.AddComponent<Animator>();
+            button.AddComponent<Animator>().runtimeAnimatorController = Controllers.Generic;
             button.SetActive(false);
             return button.AddComponent<Image>();
         }

@@ -18,8 +18,8 @@ namespace Player
 
         public static GameCharacter Character { get; private set; }
         public static PlayerSidekickSpawner SidekickSpawner { get; private set; }
-        public static PooledObject Bullet, Molotov, Grenade, GrenadeChase, SpriteEffect, ParticleEffect;
-        public static PooledObject Balloon, Label, QuoteBalloon, HealthBar;
+        public static PooledObject Bullet, Molotov, Grenade, GrenadeChase, SpriteEffect, ShellEffect, HitEffect, FireEffect, ParticleEffect;
+        public static PooledObject Balloon, Label, QuoteBalloon, HealthBar, ScoreMultiplier;
 
         static bool registered;
 
@@ -33,7 +33,10 @@ namespace Player
             WeaponData uzi = Weapon("uzi", 20, 10f, 7f);
             uzi.allowAutomatic = true;
 
-            Spawner(SPAWNERS + "spawner_player", Data("player", pistol, CharacterData.ArtificialIntelligenceBrain.None), CharacterInput.ControllerMode.HumanPlayer);
+            CharacterData player = Data("player", pistol, CharacterData.ArtificialIntelligenceBrain.None);
+            // The player's health comes back a while after a hit.
+            player.healthRechargeSpeed = 1f;
+            Spawner(SPAWNERS + "spawner_player", player, CharacterInput.ControllerMode.HumanPlayer);
             Spawner(SPAWNERS + "spawner_npc", Data("npc", null, CharacterData.ArtificialIntelligenceBrain.None), CharacterInput.ControllerMode.AI);
             Spawner(SPAWNERS + "spawner_sidekick01_uzi", Data("sidekick01_uzi", uzi, CharacterData.ArtificialIntelligenceBrain.None), CharacterInput.ControllerMode.HumanPlayer);
             SidekickSpawner = Prefab(SPAWNERS + "spawner_sidekick01", "spawner_sidekick01").AddComponent<PlayerSidekickSpawner>();
@@ -71,9 +74,9 @@ namespace Player
             foreach (Type type in typeof(SceneScript).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(SceneScript)) && !t.IsAbstract))
                 addComponent.MakeGenericMethod(type).Invoke(Prefab("Prefabs/Game Logic/SceneScripts/" + type.Name, type.Name), null);
 
-            // The tutorial popups Tutorial.ShowPopup loads by id: a rect and the animator whose "PlatformIndex" picks the keyboard or pad art.
+            // The tutorial popups Tutorial.ShowPopup loads by id: a rect and the animator that pops it in and out, whose "PlatformIndex" picks the keyboard or pad art.
             foreach (string popup in new[] { "Aim_R", "Duck", "Fire", "FireSmall", "Fire_R", "Mash", "Molotov", "Push", "Reload", "Ricochet", "Ricochet_R", "Roll", "Strangle", "StranglePush", "Vault" })
-                Prefab("Prefabs/TutorialPopup/TutorialPopup_" + popup, "TutorialPopup_" + popup).AddComponent<RectTransform>().gameObject.AddComponent<Animator>();
+                Prefab("Prefabs/TutorialPopup/TutorialPopup_" + popup, "TutorialPopup_" + popup).AddComponent<RectTransform>().gameObject.AddComponent<Animator>().runtimeAnimatorController = Controllers.TutorialPopup;
 
             Bullet = Item<LineBullet>("Bullet");
             Bullet.gameObject.AddComponent<MeshRenderer>();
@@ -82,17 +85,21 @@ namespace Player
             Molotov = Item<Molotov>("Molotov");
             Grenade = Item<Grenade>("Grenade");
             GrenadeChase = Item<Grenade_Chase>("Grenade_Chase");
-            SpriteEffect = Item<PooledObject>("SpriteEffect");
-            SpriteEffect.gameObject.AddComponent<SpriteRenderer>();
-            SpriteEffect.gameObject.AddComponent<Animator>();
+            SpriteEffect = SpriteItem("SpriteEffect", null);
+            ShellEffect = SpriteItem("ShellEffect", Controllers.ShellEffect);
+            HitEffect = SpriteItem("HitEffect", Controllers.HitEffect);
+            FireEffect = SpriteItem("FireEffect", Controllers.FireEffect);
             ParticleEffect = Item<PooledObject>("ParticleEffect");
             ParticleEffect.gameObject.AddComponent<ParticleSystem>();
             Balloon = Item<PooledObject>("Balloon");
             Balloon.gameObject.AddComponent<RectTransform>();
-            Balloon.gameObject.AddComponent<Animator>();
+            Balloon.gameObject.AddComponent<Animator>().runtimeAnimatorController = Controllers.Generic;
             Label = Item<PooledObject>("Label");
             Label.gameObject.AddComponent<RectTransform>();
             Label.gameObject.AddComponent<Text>();
+            ScoreMultiplier = Item<PooledObject>("ScoreMultiplier");
+            ScoreMultiplier.gameObject.AddComponent<RectTransform>();
+            ScoreMultiplier.gameObject.AddComponent<Animator>().runtimeAnimatorController = Controllers.ScoreMultiplier;
             QuoteBalloon = Item<PooledObject>("QuoteBalloon");
             QuoteBalloon.gameObject.AddComponent<RectTransform>();
             UI_QuoteBalloon quote = QuoteBalloon.gameObject.AddComponent<UI_QuoteBalloon>();
@@ -112,6 +119,15 @@ namespace Player
         public static T Blank<T>(string name) where T : UnityEngine.Object
         {
             return Resources.Load<T>("Blank/" + name);
+        }
+
+        /// <summary>The pool item of a sprite effect: shells, small fires and hits play to their Destroy state, which returns
+        /// them to their pool; blood puddles, dropped weapons and lasting fires stay until cleared.</summary>
+        public static PooledObject Effect(SpriteFX.FXType type)
+        {
+            if (type == SpriteFX.FXType.FloorEffect_SmallFire) return FireEffect;
+            if (type.ToString().StartsWith("BulletShell_")) return ShellEffect;
+            return type.ToString().StartsWith("HitEffect_") ? HitEffect : SpriteEffect;
         }
 
         /// <summary>A level's background: blank art width pixels wide and 512 high, at 64 pixels a unit.</summary>
@@ -181,6 +197,7 @@ namespace Player
             weapon.range = range;
             weapon.burstCount = 1;
             weapon.bulletType = BulletManager.BulletType.Pistol;
+            weapon.shellFX = SpriteFX.FXType.BulletShell_Pistol;
             // No sound (an asset's empty strings).
             weapon.sound_shoot = weapon.sound_reload = weapon.sound_noAmmo = "";
             weapon.firePoints = Enumerable.Range(0, 8).Select(i => new FirePointInfo
@@ -223,6 +240,15 @@ namespace Player
             T asset = ScriptableObject.CreateInstance<T>();
             asset.name = name;
             return asset;
+        }
+
+        /// <summary>A pooled sprite effect: its renderer and an animator running the controller.</summary>
+        static PooledObject SpriteItem(string name, RuntimeAnimatorController controller)
+        {
+            PooledObject item = Item<PooledObject>(name);
+            item.gameObject.AddComponent<SpriteRenderer>();
+            item.gameObject.AddComponent<Animator>().runtimeAnimatorController = controller;
+            return item;
         }
 
         /// <summary>A pooled item prefab (the pools make copies of it on demand).</summary>

@@ -115,7 +115,9 @@ namespace Player
             ui.root_RoamScene = UI(canvas, "RoamScene");
             foreach (string name in new[] { "HitMask_Full", "HitMask_Half_L", "HitMask_Half_R" })
             {
-                UI_HitMask mask = UI(ui.root_RoamScene, name).AddComponent<Animator>().gameObject.AddComponent<UI_HitMask>();
+                GameObject maskObject = UI(ui.root_RoamScene, name);
+                maskObject.AddComponent<Animator>().runtimeAnimatorController = Controllers.HitMask;
+                UI_HitMask mask = maskObject.AddComponent<UI_HitMask>();
                 // One damage level a hit point lost, from full health.
                 mask.grayscaleValues = new[] { 0f, 0.33f, 0.66f, 1f };
                 mask.colorTint = new[] { Color.white, new Color(1f, 0.8f, 0.8f), new Color(1f, 0.6f, 0.6f), new Color(1f, 0.4f, 0.4f) };
@@ -128,20 +130,20 @@ namespace Player
 
             GameObject overlay = UI(canvas, "Overlay");
             ui.root_Overlay = overlay.AddComponent<UI_Overlay>();
-            ui.root_Overlay.animator = overlay.AddComponent<Animator>();
+            ui.root_Overlay.animator = Controllers.SetOverlay(overlay.AddComponent<Animator>());
             ui.root_Overlay.cornerText = UI(overlay, "CornerText").AddComponent<Text>();
             UI(overlay, "SolidCover").AddComponent<Image>();
             GameObject loading = UI(overlay, "LoadingScreen");
             loading.SetActive(false);
             UI(loading, "CenterText").AddComponent<Text>();
-            UI(loading, "Background").AddComponent<Animator>();
+            UI(loading, "Background").AddComponent<Animator>().runtimeAnimatorController = Controllers.Generic;
 
             GameObject warnings = UI(canvas, "GameWarnings");
             ui.root_GameWarnings = warnings.AddComponent<UI_GameWarnings>();
             ui.root_GameWarnings.UICamera = uiCamera;
             ui.root_GameWarnings.Balloons_Spotted = Pool(warnings, "Balloons_Spotted", FootPrefabs.Balloon);
             ui.root_GameWarnings.Balloons_Doubt = Pool(warnings, "Balloons_Doubt", FootPrefabs.Balloon);
-            ui.root_GameWarnings.Score_RevolverMultiplier = Pool(warnings, "Score_RevolverMultiplier", FootPrefabs.Label);
+            ui.root_GameWarnings.Score_RevolverMultiplier = Pool(warnings, "Score_RevolverMultiplier", FootPrefabs.ScoreMultiplier);
 
             GameObject conversations = UI(canvas, "Conversations");
             ui.root_Conversations = conversations.AddComponent<UI_Conversation>();
@@ -192,7 +194,9 @@ namespace Player
             ui.root_Inventory.rightImage = UI(inventory, "Right").AddComponent<Image>();
             ui.root_Inventory.leftImage.gameObject.SetActive(false);
             ui.root_Inventory.rightImage.gameObject.SetActive(false);
-            ui.root_Inventory.leftImages = ui.root_Inventory.rightImages = new UI_Inventory.ThrowableImage[0];
+            // One image a throwable (blank art), for one player (no colour tag).
+            ui.root_Inventory.leftImages = ui.root_Inventory.rightImages = System.Array.ConvertAll((BulletManager.ThrowableType[])System.Enum.GetValues(typeof(BulletManager.ThrowableType)),
+                type => new UI_Inventory.ThrowableImage { throwable = type, image = FootPrefabs.Blank<Sprite>("Inventory_" + type) });
 
             // Shown on demand (pause menu, boss bars, arena): present and hidden.
             ui.root_InGameMenu = Hidden<UI_InGameMenu>(canvas, "InGameMenu");

@@ -135,6 +135,11 @@ namespace Player
             splash.MilanoirLogo = Logo("Logo_3");
             splash.MainMenu = menu;
             splash.music = new MusicData { name = "mus_menu", part = 0 };
+
+            // The background, the buttons' frame, the logos, pointers, arrows and the confirm and return buttons play the
+            // generic layout; the menu buttons' own animators only take their highlight.
+            foreach (Animator animator in canvasRoot.GetComponentsInChildren<Animator>(true))
+                if (animator.GetComponent<UI_MenuButton>() == null) animator.runtimeAnimatorController = Controllers.Generic;
         }
 
         static void LoadingScreenScene()
@@ -144,11 +149,11 @@ namespace Player
             RectTransform canvas = canvasRoot.AddComponent<RectTransform>();
             canvasRoot.AddComponent<Canvas>();
             UI_Overlay overlay = Add<UI_Overlay>(canvas, "Overlay");
-            overlay.animator = overlay.gameObject.AddComponent<Animator>();
-            // shown at once: the overlay's controller (art) would switch it on
-            RectTransform screen = Node(overlay, "LoadingScreen");
+            overlay.animator = Controllers.SetOverlay(overlay.gameObject.AddComponent<Animator>());
+            // hidden: the overlay's LoadingScreen clip switches it on
+            RectTransform screen = Node(overlay, "LoadingScreen", false);
             Label(screen, "CenterText");
-            Add<Animator>(screen, "Background");
+            Add<Animator>(screen, "Background").runtimeAnimatorController = Controllers.Generic;
             Add<UI_LoadingScreen>(canvas, "LoadingScreen").overlayRoot = overlay;
         }
 

@@ -95,7 +95,7 @@ namespace Player
             var spriteFX = spriteFXObject.AddComponent<SpriteFX>();
             spriteFX.dontDestroyOnLoad = false;
             foreach (SpriteFX.FXType type in Enum.GetValues(typeof(SpriteFX.FXType)))
-                if (type != SpriteFX.FXType.None) FXPool(spriteFXObject, type.ToString(), FootPrefabs.SpriteEffect);
+                if (type != SpriteFX.FXType.None) FXPool(spriteFXObject, type.ToString(), FootPrefabs.Effect(type));
             return spriteFX;
         }
 

@@ -81,6 +81,21 @@ public class AIPlayTests
     }
 
     [Fact]
+    public void SpottingGuard_ShowsTheSpottedBalloon_GoneAfterItsAnimation()
+    {
+        GameCharacter guard = LoadGuard();
+        GameObject.FindGameObjectWithTag(Globals.TagDictionary.PLAYER).GetComponent<GameCharacter>().Health.Invulnerable = true;
+        GameobjectPool balloons = GameUI.instance.root_GameWarnings.Balloons_Spotted;
+
+        // Walking its patrol toward the player, the guard sees him: the balloon shows over it.
+        Assert.True(RunUntil(() => balloons.GetObjectByOwner(guard.gameObject) != null, 1500));
+        PooledObject balloon = balloons.GetObjectByOwner(guard.gameObject);
+
+        // Its one-shot plays to the end, then UI_GameWarnings hands it back to the pool.
+        Assert.True(RunUntil(() => !balloon.gameObject.activeSelf, 120));
+    }
+
+    [Fact]
     public void RestoredPatrol_StartsAgainFromItsFirstPoint()
     {
         GameCharacter guard = LoadGuard();

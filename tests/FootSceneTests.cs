@@ -65,11 +65,10 @@ public class FootSceneTests
     public void Warps_LoadTheBar_ThenMoveThePlayerToTheToilet()
     {
         GameObject player = Load("e1_l0_0_bar");
-        // The warp stops time and waits for the overlay's wipe to reach its end, an animation only the
-        // (absent) controller plays; here the overlay animator's one state must be a second old.
+        // The warp stops time and waits for the overlay's wipe, played on unscaled time, to reach its end.
         Start.Step(60);
         player.transform.position = new Vector3(4f, 0.75f, 0f);
-        Start.Step(30);
+        Start.Step(60);
 
         Assert.Equal("e1_l0_1_bar", FootSceneInitializer.lastLoadedLevel.levelName);
         Assert.Null(Object.FindObjectOfType<SceneScript_e1_l0_0_bar>());
