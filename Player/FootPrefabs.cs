@@ -69,6 +69,9 @@ namespace Player
             Background("e1_l0_1_bar", 1024);
 
             GameObject ricochet = Prefab("Prefabs/Game Logic/RicochetArea", "RicochetArea");
+            // Found by bullets: on the solid objects layer, tagged as a ricochet surface.
+            ricochet.tag = Globals.TagDictionary.RICOCHETSURFACE;
+            ricochet.layer = LayerMask.NameToLayer(Globals.LayerDictionary.SOLID_OBJECTS);
             ricochet.AddComponent<SpriteRenderer>();
             ricochet.AddComponent<RicochetSurface>();
 

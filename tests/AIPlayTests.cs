@@ -65,18 +65,16 @@ public class AIPlayTests
         Vector2 toPlayer = player.transform.position - guard.transform.position;
         Assert.True(RunUntil(() => input.GunDrawn && Mathf.Cos(input.AimAngle - Mathf.Atan2(toPlayer.y, toPlayer.x)) > 0.99f, 120));
 
-        // Its pattern fires at him.
-        int ammo = input.AmmoCount;
-        Assert.True(RunUntil(() => input.AmmoCount < ammo, 3000));
-
         // It looks for cover and keeps it at the cover vertex, which shields it from the player's side.
         Assert.True(RunUntil(() => input.AIBrain.MovementBehaviour == MovementBehaviours.KeepCover, 20000));
         MovementVertex standing = AIExecutor.instance.FindNearestMovementMatrixNode(input.FootPosition);
         Assert.True(standing.IsCover);
         Assert.True(((Vector2)input.FootPosition - standing.Position.ToVector2()).magnitude < 0.1f);
 
-        // Its pattern still asks to draw and shoot from there.
-        Assert.True(RunUntil(() => input.AIActionParameters.shoot, 3000));
+        // The player steps within its gun's range: its pattern fires at him from there.
+        int ammo = input.AmmoCount;
+        Start.Type("axis Horizontal -1", "wait 30", "axis Horizontal 0");
+        Assert.True(RunUntil(() => input.AmmoCount < ammo, 3000));
         Assert.True(input.AIActionParameters.drawGun);
     }
 
