@@ -65,19 +65,32 @@ public class AIPlayTests
         Vector2 toPlayer = player.transform.position - guard.transform.position;
         Assert.True(RunUntil(() => input.GunDrawn && Mathf.Cos(input.AimAngle - Mathf.Atan2(toPlayer.y, toPlayer.x)) > 0.99f, 120));
 
-        // Its pattern fires at him.
-        int ammo = input.AmmoCount;
-        Assert.True(RunUntil(() => input.AmmoCount < ammo, 3000));
-
         // It looks for cover and keeps it at the cover vertex, which shields it from the player's side.
         Assert.True(RunUntil(() => input.AIBrain.MovementBehaviour == MovementBehaviours.KeepCover, 20000));
         MovementVertex standing = AIExecutor.instance.FindNearestMovementMatrixNode(input.FootPosition);
         Assert.True(standing.IsCover);
         Assert.True(((Vector2)input.FootPosition - standing.Position.ToVector2()).magnitude < 0.1f);
 
-        // Its pattern still asks to draw and shoot from there.
-        Assert.True(RunUntil(() => input.AIActionParameters.shoot, 3000));
+        // The player steps within its gun's range: its pattern fires at him from there.
+        int ammo = input.AmmoCount;
+        Start.Type("axis Horizontal -1", "wait 30", "axis Horizontal 0");
+        Assert.True(RunUntil(() => input.AmmoCount < ammo, 3000));
         Assert.True(input.AIActionParameters.drawGun);
+    }
+
+    [Fact]
+    public void SpottingGuard_ShowsTheSpottedBalloon_GoneAfterItsAnimation()
+    {
+        GameCharacter guard = LoadGuard();
+        GameObject.FindGameObjectWithTag(Globals.TagDictionary.PLAYER).GetComponent<GameCharacter>().Health.Invulnerable = true;
+        GameobjectPool balloons = GameUI.instance.root_GameWarnings.Balloons_Spotted;
+
+        // Walking its patrol toward the player, the guard sees him: the balloon shows over it.
+        Assert.True(RunUntil(() => balloons.GetObjectByOwner(guard.gameObject) != null, 1500));
+        PooledObject balloon = balloons.GetObjectByOwner(guard.gameObject);
+
+        // Its one-shot plays to the end, then UI_GameWarnings hands it back to the pool.
+        Assert.True(RunUntil(() => !balloon.gameObject.activeSelf, 120));
     }
 
     [Fact]
