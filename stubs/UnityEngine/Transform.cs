@@ -71,11 +71,11 @@ namespace UnityEngine
             parentTransform.children.Add(this);
         }
 
-        /// <summary>Finds a child by name, or by a path "a/b" of child names.</summary>
+        /// <summary>Finds a child by name, or by a path "a/b" of child names (a trailing '/' names no further child).</summary>
         public Transform Find(string path)
         {
             Transform current = this;
-            foreach (string part in path.Split('/'))
+            foreach (string part in path.Split('/', System.StringSplitOptions.RemoveEmptyEntries))
             {
                 Transform next = null;
                 foreach (Transform child in current.children)
