@@ -5,6 +5,7 @@ using System.Linq;
 using FMODUnity;
 using UnityEngine;
 using static Player.Scenes;
+using Object = UnityEngine.Object;
 
 namespace Player
 {
@@ -15,14 +16,15 @@ namespace Player
     /// </summary>
     public static class ChaseScenes
     {
-        /// <summary>The street: 32 x 6 units, its centre 2 units below the view's; the camera shows its whole width.</summary>
+        /// <summary>The street: 32 x 6 units, centred on the world's origin as the scripts' road-relative areas take it; the camera shows its whole width.</summary>
         public static readonly Vector3 STREET_SCALE = new Vector3(32f, 6f, 1f);
-        public const float STREET_Y = -2f;
+        public const float STREET_Y = 0f;
         public const int ROLLING_SPEED = 500;
 
-        public static CarInput EnemyCar, EnemyBike, ArmedBike, BossVan, Civilian;
+        public static CarInput EnemyCar, EnemyBike, ArmedBike, GrenadeCar, BossVan, Civilian;
         public static StreetObstacle Obstacle;
         public static VehicleInput Tram;
+        public static PooledObject GlassParticle;
 
         static bool registered;
 
@@ -41,6 +43,10 @@ namespace Player
             Civilian = Car(Prefab("Prefabs/Vehicles/Chase/Civilian"), Globals.TagDictionary.UNTAGGED, CarInput.ControllerMode.Civilian, ROLLING_SPEED - 100);
             BossVan = Car(Prefab("Prefabs/Vehicles/Chase/BossVan"), Globals.TagDictionary.CAR_ENEMY, CarInput.ControllerMode.Static, ROLLING_SPEED);
             Child(BossVan.gameObject, "ShootingBoss").AddComponent<SpriteRenderer>();
+            // The Ringhiera script fires its gunman's bullets from 1.1 units right of its centre: outside its solid area.
+            BossVan.solidArea.GetComponent<BoxCollider2D>().size = new Vector2(2f, 1f);
+            GrenadeCar = Car(Prefab("Prefabs/Vehicles/Chase/GrenadeCar"), Globals.TagDictionary.CAR_ENEMY, CarInput.ControllerMode.AIPursuer_Armed, ROLLING_SPEED + 40);
+            GrenadeCar.throwableData = Grenades("chase_enemy_grenades");
 
             GameObject tram = Prefab("Prefabs/Vehicles/Chase/Tram");
             tram.AddComponent<Rigidbody2D>().gravityScale = 0f;
@@ -50,6 +56,13 @@ namespace Player
             tramFoot.size = new Vector2(8f, 1.2f);
             Tram.footCollider = tramFoot;
             Tram.speed = 5f;
+            tram.AddComponent<Animator>().runtimeAnimatorController = Controllers.VehicleDoorTrigger;
+
+            // The tram's broken glass: a sprite effect with a body, pushed to trail behind.
+            GlassParticle = Prefab("Prefabs/Pooled/GlassParticle").AddComponent<PooledObject>();
+            GlassParticle.gameObject.AddComponent<SpriteRenderer>();
+            GlassParticle.gameObject.AddComponent<Animator>();
+            GlassParticle.gameObject.AddComponent<Rigidbody2D>().gravityScale = 0f;
 
             GameObject obstacle = Prefab("Prefabs/Vehicles/Chase/Obstacle");
             obstacle.AddComponent<SpriteRenderer>();
@@ -59,7 +72,10 @@ namespace Player
             GameObject comic = Prefab("Prefabs/MotionComic/ChaseComic");
             ComicAssets.MakeEngine(Child(comic, "Comic"), Child(comic, "Convo"));
 
+            // The chase grenade hits the cars within a car's length of where it lands.
             var chaseGrenade = (Grenade_Chase)FootPrefabs.GrenadeChase;
+            chaseGrenade.splashDamageRange = 1.5f;
+            chaseGrenade.impactEffect_floor = SpriteFX.FXType.HitEffect_MediumExplosion;
             Scene<SceneScript_e1_l1_c0_ringhiera>("ChaseScene_1_Ringhiera", CarSceneRenderer.Direction.Left, script =>
             {
                 script.comicController = comic;
@@ -80,9 +96,23 @@ namespace Player
                     car.allowedMovementArea = new Rect(0f, 0f, 3f, 1f);
                     Child(car.gameObject, "Siren").AddComponent<StudioEventEmitter>().Event = "event:/Vehicles/police_siren";
                 }
+                // Pursuers wait off screen behind the player (the road rolls left); the bike fight clears them.
+                for (int i = 0; i < 2; i++)
+                {
+                    CarInput enemy = Car(Child(cars, "Pursuer_" + i), Globals.TagDictionary.CAR_ENEMY, CarInput.ControllerMode.AIPursuer, ROLLING_SPEED + 40);
+                    enemy.transform.position = new Vector3(STREET_SCALE.x * (0.6f + 0.2f * i), STREET_Y + (i == 0 ? 1.5f : -1.5f), 0f);
+                }
+                // Shown as the wrecked van slides down and back: barriers across the lower lanes ahead, rolling into it.
+                GameObject barriers = Child(cars, "FinalBossObstacles");
+                barriers.SetActive(false);
+                for (int i = 0; i < 3; i++)
+                {
+                    GameObject barrier = Object.Instantiate(Obstacle.gameObject, barriers.transform);
+                    barrier.transform.position = new Vector3(-STREET_SCALE.x * 0.6f, STREET_Y - 0.6f - i, 0f);
+                }
             });
             Scene<SceneScript_e1_l3_c1_darsenaIntro>("ChaseScene_3_DarsenaIntro", CarSceneRenderer.Direction.Left, script => script.comicController = comic, null);
-            Scene<SceneScript_e1_l4_c0_metro>("ChaseScene_4_Metro", CarSceneRenderer.Direction.Left, script =>
+            Scene<SceneScript_e1_l4_c0_metro>("ChaseScene_4_Metro", CarSceneRenderer.Direction.Right, script =>
             {
                 script.comicController = comic;
                 script.enemies = new[] { EnemyCar, ArmedBike };
@@ -92,19 +122,56 @@ namespace Player
                 script.tramIntegritySprites = new[] { FootPrefabs.Blank<Sprite>("TramIntegrity") };
             }, (chase, player) =>
             {
-                // The player drives a tram with its windows; the enemy tram waits hidden, and the spawner sends
-                // trams down the other line when the script triggers it.
+                // The player drives a tram on the upper line, above the street the enemies drive on (the crosshair stays
+                // below it); eight windows, each with its glass (the first child, broken by the script);
+                // passengers ([p2 p3 p4] _ [p1]) sit at 0-2 and 5 and shoot with the driver's layer of the car controller.
                 GameObject windows = Child(player.gameObject, "Windows");
-                // Eight windows; passengers ([p2 p3 p4] _ [p1]) sit at 0-2 and 5.
                 for (int i = 0; i < 8; i++)
                 {
                     GameObject window = Child(windows, i.ToString());
-                    if (i <= 2 || i == 5) Child(window, "Npc").AddComponent<Animator>();
+                    window.transform.localPosition = new Vector3(-2.8f + 0.8f * i, 0.3f, 0f);
+                    Child(window, "Glass").AddComponent<SpriteRenderer>();
+                    if (i <= 2 || i == 5)
+                    {
+                        GameObject npc = Child(window, "Npc");
+                        npc.AddComponent<SpriteRenderer>();
+                        npc.AddComponent<Animator>().runtimeAnimatorController = Controllers.Car;
+                    }
                 }
+                Child(Child(player.gameObject, "Body"), "Front").AddComponent<SpriteRenderer>();
+                player.transform.position = new Vector3(player.transform.position.x, STREET_Y + 2.2f, 0f);
+                player.GetComponent<BoxCollider2D>().size = new Vector2(7f, 1.2f);
+                player.solidArea.GetComponent<BoxCollider2D>().size = new Vector2(6.6f, 1f);
+                player.allowedMovementArea = new Rect(0f, 2.2f, 1f, 0.1f);
+
+                // The enemy tram waits hidden behind, on the lower line; only its gunmen (named by their index, ducking
+                // behind its windows) take bullets.
                 CarInput enemyTram = Car(Child(chase.carsLayer.gameObject, "Vehicle_Chase_EnemyTram"), Globals.TagDictionary.CAR_ENEMY, CarInput.ControllerMode.Scripted, ROLLING_SPEED);
-                enemyTram.transform.position = new Vector3(STREET_SCALE.x * 0.7f, STREET_Y, 0f);
+                enemyTram.gameObject.SetActive(false);
+                enemyTram.transform.position = new Vector3(-STREET_SCALE.x * 0.7f, STREET_Y - 1.6f, 0f);
+                enemyTram.allowedMovementArea = new Rect(0f, -1.6f, 2f, 0.1f);
+                enemyTram.solidArea.enabled = false;
+                GameObject enemyWindows = Child(enemyTram.gameObject, "Windows");
+                GameObject props = Child(enemyWindows, "BreakableProps");
+                GameObject gunmen = Child(enemyWindows, "Enemies");
+                for (int i = 0; i < 3; i++)
+                {
+                    BreakableProp glass = Child(props, "Glass_" + i).AddComponent<BreakableProp>();
+                    glass.transform.localPosition = new Vector3(-0.8f + 0.8f * i, 0.3f, 0f);
+                    glass.animator = glass.gameObject.AddComponent<Animator>();
+                    GameCharacter gunman = Object.Instantiate(FootPrefabs.Character, gunmen.transform);
+                    gunman.name = i.ToString();
+                    gunman.tag = Globals.TagDictionary.ENEMY;
+                    gunman.transform.localPosition = glass.transform.localPosition;
+                    gunman.GetComponent<CharacterInput>().currentMode = CharacterInput.ControllerMode.ScriptControlled;
+                    gunman.GetComponent<Rigidbody2D>().isKinematic = true;
+                    gunman.GetComponent<CameraTarget>().enabled = false;
+                }
+                Child(Child(enemyTram.gameObject, "Body"), "Front").AddComponent<SpriteRenderer>();
+
+                // The spawner sends trams down the other line when the script triggers it.
                 GameObject tramSpawner = Child(chase.carsLayer.gameObject, "spawner_Vehicle_Tram");
-                tramSpawner.transform.position = new Vector3(STREET_SCALE.x * 0.6f, STREET_Y + 2f, 0f);
+                tramSpawner.transform.position = new Vector3(STREET_SCALE.x * 0.6f, STREET_Y - 1.6f, 0f);
                 VehicleSpawner spawner = tramSpawner.AddComponent<VehicleSpawner>();
                 spawner.vehiclePrefabs = new[] { Tram };
                 spawner.spawnAngle = 180f;
@@ -112,11 +179,70 @@ namespace Player
                 GameObject bumper = Child(chase.backgrounds[0].gameObject, "ImmissionBumper");
                 bumper.AddComponent<BoxCollider2D>().isTrigger = true;
             });
-            Scene<SceneScript_e1_l5_c0_colonne>("ChaseScene_5_Colonne", CarSceneRenderer.Direction.Left, script =>
+            Scene<SceneScript_e1_l5_c0_colonne>("ChaseScene_5_Colonne", CarSceneRenderer.Direction.Right, script =>
             {
                 script.comicController = comic;
                 script.sidekickBikePrefab = EnemyBike;
                 script.civilianCars = new[] { Civilian };
+                script.enemies = new[] { EnemyBike, ArmedBike, EnemyCar };
+            }, null);
+
+            // The boat chase (reached through a level descriptor's sceneOverride): the player throws grenades at a barge
+            // whose sailors push barrels into the water, then jumps onto it from a ramp.
+            Scene<SceneScript_e1_l3_c0_darsena>("ChaseScene_3_Darsena", CarSceneRenderer.Direction.Left, script =>
+            {
+                script.chaseGrenadePrefab = chaseGrenade;
+                script.floatingBarrelPrefab = Barrel();
+                script.rampSprite = Art(3f, 1f);
+                script.emptyGumboatSprite = Art(3f, 1.2f);
+                script.spotlight = Spotlight();
+                script.playerSpawner = Resources.Load<CharacterSpawner>(FootPrefabs.SPAWNERS + "spawner_player");
+                DroppedSpriteFX debris = Prefab("Prefabs/Vehicles/Chase/BargeDebris").AddComponent<DroppedSpriteFX>();
+                debris.GetComponent<Rigidbody2D>().gravityScale = 0f;
+                debris.fallCurve = AnimationCurve.Linear(0f, 0f, 1f, 1f);
+                script.bargeDebries = debris;
+            }, (chase, player) =>
+            {
+                // The gumboat: its body, the driver seat with the gunner (the crosshair's animator, thrown off at the jump), its spray.
+                Child(player.gameObject, "Body").AddComponent<SpriteRenderer>();
+                Animator gunner = Child(Child(player.gameObject, "Driver"), "Gunner").AddComponent<Animator>();
+                gunner.runtimeAnimatorController = Controllers.Car;
+                Child(player.gameObject, "FX_1");
+                Child(player.gameObject, "FX_2");
+                CarInputCrosshairModule module = player.transform.Find("CrosshairModule").GetComponent<CarInputCrosshairModule>();
+                module.parentAnimator = gunner;
+                module.weaponData = null;
+                module.throwableData = Grenades("chase_grenades");
+
+                // The barge comes in ahead, its deck facing the player; three sailors' spawners (bottom, middle, top lane)
+                // and the grenade target at its middle.
+                CarInput barge = Car(Child(chase.carsLayer.gameObject, "Vehicle_Chase_Barge"), Globals.TagDictionary.UNTAGGED, CarInput.ControllerMode.Scripted, ROLLING_SPEED);
+                barge.transform.position = new Vector3(-STREET_SCALE.x * 0.5f - 8f, STREET_Y, 0f);
+                barge.transform.localScale = new Vector3(-1f, 1f, 1f);
+                barge.GetComponent<BoxCollider2D>().size = new Vector2(6f, 2.4f);
+                barge.allowedMovementArea = new Rect(-10f, 0f, 0.25f, 0.6f);
+                barge.ignoreCollisionPenalties = true;
+                foreach (string lane in new[] { "B", "M", "T" })
+                {
+                    CharacterSpawner sailor = Object.Instantiate(Resources.Load<CharacterSpawner>(FootPrefabs.SPAWNERS + "spawner_npc"), barge.transform);
+                    sailor.name = "pusher_" + lane;
+                    sailor.controllerMode = CharacterInput.ControllerMode.ScriptControlled;
+                    sailor.triggered = true;
+                    sailor.transform.localPosition = new Vector3(-1.5f, lane == "B" ? -0.8f : lane == "M" ? 0f : 0.8f, 0f);
+                }
+                GameObject target = Child(barge.gameObject, "GrenadeHitPoint");
+                CarInput hitPoint = Car(target, Globals.TagDictionary.CAR_ENEMY, CarInput.ControllerMode.Scripted, ROLLING_SPEED);
+                hitPoint.GetComponent<Rigidbody2D>().simulated = false;
+                hitPoint.GetComponent<BoxCollider2D>().isTrigger = true;
+                hitPoint.solidArea.enabled = false;
+                hitPoint.GravityToCenter = false;
+            });
+            Scene<SceneScript_e1_l7_c0_duomo>("ChaseScene_7_Duomo", CarSceneRenderer.Direction.Left, script =>
+            {
+                script.comicController = comic;
+                script.chaseGrenadePrefab = chaseGrenade;
+                // The last two are the cars sent after the half-way switch.
+                script.enemies = new[] { EnemyBike, EnemyCar, ArmedBike, GrenadeCar };
             }, null);
         }
 
@@ -165,22 +291,19 @@ namespace Player
             CarInput player = Car(Child(cars, "PlayerCar"), Globals.TagDictionary.PLAYER, CarInput.ControllerMode.HumanPlayer, ROLLING_SPEED);
             player.transform.position = new Vector3(8f, STREET_Y, 0f);
             player.sound_damageSmall = player.sound_damageBig = "";
+            // A bullet takes a seventh of its health (which recharges).
+            player.bulletDamage = 0.15f;
             Child(player.gameObject, "Passenger");
             Crosshair(player, Gun("chase_uzi", 30, 3));
             addCars?.Invoke(chase, player);
 
-            // Pursuers wait off screen behind the player (the road rolls left), an obstacle spawner ahead.
-            for (int i = 0; i < 2; i++)
-            {
-                CarInput enemy = Car(Child(cars, "Pursuer_" + i), Globals.TagDictionary.CAR_ENEMY, CarInput.ControllerMode.AIPursuer, ROLLING_SPEED + 40);
-                enemy.transform.position = new Vector3(STREET_SCALE.x * (0.6f + 0.2f * i), STREET_Y + (i == 0 ? 1.5f : -1.5f), 0f);
-            }
+            // An obstacle spawner ahead (the road rolls towards the back).
             GameObject spawnerObject = Child(cars, "ObstacleSpawner");
             CarInput spawnerCar = Car(spawnerObject, Globals.TagDictionary.UNTAGGED, CarInput.ControllerMode.Static, ROLLING_SPEED);
             spawnerCar.GetComponent<BoxCollider2D>().enabled = false;
             spawnerCar.GravityToCenter = false;
             spawnerCar.allowedMovementArea = new Rect(0f, 0f, 2f, 1f);
-            spawnerObject.transform.position = new Vector3(-STREET_SCALE.x * 0.55f, STREET_Y + 1f, 0f);
+            spawnerObject.transform.position = new Vector3((direction == CarSceneRenderer.Direction.Left ? -1f : 1f) * STREET_SCALE.x * 0.55f, STREET_Y + 1f, 0f);
             StreetObstacleSpawner spawner = spawnerObject.AddComponent<StreetObstacleSpawner>();
             spawner.spawnedObstaclePrefab = Obstacle;
             spawner.spawnCount = 3;
@@ -194,7 +317,9 @@ namespace Player
             Root("PauseManager").AddComponent<PauseManager>();
 
             Bullets();
-            SpriteEffects().carSceneRenderer = chase;
+            SpriteFX effects = SpriteEffects();
+            effects.carSceneRenderer = chase;
+            effects.transform.Find("HitEffects/GlassParticles").GetComponent<GameobjectPool>().prefab = GlassParticle;
         }
 
         /// <summary>
@@ -204,7 +329,7 @@ namespace Player
         static CarInput Car(GameObject go, string tag, CarInput.ControllerMode mode, int engineSpeed)
         {
             go.tag = tag;
-            go.AddComponent<Animator>();
+            go.AddComponent<Animator>().runtimeAnimatorController = Controllers.Car;
             go.AddComponent<Rigidbody2D>().gravityScale = 0f;
             go.AddComponent<ConstantForce2D>();
             BoxCollider2D box = go.AddComponent<BoxCollider2D>();
@@ -263,22 +388,69 @@ namespace Player
             aim.tracer.meshRenderer = tracer.AddComponent<MeshRenderer>();
         }
 
-        /// <summary>A chase gun: bursts of burstCount chase bullets from eight fire points around the car.</summary>
+        /// <summary>A chase gun: bursts of burstCount chase bullets from eight fire points around the car, a tenth of a
+        /// second a shot (a chase gun's fireRate is the seconds between shots: the driver's shooting loop runs at 1 / fireRate).</summary>
         static WeaponData Gun(string name, int ammo, int burstCount)
         {
             WeaponData weapon = ScriptableObject.CreateInstance<WeaponData>();
             weapon.name = name;
             weapon.maxAmmo = ammo;
             weapon.bulletReloadedPerClick = ammo;
-            weapon.fireRate = 8f;
+            weapon.fireRate = 0.1f;
             weapon.burstCount = burstCount;
-            weapon.range = 20f;
+            weapon.range = 36f;
             weapon.bulletType = BulletManager.BulletType.ChaseBullet;
             weapon.firePoints = Enumerable.Range(0, 8).Select(i => new FirePointInfo
             {
                 firePoint = new Vector2(Mathf.Cos(i * Mathf.PI / 4f), Mathf.Sin(i * Mathf.PI / 4f)) * 0.8f,
             }).ToArray();
             return weapon;
+        }
+
+        /// <summary>Chase grenades: thrown from four points around the car (right, up, left, down), halfway through the driver's loop.</summary>
+        static ThrowableData Grenades(string name)
+        {
+            ThrowableData grenades = ScriptableObject.CreateInstance<ThrowableData>();
+            grenades.name = name;
+            grenades.range = 12f;
+            grenades.throwableType = BulletManager.ThrowableType.Grenade_Chase;
+            grenades.audio_throw = "";
+            grenades.throwPoints = Enumerable.Range(0, 4).Select(i => new ThrowPointInfo
+            {
+                throwPoint = new Vector2(Mathf.Cos(i * Mathf.PI / 2f), Mathf.Sin(i * Mathf.PI / 2f)) * 0.8f,
+                animationDelay = 0.5f,
+            }).ToArray();
+            return grenades;
+        }
+
+        /// <summary>A floating barrel: an obstacle with a body (kinematic while pushed), rolling on the generic animator's loops.</summary>
+        static StreetObstacle Barrel()
+        {
+            GameObject barrel = Prefab("Prefabs/Vehicles/Chase/FloatingBarrel");
+            barrel.AddComponent<SpriteRenderer>();
+            barrel.AddComponent<Animator>();
+            barrel.AddComponent<BoxCollider2D>().size = new Vector2(0.8f, 0.8f);
+            barrel.AddComponent<Rigidbody2D>().gravityScale = 0f;
+            return barrel.AddComponent<StreetObstacle>();
+        }
+
+        /// <summary>The barge's spotlight: a cone mesh and the spot at its end.</summary>
+        static LightSource_SpotCone Spotlight()
+        {
+            GameObject light = Prefab("Prefabs/Vehicles/Chase/Spotlight");
+            LightSource_SpotCone cone = light.AddComponent<LightSource_SpotCone>();
+            cone.meshFilter = light.AddComponent<MeshFilter>();
+            light.AddComponent<MeshRenderer>();
+            cone.spotRenderer = Child(light, "Spot").AddComponent<SpriteRenderer>();
+            cone.spotLightRadius = 0.5f;
+            cone.softessRadius = 0.8f;
+            return cone;
+        }
+
+        /// <summary>Blank art of the given size in units (100 pixels a unit), for the sprites whose bounds the scripts measure.</summary>
+        static Sprite Art(float width, float height)
+        {
+            return Sprite.Create(new Texture2D((int)(width * 100f), (int)(height * 100f)), new Rect(0f, 0f, width * 100f, height * 100f), new Vector2(0.5f, 0.5f), 100f);
         }
 
         /// <summary>A scrolling quad: a MeshRenderer whose material carries a blank texture of the given width.</summary>

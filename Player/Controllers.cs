@@ -132,5 +132,71 @@ namespace Player
             reloadingCrouch.AddTransition(readyCrouch, "exit");
             return c;
         }
+
+        static RuntimeAnimatorController car, vehicleDoorTrigger, vehicleDoorBool;
+
+        /// <summary>The chase car: layers Body, Driver, Wheels and Parts (AnimatorHashes.CarAnimator.Layers); the tram-window shooters use its driver layer.</summary>
+        public static RuntimeAnimatorController Car
+        {
+            get { return car ?? (car = MakeCar()); }
+        }
+
+        /// <summary>A vehicle whose front door opens on the trigger OpenDoor_Front (the tram).</summary>
+        public static RuntimeAnimatorController VehicleDoorTrigger
+        {
+            get { return vehicleDoorTrigger ?? (vehicleDoorTrigger = MakeVehicle(true)); }
+        }
+
+        /// <summary>A vehicle whose front door opens while the bool OpenDoor_Front is set (the wagons, the van).</summary>
+        public static RuntimeAnimatorController VehicleDoorBool
+        {
+            get { return vehicleDoorBool ?? (vehicleDoorBool = MakeVehicle(false)); }
+        }
+
+        static RuntimeAnimatorController MakeCar()
+        {
+            var c = new RuntimeAnimatorController { name = "Car" };
+            // The crosshair module sets it to 1 / fireRate (seconds a shot): one shooting loop a shot.
+            c.AddParameter("ShootSpeedMultiplier", AnimatorControllerParameterType.Float, 1f);
+            c.AddLayer("Body").AddState("Cruising");
+
+            AnimatorControllerLayer driver = c.AddLayer("Driver");
+            AnimatorState idle = driver.AddState("Idle", 1f, "Idle");
+            AnimatorState prepare = driver.AddState("PrepareShooting", 0.2f);
+            AnimatorState loop = driver.AddState("ShootLoop", 1f);
+            loop.speedParameter = "ShootSpeedMultiplier";
+            AnimatorState back = driver.AddState("ReturnFromShooting", 0.2f);
+            prepare.AddTransition(loop, "StartShooting");
+            prepare.AddTransition(idle, "AbortShooting");
+            loop.AddTransition(back, "StopShooting");
+            back.AddTransition(idle, "exit");
+            // Played by the code: the reload, the gun raised (Up) and Special1 end back in Idle; Dead stays.
+            foreach (string name in new[] { "Reload", "Up", "Special1" })
+                driver.AddState(name, 0.5f).AddTransition(idle, "exit");
+            driver.AddState("Dead");
+
+            c.AddLayer("Wheels").AddState("Rolling");
+
+            AnimatorControllerLayer parts = c.AddLayer("Parts");
+            AnimatorState closed = parts.AddState("Door1_closed");
+            AnimatorState opened = parts.AddState("Door1_opened");
+            parts.AddState("OpenDoor1", 0.5f).AddTransition(opened, "exit");
+            parts.AddState("CloseDoor1", 0.5f).AddTransition(closed, "exit");
+            return c;
+        }
+
+        /// <summary>A vehicle: its base layer and the FrontDoor layer (AnimatorHashes.VehicleAnimator.Layers.FrontDoor), Closed and Open.</summary>
+        static RuntimeAnimatorController MakeVehicle(bool trigger)
+        {
+            var c = new RuntimeAnimatorController { name = trigger ? "Tram" : "Vehicle" };
+            c.AddParameter("OpenDoor_Front", trigger ? AnimatorControllerParameterType.Trigger : AnimatorControllerParameterType.Bool);
+            c.AddLayer("Base").AddState("Cruising");
+            AnimatorControllerLayer door = c.AddLayer("FrontDoor");
+            AnimatorState closed = door.AddState("Closed");
+            AnimatorState open = door.AddState("Open");
+            closed.AddTransition(open, "OpenDoor_Front");
+            if (!trigger) open.AddTransition(closed, "!OpenDoor_Front");
+            return c;
+        }
     }
 }

@@ -47,7 +47,7 @@ namespace Player
             BoxCollider2D carFoot = car.AddComponent<BoxCollider2D>();
             carFoot.size = new Vector2(2.5f, 0.6f);
             carInput.footCollider = carFoot;
-            car.AddComponent<Animator>();
+            car.AddComponent<Animator>().runtimeAnimatorController = Controllers.VehicleDoorBool;
             car.AddComponent<MapObjectBehaviour>().footArea = carFoot;
             car.AddComponent<FMODUnity.StudioEventEmitter>().Params = new[] { new FMODUnity.ParamRef { Name = "rpm", Value = 1f } };
             GameObject body = Child(car, "Body");
@@ -147,6 +147,8 @@ namespace Player
             input.movementBumper = Child(go, "Bumper").AddComponent<CircleCollider2D>();
             input.movementVectorPoint = Child(go, "MovementVectorPoint").transform;
             input.visionCone = Child(go, "VisionCone").AddComponent<MeshFilter>();
+            // The character's mask: CharacterInput hides it at death, scene scripts where they need.
+            Child(go, "Mask");
 
             GameObject scope = Child(go, "AimCrosshair");
             UI_PlayerAimScope aim = scope.AddComponent<UI_PlayerAimScope>();

@@ -125,6 +125,14 @@ namespace Player
             ui.root_RoamScene.transform.Find("HitMask_Half_L").gameObject.SetActive(false);
             ui.root_RoamScene.transform.Find("HitMask_Half_R").gameObject.SetActive(false);
             ui.root_CarScene = UI(canvas, "CarScene");
+            // An arrow with its distance label for each of the first three pursuers off the view's left edge.
+            UI_CarSceneArrows arrows = ui.root_CarScene.AddComponent<UI_CarSceneArrows>();
+            arrows.arrowElements = new RectTransform[3];
+            for (int i = 0; i < arrows.arrowElements.Length; i++)
+            {
+                arrows.arrowElements[i] = UI(ui.root_CarScene, "Arrow_" + i).GetComponent<RectTransform>();
+                UI(arrows.arrowElements[i].gameObject, "Label").AddComponent<Text>();
+            }
 
             GameObject overlay = UI(canvas, "Overlay");
             ui.root_Overlay = overlay.AddComponent<UI_Overlay>();
@@ -142,6 +150,13 @@ namespace Player
             ui.root_GameWarnings.Balloons_Spotted = Pool(warnings, "Balloons_Spotted", FootPrefabs.Balloon);
             ui.root_GameWarnings.Balloons_Doubt = Pool(warnings, "Balloons_Doubt", FootPrefabs.Balloon);
             ui.root_GameWarnings.Score_RevolverMultiplier = Pool(warnings, "Score_RevolverMultiplier", FootPrefabs.Label);
+            // The banner the boat chase raises as it hands out grenades: its stripe and icon, placed on the caller's side.
+            GameObject grenadePickup = UI(warnings, "GrenadePickup");
+            grenadePickup.SetActive(false);
+            grenadePickup.AddComponent<Animator>();
+            UI(grenadePickup, "Stripe");
+            UI(grenadePickup, "Icon");
+            ui.root_GameWarnings.GrenadePickupUIObject = grenadePickup.GetComponent<RectTransform>();
 
             GameObject conversations = UI(canvas, "Conversations");
             ui.root_Conversations = conversations.AddComponent<UI_Conversation>();

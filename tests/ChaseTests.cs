@@ -1,4 +1,5 @@
 // Tests: the car chase scenes loaded through the start's setups and fed typed input.
+using System.Globalization;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -42,6 +43,31 @@ public class ChaseTests
         Assert.True(player.GetCenterPosition().y > y + 0.2f);
         // Rolling left moves the street's texture the other way.
         Assert.True(chase.street.GetComponent<MeshRenderer>().material.mainTextureOffset.x < offset);
+    }
+
+    [Fact]
+    public void PlayerCar_ShootsAPursuer_ByTypedInput()
+    {
+        CarInput player = Load();
+        // The two lines of the intro conversation; then the gun is handed over.
+        Start.Type("press Submit", "wait 60", "press Submit", "wait 120");
+        CarInputCrosshairModule gun = player.ShootingModule;
+        CarInput pursuer = GameObject.Find("Pursuer_0").GetComponent<CarInput>();
+        Assert.True(gun.enabled);
+
+        // The trigger held while mouse moves keep the crosshair on the pursuer (LookX and LookY move it their value in
+        // units a second, so sixty times the distance puts it there in a frame).
+        Start.Type("hold FireGun");
+        for (int i = 0; i < 6; i++)
+        {
+            Vector3 move = (pursuer.solidArea.bounds.center - gun.aimCrosshair.position) * 60f;
+            Start.Type("axis LookX " + move.x.ToString(CultureInfo.InvariantCulture), "axis LookY " + move.y.ToString(CultureInfo.InvariantCulture), "wait 1", "axis LookX 0", "axis LookY 0", "wait 20");
+        }
+        Start.Type("release FireGun");
+
+        Assert.True(gun.AmmoCount < gun.weaponData.maxAmmo);
+        Assert.True(pursuer.Health.Percentage <= 0f);
+        Assert.Equal(CarInput.ControllerMode.Static, pursuer.currentMode);
     }
 
     [Fact]
