@@ -113,11 +113,11 @@ public class CombatTests
     [Fact]
     public void Hit_OnACharacterWithoutBrain_DoesNotThrow()
     {
-        LoadFootScene("e1_l0_0_bar");
-        GameCharacter walker = GameObject.Find("walkingDude").GetComponent<GameCharacter>();
+        LoadFootScene("e1_l0_1_bar");
+        GameCharacter bartender = GameObject.Find("bartender").GetComponent<GameCharacter>();
 
-        Assert.Null(walker.CharacterInput.AIBrain);
-        Assert.Null(Record.Exception(() => walker.HitHealth(1, walker.transform.position, Vector2.left)));
+        Assert.Null(bartender.CharacterInput.AIBrain);
+        Assert.Null(Record.Exception(() => bartender.HitHealth(1, bartender.transform.position, Vector2.left)));
     }
 
     [Fact]
