@@ -159,6 +159,12 @@ namespace Player
             UI(grenadePickup, "Stripe");
             UI(grenadePickup, "Icon");
             ui.root_GameWarnings.GrenadePickupUIObject = grenadePickup.GetComponent<RectTransform>();
+            // The character intro panel: no portrait controllers, so every character's intro plays the panel's own.
+            GameObject intro = UI(warnings, "CharactersIntro");
+            intro.SetActive(false);
+            intro.AddComponent<Animator>().runtimeAnimatorController = Controllers.Generic;
+            ui.root_GameWarnings.CharactersIntroObject = intro.GetComponent<RectTransform>();
+            ui.root_GameWarnings.introControllers = new UI_GameWarnings.CharactersPortrait[0];
 
             GameObject conversations = UI(canvas, "Conversations");
             ui.root_Conversations = conversations.AddComponent<UI_Conversation>();

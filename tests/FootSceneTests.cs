@@ -53,7 +53,7 @@ public class FootSceneTests
         // The room's own bounds replace the background's, and the border edges follow them.
         Assert.Equal(new Vector2(12f, 7f), map.backgroundBounds.size);
         Assert.Equal(-6f, map.backgroundBounds.transform.Find("Bound_L").position.x);
-        Assert.Equal(WarpZone.WarpMode.Local, map.areasRoot.transform.Find("toiletDoor").GetComponent<WarpZone>().mode);
+        Assert.Equal("e1_l0_2_bar", map.areasRoot.transform.Find("toiletDoor").GetComponent<WarpZone>().mapTarget);
 
         // The level's scene script keeps the toilet door shut until the player reaches the green door.
         Assert.NotNull(Object.FindObjectOfType<SceneScript_e1_l0_1_bar>());
@@ -75,7 +75,7 @@ public class FootSceneTests
     }
 
     [Fact]
-    public void Warps_LoadTheBar_ThenMoveThePlayerToTheToilet()
+    public void Warps_LoadTheBar_ThenTheToilets()
     {
         GameObject player = Load("e1_l0_0_bar");
         // The warp stops time and waits for the overlay's wipe, played on unscaled time, to reach its end.
@@ -90,10 +90,13 @@ public class FootSceneTests
         Assert.InRange(player.transform.position.x, -0.75f, 0.75f);
         Assert.InRange(player.transform.position.y, -3.5f, -1.5f);
 
-        // At the green door the script opens the toilet door, a Local warp to the zone "toilet".
+        // At the green door the script opens the toilet door, which loads the toilets: the player comes out of their door on
+        // its fixed side (west).
         player.transform.position = new Vector3(-4f, 1.2f, 0f);
         Start.Step(60);
-        Assert.InRange(((Vector2)player.transform.position - new Vector2(-1.5f, 1.2f)).magnitude, 0.4f, 1.2f);
+        Assert.Equal("e1_l0_2_bar", FootSceneInitializer.lastLoadedLevel.levelName);
+        WarpZone door = Object.FindObjectOfType<MapRenderer>().areasRoot.transform.Find("exitPoint").GetComponent<WarpZone>();
+        Assert.InRange(door.GetBounds().min.x - player.GetComponent<CharacterInput>().FootPosition.x, 0f, 0.5f);
         Start.ForgetProgress();
     }
 

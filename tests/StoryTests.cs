@@ -40,6 +40,26 @@ public class StoryTests
         Assert.Equal(CharacterInput.ControllerMode.HumanPlayer, player.GetComponent<CharacterInput>().currentMode);
     }
 
+    [Fact]
+    public void Toilets_ThePlayerFiresOnInput_ThenPieroTakesOverHisControlsAndLeaves()
+    {
+        GameObject player = Load("e1_l0_2_bar");
+        // Up to the stall: the script walks him on, talks, then waits for the fire button.
+        Start.Type("axis Horizontal -1", "wait 720", "axis Horizontal 0", "wait 400", "press Submit", "wait 60", "press FireGun");
+        GameCharacter piero = Start.NextPlayer(player).GetComponent<GameCharacter>();
+        for (int frame = 0; frame < 1800 && piero.CharacterInput.currentMode != CharacterInput.ControllerMode.HumanPlayer; frame++) Engine.Step();
+
+        // The first player is killed (his body is gone) once his controls and crosshair are piero's.
+        Assert.Null(player.GetComponent<Rigidbody2D>());
+        Assert.Same(piero.transform, player.GetComponent<CharacterInput>().aimCrosshair.parent);
+        Assert.Same(piero.CharacterInput, piero.CharacterInput.aimCrosshair.GetComponent<UI_PlayerAimScope>().owner);
+        // He answers the player's input: out through the toilets' door, now open, to the bar.
+        Start.Type("axis Horizontal 1", "wait 1000", "axis Horizontal 0");
+        Assert.Equal("e1_l0_3_bar", FootSceneInitializer.lastLoadedLevel.levelName);
+        Assert.Same(piero.gameObject, GameObject.FindGameObjectWithTag(Globals.TagDictionary.PLAYER));
+        Start.ForgetProgress();
+    }
+
     /// <summary>Ends its level at once, as the chapters' last scripts do after their sequence.</summary>
     class LevelEnd : SceneScript
     {
