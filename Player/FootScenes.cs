@@ -127,6 +127,14 @@ namespace Player
             ui.root_RoamScene.transform.Find("HitMask_Half_L").gameObject.SetActive(false);
             ui.root_RoamScene.transform.Find("HitMask_Half_R").gameObject.SetActive(false);
             ui.root_CarScene = UI(canvas, "CarScene");
+            // An arrow with its distance label for each of the first three pursuers off the view's left edge.
+            UI_CarSceneArrows arrows = ui.root_CarScene.AddComponent<UI_CarSceneArrows>();
+            arrows.arrowElements = new RectTransform[3];
+            for (int i = 0; i < arrows.arrowElements.Length; i++)
+            {
+                arrows.arrowElements[i] = UI(ui.root_CarScene, "Arrow_" + i).GetComponent<RectTransform>();
+                UI(arrows.arrowElements[i].gameObject, "Label").AddComponent<Text>();
+            }
 
             GameObject overlay = UI(canvas, "Overlay");
             ui.root_Overlay = overlay.AddComponent<UI_Overlay>();
@@ -144,6 +152,19 @@ namespace Player
             ui.root_GameWarnings.Balloons_Spotted = Pool(warnings, "Balloons_Spotted", FootPrefabs.Balloon);
             ui.root_GameWarnings.Balloons_Doubt = Pool(warnings, "Balloons_Doubt", FootPrefabs.Balloon);
             ui.root_GameWarnings.Score_RevolverMultiplier = Pool(warnings, "Score_RevolverMultiplier", FootPrefabs.ScoreMultiplier);
+            // The banner the boat chase raises as it hands out grenades: its stripe and icon, placed on the caller's side.
+            GameObject grenadePickup = UI(warnings, "GrenadePickup");
+            grenadePickup.SetActive(false);
+            grenadePickup.AddComponent<Animator>().runtimeAnimatorController = Controllers.PickupBanner;
+            UI(grenadePickup, "Stripe");
+            UI(grenadePickup, "Icon");
+            ui.root_GameWarnings.GrenadePickupUIObject = grenadePickup.GetComponent<RectTransform>();
+            // The character intro panel: no portrait controllers, so every character's intro plays the panel's own.
+            GameObject intro = UI(warnings, "CharactersIntro");
+            intro.SetActive(false);
+            intro.AddComponent<Animator>().runtimeAnimatorController = Controllers.Generic;
+            ui.root_GameWarnings.CharactersIntroObject = intro.GetComponent<RectTransform>();
+            ui.root_GameWarnings.introControllers = new UI_GameWarnings.CharactersPortrait[0];
 
             GameObject conversations = UI(canvas, "Conversations");
             ui.root_Conversations = conversations.AddComponent<UI_Conversation>();
