@@ -107,21 +107,21 @@ public class ArenaTests
     {
         UI_ArenaHUD hud = LoadArena("e1_a5_metro");
         GameObject.FindGameObjectWithTag(Globals.TagDictionary.PLAYER).GetComponent<GameCharacter>().Health.Invulnerable = true;
-        int fromTrain = 0;
+        var fromTrain = new System.Collections.Generic.HashSet<GameObject>();
         // the waves' enemies fall as they come, until the train has let out its four on the far platform (y 1) and left
-        for (int frame = 0; frame < 6000 && (fromTrain < 4 || Object.FindObjectsOfType<VehicleInput>().Length > 0); frame++)
+        for (int frame = 0; frame < 6000 && (fromTrain.Count < 4 || Object.FindObjectsOfType<VehicleInput>().Length > 0); frame++)
         {
             Engine.Step();
             foreach (GameObject enemy in GameObject.FindGameObjectsWithTag(Globals.TagDictionary.ENEMY))
             {
                 GameCharacter character = enemy.GetComponent<GameCharacter>();
                 if (character.Health.HitPoints <= 0 || character.CharacterInput.currentMode == CharacterInput.ControllerMode.ScriptControlled) continue;
-                if (enemy.transform.position.y > 0f) fromTrain++;
+                if (enemy.transform.position.y > 0f) fromTrain.Add(enemy);
                 Kill(character);
             }
         }
 
-        Assert.Equal(4, fromTrain);
+        Assert.Equal(4, fromTrain.Count);
         // the script removes the train's engine only once its last wagon has driven off the map
         Assert.Empty(Object.FindObjectsOfType<VehicleInput>());
         Assert.False(hud.gameOverScreen.activeSelf);
