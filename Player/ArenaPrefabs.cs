@@ -136,14 +136,14 @@ namespace Player
 
         /// <summary>
         /// A metro wagon, spawner_vehicle_metro's: its "Body" 8 x 2 units, its foot a solid box that moves the
-        /// characters it runs into (a kinematic body), an animator for the script's door calls (nothing waits on the doors).
+        /// characters it runs into (a kinematic body), its front door opening while the script sets OpenDoor_Front.
         /// </summary>
         static void Metro()
         {
             GameObject wagon = Prefab("Prefabs/Vehicles/metro_wagon", "metro_wagon");
             VehicleInput input = wagon.AddComponent<VehicleInput>();
             wagon.GetComponent<Rigidbody2D>().isKinematic = true;
-            wagon.AddComponent<Animator>();
+            wagon.AddComponent<Animator>().runtimeAnimatorController = Controllers.VehicleDoorBool;
             BoxCollider2D foot = wagon.AddComponent<BoxCollider2D>();
             foot.size = new Vector2(8f, 0.6f);
             input.footCollider = foot;
