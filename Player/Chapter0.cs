@@ -71,7 +71,7 @@ namespace Player
         }
 
         /// <summary>A map object prefab whose foot box (the object's and its placement's foot area) has that size.</summary>
-        static MapObject Prop(string path, Vector2 foot)
+        internal static MapObject Prop(string path, Vector2 foot)
         {
             MapObject prop = Prefab(path).AddComponent<MapObject>();
             prop.footArea = prop.GetComponent<MapObjectBehaviour>().footArea = Box(prop.gameObject, "Foot", foot, 0f);
@@ -86,7 +86,7 @@ namespace Player
             return box;
         }
 
-        static Sprite[] Frames(string name, int count)
+        internal static Sprite[] Frames(string name, int count)
         {
             var frames = new Sprite[count];
             for (int i = 0; i < count; i++) frames[i] = FootPrefabs.Blank<Sprite>(name + "_" + i);

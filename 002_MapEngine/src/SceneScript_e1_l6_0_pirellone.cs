@@ -64,7 +64,7 @@ public class SceneScript_e1_l6_0_pirellone : SceneScript
         playerCharacter.CharacterInput.ForceWalk = true;
 
         FindObjectsByName(new string[] { "platform", "talkingEnemy" });
-        lucia = SpawnSingleCharacter("luciaSpawner", "lucia");
+        lucia = SpawnSingleCharacter("luciaSpawner", "lucia", TagDictionary.UNTAGGED);
         lucia.CharacterInput.SwitchToScriptedMode();
         lucia.CharacterInput.LockGunDraw = true;
         lucia.CharacterInput.Blind = true;
