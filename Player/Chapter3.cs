@@ -19,8 +19,13 @@ namespace Player
         const string LEVELS = "Serialized/LevelData/";
         const string OBJECTS = "Prefabs/Level_Objects/Carcere/";
 
+        static bool registered;
+
         public static void Register()
         {
+            if (registered) return;
+            registered = true;
+
             foreach (string level in new[] { "intro0", "intro1", "intro2", "0a", "0b", "0c", "0d", "0e", "0f", "1a", "1b", "2a", "2b", "3" })
                 FootPrefabs.Background(Name(level), 1024);
 
