@@ -189,13 +189,11 @@ namespace UnityEngine
                     l.pending = null;
                     Enter(i, next, definition?.Find(next), l.pendingTime);
                 }
-                else if (!l.entered)
-                {
-                    Enter(i, l.state, l.definition, float.NegativeInfinity);
-                }
                 else
                 {
-                    l.seconds += deltaTime * Speed(l.definition);
+                    // The update that enters the default state also takes a transition whose conditions already hold.
+                    if (!l.entered) Enter(i, l.state, l.definition, float.NegativeInfinity);
+                    else l.seconds += deltaTime * Speed(l.definition);
                     AnimatorStateTransition transition = definition?.anyStateTransitions.FirstOrDefault(t => t.destinationState != l.definition && Holds(t, l))
                         ?? l.definition?.transitions.FirstOrDefault(t => Holds(t, l));
                     if (transition != null)
