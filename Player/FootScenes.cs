@@ -159,10 +159,14 @@ namespace Player
             UI(grenadePickup, "Stripe");
             UI(grenadePickup, "Icon");
             ui.root_GameWarnings.GrenadePickupUIObject = grenadePickup.GetComponent<RectTransform>();
-            // The character and overlay intro cards, shown while time stands still: their animators run on unscaled time.
+            // The character intro panel: no portrait controllers, so every character's intro plays the panel's own.
+            GameObject intro = UI(warnings, "CharactersIntro");
+            intro.SetActive(false);
+            intro.AddComponent<Animator>().runtimeAnimatorController = Controllers.Generic;
+            ui.root_GameWarnings.CharactersIntroObject = intro.GetComponent<RectTransform>();
             ui.root_GameWarnings.introControllers = new UI_GameWarnings.CharactersPortrait[0];
+            // The overlay intro card with its name, info text and panel, shown while time stands still: it runs on unscaled time.
             ui.root_GameWarnings.continueButtonsGraphics = new MotionComic.MotionComicController.ContinueButtonData[0];
-            ui.root_GameWarnings.CharactersIntroObject = IntroCard(warnings, "CharactersIntro");
             ui.root_GameWarnings.OverlayIntroObject = IntroCard(warnings, "OverlayIntro");
             UI(ui.root_GameWarnings.OverlayIntroObject.gameObject, "Name").AddComponent<Text>();
             UI(ui.root_GameWarnings.OverlayIntroObject.gameObject, "InfoPanelText").AddComponent<Text>();
