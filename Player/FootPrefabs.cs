@@ -154,6 +154,8 @@ namespace Player
             foot.radius = 0.15f;
             foot.offset = new Vector2(0f, -0.3f);
             go.AddComponent<Rigidbody2D>().gravityScale = 0f;
+            // Drawn between its physics steps, so it moves every frame (its measured speed never drops to 0 between steps).
+            go.GetComponent<Rigidbody2D>().interpolation = RigidbodyInterpolation2D.Interpolate;
             go.AddComponent<Animator>().runtimeAnimatorController = Controllers.Character;
             GameCharacter character = go.AddComponent<GameCharacter>();
             CharacterInput input = go.GetComponent<CharacterInput>();
