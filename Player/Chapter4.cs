@@ -4,6 +4,7 @@ using ArtificialIntelligence.Runtime;
 using MotionComic;
 using UnityEngine;
 using static Player.Scenes;
+using Object = UnityEngine.Object;
 
 namespace Player
 {
@@ -18,6 +19,7 @@ namespace Player
         public const string POLICE_CAR_SPAWNER = FootPrefabs.SPAWNERS + "spawner_vehicle_police";
         public const string PROPS = "Prefabs/Props/";
         public const string SPLIT_SIGN = "Prefabs/Level_Objects/split_sign";
+        public const string EASY_ENEMY_SPAWNER = FootPrefabs.SPAWNERS + "spawner_enemy_easy";
         public const string PUSHER_SPAWNER = FootPrefabs.SPAWNERS + "spawner_pusher";
         public const string BARGE = "Prefabs/Vehicles/object_barge02";
         public const string FRONT_BARGE = "Prefabs/Vehicles/object_barge01";
@@ -132,10 +134,17 @@ namespace Player
             office.nextLevelDescriptor = docks;
             office.outroMotionComic = Comic("lv03_prelude_outro", 1);
 
+            // The tram's easy enemies: the armed enemy, down at the first hit.
+            CharacterData easy = Object.Instantiate(Resources.Load<CharacterSpawner>(FootPrefabs.SPAWNERS + "spawner_enemy").characterData);
+            easy.name = "enemy_easy";
+            easy.hitPoints = 1;
+            FootPrefabs.Spawner(EASY_ENEMY_SPAWNER, easy, CharacterInput.ControllerMode.AI);
+
             SceneScript_e1_l3_2_darsena tramStop = Script<SceneScript_e1_l3_2_darsena>();
             // Full speed down the line, braking to a tenth of it at the stop.
             tramStop.tramCurveSpeed = AnimationCurve.Linear(0f, 1f, 1f, 0.1f);
-            tramStop.enemySpawner_easy = tramStop.enemySpawner_hard = Resources.Load<CharacterSpawner>(FootPrefabs.SPAWNERS + "spawner_enemy");
+            tramStop.enemySpawner_easy = Resources.Load<CharacterSpawner>(EASY_ENEMY_SPAWNER);
+            tramStop.enemySpawner_hard = Resources.Load<CharacterSpawner>(FootPrefabs.SPAWNERS + "spawner_enemy");
 
             SceneScript_e1_l3_3_darsena yard = Script<SceneScript_e1_l3_3_darsena>();
             yard.bossExecutionPropPrefab = execution;
