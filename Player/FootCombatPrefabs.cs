@@ -123,7 +123,7 @@ namespace Player
             throwable.impactEffect_floor = throwable.impactEffect_wall = explosion;
         }
 
-        static T Pickup<T>(string path, string name) where T : PickablePowerup
+        internal static T Pickup<T>(string path, string name) where T : PickablePowerup
         {
             GameObject go = Prefab(path, name);
             go.AddComponent<CircleCollider2D>().isTrigger = true;
