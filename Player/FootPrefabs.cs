@@ -135,6 +135,8 @@ namespace Player
             foot.radius = 0.15f;
             foot.offset = new Vector2(0f, -0.3f);
             go.AddComponent<Rigidbody2D>().gravityScale = 0f;
+            // Drawn between its physics steps, so it moves every frame (its measured speed never drops to 0 between steps).
+            go.GetComponent<Rigidbody2D>().interpolation = RigidbodyInterpolation2D.Interpolate;
             go.AddComponent<Animator>().runtimeAnimatorController = Controllers.Character;
             GameCharacter character = go.AddComponent<GameCharacter>();
             CharacterInput input = go.GetComponent<CharacterInput>();
@@ -176,7 +178,7 @@ namespace Player
         }
 
         /// <summary>A pistol-bullet weapon with its eight fire points, clockwise from the left (as CalculateFirePoint indexes them).</summary>
-        static WeaponData Weapon(string name, int ammo, float fireRate, float range)
+        internal static WeaponData Weapon(string name, int ammo, float fireRate, float range)
         {
             WeaponData weapon = Asset<WeaponData>(name);
             weapon.maxAmmo = weapon.bulletReloadedPerClick = ammo;

@@ -142,6 +142,16 @@ namespace Player
             ui.root_GameWarnings.Balloons_Spotted = Pool(warnings, "Balloons_Spotted", FootPrefabs.Balloon);
             ui.root_GameWarnings.Balloons_Doubt = Pool(warnings, "Balloons_Doubt", FootPrefabs.Balloon);
             ui.root_GameWarnings.Score_RevolverMultiplier = Pool(warnings, "Score_RevolverMultiplier", FootPrefabs.Label);
+            // The character and overlay intro cards, shown while time stands still: their animators run on unscaled time.
+            ui.root_GameWarnings.introControllers = new UI_GameWarnings.CharactersPortrait[0];
+            ui.root_GameWarnings.continueButtonsGraphics = new MotionComic.MotionComicController.ContinueButtonData[0];
+            ui.root_GameWarnings.CharactersIntroObject = Hidden<Animator>(warnings, "CharactersIntro").GetComponent<RectTransform>();
+            ui.root_GameWarnings.CharactersIntroObject.GetComponent<Animator>().updateMode = AnimatorUpdateMode.UnscaledTime;
+            ui.root_GameWarnings.OverlayIntroObject = Hidden<Animator>(warnings, "OverlayIntro").GetComponent<RectTransform>();
+            ui.root_GameWarnings.OverlayIntroObject.GetComponent<Animator>().updateMode = AnimatorUpdateMode.UnscaledTime;
+            UI(ui.root_GameWarnings.OverlayIntroObject.gameObject, "Name").AddComponent<Text>();
+            UI(ui.root_GameWarnings.OverlayIntroObject.gameObject, "InfoPanelText").AddComponent<Text>();
+            UI(ui.root_GameWarnings.OverlayIntroObject.gameObject, "InfoPanel").AddComponent<Animator>().updateMode = AnimatorUpdateMode.UnscaledTime;
 
             GameObject conversations = UI(canvas, "Conversations");
             ui.root_Conversations = conversations.AddComponent<UI_Conversation>();

@@ -68,6 +68,8 @@ namespace UnityEngine
                 CallAll("FixedUpdate");
                 Physics2D.FixedStep(Time.fixedDeltaTime);
             }
+            foreach (Rigidbody2D body in Object.FindObjectsOfType<Rigidbody2D>())
+                body.Interpolate(fixedAccumulator / Time.fixedDeltaTime);
             Time.deltaTime = delta;
 
             RunStarts();

@@ -240,6 +240,8 @@ namespace UnityEngine
                 }
             foreach (var pair in now)
                 if (!pair.Value) Push(pair.Key.Item1, pair.Key.Item2, body, shape);
+            foreach (Rigidbody2D moved in Object.FindObjectsOfType<Rigidbody2D>())
+                moved.Stepped();
 
             var before = contacts;
             contacts = now;

@@ -13,7 +13,8 @@ namespace UnityEngine
     }
 
     /// <summary>A body moved by Physics2D each fixed step: for a dynamic (not kinematic) body forces, gravity
-    /// times gravityScale and drag change the velocity; the velocity moves the transform.</summary>
+    /// times gravityScale and drag change the velocity; the velocity moves the transform. An interpolated body
+    /// shows, each frame, its pose between its last two steps (a script moving its transform moves the body there).</summary>
     public class Rigidbody2D : Component
     {
         public Vector2 velocity;
@@ -25,6 +26,8 @@ namespace UnityEngine
         public RigidbodyInterpolation2D interpolation;
         public RigidbodyConstraints2D constraints;
         Vector2 force;
+        Vector2 pose, lastPose, shown;
+        bool interpolating, stepped;
 
         /// <summary>Adds a force for the next fixed step (dynamic bodies only).</summary>
         public void AddForce(Vector2 force)
@@ -35,6 +38,13 @@ namespace UnityEngine
         internal void Simulate(float dt)
         {
             if (!simulated) return;
+            if (interpolation == RigidbodyInterpolation2D.Interpolate)
+            {
+                if (!interpolating || (Vector2)transform.position != shown) pose = transform.position;
+                transform.position = new Vector3(pose.x, pose.y, transform.position.z);
+                lastPose = pose;
+            }
+            interpolating = interpolation == RigidbodyInterpolation2D.Interpolate;
             if (!isKinematic)
             {
                 ConstantForce2D constant = GetComponent<ConstantForce2D>();
@@ -46,6 +56,23 @@ namespace UnityEngine
             if ((constraints & RigidbodyConstraints2D.FreezePositionX) != 0) velocity.x = 0f;
             if ((constraints & RigidbodyConstraints2D.FreezePositionY) != 0) velocity.y = 0f;
             if (velocity != Vector2.zero) transform.position += (Vector3)(velocity * dt);
+        }
+
+        /// <summary>The step's end: the pose the physics left the body in.</summary>
+        internal void Stepped()
+        {
+            if (interpolating) pose = transform.position;
+            stepped = true;
+        }
+
+        /// <summary>An interpolated body's transform at the fraction t of the way from its last step's pose to its pose.</summary>
+        internal void Interpolate(float t)
+        {
+            if (!interpolating) return;
+            if (!stepped && (Vector2)transform.position != shown) pose = lastPose = transform.position;
+            stepped = false;
+            shown = Vector2.Lerp(lastPose, pose, t);
+            transform.position = new Vector3(shown.x, shown.y, transform.position.z);
         }
     }
 
