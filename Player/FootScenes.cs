@@ -147,13 +147,11 @@ namespace Player
             // The character and overlay intro cards, shown while time stands still: their animators run on unscaled time.
             ui.root_GameWarnings.introControllers = new UI_GameWarnings.CharactersPortrait[0];
             ui.root_GameWarnings.continueButtonsGraphics = new MotionComic.MotionComicController.ContinueButtonData[0];
-            ui.root_GameWarnings.CharactersIntroObject = Hidden<Animator>(warnings, "CharactersIntro").GetComponent<RectTransform>();
-            ui.root_GameWarnings.CharactersIntroObject.GetComponent<Animator>().updateMode = AnimatorUpdateMode.UnscaledTime;
-            ui.root_GameWarnings.OverlayIntroObject = Hidden<Animator>(warnings, "OverlayIntro").GetComponent<RectTransform>();
-            ui.root_GameWarnings.OverlayIntroObject.GetComponent<Animator>().updateMode = AnimatorUpdateMode.UnscaledTime;
+            ui.root_GameWarnings.CharactersIntroObject = IntroCard(warnings, "CharactersIntro");
+            ui.root_GameWarnings.OverlayIntroObject = IntroCard(warnings, "OverlayIntro");
             UI(ui.root_GameWarnings.OverlayIntroObject.gameObject, "Name").AddComponent<Text>();
             UI(ui.root_GameWarnings.OverlayIntroObject.gameObject, "InfoPanelText").AddComponent<Text>();
-            UI(ui.root_GameWarnings.OverlayIntroObject.gameObject, "InfoPanel").AddComponent<Animator>().updateMode = AnimatorUpdateMode.UnscaledTime;
+            IntroCard(ui.root_GameWarnings.OverlayIntroObject.gameObject, "InfoPanel").gameObject.SetActive(true);
 
             GameObject conversations = UI(canvas, "Conversations");
             ui.root_Conversations = conversations.AddComponent<UI_Conversation>();
@@ -222,6 +220,15 @@ namespace Player
         }
 
         // ---- building blocks ----
+
+        /// <summary>A hidden card that plays the generic one-shot, on unscaled time (the game stands still while it shows).</summary>
+        static RectTransform IntroCard(GameObject parent, string name)
+        {
+            Animator card = Hidden<Animator>(parent, name);
+            card.runtimeAnimatorController = Controllers.Generic;
+            card.updateMode = AnimatorUpdateMode.UnscaledTime;
+            return card.GetComponent<RectTransform>();
+        }
 
         static T Hidden<T>(GameObject parent, string name) where T : Component
         {
