@@ -19,6 +19,7 @@ namespace Player
             ComicAssets.Register();
             ChaseScenes.Register();
             Chapter0.Register();
+            Chapter1.Register();
             Chapter3.Register();
             Chapter4.Register();
         }
