@@ -37,6 +37,8 @@ namespace Player
             map.MaskCamera = Child(cameraObject, "Mask Camera").AddComponent<Camera>();
             map.DynamicLightCamera = Child(cameraObject, "Dynamic Light Camera").AddComponent<Camera>();
             map.BulletsCamera = Child(cameraObject, "Bullets Camera").AddComponent<Camera>();
+            // The sound listener the human player takes over from the camera (CharacterInput.Start).
+            Child(cameraObject, "StudioListener").AddComponent<FMODUnity.StudioListener>();
             map.LerpSpeed = 5f;
             map.MaterialsDictionary = new[]
             {
@@ -144,6 +146,15 @@ namespace Player
             ui.root_GameWarnings.Balloons_Spotted = Pool(warnings, "Balloons_Spotted", FootPrefabs.Balloon);
             ui.root_GameWarnings.Balloons_Doubt = Pool(warnings, "Balloons_Doubt", FootPrefabs.Balloon);
             ui.root_GameWarnings.Score_RevolverMultiplier = Pool(warnings, "Score_RevolverMultiplier", FootPrefabs.ScoreMultiplier);
+            // The character intro panel, shown while time stands still (its animator on unscaled time); no portrait
+            // controllers, so every character's intro plays the panel's own.
+            GameObject intro = UI(warnings, "CharactersIntro");
+            intro.SetActive(false);
+            Animator introAnimator = intro.AddComponent<Animator>();
+            introAnimator.runtimeAnimatorController = Controllers.Generic;
+            introAnimator.updateMode = AnimatorUpdateMode.UnscaledTime;
+            ui.root_GameWarnings.CharactersIntroObject = intro.GetComponent<RectTransform>();
+            ui.root_GameWarnings.introControllers = new UI_GameWarnings.CharactersPortrait[0];
 
             GameObject conversations = UI(canvas, "Conversations");
             ui.root_Conversations = conversations.AddComponent<UI_Conversation>();

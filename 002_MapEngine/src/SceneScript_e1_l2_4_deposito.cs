@@ -761,8 +761,8 @@ public class SceneScript_e1_l2_4_deposito : SceneScript {
 
 				case BossPhase.ReturnFromCharge:
 					// The tram reverses until it is at least 4 units right of the charge point
-					// just used. With chargeIndex still 0, it keeps reversing.
-					if (chargeIndex - 1 < 0 || bossVehicle.footCollider.bounds.min.x < chargePoints[chargeIndex - 1] + BOSS_VEHICLE_CHARGERETURN_DISTANCE) {
+					// just used. With chargeIndex still 0 no charge was used, so it resumes at once.
+					if (chargeIndex > 0 && bossVehicle.footCollider.bounds.min.x < chargePoints[chargeIndex - 1] + BOSS_VEHICLE_CHARGERETURN_DISTANCE) {
 						
 						bossVehicle.currentAxis = Vector2.left;
 						if (bossVehicle.speed > BOSS_VEHICLE_SPEED_REVERSE) {

@@ -56,7 +56,10 @@ public class VehicleSpawner : MonoBehaviour
 
 			triggerSet = false;
 
-			yield return new WaitForSeconds (spawnDelay * (1f + Random.Range (-spawnVariance, spawnVariance)));
+			// Without a delay the vehicle comes out as the wait ends: a script that arms the spawner
+			// gives it one frame (SceneScript_e1_l2_4_deposito.InitialSetup)
+			if (spawnDelay > 0f)
+				yield return new WaitForSeconds (spawnDelay * (1f + Random.Range (-spawnVariance, spawnVariance)));
 
 			SpawnSingle ();
 		}
