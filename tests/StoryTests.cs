@@ -72,6 +72,37 @@ public class StoryTests
         Assert.False(saved.storyProgress[1].locked);
     }
 
+    /// <summary>The second chapter's tram boss, loaded as the level selector or a restart loads it: its tram, spawned as
+    /// the script arms its spawner, is out when ciro's intro starts; passing a player who stays put before its first
+    /// charge, it backs off and comes back at him.</summary>
+    [Fact]
+    public void TramBoss_PassingThePlayerBeforeItsFirstCharge_BacksOffAndComesBack()
+    {
+        GameObject player = Load("e1_l2_4_deposito");
+        GameFlow.StartNewGame();
+        CharacterInput input = player.GetComponent<CharacterInput>();
+        // Up onto the road, left of where the tram waits.
+        Start.Type("axis Vertical 1");
+        for (int frame = 0; frame < 600 && input.FootPosition.y < -0.4f; frame++) Engine.Step();
+        Start.Type("axis Vertical 0", "axis Horizontal -1");
+        for (int frame = 0; frame < 600 && input.FootPosition.x > 24f; frame++) Engine.Step();
+        Start.Type("axis Horizontal 0");
+        MotionComicRPGConvo convo = Object.FindObjectOfType<MotionComicRPGConvo>();
+        for (int frame = 0; frame < 900 && input.currentMode != CharacterInput.ControllerMode.HumanPlayer || frame < 60; frame++)
+        {
+            if (convo.leftRoot.gameObject.activeSelf || convo.rightRoot.gameObject.activeSelf) Input.Press("Submit");
+            Engine.Step();
+        }
+        VehicleInput tram = GameObject.Find("bossTram").GetComponent<VehicleInput>();
+        Assert.True(tram.speed > 0f);
+
+        for (int frame = 0; frame < 900 && tram.speed >= 0f; frame++) Engine.Step();
+        Assert.True(tram.footCollider.bounds.min.x < input.FootPosition.x + 3f);
+        for (int frame = 0; frame < 900 && tram.speed < 0f; frame++) Engine.Step();
+        Assert.True(tram.speed > 0f);
+        Assert.Equal(Vector2.left, tram.currentAxis);
+    }
+
     [Fact]
     public void TutorialPopup_ShowsThePadVariant_ForAPlayerOnAPad()
     {
