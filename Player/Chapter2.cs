@@ -1,6 +1,4 @@
 // The start: what story chapter 2 (the warehouse, e1_l2_intro0_deposito to e1_l2_5_deposito) loads and reads beyond the foot scene's common pieces.
-using MotionComic;
-using Spine.Unity;
 using UnityEngine;
 using static Player.Scenes;
 
@@ -8,7 +6,7 @@ namespace Player
 {
     /// <summary>
     /// Registers, in their plainest working form, the chapter's backgrounds, the props its scripts find, move and
-    /// animate (the people of the bar, piero's scooter, doors, trams at a standstill, the locker), its vehicles (a
+    /// animate (the people of the bar, doors, trams at a standstill, the locker), its vehicles (a
     /// crashing tram, ciro's boss tram), the characters it spawns (tony, ciro, beretta and his wife, the gang's
     /// gunmen), and the fields its scene scripts read: the level descriptors (the intro's skip and the scooter ride lead
     /// to e1_l2_0, the last room to the prison chapter), curves, sprites, looks, the reinforcements and the comics.
@@ -18,7 +16,6 @@ namespace Player
         public const string PROP = "Prefabs/Props/prop";
         public const string ANIMATED_PROP = "Prefabs/Props/animated_prop";
         public const string NPC_PROP = "Prefabs/Props/npc_prop";
-        public const string BIKE = "Prefabs/Props/pieroBike";
         public const string TONY_SPAWNER = FootPrefabs.SPAWNERS + "spawner_tony";
         public const string THUG_SPAWNER = FootPrefabs.SPAWNERS + "spawner_thug";
         public const string KNIFE = "Prefabs/Powerups/powerup_knife";
@@ -57,24 +54,17 @@ namespace Player
         {
             // Props the scripts find, move or hide (a parked car, doors, a tram), scaled in the data; the animated
             // ones (a tram, its window) play the generic layout.
-            Prop(PROP, new Vector2(1f, 0.3f));
-            Prop(ANIMATED_PROP, new Vector2(1f, 0.3f)).gameObject.AddComponent<Animator>().runtimeAnimatorController = Controllers.Generic;
+            Chapter0.Prop(PROP, new Vector2(1f, 0.3f));
+            Chapter0.Prop(ANIMATED_PROP, new Vector2(1f, 0.3f)).gameObject.AddComponent<Animator>().runtimeAnimatorController = Controllers.Generic;
 
             // Someone the script plays a gesture on (the table bang) and who waits, as the bar's people.
-            Prop(NPC_PROP, new Vector2(0.6f, 0.3f)).gameObject.AddComponent<Animator>().runtimeAnimatorController = Controllers.NPCProp;
-            // Piero's scooter: its foot box, the animator its scripts drive, its exhaust.
-            MapObject bike = Prop(BIKE, new Vector2(1.2f, 0.3f));
-            bike.gameObject.AddComponent<Animator>().runtimeAnimatorController = Controllers.Generic;
-            Child(bike.gameObject, "ExhaustSmoke").AddComponent<ParticleSystem>().gameObject.SetActive(false);
+            Chapter0.Prop(NPC_PROP, new Vector2(0.6f, 0.3f)).gameObject.AddComponent<Animator>().runtimeAnimatorController = Controllers.NPCProp;
 
             // The locker the player shoots open (a box of its height for his shots) and the knife he picks up.
-            MapObject locker = Prop("Prefabs/Props/locker", new Vector2(1f, 0.3f));
+            MapObject locker = Chapter0.Prop("Prefabs/Props/locker", new Vector2(1f, 0.3f));
             locker.gameObject.AddComponent<Animator>().runtimeAnimatorController = Controllers.Generic;
-            BoxCollider2D lockerBox = Child(locker.gameObject, "Solid").AddComponent<BoxCollider2D>();
-            lockerBox.size = new Vector2(1f, 2f);
-            lockerBox.offset = new Vector2(0f, 1f);
-            lockerBox.isTrigger = true;
-            locker.solidArea = lockerBox;
+            locker.solidArea = Chapter0.Box(locker.gameObject, "Solid", new Vector2(1f, 2f), 1f);
+            locker.solidArea.isTrigger = true;
             GameObject knife = Prefab(KNIFE);
             knife.AddComponent<CircleCollider2D>().isTrigger = true;
             knife.GetComponent<CircleCollider2D>().radius = 0.25f;
@@ -150,7 +140,7 @@ namespace Player
             yard.tramReinforcements = new[] { Resources.Load<CharacterSpawner>(THUG_SPAWNER) };
             // The tram's damage stages, ciro's three looks (unarmed, armed, jumping out of the cab), the showcase uzi.
             SceneScript_e1_l2_4_deposito street = Script<SceneScript_e1_l2_4_deposito>();
-            street.tramDamagePhases = Frames("bossTram_damage", 5);
+            street.tramDamagePhases = Chapter0.Frames("bossTram_damage", 5);
             street.boss_noGunAnimator = Look("ciro_noGun");
             street.boss_gunAnimator = Look("ciro_gun");
             street.boss_jumpOutAnimator = Look("ciro_jumpOut");
@@ -159,27 +149,16 @@ namespace Player
             // The ending: the locker door shot once to three times, the knife, the last looks of whoever was spared, the
             // comics of either choice and the anonymous call; then the prison chapter.
             SceneScript_e1_l2_5_deposito room = Script<SceneScript_e1_l2_5_deposito>();
-            room.lockerDoorSprites = Frames("locker_door", 3);
+            room.lockerDoorSprites = Chapter0.Frames("locker_door", 3);
             room.lockerAnimators = new[] { Look("locker_shot1"), Look("locker_shot2"), Look("locker_shot3") };
             room.knifeprop_powerup = Resources.Load<PickablePowerup_Weapon>(KNIFE);
             room.wife_finalFrameNoKnife = FootPrefabs.Blank<Sprite>("wife_noKnife");
             room.executionProp_beretta = FootPrefabs.Blank<Sprite>("execution_beretta");
             room.executionProp_wife = FootPrefabs.Blank<Sprite>("execution_wife");
-            room.comicData_beretta = Comic("lv02_beretta_01");
-            room.comicData_wife = Comic("lv02_wife_01");
-            room.anonymousCallMotionComic = Comic("lv02_anonymousCall_01");
+            room.comicData_beretta = Chapter0.Comic("lv02_beretta");
+            room.comicData_wife = Chapter0.Comic("lv02_wife");
+            room.anonymousCallMotionComic = Chapter0.Comic("lv02_anonymousCall");
             room.nextLevelDescriptor = Next("e1_lc_intro0_carcere", 3);
-        }
-
-        /// <summary>A vehicle's controller: a base layer, and the front door (layer 1) that opens on the OpenDoor_Front trigger.</summary>
-        static RuntimeAnimatorController TramDoors()
-        {
-            var c = new RuntimeAnimatorController { name = "TramDoors" };
-            c.AddParameter("OpenDoor_Front", AnimatorControllerParameterType.Trigger);
-            c.AddLayer("Base").AddState("Cruising");
-            AnimatorControllerLayer door = c.AddLayer("FrontDoor");
-            door.AddState("Closed").AddTransition(door.AddState("Open", 0.5f), "OpenDoor_Front");
-            return c;
         }
 
         /// <summary>A tram at Prefabs/Vehicles/name: six units long on its foot box, its body blank art three units high
@@ -194,7 +173,7 @@ namespace Player
             BoxCollider2D foot = tram.AddComponent<BoxCollider2D>();
             foot.size = new Vector2(6f, 0.5f);
             input.footCollider = tram.AddComponent<MapObjectBehaviour>().footArea = foot;
-            tram.AddComponent<Animator>().runtimeAnimatorController = TramDoors();
+            tram.AddComponent<Animator>().runtimeAnimatorController = Controllers.VehicleDoorTrigger;
             GameObject driver = Child(tram, "Driver");
             driver.AddComponent<SpriteRenderer>();
             driver.AddComponent<Animator>().runtimeAnimatorController = Controllers.Generic;
@@ -221,37 +200,6 @@ namespace Player
             return new AnimatorOverrideController { name = name, runtimeAnimatorController = Controllers.Generic };
         }
 
-        /// <summary>A one-panel comic on the placeholder skeleton MotionComics/lv02_ending (its animation named).</summary>
-        static MotionComicData Comic(string animation)
-        {
-            SkeletonDataAsset skeleton = ScriptableObject.CreateInstance<SkeletonDataAsset>();
-            skeleton.name = "lv02_ending_SkeletonData";
-            skeleton.skeletonJSON = Resources.Load<TextAsset>("MotionComics/lv02_ending");
-            MotionComicData comic = ScriptableObject.CreateInstance<MotionComicData>();
-            comic.name = animation;
-            comic.skin = FootPrefabs.Blank<Material>("MotionComic");
-            comic.skeletonData = skeleton;
-            comic.frames = new[]
-            {
-                new MotionComicData.FrameInfo
-                {
-                    animationName = animation,
-                    transitionIn = MotionComicController.TransitionType.Fade,
-                    transitionOut = MotionComicController.TransitionType.Fade,
-                    transitionSpeedMultiplier = 1f,
-                    sounds = new SoundInfo[0],
-                },
-            };
-            return comic;
-        }
-
-        static Sprite[] Frames(string name, int count)
-        {
-            var frames = new Sprite[count];
-            for (int i = 0; i < count; i++) frames[i] = FootPrefabs.Blank<Sprite>(name + "_" + i);
-            return frames;
-        }
-
         static T Script<T>() where T : SceneScript
         {
             return Resources.Load<T>(SCENE_SCRIPTS + typeof(T).Name);
@@ -276,14 +224,5 @@ namespace Player
             Resources.Register("Graphics/Level_Backgrounds/" + level, Sprite.Create(new Texture2D(width * 64, height * 64), new Rect(0f, 0f, width * 64, height * 64), new Vector2(0.5f, 0.5f), 64f));
         }
 
-        /// <summary>A map object prefab whose foot box (the object's and its placement's foot area) has that size.</summary>
-        static MapObject Prop(string path, Vector2 foot)
-        {
-            MapObject prop = Prefab(path).AddComponent<MapObject>();
-            BoxCollider2D box = Child(prop.gameObject, "Foot").AddComponent<BoxCollider2D>();
-            box.size = foot;
-            prop.footArea = prop.GetComponent<MapObjectBehaviour>().footArea = box;
-            return prop;
-        }
     }
 }
