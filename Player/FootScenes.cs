@@ -37,6 +37,8 @@ namespace Player
             map.MaskCamera = Child(cameraObject, "Mask Camera").AddComponent<Camera>();
             map.DynamicLightCamera = Child(cameraObject, "Dynamic Light Camera").AddComponent<Camera>();
             map.BulletsCamera = Child(cameraObject, "Bullets Camera").AddComponent<Camera>();
+            // The sound listener the human player takes over from the camera (CharacterInput.Start).
+            Child(cameraObject, "StudioListener").AddComponent<FMODUnity.StudioListener>();
             map.LerpSpeed = 5f;
             map.MaterialsDictionary = new[]
             {

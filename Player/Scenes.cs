@@ -20,6 +20,7 @@ namespace Player
             ChaseScenes.Register();
             Chapter0.Register();
             Chapter1.Register();
+            Chapter2.Register();
             Chapter3.Register();
             Chapter4.Register();
         }
