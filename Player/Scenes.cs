@@ -18,6 +18,7 @@ namespace Player
             ArenaPrefabs.Register();
             ComicAssets.Register();
             ChaseScenes.Register();
+            Chapter5.Register();
         }
 
         /// <summary>Builds a scene's roots inactive, so every field is set before Awake, then wakes them in order, as a scene load does.</summary>

@@ -105,7 +105,7 @@ public class SceneScript_e1_l4_2_metro : SceneScript
 		// right one throughout the scene.
 		for (int sk = 0; sk < 2; ++sk)
 		{
-			sidekicks.Add (SpawnSingleCharacter (string.Format ("sidekick{0}Spawner", sk + 1), string.Format ("sidekick{0}", sk + 1)));
+			sidekicks.Add (SpawnSingleCharacter (string.Format ("sidekick{0}Spawner", sk + 1), string.Format ("sidekick{0}", sk + 1), Globals.TagDictionary.UNTAGGED));
 			sidekicks [sidekicks.Count - 1].CharacterInput.currentMode = CharacterInput.ControllerMode.AI;
 			sidekicks [sidekicks.Count - 1].CharacterInput.Blind = true;
 			sidekicks [sidekicks.Count - 1].CharacterInput.Deaf = true;

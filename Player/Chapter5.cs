@@ -1,0 +1,117 @@
+// The start: the metro chapter (e1_l4_*_metro): its levels' backgrounds, the props and vehicles its scripts place and drive, and its scene scripts' fields.
+using UnityEngine;
+using static Player.Scenes;
+
+namespace Player
+{
+    /// <summary>
+    /// Registers, in their plainest working form, what the chapter's levels load by path (blank backgrounds the size of
+    /// their bounds, the props, wagons and bikes its scripts animate or spawn) and sets each SceneScript_e1_l4_* prefab's
+    /// fields, so each level leads to the next: intro0 to intro2, 0, 2 to 7, then the metro chase, whose end leads to the
+    /// colonnade chapter.
+    /// </summary>
+    public static class Chapter5
+    {
+        public const string PROPS = "Prefabs/Props/Metro/";
+
+        public static void Register()
+        {
+            Background("intro0", 0f, 0f, 20f, 8f);
+            Background("intro1", 0f, 0f, 20f, 8f);
+            Background("intro2", 0f, 0f, 10f, 7f);
+            Background("0", 0f, -3.5f, 12f, 15f);
+            Background("2", 0f, -5f, 20f, 24f);
+
+            // The scooter the player rides off on: it blocks the feet until it leaves; its clips mount him and ride.
+            Prop("bike", new Vector2(1.2f, 0.3f));
+            // A woman on the pavement; the avenue's script stills her animator.
+            Prop("hooker", new Vector2(0.4f, 0.2f));
+
+            CharacterSpawner enemy = Resources.Load<CharacterSpawner>(FootPrefabs.SPAWNERS + "spawner_enemy");
+            // The car the scripts drive in and blow up: its headlight, switched off as it parks, hidden when it waits.
+            Child(Resources.Load<GameObject>("Prefabs/Vehicles/car"), "Headlight");
+            // The gunmen's motorbike, driven by the scripts (its front door layer is the rider's throwing arm).
+            VehicleInput bike = Vehicle("bike", new Vector2(1.6f, 1f), new Vector2(1.4f, 0.3f));
+            bike.GetComponent<Animator>().runtimeAnimatorController = Controllers.VehicleDoorBool;
+            // The smoke left by the burnt car.
+            GameObject smoke = Prefab("Prefabs/FX/Metro/carExplodeSmoke");
+            smoke.AddComponent<ParticleSystem>();
+
+            // The station's gunmen: the start's armed enemy, missing by up to half the aim error (CharacterSpawner keeps 0.9 for the hardest difficulty).
+            CharacterData gunman = Object.Instantiate(enemy.characterData);
+            gunman.name = "metro_enemy";
+            gunman.aimPrecision = 0.5f;
+            FootPrefabs.Spawner(FootPrefabs.SPAWNERS + "spawner_metro_enemy", gunman, CharacterInput.ControllerMode.AI);
+            // The gunmen who come along with the player (the scripts give them their brain and tag).
+            FootPrefabs.Spawner(FootPrefabs.SPAWNERS + "spawner_metro_sidekick", FootPrefabs.Data("metro_sidekick", enemy.characterData.weaponData, CharacterData.ArtificialIntelligenceBrain.None), CharacterInput.ControllerMode.AI);
+
+            // A level skip leaves the intros for the chapter's first fight (e1_l4_0); played through, each leads to the next.
+            Script<SceneScript_e1_l4_intro0_metro>().nextLevelDescriptor = Level("0");
+            var intro1 = Script<SceneScript_e1_l4_intro1_metro>();
+            intro1.nextLevelDescriptor_flow = Level("intro2");
+            intro1.nextLevelDescriptor_skip = Level("0");
+            // The scooter's revs: starting up over 1.2 s, then rising as it rides off.
+            intro1.scooterEngineRPMCurve = AnimationCurve.Linear(0f, 0.2f, 3f, 1.5f);
+            Script<SceneScript_e1_l4_intro2_metro>().nextLevelDescriptor = Level("0");
+            var stairs = Script<SceneScript_e1_l4_2_metro>();
+            stairs.molotovBike = bike;
+            stairs.carExplodeSmoke = smoke.GetComponent<ParticleSystem>();
+        }
+
+        /// <summary>The level's blank background, covering the world area centred on (x, y), w by h units (64 pixels a unit).</summary>
+        static void Background(string level, float x, float y, float w, float h)
+        {
+            Rect pixels = new Rect(0f, 0f, w * 64f, h * 64f);
+            Vector2 pivot = new Vector2(0.5f - x / w, 0.5f - y / h);
+            Resources.Register("Graphics/Level_Backgrounds/" + Name(level), Sprite.Create(new Texture2D((int)pixels.width, (int)pixels.height), pixels, pivot, 64f));
+        }
+
+        static string Name(string level) { return "e1_l4_" + level + "_metro"; }
+
+        /// <summary>A story level of the chapter, loaded as the level select loads one (its title and subtitle the chapter's).</summary>
+        static UI_LevelSelector.LevelLoaderDescription Level(string level)
+        {
+            return new UI_LevelSelector.LevelLoaderDescription
+            {
+                sceneType = Globals.SceneType.FootScene,
+                title = "menu_levelSelect_levelTitle_5",
+                subtitle = "menu_levelSelect_levelDesc_5",
+                levelToLoad = Resources.Load<TextAsset>("Serialized/LevelData/" + Name(level)),
+            };
+        }
+
+        /// <summary>A vehicle under Prefabs/Vehicles/Metro, moved by its kinematic body: its body sprite (size in units) and foot box.</summary>
+        static VehicleInput Vehicle(string name, Vector2 body, Vector2 foot)
+        {
+            GameObject go = Prefab("Prefabs/Vehicles/Metro/" + name);
+            Rigidbody2D rigidbody = go.AddComponent<Rigidbody2D>();
+            rigidbody.gravityScale = 0f;
+            rigidbody.isKinematic = true;
+            VehicleInput vehicle = go.AddComponent<VehicleInput>();
+            vehicle.renderer_body = go.AddComponent<SpriteRenderer>();
+            vehicle.renderer_body.sprite = Sprite.Create(new Texture2D((int)(body.x * 64f), (int)(body.y * 64f)), new Rect(0f, 0f, body.x * 64f, body.y * 64f), new Vector2(0.5f, 0.5f), 64f);
+            BoxCollider2D footBox = go.AddComponent<BoxCollider2D>();
+            footBox.size = foot;
+            vehicle.footCollider = footBox;
+            go.AddComponent<Animator>();
+            return vehicle;
+        }
+
+        /// <summary>A prop under Prefabs/Props/Metro: a blank sprite, the generic animator and MapObject, with a foot box of the size given.</summary>
+        static MapObject Prop(string name, Vector2 foot)
+        {
+            GameObject go = Prefab(PROPS + name);
+            go.AddComponent<SpriteRenderer>().sprite = FootPrefabs.Blank<Sprite>(name);
+            go.AddComponent<Animator>().runtimeAnimatorController = Controllers.Generic;
+            MapObject prop = go.AddComponent<MapObject>();
+            prop.footArea = Child(go, "Foot").AddComponent<BoxCollider2D>();
+            ((BoxCollider2D)prop.footArea).size = foot;
+            return prop;
+        }
+
+        static T Script<T>() where T : SceneScript
+        {
+            return Resources.Load<T>("Prefabs/Game Logic/SceneScripts/" + typeof(T).Name);
+        }
+    }
+}
