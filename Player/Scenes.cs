@@ -18,6 +18,7 @@ namespace Player
             ArenaPrefabs.Register();
             ComicAssets.Register();
             ChaseScenes.Register();
+            Chapter0.Register();
             Chapter5.Register();
         }
 
