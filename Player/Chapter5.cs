@@ -1,4 +1,5 @@
 // The start: the metro chapter (e1_l4_*_metro): its levels' backgrounds, the props and vehicles its scripts place and drive, and its scene scripts' fields.
+using ArtificialIntelligence.DataStructures;
 using UnityEngine;
 using static Player.Scenes;
 
@@ -21,6 +22,8 @@ namespace Player
             Background("intro2", 0f, 0f, 10f, 7f);
             Background("0", 0f, -3.5f, 12f, 15f);
             Background("2", 0f, -5f, 20f, 24f);
+            Background("3", 0f, 0f, 14f, 5f);
+            Background("4", 0f, 0f, 20f, 10f);
 
             // The scooter the player rides off on: it blocks the feet until it leaves; its clips mount him and ride.
             Prop("bike", new Vector2(1.2f, 0.3f));
@@ -33,6 +36,13 @@ namespace Player
             // The gunmen's motorbike, driven by the scripts (its front door layer is the rider's throwing arm).
             VehicleInput bike = Vehicle("bike", new Vector2(1.6f, 1f), new Vector2(1.4f, 0.3f));
             bike.GetComponent<Animator>().runtimeAnimatorController = Controllers.VehicleDoorBool;
+            // A metro wagon, 4.8 units long; its front door opens on the vehicle controller's door layer. A train's wagons are
+            // held (Idle): each keeps behind the one before, as the scripts that brake only the first wagon need. The near
+            // platform's train is braked wagon by wagon by its script, from the last wagon's speed: its wagons run free.
+            VehicleInput wagon = Wagon("wagon", VehicleInput.ControllerMode.Idle);
+            Prefab(FootPrefabs.SPAWNERS + "spawner_metro_train").AddComponent<VehicleSpawner>().vehiclePrefabs = new[] { wagon };
+            VehicleInput freeWagon = Wagon("wagon_free", VehicleInput.ControllerMode.StraightMove);
+            Prefab(FootPrefabs.SPAWNERS + "spawner_metro_train_free").AddComponent<VehicleSpawner>().vehiclePrefabs = new[] { freeWagon };
             // The smoke left by the burnt car.
             GameObject smoke = Prefab("Prefabs/FX/Metro/carExplodeSmoke");
             smoke.AddComponent<ParticleSystem>();
@@ -42,6 +52,18 @@ namespace Player
             gunman.name = "metro_enemy";
             gunman.aimPrecision = 0.5f;
             FootPrefabs.Spawner(FootPrefabs.SPAWNERS + "spawner_metro_enemy", gunman, CharacterInput.ControllerMode.AI);
+            // The thugs who rush the platform in a horde, with knives: they close in (attack stance) rather than hold their
+            // ground, and a shot fells one.
+            CharacterData thug = Object.Instantiate(enemy.characterData);
+            thug.name = "metro_thug";
+            thug.hitPoints = 1;
+            thug.weaponData = FootPrefabs.Weapon("knife", 0, 1.5f, 0.8f);
+            thug.weaponData.bulletType = BulletManager.BulletType.Melee;
+            thug.weaponData.shellFX = SpriteFX.FXType.None;
+            thug.forbiddenBehaviours = new[] { MovementBehaviours.DefendPosition, MovementBehaviours.CombatStance };
+            thug.AIPsicology = new ArtificialIntelligence.Core.BrainPsicology();
+            thug.AIPsicology.parameters.minimumHazardDistance = 0.5f;
+            FootPrefabs.Spawner(FootPrefabs.SPAWNERS + "spawner_metro_thug", thug, CharacterInput.ControllerMode.AI);
             // The gunmen who come along with the player (the scripts give them their brain and tag).
             FootPrefabs.Spawner(FootPrefabs.SPAWNERS + "spawner_metro_sidekick", FootPrefabs.Data("metro_sidekick", enemy.characterData.weaponData, CharacterData.ArtificialIntelligenceBrain.None), CharacterInput.ControllerMode.AI);
 
@@ -56,6 +78,9 @@ namespace Player
             var stairs = Script<SceneScript_e1_l4_2_metro>();
             stairs.molotovBike = bike;
             stairs.carExplodeSmoke = smoke.GetComponent<ParticleSystem>();
+            var platforms = Script<SceneScript_e1_l4_4_metro>();
+            platforms.nextLevelDescriptor = Level("5");
+            platforms.powerup_uzi = Resources.Load<PickablePowerup_Weapon>(FootCombatPrefabs.POWERUP_UZI);
         }
 
         /// <summary>The level's blank background, covering the world area centred on (x, y), w by h units (64 pixels a unit).</summary>
@@ -80,7 +105,7 @@ namespace Player
             };
         }
 
-        /// <summary>A vehicle under Prefabs/Vehicles/Metro, moved by its kinematic body: its body sprite (size in units) and foot box.</summary>
+        /// <summary>A vehicle under Prefabs/Vehicles/Metro, moved by its kinematic body: its "Body" sprite (size in units) and foot box.</summary>
         static VehicleInput Vehicle(string name, Vector2 body, Vector2 foot)
         {
             GameObject go = Prefab("Prefabs/Vehicles/Metro/" + name);
@@ -88,13 +113,24 @@ namespace Player
             rigidbody.gravityScale = 0f;
             rigidbody.isKinematic = true;
             VehicleInput vehicle = go.AddComponent<VehicleInput>();
-            vehicle.renderer_body = go.AddComponent<SpriteRenderer>();
+            vehicle.renderer_body = Child(go, "Body").AddComponent<SpriteRenderer>();
             vehicle.renderer_body.sprite = Sprite.Create(new Texture2D((int)(body.x * 64f), (int)(body.y * 64f)), new Rect(0f, 0f, body.x * 64f, body.y * 64f), new Vector2(0.5f, 0.5f), 64f);
             BoxCollider2D footBox = go.AddComponent<BoxCollider2D>();
             footBox.size = foot;
             vehicle.footCollider = footBox;
             go.AddComponent<Animator>();
             return vehicle;
+        }
+
+        /// <summary>A metro wagon in the given mode: its body, a foot box along its lower side and its front door.</summary>
+        static VehicleInput Wagon(string name, VehicleInput.ControllerMode mode)
+        {
+            VehicleInput wagon = Vehicle(name, new Vector2(4.8f, 2f), new Vector2(4.7f, 0.4f));
+            wagon.currentMode = mode;
+            wagon.footCollider.offset = new Vector2(0f, -0.5f);
+            wagon.doorFront = Child(wagon.gameObject, "DoorFront");
+            wagon.GetComponent<Animator>().runtimeAnimatorController = Controllers.VehicleDoorBool;
+            return wagon;
         }
 
         /// <summary>A prop under Prefabs/Props/Metro: a blank sprite, the generic animator and MapObject, with a foot box of the size given.</summary>

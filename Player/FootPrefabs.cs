@@ -197,7 +197,7 @@ namespace Player
         }
 
         /// <summary>A pistol-bullet weapon with its eight fire points, clockwise from the left (as CalculateFirePoint indexes them).</summary>
-        static WeaponData Weapon(string name, int ammo, float fireRate, float range)
+        internal static WeaponData Weapon(string name, int ammo, float fireRate, float range)
         {
             WeaponData weapon = Asset<WeaponData>(name);
             weapon.maxAmmo = weapon.bulletReloadedPerClick = ammo;
