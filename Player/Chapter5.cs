@@ -1,5 +1,6 @@
 // The start: the metro chapter (e1_l4_*_metro): its levels' backgrounds, the props and vehicles its scripts place and drive, and its scene scripts' fields.
 using ArtificialIntelligence.DataStructures;
+using MotionComic;
 using UnityEngine;
 using static Player.Scenes;
 
@@ -24,13 +25,51 @@ namespace Player
             Background("2", 0f, -5f, 20f, 24f);
             Background("3", 0f, 0f, 14f, 5f);
             Background("4", 0f, 0f, 20f, 10f);
+            Background("5", -0.5f, -0.5f, 38f, 6f);
+            Background("6", 0f, 0f, 20f, 8f);
+            Background("7", 0f, 3f, 20f, 14f);
 
             // The scooter the player rides off on: it blocks the feet until it leaves; its clips mount him and ride.
             Prop("bike", new Vector2(1.2f, 0.3f));
             // A woman on the pavement; the avenue's script stills her animator.
             Prop("hooker", new Vector2(0.4f, 0.2f));
 
+            // A door between two wagons: it holds the feet back until it breaks (its animator, off until then, plays the break),
+            // and its box of the wagon's height takes the shots (the train's script hands it to the door's stand-in).
+            MapObject door = Prop("door", new Vector2(0.3f, 3f));
+            door.GetComponent<Animator>().enabled = false;
+            door.solidArea = Child(door.gameObject, "Solid").AddComponent<BoxCollider2D>();
+            ((BoxCollider2D)door.solidArea).size = new Vector2(0.4f, 3f);
+            door.solidArea.isTrigger = true;
+            // A seat bench in the boss wagon: a cover that stops every shot at whoever crouches beside it (shots from the
+            // crouching side pass); two of them shelter a player crouching between them, each reaching over that spot.
+            GameObject bench = Prefab("Prefabs/Covers/metro_bench");
+            bench.tag = Globals.TagDictionary.COVER;
+            CoverObject benchCover = FootCombatPrefabs.Areas(bench.AddComponent<CoverObject>(), Globals.TagDictionary.COVER);
+            benchCover.sprites = new Sprite[0];
+            benchCover.bulletStopProbability = 1f;
+            benchCover.activationArea = new Bounds(Vector3.zero, new Vector3(2.4f, 1.2f, 0f));
+            // The train's animated pieces, the bosses at the wagons' ends, the plank that falls as the last wagons come loose,
+            // and the wagons' dark and their roof (blank art, the boss wagon's length).
+            GameObject plank = Animated("plank");
+            GameObject bossLeft = Animated("boss_L");
+            GameObject bossRight = Animated("boss_R");
+            GameObject fallingPlank = Animated("plank_falling");
+            GameObject mask = Prefab(PROPS + "mask");
+            mask.AddComponent<SpriteRenderer>().sprite = Sprite.Create(new Texture2D(591, 128), new Rect(0f, 0f, 591f, 128f), new Vector2(0.5f, 0.5f), 64f);
+
+            // The tram at its stop in the square, 8 units long, its foot along its lower side (the script measures its art to
+            // drive it off the map), and its driver.
+            MapObject tram = Prop("tram", new Vector2(7.8f, 0.4f));
+            tram.GetComponent<SpriteRenderer>().sprite = Sprite.Create(new Texture2D(512, 160), new Rect(0f, 0f, 512f, 160f), new Vector2(0.5f, 0.5f), 64f);
+            tram.footArea.offset = new Vector2(0f, -1.1f);
+            GameObject driver = Animated("tram_driver");
+
             CharacterSpawner enemy = Resources.Load<CharacterSpawner>(FootPrefabs.SPAWNERS + "spawner_enemy");
+            // The player with the uzi he took on the platform, for the train.
+            CharacterData playerUzi = FootPrefabs.Data("player_uzi", Resources.Load<PickablePowerup_Weapon>(FootCombatPrefabs.POWERUP_UZI).weaponData, CharacterData.ArtificialIntelligenceBrain.None);
+            playerUzi.healthRechargeSpeed = Resources.Load<CharacterSpawner>(FootPrefabs.SPAWNERS + "spawner_player").characterData.healthRechargeSpeed;
+            FootPrefabs.Spawner(FootPrefabs.SPAWNERS + "spawner_player_uzi", playerUzi, CharacterInput.ControllerMode.HumanPlayer);
             // The car the scripts drive in and blow up: its headlight, switched off as it parks, hidden when it waits.
             Child(Resources.Load<GameObject>("Prefabs/Vehicles/car"), "Headlight");
             // The gunmen's motorbike, driven by the scripts (its front door layer is the rider's throwing arm).
@@ -81,6 +120,23 @@ namespace Player
             var platforms = Script<SceneScript_e1_l4_4_metro>();
             platforms.nextLevelDescriptor = Level("5");
             platforms.powerup_uzi = Resources.Load<PickablePowerup_Weapon>(FootCombatPrefabs.POWERUP_UZI);
+            var train = Script<SceneScript_e1_l4_5_metro>();
+            train.nextLevelDescriptor = Level("6");
+            train.prop_metroBoss_L = bossLeft;
+            train.prop_metroBoss_R = bossRight;
+            train.prop_metroPlank = fallingPlank;
+            train.noPlankIntersectionAnimation = new AnimatorOverrideController { name = "intersection_noPlank", runtimeAnimatorController = Controllers.Generic };
+            train.metroChangeMotionComic = Comic("lv04_metroChange");
+            Script<SceneScript_e1_l4_7_metro>().chasingBikes = bike;
+            // The chase's end leads to the colonnade chapter (its first level, e1_l5_intro0_colonne; until it ships, the
+            // completion goes back to the level select).
+            Script<SceneScript_e1_l4_c0_metro>().nextLevelDescriptor = new UI_LevelSelector.LevelLoaderDescription
+            {
+                sceneType = Globals.SceneType.FootScene,
+                title = "menu_levelSelect_levelTitle_6",
+                subtitle = "menu_levelSelect_levelDesc_6",
+                levelToLoad = Resources.Load<TextAsset>("Serialized/LevelData/e1_l5_intro0_colonne"),
+            };
         }
 
         /// <summary>The level's blank background, covering the world area centred on (x, y), w by h units (64 pixels a unit).</summary>
@@ -131,6 +187,36 @@ namespace Player
             wagon.doorFront = Child(wagon.gameObject, "DoorFront");
             wagon.GetComponent<Animator>().runtimeAnimatorController = Controllers.VehicleDoorBool;
             return wagon;
+        }
+
+        /// <summary>An animated piece under Prefabs/Props/Metro: a blank sprite and the generic animator.</summary>
+        static GameObject Animated(string name)
+        {
+            GameObject go = Prefab(PROPS + name);
+            go.AddComponent<SpriteRenderer>().sprite = FootPrefabs.Blank<Sprite>(name);
+            go.AddComponent<Animator>().runtimeAnimatorController = Controllers.Generic;
+            return go;
+        }
+
+        /// <summary>An in-game comic of one plain panel, drawn with the prelude's placeholder skeleton.</summary>
+        static MotionComicData Comic(string name)
+        {
+            MotionComicData comic = ScriptableObject.CreateInstance<MotionComicData>();
+            comic.name = name;
+            comic.skin = ComicAssets.Prelude.skin;
+            comic.skeletonData = ComicAssets.Prelude.skeletonData;
+            comic.frames = new[]
+            {
+                new MotionComicData.FrameInfo
+                {
+                    animationName = ComicAssets.Prelude.frames[0].animationName,
+                    transitionIn = MotionComicController.TransitionType.Fade,
+                    transitionOut = MotionComicController.TransitionType.Fade,
+                    transitionSpeedMultiplier = 2f,
+                    sounds = new SoundInfo[0],
+                },
+            };
+            return comic;
         }
 
         /// <summary>A prop under Prefabs/Props/Metro: a blank sprite, the generic animator and MapObject, with a foot box of the size given.</summary>

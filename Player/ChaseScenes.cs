@@ -164,6 +164,9 @@ namespace Player
                     gunman.tag = Globals.TagDictionary.ENEMY;
                     gunman.transform.localPosition = glass.transform.localPosition;
                     gunman.GetComponent<CharacterInput>().currentMode = CharacterInput.ControllerMode.ScriptControlled;
+                    // The script drives its animator alone (its ammo count included): no input of its own writes over it, nor a crosshair of its own.
+                    gunman.GetComponent<CharacterInput>().aimCrosshair.gameObject.SetActive(false);
+                    gunman.GetComponent<CharacterInput>().enabled = false;
                     gunman.GetComponent<Rigidbody2D>().isKinematic = true;
                     gunman.GetComponent<CameraTarget>().enabled = false;
                 }

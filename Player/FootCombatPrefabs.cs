@@ -88,7 +88,7 @@ namespace Player
 
         /// <summary>A map object's blank one-unit sprite, foot box on the ground and solid box standing on it (its height, for
         /// bullets: a trigger, so feet stop at the foot box), tagged as given.</summary>
-        static T Areas<T>(T mapObject, string tag) where T : MapObject
+        internal static T Areas<T>(T mapObject, string tag) where T : MapObject
         {
             GameObject go = mapObject.gameObject;
             go.GetComponent<SpriteRenderer>().sprite = Sprite.Create(new Texture2D(64, 64), new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0f), 64f);

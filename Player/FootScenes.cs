@@ -223,12 +223,17 @@ namespace Player
             ui.root_InGameMenu = Hidden<UI_InGameMenu>(canvas, "InGameMenu");
             ui.root_InGameMenu.optionLabels = System.Array.ConvertAll(System.Enum.GetNames(typeof(UI_InGameMenu.Option)), option => Term(UI(ui.root_InGameMenu.gameObject, option).AddComponent<Text>(), "menu_inGameMenu_" + option));
             ui.root_BossHealthBars = Hidden<UI_BossHealthBar>(canvas, "BossHealthBars");
-            GameObject bossBar = UI(ui.root_BossHealthBars.gameObject, "Bar");
-            bossBar.SetActive(false);
-            bossBar.AddComponent<CanvasGroup>();
-            UI(bossBar, "Fill").AddComponent<Image>();
-            UI(bossBar, "Fill_Ghost").AddComponent<Image>();
-            ui.root_BossHealthBars.bars = new[] { new UI_BossHealthBar.BossHealthBarInfo { id = "", bar = bossBar.AddComponent<UI_HealthBar>() } };
+            // A bar for any boss, and one for each of the two the metro's train fights at once (its script widens the frame).
+            ui.root_BossHealthBars.bars = System.Array.ConvertAll(new[] { "", "elena", "blackBoss" }, id =>
+            {
+                GameObject bossBar = UI(ui.root_BossHealthBars.gameObject, "Bar" + id);
+                bossBar.SetActive(false);
+                bossBar.AddComponent<CanvasGroup>();
+                UI(bossBar, "Frame");
+                UI(bossBar, "Fill").AddComponent<Image>();
+                UI(bossBar, "Fill_Ghost").AddComponent<Image>();
+                return new UI_BossHealthBar.BossHealthBarInfo { id = id, bar = bossBar.AddComponent<UI_HealthBar>() };
+            });
             ui.root_ArenaHUD = ArenaPrefabs.HUD(Hidden<UI_ArenaHUD>(canvas, "ArenaHUD"));
         }
 
