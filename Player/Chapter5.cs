@@ -22,7 +22,7 @@ namespace Player
             Background("intro1", 0f, 0f, 20f, 8f);
             Background("intro2", 0f, 0f, 10f, 7f);
             Background("0", 0f, -3.5f, 12f, 15f);
-            Background("2", 0f, -5f, 20f, 24f);
+            Background("2", 0f, 0f, 20f, 34f);
             Background("3", 0f, 0f, 14f, 5f);
             Background("4", 0f, 0f, 20f, 10f);
             Background("5", -0.5f, -0.5f, 38f, 6f);
