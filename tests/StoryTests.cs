@@ -93,6 +93,17 @@ public class StoryTests
     }
 
     [Fact]
+    public void Stairwell_SidekicksFightAlongside_NotAsEnemies()
+    {
+        Load("e1_l4_2_metro");
+        GameObject sidekick = GameObject.Find("sidekick1");
+
+        // Their scripts shoot the nearest enemy: tagged as one, they would shoot each other.
+        Assert.NotNull(sidekick);
+        Assert.DoesNotContain(sidekick, GameObject.FindGameObjectsWithTag(Globals.TagDictionary.ENEMY));
+    }
+
+    [Fact]
     public void TutorialPopup_ShowsThePadVariant_ForAPlayerOnAPad()
     {
         CharacterInput.ControlInterfaceNames.Clear();
