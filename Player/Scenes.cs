@@ -19,6 +19,7 @@ namespace Player
             ComicAssets.Register();
             ChaseScenes.Register();
             Chapter0.Register();
+            Chapter3.Register();
             Chapter5.Register();
         }
 
