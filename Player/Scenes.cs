@@ -23,6 +23,7 @@ namespace Player
             Chapter2.Register();
             Chapter3.Register();
             Chapter4.Register();
+            Chapter5.Register();
         }
 
         /// <summary>Builds a scene's roots inactive, so every field is set before Awake, then wakes them in order, as a scene load does.</summary>
