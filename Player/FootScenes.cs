@@ -37,6 +37,8 @@ namespace Player
             map.MaskCamera = Child(cameraObject, "Mask Camera").AddComponent<Camera>();
             map.DynamicLightCamera = Child(cameraObject, "Dynamic Light Camera").AddComponent<Camera>();
             map.BulletsCamera = Child(cameraObject, "Bullets Camera").AddComponent<Camera>();
+            // The sound listener the human player takes over from the camera (CharacterInput.Start).
+            Child(cameraObject, "StudioListener").AddComponent<FMODUnity.StudioListener>();
             map.LerpSpeed = 5f;
             map.MaterialsDictionary = new[]
             {
@@ -159,12 +161,15 @@ namespace Player
             UI(grenadePickup, "Stripe");
             UI(grenadePickup, "Icon");
             ui.root_GameWarnings.GrenadePickupUIObject = grenadePickup.GetComponent<RectTransform>();
-            // The character intro panel: no portrait controllers, so every character's intro plays the panel's own.
-            GameObject intro = UI(warnings, "CharactersIntro");
-            intro.SetActive(false);
-            intro.AddComponent<Animator>().runtimeAnimatorController = Controllers.Generic;
-            ui.root_GameWarnings.CharactersIntroObject = intro.GetComponent<RectTransform>();
+            // The character and overlay intro panels, shown while time stands still (their animators run on unscaled time):
+            // no portrait controllers, so every intro plays the panel's own.
             ui.root_GameWarnings.introControllers = new UI_GameWarnings.CharactersPortrait[0];
+            ui.root_GameWarnings.continueButtonsGraphics = new MotionComic.MotionComicController.ContinueButtonData[0];
+            ui.root_GameWarnings.CharactersIntroObject = IntroCard(warnings, "CharactersIntro");
+            ui.root_GameWarnings.OverlayIntroObject = IntroCard(warnings, "OverlayIntro");
+            UI(ui.root_GameWarnings.OverlayIntroObject.gameObject, "Name").AddComponent<Text>();
+            UI(ui.root_GameWarnings.OverlayIntroObject.gameObject, "InfoPanelText").AddComponent<Text>();
+            IntroCard(ui.root_GameWarnings.OverlayIntroObject.gameObject, "InfoPanel").gameObject.SetActive(true);
 
             GameObject conversations = UI(canvas, "Conversations");
             ui.root_Conversations = conversations.AddComponent<UI_Conversation>();
@@ -223,16 +228,30 @@ namespace Player
             ui.root_InGameMenu = Hidden<UI_InGameMenu>(canvas, "InGameMenu");
             ui.root_InGameMenu.optionLabels = System.Array.ConvertAll(System.Enum.GetNames(typeof(UI_InGameMenu.Option)), option => Term(UI(ui.root_InGameMenu.gameObject, option).AddComponent<Text>(), "menu_inGameMenu_" + option));
             ui.root_BossHealthBars = Hidden<UI_BossHealthBar>(canvas, "BossHealthBars");
-            GameObject bossBar = UI(ui.root_BossHealthBars.gameObject, "Bar");
-            bossBar.SetActive(false);
-            bossBar.AddComponent<CanvasGroup>();
-            UI(bossBar, "Fill").AddComponent<Image>();
-            UI(bossBar, "Fill_Ghost").AddComponent<Image>();
-            ui.root_BossHealthBars.bars = new[] { new UI_BossHealthBar.BossHealthBarInfo { id = "", bar = bossBar.AddComponent<UI_HealthBar>() } };
+            // A bar for any boss, and one for each of the two the metro's train fights at once (its script widens the frame).
+            ui.root_BossHealthBars.bars = System.Array.ConvertAll(new[] { "", "elena", "blackBoss" }, id =>
+            {
+                GameObject bossBar = UI(ui.root_BossHealthBars.gameObject, "Bar" + id);
+                bossBar.SetActive(false);
+                bossBar.AddComponent<CanvasGroup>();
+                UI(bossBar, "Frame");
+                UI(bossBar, "Fill").AddComponent<Image>();
+                UI(bossBar, "Fill_Ghost").AddComponent<Image>();
+                return new UI_BossHealthBar.BossHealthBarInfo { id = id, bar = bossBar.AddComponent<UI_HealthBar>() };
+            });
             ui.root_ArenaHUD = ArenaPrefabs.HUD(Hidden<UI_ArenaHUD>(canvas, "ArenaHUD"));
         }
 
         // ---- building blocks ----
+
+        /// <summary>A hidden card that plays the generic one-shot, on unscaled time (the game stands still while it shows).</summary>
+        static RectTransform IntroCard(GameObject parent, string name)
+        {
+            Animator card = Hidden<Animator>(parent, name);
+            card.runtimeAnimatorController = Controllers.Generic;
+            card.updateMode = AnimatorUpdateMode.UnscaledTime;
+            return card.GetComponent<RectTransform>();
+        }
 
         static T Hidden<T>(GameObject parent, string name) where T : Component
         {
