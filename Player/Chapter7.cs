@@ -118,6 +118,8 @@ namespace Player
             CharacterInput dummy = character.GetComponent<CharacterInput>();
             Object.DestroyImmediate(dummy.aimCrosshair.gameObject);
             dummy.GetComponent<Rigidbody2D>().isKinematic = true;
+            // Not interpolated: a rider shows where its parent carries it, not its own last steps.
+            dummy.GetComponent<Rigidbody2D>().interpolation = RigidbodyInterpolation2D.None;
             dummy.GetComponent<CircleCollider2D>().isTrigger = true;
             dummy.movementBumper.isTrigger = true;
             return dummy;
