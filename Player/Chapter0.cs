@@ -94,7 +94,7 @@ namespace Player
         }
 
         /// <summary>A one-panel comic on the placeholder skeleton MotionComics/name (animation name_01).</summary>
-        static MotionComicData Comic(string name)
+        internal static MotionComicData Comic(string name)
         {
             SkeletonDataAsset skeleton = ScriptableObject.CreateInstance<SkeletonDataAsset>();
             skeleton.name = name + "_SkeletonData";
