@@ -19,6 +19,11 @@ namespace Player
             ComicAssets.Register();
             ChaseScenes.Register();
             Chapter0.Register();
+            Chapter1.Register();
+            Chapter2.Register();
+            Chapter3.Register();
+            Chapter4.Register();
+            Chapter5.Register();
             Chapter8.Register();
         }
 
