@@ -16,6 +16,7 @@ namespace Player
         public const string ARMED_NPC_SPAWNER = FootPrefabs.SPAWNERS + "spawner_npc_pistol";
         public const string BOSS_SPAWNER = FootPrefabs.SPAWNERS + "spawner_torinese_duomo";
         public const string GUNMAN_SPAWNER = FootPrefabs.SPAWNERS + "spawner_gunman_duomo";
+        public const string LANZETTA_SPAWNER = FootPrefabs.SPAWNERS + "spawner_lanzetta";
         public const string POLICE_SPAWNER = FootPrefabs.SPAWNERS + "spawner_vehicle_police_duomo";
         public const string STOLEN_CAR = "Prefabs/Props/car17";
         public const string ALTAR = "Prefabs/Props/altar";
@@ -61,6 +62,9 @@ namespace Player
             gunman.hitPoints = 1;
             gunman.aimPrecision = 0.5f;
             FootPrefabs.Spawner(GUNMAN_SPAWNER, gunman, CharacterInput.ControllerMode.AI);
+            // The roof's standoff: lanzetta with tony's pistol, moved by the script alone.
+            WeaponData pistol = Resources.Load<CharacterSpawner>(Chapter2.TONY_SPAWNER).characterData.weaponData;
+            FootPrefabs.Spawner(LANZETTA_SPAWNER, FootPrefabs.Data("lanzetta", pistol, CharacterData.ArtificialIntelligenceBrain.None), CharacterInput.ControllerMode.AI);
 
             // The car Lucia's companion breaks into, its foot box on the ground.
             MapObject stolenCar = Prefab(STOLEN_CAR).AddComponent<MapObject>();
