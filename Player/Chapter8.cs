@@ -6,7 +6,7 @@ namespace Player
 {
     /// <summary>
     /// Registers, in their plainest working form, the chapter's backgrounds, the characters its scripts spawn (an armed
-    /// npc, the boss), the stolen car and the police car, the props its scripts play in the characters' place, and the
+    /// npc, the boss and his men, lanzetta), the stolen car and the police car, the props its scripts play in the characters' place, and the
     /// fields its scene scripts read: each level's next level (the second intro leads to the chase, the chase to the
     /// square, the square to the cathedral, the cathedral to the roof), the props, the boss's data, the player's
     /// controllers and the epilogue comic.
