@@ -31,7 +31,7 @@ namespace Player
             if (registered) return;
             registered = true;
 
-            // The square and the street: 20 x 8 units; the cathedral's square: 33 x 26; its nave: 21 x 24; its roof: 20 x 10.
+            // The square and the street: 20 x 8 units; the cathedral's square: 33 x 26; its nave: 21 x 24; its roof: 20 x 8.
             FootPrefabs.Background("e1_l7_intro0_duomo", 1280);
             FootPrefabs.Background("e1_l7_intro1_duomo", 1280);
             FootPrefabs.Background("e1_l7_0_duomo", 2112);
@@ -41,7 +41,7 @@ namespace Player
 
             CharacterSpawner enemySpawner = Resources.Load<CharacterSpawner>(FootPrefabs.SPAWNERS + "spawner_enemy");
             CharacterData enemy = enemySpawner.characterData;
-            // Lucia's companion and the two at the standoff: a gun and an idle brain (the square's script stops every brain
+            // Lucia's companion: a gun and an idle brain (the square's script stops every brain
             // tagged as an enemy, as spawned characters are), moved by the scripts.
             CharacterData armed = FootPrefabs.Data("npc_pistol", enemy.weaponData, CharacterData.ArtificialIntelligenceBrain.Idle);
             armed.factionID = ArtificialIntelligence.Runtime.AIFactions.CIVILIAN;
