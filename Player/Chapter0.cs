@@ -71,14 +71,14 @@ namespace Player
         }
 
         /// <summary>A map object prefab whose foot box (the object's and its placement's foot area) has that size.</summary>
-        static MapObject Prop(string path, Vector2 foot)
+        internal static MapObject Prop(string path, Vector2 foot)
         {
             MapObject prop = Prefab(path).AddComponent<MapObject>();
             prop.footArea = prop.GetComponent<MapObjectBehaviour>().footArea = Box(prop.gameObject, "Foot", foot, 0f);
             return prop;
         }
 
-        static BoxCollider2D Box(GameObject owner, string name, Vector2 size, float height)
+        internal static BoxCollider2D Box(GameObject owner, string name, Vector2 size, float height)
         {
             BoxCollider2D box = Child(owner, name).AddComponent<BoxCollider2D>();
             box.size = size;
@@ -94,7 +94,7 @@ namespace Player
         }
 
         /// <summary>A one-panel comic on the placeholder skeleton MotionComics/name (animation name_01).</summary>
-        static MotionComicData Comic(string name)
+        internal static MotionComicData Comic(string name)
         {
             SkeletonDataAsset skeleton = ScriptableObject.CreateInstance<SkeletonDataAsset>();
             skeleton.name = name + "_SkeletonData";

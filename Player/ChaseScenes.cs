@@ -448,7 +448,7 @@ namespace Player
         }
 
         /// <summary>Blank art of the given size in units (100 pixels a unit), for the sprites whose bounds the scripts measure.</summary>
-        static Sprite Art(float width, float height)
+        internal static Sprite Art(float width, float height)
         {
             return Sprite.Create(new Texture2D((int)(width * 100f), (int)(height * 100f)), new Rect(0f, 0f, width * 100f, height * 100f), new Vector2(0.5f, 0.5f), 100f);
         }

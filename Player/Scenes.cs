@@ -19,6 +19,7 @@ namespace Player
             ComicAssets.Register();
             ChaseScenes.Register();
             Chapter0.Register();
+            Chapter6.Register();
         }
 
         /// <summary>Builds a scene's roots inactive, so every field is set before Awake, then wakes them in order, as a scene load does.</summary>

@@ -60,6 +60,28 @@ public class StoryTests
         Start.ForgetProgress();
     }
 
+    [Fact]
+    public void Avenue_TheGangsCarsRunDownAPlayerWhoStopsPastThem_AndTheLevelRestartsAtItsCheckpoint()
+    {
+        GameObject player = Load("e1_l5_intro2_colonne");
+        MotionComicRPGConvo convo = Object.FindObjectOfType<MotionComicRPGConvo>();
+        // He talks over the pan, walks past the parked cars and talks again as they light up; then he stands still.
+        Start.Type("axis Horizontal 1");
+        for (int line = 0; line < 2; line++)
+        {
+            for (int frame = 0; frame < 2400 && !convo.leftRoot.gameObject.activeSelf; frame++) Engine.Step();
+            Start.Type("wait 30", "press Submit");
+        }
+        Start.Type("axis Horizontal 0");
+
+        // The cars, started with a speed alone, drive on and one swerves into him; the level comes back at the checkpoint.
+        GameObject respawned = Start.NextPlayer(player);
+        Assert.NotSame(player, respawned);
+        Assert.Equal("e1_l5_intro2_colonne", FootSceneInitializer.lastLoadedLevel.levelName);
+        Assert.Equal(FootSceneInitializer.LastLoadedLevel_CheckpointPosition.Value.x, respawned.transform.position.x, 1);
+        Start.ForgetProgress();
+    }
+
     /// <summary>Ends its level at once, as the chapters' last scripts do after their sequence.</summary>
     class LevelEnd : SceneScript
     {

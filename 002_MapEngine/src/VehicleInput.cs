@@ -13,7 +13,8 @@ public class VehicleInput : MonoBehaviour
     /// <summary>
     /// Both modes drive along currentAxis at speed. StraightMove marks a vehicle on its run, Idle
     /// one held or moved by hand by a script (scripts test the mode to tell them apart); a script
-    /// stopping a vehicle sets Idle with a zero axis.
+    /// stopping a vehicle sets Idle with a zero axis. On its run with no axis set, a vehicle
+    /// drives straight ahead (its right), as the scripts that start one with a speed alone expect.
     /// </summary>
     public enum ControllerMode
     {
@@ -96,7 +97,8 @@ public class VehicleInput : MonoBehaviour
 
     private void Update()
     {
-        rigidBody.velocity = currentAxis * speed;
+        Vector2 direction = currentMode == ControllerMode.StraightMove && currentAxis == Vector2.zero ? (Vector2)(transform.rotation * Vector3.right) : currentAxis;
+        rigidBody.velocity = direction * speed;
     }
 
     private void OnCollisionEnter2D(Collision2D coll)
