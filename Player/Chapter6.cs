@@ -105,7 +105,7 @@ namespace Player
             torinese.allowedPatterns = enemy.allowedPatterns;
             torinese.hitPoints = 11;
             FootPrefabs.Spawner(TORINESE_SPAWNER, torinese, CharacterInput.ControllerMode.AI);
-            // The boss's men the tram brings: the enemy's gun and patterns, down at one hit, aiming as loosely as the
+            // The boss's gunmen (the square's waves, the men the tram brings): the enemy's gun and patterns, down at one hit, aiming as loosely as the
             // hardest difficulty's floor (0.9, CharacterSpawner) says the game's gunmen do below it.
             CharacterData gunman = FootPrefabs.Data("gunman", enemy.weaponData, enemy.AIBrain);
             gunman.factionID = enemy.factionID;
