@@ -86,7 +86,7 @@ namespace Player
             return box;
         }
 
-        static Sprite[] Frames(string name, int count)
+        internal static Sprite[] Frames(string name, int count)
         {
             var frames = new Sprite[count];
             for (int i = 0; i < count; i++) frames[i] = FootPrefabs.Blank<Sprite>(name + "_" + i);
