@@ -24,6 +24,7 @@ namespace Player
             Chapter3.Register();
             Chapter4.Register();
             Chapter5.Register();
+            Chapter6.Register();
             Chapter8.Register();
         }
 
