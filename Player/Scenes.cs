@@ -25,6 +25,7 @@ namespace Player
             Chapter4.Register();
             Chapter5.Register();
             Chapter6.Register();
+            Chapter7.Register();
             Chapter8.Register();
         }
 
