@@ -105,4 +105,22 @@ public class StoryTests
         Assert.Equal("TutorialPopup_Duck(Clone)", Tutorial.instance.GetActivePopup().name);
         Assert.Equal(1, Tutorial.instance.GetActivePopup().GetComponent<Animator>().GetInteger("PlatformIndex"));
     }
+
+    [Fact]
+    public void SplitSign_InView_StopsTheGameUnderItsCard_UntilSubmit()
+    {
+        Load("e1_l3_0_darsena");
+        RectTransform card = GameUI.instance.root_GameWarnings.OverlayIntroObject;
+
+        // East along the docks until the sign is in view and in range: the script zooms on it, then stops the game.
+        Start.Type("axis Horizontal 1");
+        for (int frame = 0; frame < 1500 && Time.timeScale > 0f; frame++) Engine.Step();
+        Start.Type("axis Horizontal 0", "wait 60");
+        Assert.Equal(0f, Time.timeScale);
+        Assert.True(card.gameObject.activeSelf);
+
+        Start.Type("press Submit", "wait 60");
+        Assert.False(card.gameObject.activeSelf);
+        Assert.Equal(1f, Time.timeScale);
+    }
 }
