@@ -14,8 +14,13 @@ namespace Player
     {
         public const string PROPS = "Prefabs/Props/";
 
+        static bool registered;
+
         public static void Register()
         {
+            if (registered) return;
+            registered = true;
+
             // Blank backgrounds, centred on the origin as the maps are; the level data's bounds keep the player to its part.
             foreach (var (level, w, h) in new[] { ("intro0", 12f, 6f), ("intro1", 12f, 14f), ("intro2", 12f, 6f), ("intro3", 12f, 6f), ("0", 28f, 26f),
                 ("0a", 12f, 6f), ("0b", 12f, 6f), ("1", 14f, 8f), ("2", 28f, 6f), ("2a", 26f, 6f), ("3", 22f, 31f) })
@@ -71,6 +76,7 @@ namespace Player
             // The courtyard's vehicles: the van l'africana escapes in (its front door opens), the apecar, the police cars.
             VehicleInput van = Vehicle("van", 2.5f, 1.5f);
             van.doorFront = Child(van.gameObject, "DoorFront");
+            van.GetComponent<Animator>().runtimeAnimatorController = Controllers.VehicleDoorBool;
             Vehicle("apecar", 2f, 1.2f);
             Vehicle("police", 2.5f, 1.2f);
 
