@@ -20,6 +20,10 @@ namespace Player
             ChaseScenes.Register();
             Chapter0.Register();
             Chapter1.Register();
+            Chapter2.Register();
+            Chapter3.Register();
+            Chapter4.Register();
+            Chapter5.Register();
         }
 
         /// <summary>Builds a scene's roots inactive, so every field is set before Awake, then wakes them in order, as a scene load does.</summary>
