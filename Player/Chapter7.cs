@@ -5,13 +5,12 @@ using static Player.Scenes;
 namespace Player
 {
     /// <summary>
-    /// Registers, in their plainest working form, the chapter's backgrounds, lucia's spawner, the window cleaners'
+    /// Registers, in their plainest working form, the chapter's backgrounds, the window cleaners'
     /// platform and the window mask its scripts move and fade, and the fields its scene scripts read: each level's
     /// next level (the last one's the cathedral chapter's first).
     /// </summary>
     public static class Chapter7
     {
-        public const string LUCIA_SPAWNER = FootPrefabs.SPAWNERS + "spawner_lucia";
         public const string PLATFORM = "Prefabs/Props/pirellone_platform";
         public const string MASK = "Prefabs/Props/pirellone_mask";
         public const string HELICOPTER = "Prefabs/Props/helicopter";
@@ -38,9 +37,6 @@ namespace Player
             Background(Levels[9], 24, 16);
 
             WeaponData pistol = Resources.Load<CharacterSpawner>(FootPrefabs.SPAWNERS + "spawner_player").characterData.weaponData;
-            // She walks and fights beside the player on the script's orders (no brain of her own: the script gives her one).
-            FootPrefabs.Spawner(LUCIA_SPAWNER, FootPrefabs.Data("lucia", pistol, CharacterData.ArtificialIntelligenceBrain.None), CharacterInput.ControllerMode.AI);
-
             // The window cleaners' platform the player rides from floor to floor, and the mask over a floor's windows that fades as he climbs in.
             Chapter0.Prop(PLATFORM, new Vector2(1.2f, 0.2f));
             Prefab(MASK).AddComponent<MapObject>();
