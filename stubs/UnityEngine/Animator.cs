@@ -51,13 +51,14 @@ namespace UnityEngine
             return unchecked((int)~crc);
         }
 
-        /// <summary>Setting a controller restarts the layers at their default states (parameters keep their values).</summary>
+        /// <summary>Setting a controller restarts the layers at their default states and the parameters at its defaults.</summary>
         public RuntimeAnimatorController runtimeAnimatorController
         {
             get { return controller; }
             set
             {
                 controller = value;
+                values.Clear();
                 behaviourCopies.Clear();
                 Restart();
             }
