@@ -81,15 +81,18 @@ namespace Player
             FootPrefabs.Spawner(FootPrefabs.SPAWNERS + "spawner_wife", FootPrefabs.Data("wife", null, CharacterData.ArtificialIntelligenceBrain.None), CharacterInput.ControllerMode.AI);
             // Ciro on foot, walking off once his tram is beaten.
             FootPrefabs.Spawner(FootPrefabs.SPAWNERS + "spawner_ciro", FootPrefabs.Data("ciro", null, CharacterData.ArtificialIntelligenceBrain.None), CharacterInput.ControllerMode.AI);
-            // The gang's gunmen the scripts send in waves: the start's enemy, down at one hit, aiming as loosely as the
-            // hardest difficulty's floor (0.9, CharacterSpawner) says the game's gunmen do below it.
+            // The gang's gunmen the scripts send in waves: the start's enemy, down at one hit, with a slower pistol, firing
+            // half a second then pausing two in its combat behaviours and aiming loosely, so a player can hold out against a wave.
             CharacterData enemy = Resources.Load<CharacterSpawner>(FootPrefabs.SPAWNERS + "spawner_enemy").characterData;
-            CharacterData thug = FootPrefabs.Data("thug", pistol, enemy.AIBrain);
+            CharacterData thug = FootPrefabs.Data("thug", FootPrefabs.Weapon("thug_pistol", 6, 1f, 8f), enemy.AIBrain);
             thug.factionID = enemy.factionID;
-            thug.allowedPatterns = enemy.allowedPatterns;
+            AI_PatternData burst = ScriptableObject.CreateInstance<AI_PatternData>();
+            burst.name = "thug_burst";
+            burst.signatures = new[] { new ArtificialIntelligence.DataStructures.PatternActionSignature { duration = 0.5f } };
+            thug.allowedPatterns = System.Array.ConvertAll(enemy.allowedPatterns, p => new CharacterData.AllowedPatterns { movemenBehaviour = p.movemenBehaviour, AIPatterns = new[] { burst }, patternCooldown = 2f });
             thug.forbiddenBehaviours = enemy.forbiddenBehaviours;
             thug.hitPoints = 1;
-            thug.aimPrecision = 0.5f;
+            thug.aimPrecision = 0.1f;
             FootPrefabs.Spawner(THUG_SPAWNER, thug, CharacterInput.ControllerMode.AI);
         }
 
