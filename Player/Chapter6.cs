@@ -84,7 +84,8 @@ namespace Player
             plateBox.offset = new Vector2(0f, 0.3f);
             plateBox.isTrigger = true;
             sign.ricochetArea = plateBox;
-            Prefab(FOG).AddComponent<MapObject>();
+            // The fog chapter 1 registers before (its box is a room there), here a map object too.
+            Resources.Load<GameObject>(FOG).AddComponent<MapObject>();
             Chapter0.Prop(STATUE, new Vector2(1f, 0.6f));
             Prefab(CROSS).AddComponent<SpriteRenderer>().gameObject.AddComponent<Animator>().runtimeAnimatorController = Controllers.Generic;
 
