@@ -16,7 +16,6 @@ namespace Player
     /// </summary>
     public static class Chapter4
     {
-        public const string POLICE_CAR_SPAWNER = FootPrefabs.SPAWNERS + "spawner_vehicle_police";
         public const string PROPS = "Prefabs/Props/";
         public const string SPLIT_SIGN = "Prefabs/Level_Objects/split_sign";
         public const string EASY_ENEMY_SPAWNER = FootPrefabs.SPAWNERS + "spawner_enemy_easy";
@@ -46,17 +45,11 @@ namespace Player
             // The yard: three rows, one above the other, 16 units high in all.
             Resources.Register("Graphics/Level_Backgrounds/e1_l3_3_darsena", Sprite.Create(new Texture2D(1280, 1024), new Rect(0f, 0f, 1280f, 1024f), new Vector2(0.5f, 0.5f), 64f));
 
-            // The police car that drives past the intro's street: its siren, which the script switches off.
-            GameObject police = Prefab("Prefabs/Vehicles/police_car");
-            VehicleInput policeCar = police.AddComponent<VehicleInput>();
-            police.GetComponent<Rigidbody2D>().gravityScale = 0f;
-            policeCar.renderer_body = police.AddComponent<SpriteRenderer>();
-            BoxCollider2D policeFoot = police.AddComponent<BoxCollider2D>();
-            policeFoot.size = new Vector2(2.5f, 0.6f);
-            policeCar.footCollider = policeFoot;
-            police.AddComponent<Animator>().runtimeAnimatorController = Controllers.Generic;
+            // The police car that drives past the intro's street (chapter 1's, from spawner_vehicle_police): its siren and
+            // animator, which the script switches off.
+            GameObject police = Resources.Load<GameObject>("Prefabs/Vehicles/police");
+            police.GetComponent<Animator>().runtimeAnimatorController = Controllers.Generic;
             Child(police, "Siren").AddComponent<FMODUnity.StudioEventEmitter>().Event = "event:/Vehicles/police_siren";
-            Prefab(POLICE_CAR_SPAWNER).AddComponent<VehicleSpawner>().vehiclePrefabs = new[] { policeCar };
 
             // The boss at his desk: a scripted prop whose animations the office's script plays.
             GameObject boss = Prefab(PROPS + "lanzetta_desk");
