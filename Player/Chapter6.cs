@@ -98,12 +98,14 @@ namespace Player
             lit.isTrigger = true;
 
             // The boss: the enemy's gun and patterns, a brain that goes where his scripts send him; both his fights end
-            // when he falls under a tenth of his health, ten hits.
+            // when he falls under a tenth of his health, ten hits. He aims as loosely as his gunmen (below), so the
+            // church's volleys from the dark leave a player on the move a chance.
             CharacterData enemy = Resources.Load<CharacterSpawner>(FootPrefabs.SPAWNERS + "spawner_enemy").characterData;
             CharacterData torinese = FootPrefabs.Data("torinese", enemy.weaponData, CharacterData.ArtificialIntelligenceBrain.Idle);
             torinese.factionID = enemy.factionID;
             torinese.allowedPatterns = enemy.allowedPatterns;
             torinese.hitPoints = 11;
+            torinese.aimPrecision = 0.5f;
             FootPrefabs.Spawner(TORINESE_SPAWNER, torinese, CharacterInput.ControllerMode.AI);
             // The boss's gunmen (the square's waves, the men the tram brings): the enemy's gun and patterns, down at one hit, aiming as loosely as the
             // hardest difficulty's floor (0.9, CharacterSpawner) says the game's gunmen do below it.
