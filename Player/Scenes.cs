@@ -25,6 +25,8 @@ namespace Player
             Chapter4.Register();
             Chapter5.Register();
             Chapter6.Register();
+            Chapter7.Register();
+            Chapter8.Register();
         }
 
         /// <summary>Builds a scene's roots inactive, so every field is set before Awake, then wakes them in order, as a scene load does.</summary>
