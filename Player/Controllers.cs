@@ -111,6 +111,8 @@ namespace Player
             var c = new RuntimeAnimatorController { name = "Character" };
             c.AddParameter("SpeedMultiplier", AnimatorControllerParameterType.Float, 1f);
             c.AddParameter("ShootingSpeedMultiplier", AnimatorControllerParameterType.Float, 1f);
+            // The start's characters roll (FootPrefabs.Data): their controller, set after their data's special move, starts there.
+            c.AddParameter("SpecialMoveIndex", AnimatorControllerParameterType.Int, (float)CharacterInput.SpecialAction.Roll);
 
             AnimatorControllerLayer movement = c.AddLayer("Movement");
             AnimatorState idle = movement.AddState("Idle");
