@@ -155,6 +155,18 @@ public class CombatTests
     }
 
     [Fact]
+    public void Duck_WhileRunning_Rolls()
+    {
+        LoadFootScene();
+
+        // Ducking while running checks for something to vault (a frame's physics probe), then takes the special move.
+        Start.Type("axis Horizontal 1", "wait 30", "press Duck");
+        for (int frame = 0; frame < 60 && !player.CharacterInput.IsRolling; frame++) Start.Step(1);
+
+        Assert.True(player.CharacterInput.IsRolling);
+    }
+
+    [Fact]
     public void Pickup_ChangesTheWeapon()
     {
         LoadFootScene();
