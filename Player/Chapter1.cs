@@ -24,7 +24,7 @@ namespace Player
             // Blank backgrounds, centred on the origin as the maps are; the level data's bounds keep the player to its part.
             foreach (var (level, w, h) in new[] { ("intro0", 12f, 6f), ("intro1", 12f, 14f), ("intro2", 12f, 6f), ("intro3", 12f, 6f), ("0", 28f, 26f),
                 ("0a", 12f, 6f), ("0b", 12f, 6f), ("1", 14f, 8f), ("2", 28f, 6f), ("2a", 26f, 6f), ("3", 22f, 31f) })
-                Background(level, w, h);
+                FootPrefabs.Background(Name(level), w, h);
             // The player hears the world: the railing's opening moves his listener along with the scooter he rides in on.
             Child(FootPrefabs.Character.gameObject, "Listener").AddComponent<FMODUnity.StudioListener>();
 
@@ -131,13 +131,6 @@ namespace Player
             return vehicle;
         }
 
-        /// <summary>The level's blank background, w by h units (64 pixels a unit) centred on the origin.</summary>
-        static void Background(string level, float w, float h)
-        {
-            Rect pixels = new Rect(0f, 0f, w * 64f, h * 64f);
-            Resources.Register("Graphics/Level_Backgrounds/" + Name(level), Sprite.Create(new Texture2D((int)pixels.width, (int)pixels.height), pixels, new Vector2(0.5f, 0.5f), 64f));
-        }
-
         static string Name(string level) { return "e1_l1_" + level + "_ringhiera"; }
 
         static UI_LevelSelector.LevelLoaderDescription Level(string level)
@@ -158,7 +151,7 @@ namespace Player
         }
 
         /// <summary>An in-game comic of one plain panel, drawn with the prelude's placeholder skeleton.</summary>
-        static MotionComicData Comic(string name)
+        internal static MotionComicData Comic(string name)
         {
             MotionComicData comic = ScriptableObject.CreateInstance<MotionComicData>();
             comic.name = name;

@@ -30,20 +30,20 @@ namespace Player
             registered = true;
 
             // The bar and the street outside: 16 x 8 and 20 x 8 units; the warehouse yard, which the camera pans down: 24 x 26 units.
-            Background("e1_l2_intro0_deposito", 16, 8);
-            Background("e1_l2_intro1_deposito", 20, 8);
-            Background("e1_l2_0_deposito", 24, 26);
+            FootPrefabs.Background("e1_l2_intro0_deposito", 16, 8);
+            FootPrefabs.Background("e1_l2_intro1_deposito", 20, 8);
+            FootPrefabs.Background("e1_l2_0_deposito", 24, 26);
             // The warehouse by the tram stop: 30 x 8 units.
-            Background("e1_l2_1_deposito", 30, 8);
+            FootPrefabs.Background("e1_l2_1_deposito", 30, 8);
             // The depot and its tram platform: 20 x 8 and 24 x 14 units.
-            Background("e1_l2_2_deposito", 20, 8);
-            Background("e1_l2_2a_deposito", 24, 14);
+            FootPrefabs.Background("e1_l2_2_deposito", 20, 8);
+            FootPrefabs.Background("e1_l2_2a_deposito", 24, 14);
             // The tram yard, tracks one under the other: 24 x 24 units.
-            Background("e1_l2_3_deposito", 24, 24);
+            FootPrefabs.Background("e1_l2_3_deposito", 24, 24);
             // The street the tram boss drives down: 80 x 10 units; then a corridor and the last room, 20 x 8 and 16 x 8.
-            Background("e1_l2_4_deposito", 80, 10);
-            Background("e1_l2_4a_deposito", 20, 8);
-            Background("e1_l2_5_deposito", 16, 8);
+            FootPrefabs.Background("e1_l2_4_deposito", 80, 10);
+            FootPrefabs.Background("e1_l2_4a_deposito", 20, 8);
+            FootPrefabs.Background("e1_l2_5_deposito", 16, 8);
             Props();
             Trams();
             Characters();
@@ -220,12 +220,5 @@ namespace Player
                 allow2Players = true,
             };
         }
-
-        /// <summary>A level's background: blank art of that size in units, at 64 pixels a unit.</summary>
-        static void Background(string level, int width, int height)
-        {
-            Resources.Register("Graphics/Level_Backgrounds/" + level, Sprite.Create(new Texture2D(width * 64, height * 64), new Rect(0f, 0f, width * 64, height * 64), new Vector2(0.5f, 0.5f), 64f));
-        }
-
     }
 }

@@ -43,7 +43,7 @@ namespace Player
             FootPrefabs.Background("e1_l3_4_darsena", 1280);
             FootPrefabs.Background("e1_l3_5_darsena", 1280);
             // The yard: three rows, one above the other, 16 units high in all.
-            Resources.Register("Graphics/Level_Backgrounds/e1_l3_3_darsena", Sprite.Create(new Texture2D(1280, 1024), new Rect(0f, 0f, 1280f, 1024f), new Vector2(0.5f, 0.5f), 64f));
+            FootPrefabs.Background("e1_l3_3_darsena", 20f, 16f);
 
             // The police car that drives past the intro's street (chapter 1's, from spawner_vehicle_police): its siren and
             // animator, which the script switches off.

@@ -126,7 +126,7 @@ namespace Player
             train.prop_metroBoss_R = bossRight;
             train.prop_metroPlank = fallingPlank;
             train.noPlankIntersectionAnimation = new AnimatorOverrideController { name = "intersection_noPlank", runtimeAnimatorController = Controllers.Generic };
-            train.metroChangeMotionComic = Comic("lv04_metroChange");
+            train.metroChangeMotionComic = Chapter1.Comic("lv04_metroChange");
             Script<SceneScript_e1_l4_7_metro>().chasingBikes = bike;
             // The chase's end leads to the colonnade chapter (its first level, e1_l5_intro0_colonne; until it ships, the
             // completion goes back to the level select).
@@ -196,27 +196,6 @@ namespace Player
             go.AddComponent<SpriteRenderer>().sprite = FootPrefabs.Blank<Sprite>(name);
             go.AddComponent<Animator>().runtimeAnimatorController = Controllers.Generic;
             return go;
-        }
-
-        /// <summary>An in-game comic of one plain panel, drawn with the prelude's placeholder skeleton.</summary>
-        static MotionComicData Comic(string name)
-        {
-            MotionComicData comic = ScriptableObject.CreateInstance<MotionComicData>();
-            comic.name = name;
-            comic.skin = ComicAssets.Prelude.skin;
-            comic.skeletonData = ComicAssets.Prelude.skeletonData;
-            comic.frames = new[]
-            {
-                new MotionComicData.FrameInfo
-                {
-                    animationName = ComicAssets.Prelude.frames[0].animationName,
-                    transitionIn = MotionComicController.TransitionType.Fade,
-                    transitionOut = MotionComicController.TransitionType.Fade,
-                    transitionSpeedMultiplier = 2f,
-                    sounds = new SoundInfo[0],
-                },
-            };
-            return comic;
         }
 
         /// <summary>A prop under Prefabs/Props/Metro: a blank sprite, the generic animator and MapObject, with a foot box of the size given.</summary>

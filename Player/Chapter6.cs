@@ -38,12 +38,12 @@ namespace Player
             // right end, where the escape is); the crash and the sign: 16 x 20; the trams' avenue: 10 x 16; the columns:
             // 12 x 18; the church: 12 x 10.
             FootPrefabs.Background("e1_l5_intro0_colonne", 1024);
-            Background("e1_l5_intro1_colonne", 16f, 12f);
+            FootPrefabs.Background("e1_l5_intro1_colonne", 16f, 12f);
             FootPrefabs.Background("e1_l5_intro2_colonne", 4352);
-            Background("e1_l5_0_colonne", 16f, 20f);
-            Background("e1_l5_1_colonne", 10f, 16f);
-            Background("e1_l5_2_colonne", 12f, 18f);
-            Background("e1_l5_3_colonne", 12f, 10f);
+            FootPrefabs.Background("e1_l5_0_colonne", 16f, 20f);
+            FootPrefabs.Background("e1_l5_1_colonne", 10f, 16f);
+            FootPrefabs.Background("e1_l5_2_colonne", 12f, 18f);
+            FootPrefabs.Background("e1_l5_3_colonne", 12f, 10f);
 
             // The gang's car: its driver takes the player's shots (the script slows the car for each), its headlights,
             // engine sound and animator are switched by the script; and the bike that rides behind the last ones.
@@ -156,12 +156,6 @@ namespace Player
                 levelToLoad = Resources.Load<TextAsset>(LEVELS + "e1_l6_intro0_pirellone"),
                 allow2Players = true,
             };
-        }
-
-        /// <summary>A level's background: blank art of that size in units.</summary>
-        static void Background(string level, float width, float height)
-        {
-            Resources.Register("Graphics/Level_Backgrounds/" + level, ChaseScenes.Art(width, height));
         }
 
         static T Next<T>() where T : SceneScript

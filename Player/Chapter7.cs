@@ -31,10 +31,10 @@ namespace Player
             registered = true;
 
             // The street (20 x 8 units), the tower's foot (20 x 16), the floors the platform stops at (20 x 12), the roof (24 x 16).
-            Background(Levels[0], 20, 8);
-            Background(Levels[1], 20, 16);
-            for (int i = 2; i < 9; i++) Background(Levels[i], 20, 12);
-            Background(Levels[9], 24, 16);
+            FootPrefabs.Background(Levels[0], 20, 8);
+            FootPrefabs.Background(Levels[1], 20, 16);
+            for (int i = 2; i < 9; i++) FootPrefabs.Background(Levels[i], 20, 12);
+            FootPrefabs.Background(Levels[9], 24, 16);
 
             WeaponData pistol = Resources.Load<CharacterSpawner>(FootPrefabs.SPAWNERS + "spawner_player").characterData.weaponData;
             // The window cleaners' platform the player rides from floor to floor, and the mask over a floor's windows that fades as he climbs in.
@@ -119,12 +119,6 @@ namespace Player
             dummy.GetComponent<CircleCollider2D>().isTrigger = true;
             dummy.movementBumper.isTrigger = true;
             return dummy;
-        }
-
-        /// <summary>A level's background: blank art of that size in units, at 64 pixels a unit.</summary>
-        static void Background(string level, int width, int height)
-        {
-            Resources.Register("Graphics/Level_Backgrounds/" + level, Sprite.Create(new Texture2D(width * 64, height * 64), new Rect(0f, 0f, width * 64, height * 64), new Vector2(0.5f, 0.5f), 64f));
         }
 
         static T Script<T>() where T : SceneScript

@@ -36,8 +36,8 @@ namespace Player
             FootPrefabs.Background("e1_l7_intro1_duomo", 1280);
             FootPrefabs.Background("e1_l7_0_duomo", 2112);
             FootPrefabs.Background("e1_l7_2_duomo", 1280);
-            // The nave's script reads the top of its picture (where the boss climbs to): 1536 pixels high.
-            Resources.Register("Graphics/Level_Backgrounds/e1_l7_1_duomo", Sprite.Create(new Texture2D(1344, 1536), new Rect(0f, 0f, 1344f, 1536f), new Vector2(0.5f, 0.5f), 64f));
+            // The nave's script reads the top of its picture (where the boss climbs to): 24 units high.
+            FootPrefabs.Background("e1_l7_1_duomo", 21f, 24f);
 
             CharacterSpawner enemySpawner = Resources.Load<CharacterSpawner>(FootPrefabs.SPAWNERS + "spawner_enemy");
             CharacterData enemy = enemySpawner.characterData;

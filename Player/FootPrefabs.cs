@@ -142,6 +142,12 @@ namespace Player
             Resources.Register("Graphics/Level_Backgrounds/" + level, Sprite.Create(new Texture2D(width, 512), new Rect(0f, 0f, width, 512f), new Vector2(0.5f, 0.5f), 64f));
         }
 
+        /// <summary>A level's background: blank art of that size in units, centred on the origin.</summary>
+        internal static void Background(string level, float width, float height)
+        {
+            Resources.Register("Graphics/Level_Backgrounds/" + level, ChaseScenes.Art(width, height));
+        }
+
         /// <summary>
         /// The character every spawner makes: GameCharacter, CharacterInput (foot circle first), Animator with a
         /// controller, renderers, the coarse hit box and the bumper as children, the camera target and the
