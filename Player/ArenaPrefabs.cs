@@ -158,9 +158,9 @@ namespace Player
         /// </summary>
         public static UI_ArenaHUD HUD(UI_ArenaHUD hud)
         {
-            GameObject timer = UI(hud.gameObject, "Timer");
+            Transform timer = UI(hud.gameObject, "Timer").transform;
             hud.timer = new[] { Label(timer, "Minutes"), Label(timer, "Seconds"), Label(timer, "Hundredths") };
-            hud.score = Label(hud.gameObject, "Score");
+            hud.score = Label(hud, "Score");
             hud.deltaTimeText = Pool(hud.gameObject, "DeltaTime", timeText);
             hud.deltaScoreText = Pool(hud.gameObject, "DeltaScore", pointsText);
 
@@ -168,13 +168,13 @@ namespace Player
             hud.gameOverScreen.SetActive(false);
             hud.gameOverScreen.AddComponent<Animator>().runtimeAnimatorController = Controllers.Generic;
             GameObject scoreList = UI(hud.gameOverScreen, "ScoreList");
-            Label(UI(scoreList, "Button_Quit"), "Label");
-            Label(UI(scoreList, "Button_Retry"), "Label");
+            Label(UI(scoreList, "Button_Quit").transform, "Label");
+            Label(UI(scoreList, "Button_Retry").transform, "Label");
             GameObject list = UI(scoreList, "List");
-            Label(list, "GameOverReason");
+            Label(list.transform, "GameOverReason");
             foreach (string row in new[] { "0", "1", "2", "3" })
             {
-                GameObject line = UI(list, row);
+                Transform line = UI(list, row).transform;
                 Label(line, "Text");
                 Label(line, "Value");
             }
@@ -190,18 +190,6 @@ namespace Player
             UI_TimerDeltaText delta = go.AddComponent<UI_TimerDeltaText>();
             delta.label = text;
             return delta;
-        }
-
-        static GameobjectPool Pool(GameObject parent, string name, PooledObject prefab)
-        {
-            GameobjectPool pool = UI(parent, name).AddComponent<GameobjectPool>();
-            pool.prefab = prefab;
-            return pool;
-        }
-
-        static Text Label(GameObject parent, string name)
-        {
-            return UI(parent, name).AddComponent<Text>();
         }
     }
 }

@@ -171,11 +171,6 @@ namespace Player
             return comic;
         }
 
-        static T Script<T>() where T : SceneScript
-        {
-            return Resources.Load<T>("Prefabs/Game Logic/SceneScripts/" + typeof(T).Name);
-        }
-
         /// <summary>A map object prop under Prefabs/Props: a blank sprite, its animator and MapObject.</summary>
         static MapObject Prop(string name)
         {

@@ -203,11 +203,6 @@ namespace Player
             return new AnimatorOverrideController { name = name, runtimeAnimatorController = Controllers.Generic };
         }
 
-        static T Script<T>() where T : SceneScript
-        {
-            return Resources.Load<T>(SCENE_SCRIPTS + typeof(T).Name);
-        }
-
         /// <summary>The descriptor of a level that story chapter (its title and subtitle) goes on to.</summary>
         static UI_LevelSelector.LevelLoaderDescription Next(string level, int chapter)
         {

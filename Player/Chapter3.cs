@@ -141,11 +141,6 @@ namespace Player
             };
         }
 
-        static T Script<T>() where T : SceneScript
-        {
-            return Resources.Load<T>("Prefabs/Game Logic/SceneScripts/" + typeof(T).Name);
-        }
-
         static AnimatorOverrideController Override(string name, RuntimeAnimatorController controller)
         {
             return new AnimatorOverrideController { name = name, runtimeAnimatorController = controller };

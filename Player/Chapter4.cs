@@ -160,12 +160,6 @@ namespace Player
             Script<SceneScript_e1_l3_5_darsena>().nextLevelDescriptor = metro;
         }
 
-        /// <summary>The registered prefab of the scene script T.</summary>
-        static T Script<T>() where T : SceneScript
-        {
-            return Resources.Load<T>(SCENE_SCRIPTS + typeof(T).Name);
-        }
-
         /// <summary>A map object of blank art width x height units (pivot at its foot) on the generic animator's loops; with a foot box as wide, if footed.</summary>
         static void Prop(string path, float width, float height, bool footed)
         {

@@ -209,10 +209,5 @@ namespace Player
             ((BoxCollider2D)prop.footArea).size = foot;
             return prop;
         }
-
-        static T Script<T>() where T : SceneScript
-        {
-            return Resources.Load<T>("Prefabs/Game Logic/SceneScripts/" + typeof(T).Name);
-        }
     }
 }

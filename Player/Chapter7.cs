@@ -121,11 +121,6 @@ namespace Player
             return dummy;
         }
 
-        static T Script<T>() where T : SceneScript
-        {
-            return Resources.Load<T>(SCENE_SCRIPTS + typeof(T).Name);
-        }
-
         /// <summary>The descriptor of Levels[index]: this chapter's title, or the next chapter's for its first level.</summary>
         static UI_LevelSelector.LevelLoaderDescription Next(int index)
         {

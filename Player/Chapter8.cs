@@ -143,11 +143,6 @@ namespace Player
             return boss;
         }
 
-        static T Script<T>() where T : SceneScript
-        {
-            return Resources.Load<T>(SCENE_SCRIPTS + typeof(T).Name);
-        }
-
         /// <summary>The chapter's foot level under Serialized/LevelData.</summary>
         static UI_LevelSelector.LevelLoaderDescription Level(string level)
         {

@@ -389,6 +389,10 @@ namespace Player
             aim.tracer = tracer.AddComponent<LineTracer>();
             aim.tracer.meshFilter = tracer.AddComponent<MeshFilter>();
             aim.tracer.meshRenderer = tracer.AddComponent<MeshRenderer>();
+            // The Sticky cursor's return button clears the assisted aim on the scope's UI_PlayerAimScope: one with no owner, kept off.
+            UI_PlayerAimScope assist = scope.AddComponent<UI_PlayerAimScope>();
+            assist.tracer = aim.tracer;
+            assist.enabled = false;
         }
 
         /// <summary>A chase gun: bursts of burstCount chase bullets from eight fire points around the car, a tenth of a

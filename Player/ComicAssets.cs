@@ -110,6 +110,8 @@ namespace Player
             controller.captionLabelsPool = Pool(canvas, "Captions", FootPrefabs.Label);
             controller.choiceLabelsPool_white = Pool(canvas, "Choices_White", FootPrefabs.QuoteBalloon);
             controller.choiceLabelsPool_black = Pool(canvas, "Choices_Black", FootPrefabs.QuoteBalloon);
+            // The controller fades the balloon and caption pools through their CanvasGroup.
+            foreach (GameobjectPool pool in new[] { controller.baloonLabelsPool, controller.baloonLabelsPool_bold, controller.captionLabelsPool }) pool.gameObject.AddComponent<CanvasGroup>();
             controller.continueButtons = new[] { "pc", "xbox" }.Select(platform => new MotionComicController.ContinueButtonData { platform = platform, buttonImage = ContinueButton(canvas, "Continue_" + platform) }).ToArray();
 
             convo.AddComponent<RectTransform>();
@@ -146,16 +148,6 @@ namespace Player
             button.AddComponent<Animator>().runtimeAnimatorController = Controllers.Generic;
             button.SetActive(false);
             return button.AddComponent<Image>();
-        }
-
-        /// <summary>A label pool: the controller fades the whole pool through its CanvasGroup.</summary>
-        static GameobjectPool Pool(GameObject parent, string name, PooledObject prefab)
-        {
-            GameObject go = UI(parent, name);
-            go.AddComponent<CanvasGroup>();
-            GameobjectPool pool = go.AddComponent<GameobjectPool>();
-            pool.prefab = prefab;
-            return pool;
         }
     }
 }

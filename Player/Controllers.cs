@@ -1,4 +1,4 @@
-// The start: the animator controllers the game's code needs (../shared/ANIMATORS.md), in their plainest working form.
+// The start: the animator controllers the game's code needs (character, generic, car, vehicle and the small ones), in their plainest working form.
 using System.Linq;
 using UnityEngine;
 

@@ -116,7 +116,6 @@ namespace Player
             HealthBar.gameObject.AddComponent<RectTransform>();
             HealthBar.gameObject.AddComponent<UI_HealthBar>();
             UI(HealthBar.gameObject, "Fill").AddComponent<Image>();
-            UI(HealthBar.gameObject, "Fill_Ghost").AddComponent<Image>();
             FootCombatPrefabs.Register(uzi);
             FootAIPrefabs.Register(pistol);
         }

@@ -310,10 +310,5 @@ namespace Player
         {
             return Node(parent, name).gameObject.AddComponent<T>();
         }
-
-        static Text Label(Component parent, string name)
-        {
-            return Add<Text>(parent, name);
-        }
     }
 }

@@ -76,6 +76,18 @@ namespace Player
             return label;
         }
 
+        /// <summary>The registered prefab of the scene script T.</summary>
+        internal static T Script<T>() where T : SceneScript
+        {
+            return Resources.Load<T>("Prefabs/Game Logic/SceneScripts/" + typeof(T).Name);
+        }
+
+        /// <summary>A text label child of parent.</summary>
+        internal static Text Label(Component parent, string name)
+        {
+            return UI(parent.gameObject, name).AddComponent<Text>();
+        }
+
         /// <summary>A pool child that makes its items from the prefab on demand.</summary>
         internal static GameobjectPool Pool(GameObject parent, string name, PooledObject prefab)
         {

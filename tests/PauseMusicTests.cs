@@ -59,22 +59,17 @@ public class PauseMusicTests
     }
 
     [Fact]
-    public void Hit_LowersHealthBar_GhostDrainsAfter()
+    public void Hit_LowersHealthBar()
     {
         GameCharacter player = LoadLevel(null);
         Start.Type("wait 60");
         UI_HealthBar bar = GameUI.instance.GetSmallHealtBar(GameUI.SmallHealthBarType.Centered, player, new Vector2(0f, 0.1f));
         Image fill = bar.transform.Find("Fill").GetComponent<Image>();
-        Image ghost = bar.transform.Find("Fill_Ghost").GetComponent<Image>();
         Assert.Equal(1f, fill.fillAmount);
 
         player.HitHealth(1, player.transform.position, Vector2.right);
         Start.Type("wait 1");
         Assert.Equal(player.Health.Percentage, fill.fillAmount);
         Assert.True(fill.fillAmount < 1f);
-        Assert.Equal(1f, ghost.fillAmount);
-
-        Start.Type("wait 120");
-        Assert.Equal(fill.fillAmount, ghost.fillAmount);
     }
 }

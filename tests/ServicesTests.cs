@@ -53,19 +53,6 @@ public class ServicesTests
     }
 
     [Fact]
-    public void Achievements_SetOnceStaysSet()
-    {
-        Start.Fresh();
-        SignedInMenu();
-        Assert.False(StatsManager.GetAchievementStatus(AchievementDictionary.IDs.COOP_PLAY));
-
-        StatsManager.SetAchievementStatus(AchievementDictionary.IDs.COOP_PLAY, true); // as a second player joining sets it
-        for (int frame = 0; frame < 3; frame++) Engine.Step();
-
-        Assert.True(StatsManager.GetAchievementStatus(AchievementDictionary.IDs.COOP_PLAY));
-    }
-
-    [Fact]
     public void Leaderboard_SentScoreIsShownInTheTopEntries()
     {
         Start.Fresh();

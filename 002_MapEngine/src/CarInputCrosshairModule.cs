@@ -254,6 +254,7 @@ public class CarInputCrosshairModule : MonoBehaviour {
 						// the check below always frees the cursor on the same frame.
 						mouseDelta = (transform.position - aimCrosshair.transform.position).normalized * (1.785f * cursorReturnMaxForce + 1f);
 						aimCrosshair.transform.localPosition = Vector3.zero;
+						aimCrosshair.GetComponent<UI_PlayerAimScope> ().ClearAssistedAimTarget ();
 					}
 
 					// A sticky cursor breaks free once the input exceeds the aim assist strength

@@ -279,8 +279,8 @@ public class CharacterSpawner : MonoBehaviour
 			// Set forced awareness of character if we are already aware of player position
 			if (alreadyAwareOfPlayer || startingBehaviour == ArtificialIntelligence.DataStructures.MovementBehaviours.SeekEnemy)
 			{
-				// A forced upward mover without alreadyAwareOfPlayer gets a partial awareness of
-				// 0.75 instead of 1.
+				// A character starting on SeekEnemy without alreadyAwareOfPlayer gets a partial
+				// awareness of 0.75 instead of 1.
 				if(GameObject.FindGameObjectWithTag(TagDictionary.PLAYER) != null && GameObject.FindGameObjectWithTag (TagDictionary.PLAYER).GetComponent<GameCharacter> () != null)
 				{
 					if (alreadyAwareOfPlayer)

@@ -2,26 +2,17 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// Health bar of a character or vehicle: the Image "Fill" shows the health, the Image "Fill_Ghost"
-/// keeps the health before the last hit for a moment and then drains down to it, and the bar
-/// shakes on each hit. Boss bars stay where they are placed; small bars, attached with an offset,
-/// follow their owner on screen.
+/// Health bar of a character or vehicle: the Image "Fill" shows the health. Boss bars stay where
+/// they are placed; small bars, attached with an offset, follow their owner on screen.
 /// </summary>
 public class UI_HealthBar : MonoBehaviour
 {
-    private const float GHOST_DELAY = 0.5f;         // seconds the ghost waits after a hit
-    private const float GHOST_SPEED = 0.5f;         // fraction of the bar the ghost drains per second
-    private const float SHAKE_TIME = 0.3f;
-    private const float SHAKE_AMOUNT = 3f;          // canvas units
-
     private CharacterHealth linkedHealth;
     private Transform owner;
     private CarInput ownerVehicle;
     private Vector2? ownerOffset;
 
     private Vector2 anchor;
-    private float ghostWait;
-    private float shakeTime;
     private bool restoring;
 
     public RectTransform rt
@@ -32,7 +23,7 @@ public class UI_HealthBar : MonoBehaviour
     /// <summary>
     /// Links the bar to the character's health. With an offset the bar follows the character,
     /// offset in world units from its position; without one it stays where it is. refresh shows
-    /// the current health at once instead of draining the ghost from what the bar showed before.
+    /// the current health at once.
     /// </summary>
     public void AttachToCharacter(GameCharacter character, bool refresh, Vector2? offset)
     {
@@ -60,7 +51,6 @@ public class UI_HealthBar : MonoBehaviour
         if (refresh)
         {
             SetFill(linkedHealth.Percentage);
-            SetGhost(linkedHealth.Percentage);
         }
     }
 
@@ -88,8 +78,6 @@ public class UI_HealthBar : MonoBehaviour
     {
         restoring = false;
         SetFill(linkedHealth.Percentage);
-        ghostWait = GHOST_DELAY;
-        shakeTime = SHAKE_TIME;
     }
 
     /// <summary>
@@ -99,12 +87,11 @@ public class UI_HealthBar : MonoBehaviour
     {
         restoring = true;
         SetFill(linkedHealth.Percentage);
-        SetGhost(linkedHealth.Percentage);
     }
 
     /// <summary>
-    /// Takes the bar's current position as the one it shakes around; call it after moving a bar
-    /// that stays in place.
+    /// Takes the bar's current position as the one it keeps; call it after moving a bar that stays
+    /// in place.
     /// </summary>
     public void UpdateAnchor()
     {
@@ -121,25 +108,6 @@ public class UI_HealthBar : MonoBehaviour
         if (restoring)
         {
             SetFill(linkedHealth.Percentage);
-            SetGhost(linkedHealth.Percentage);
-        }
-
-        Image fill = transform.Find("Fill").GetComponent<Image>();
-        Image ghost = transform.Find("Fill_Ghost").GetComponent<Image>();
-        if (ghostWait > 0f)
-        {
-            ghostWait -= Time.deltaTime;
-        }
-        else if (ghost.fillAmount > fill.fillAmount)
-        {
-            SetGhost(Mathf.Max(ghost.fillAmount - GHOST_SPEED * Time.deltaTime, fill.fillAmount));
-        }
-
-        Vector2 shake = Vector2.zero;
-        if (shakeTime > 0f)
-        {
-            shakeTime -= Time.deltaTime;
-            shake = new Vector2(Random.Range(-SHAKE_AMOUNT, SHAKE_AMOUNT), Random.Range(-SHAKE_AMOUNT, SHAKE_AMOUNT));
         }
 
         // A destroyed owner leaves the bar where it was last shown.
@@ -151,16 +119,11 @@ public class UI_HealthBar : MonoBehaviour
             rt.anchorMin = viewportPos;
             rt.anchorMax = viewportPos;
         }
-        rt.anchoredPosition = anchor + shake;
+        rt.anchoredPosition = anchor;
     }
 
     private void SetFill(float value)
     {
         transform.Find("Fill").GetComponent<Image>().fillAmount = Mathf.Clamp01(value);
-    }
-
-    private void SetGhost(float value)
-    {
-        transform.Find("Fill_Ghost").GetComponent<Image>().fillAmount = Mathf.Clamp01(value);
     }
 }

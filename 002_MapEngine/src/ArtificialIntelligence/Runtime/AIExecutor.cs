@@ -147,7 +147,6 @@ namespace ArtificialIntelligence.Runtime
             switch (executionMode)
             {
                 case ExecMode.Coroutine:
-                    continueThread = true;
                     StartCoroutine(ReasoningRoutine_());
                     break;
                 case ExecMode.SeparateThread:
@@ -836,13 +835,6 @@ namespace ArtificialIntelligence.Runtime
         {
             while (true)
             {
-                // Dead brains are dropped between passes, as the thread does on a clean cycle.
-                if (cleanCycle)
-                {
-                    registeredBrains.RemoveAll(b => b.brain != null && !b.brain.Alive);
-                    cleanCycle = false;
-                }
-
                 if (!pauseThread)
                 {
                     // Brains are walked in reverse, and one brain is handled per frame. The first
@@ -908,9 +900,8 @@ namespace ArtificialIntelligence.Runtime
         {
             if (execThread != null)
             {
-                // A thread that already exists is stopped through its loop flag, and waited for, before a new one is started.
-                continueThread = false;
-                execThread.Join();
+                // Thread.Abort is used when a thread already exists before a new one is started.
+                execThread.Abort();
             }
 
             execThread = new Thread(() => ReasoningRoutine_t(ThreadExceptionHandler));
