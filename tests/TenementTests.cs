@@ -1,15 +1,34 @@
-// Tests: the tenement chapter's courtyard (e1_l1_3_ringhiera), through the start's foot scene.
+// Tests: the tenement chapter (e1_l1_*_ringhiera), through the start's foot scene.
 using System.Globalization;
 using UnityEngine;
 using Xunit;
 
 /// <summary>
+/// The guards' corridor: its exit lies behind the red door, which the script opens and walks the player through.
 /// The courtyard's boss fight, from the checkpoint it saves before the boss's intro: a shot of the player's that hits
 /// l'africana sends her, hurt, to recover by the van she came in. In the "Engine" collection: the engine stand-in is static.
 /// </summary>
 [Collection("Engine")]
 public class TenementTests
 {
+    [Fact]
+    public void GuardsCorridor_TheExit_IsReachedThroughTheDoorByTheScriptsWalkUp()
+    {
+        Start.Fresh();
+        Start.ForgetProgress();
+        GameObject player = Start.FootScene("e1_l1_0b_ringhiera");
+
+        // Along the wall under the closed door to behind the guards, who start talking; then down to the railing.
+        Start.Type("axis Vertical 1", "axis Horizontal -1");
+        for (int frame = 0; frame < 600 && player.transform.position.x > 1.4f; frame++) Start.Step(1);
+        Start.Type("axis Horizontal 0", "axis Vertical -1", "wait 20", "axis Vertical 0");
+        Assert.NotNull(Object.FindObjectOfType<SceneScript_e1_l1_0b_ringhiera>());
+
+        // After the talk the script walks him to the door, opens it and walks him up into the exit: the baths load.
+        for (int frame = 0; frame < 1500 && Object.FindObjectOfType<SceneScript_e1_l1_1_ringhiera>() == null; frame++) Start.Step(1);
+        Assert.NotNull(Object.FindObjectOfType<SceneScript_e1_l1_1_ringhiera>());
+    }
+
     [Fact]
     public void Courtyard_TheBossHit_RecoversByTheVan()
     {
