@@ -3,6 +3,7 @@ using System.Collections;
 using SessionManagement;
 using UnityEngine;
 using Xunit;
+using static System.FormattableString;
 
 /// <summary>
 /// A level's script talks, its tutorials show the player's control variant, and LevelCompletion
@@ -154,6 +155,40 @@ public class StoryTests
         // Their scripts shoot the nearest enemy: tagged as one, they would shoot each other.
         Assert.NotNull(sidekick);
         Assert.DoesNotContain(sidekick, GameObject.FindGameObjectsWithTag(Globals.TagDictionary.ENEMY));
+    }
+
+    [Fact]
+    public void Platforms_TheThugsComeOnAndFallToThePlayersShots_ThenTheTrainTakesHimOn()
+    {
+        GameCharacter player = Load("e1_l4_4_metro").GetComponent<GameCharacter>();
+        player.Health.Invulnerable = true;
+        foreach (string gunman in new[] { "uziEnemy", "uziEnemy2" }) GameObject.Find(gunman).GetComponent<GameCharacter>().HitHealth(3, Vector3.zero, Vector2.left);
+        Start.Step(60);
+        // He takes their uzi and stands left of the middle, the far platform's gunmen within his reach.
+        player.transform.position = Object.FindObjectOfType<PickablePowerup_Weapon>().transform.position + Vector3.up * 0.3f;
+        Start.Step(60);
+        player.transform.position = new Vector3(-1.5f, -2.2f, 0f);
+
+        // The crosshair onto whoever comes within reach, and fire, until the near train stands at the platform.
+        VehicleInput wagon = null;
+        for (int shot = 0; shot < 600 && wagon == null; shot++)
+        {
+            GameCharacter enemy = null;
+            foreach (GameCharacter c in Object.FindObjectsOfType<GameCharacter>())
+                if (c.CompareTag(Globals.TagDictionary.ENEMY) && c.Health.HitPoints > 0 && c.CharacterInput.currentMode == CharacterInput.ControllerMode.AI && ((Vector2)(c.transform.position - player.transform.position)).magnitude < 6.5f) enemy = c;
+            foreach (VehicleInput v in Object.FindObjectsOfType<VehicleInput>())
+                if (v.transform.position.y == 0f && v.transform.position.x < 6f && v.currentMode == VehicleInput.ControllerMode.Idle) wagon = v;
+            if (enemy == null) { Start.Step(30); continue; }
+            Vector3 move = (enemy.CharacterInput.coarseCollider.bounds.center - player.CharacterInput.aimCrosshair.position) * 60f;
+            Start.Type(Invariant($"axis LookX {move.x}"), Invariant($"axis LookY {move.y}"), "wait 1", "axis LookX 0", "axis LookY 0", "press FireGun", "wait 8");
+            if (player.CharacterInput.AmmoCount == 0) Start.Type("press Reload", "wait 60");
+        }
+        Assert.NotNull(wagon);
+
+        // In by the last wagon's first door: the train takes him on to the next level.
+        player.transform.position = wagon.transform.position + new Vector3(-1f, -0.8f, 0f);
+        for (int frame = 0; frame < 900 && FootSceneInitializer.lastLoadedLevel?.levelName != "e1_l4_5_metro"; frame++) Engine.Step();
+        Assert.Equal("e1_l4_5_metro", FootSceneInitializer.lastLoadedLevel.levelName);
     }
 
     [Fact]
