@@ -139,6 +139,8 @@ namespace Player
                     }
                 }
                 Child(Child(player.gameObject, "Body"), "Front").AddComponent<SpriteRenderer>();
+                // On its own line, outside the cars layer: the boss's checkpoint hides the cars there that are not scripted.
+                player.transform.SetParent(chase.transform);
                 player.transform.position = new Vector3(player.transform.position.x, STREET_Y + 2.2f, 0f);
                 player.GetComponent<BoxCollider2D>().size = new Vector2(7f, 1.2f);
                 player.solidArea.GetComponent<BoxCollider2D>().size = new Vector2(6.6f, 1f);

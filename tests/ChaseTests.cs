@@ -110,4 +110,24 @@ public class ChaseTests
         Assert.Equal(1f - 1f / player.hitPoints / 2.99f, player.Health.Percentage, 3);
         Assert.True(player.GetCenterPosition().x > x);
     }
+
+    [Fact]
+    public void Metro_ARetryAtTheBoss_LeavesThePlayersTramToDrive()
+    {
+        Start.Fresh();
+        GameFlow_ReturnedToMenu();
+        SceneManager.LoadScene("ChaseScene_4_Metro");
+        Start.Type("wait 300");
+        // Straight to the goal: the boss's tram comes in and its gunmen wreck the player's, which restarts the chase at the boss.
+        Object.FindObjectOfType<CarSceneRenderer>().ForceScrollDistance(1000f);
+        CarInput tram = GameObject.FindGameObjectWithTag(Globals.TagDictionary.PLAYER).GetComponent<CarInput>();
+        for (int frame = 0; frame < 6000 && tram != null; frame++) Start.Step(1);
+        Start.Type("wait 120");
+
+        CarInput retry = GameObject.FindGameObjectWithTag(Globals.TagDictionary.PLAYER).GetComponent<CarInput>();
+        float x = retry.transform.position.x;
+        Start.Type("axis Horizontal -1", "wait 60");
+        Assert.True(SceneScript_e1_l4_c0_metro.bossCheckpoint);
+        Assert.True(retry.transform.position.x < x - 0.5f);
+    }
 }
