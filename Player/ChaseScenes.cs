@@ -16,8 +16,9 @@ namespace Player
     /// </summary>
     public static class ChaseScenes
     {
-        /// <summary>The street: 32 x 6 units, centred on the world's origin as the scripts' road-relative areas take it; the camera shows its whole width.</summary>
-        public static readonly Vector3 STREET_SCALE = new Vector3(32f, 6f, 1f);
+        /// <summary>The street: 14 x 6 units, centred on the world's origin as the scripts' road-relative areas take it (narrow enough
+        /// that the Ringhiera van's 10-unit shots cross from -0.4 to +0.4 of its width); the camera shows its whole width.</summary>
+        public static readonly Vector3 STREET_SCALE = new Vector3(14f, 6f, 1f);
         public const float STREET_Y = 0f;
         public const int ROLLING_SPEED = 500;
 
@@ -225,7 +226,7 @@ namespace Player
                 barge.transform.position = new Vector3(-STREET_SCALE.x * 0.5f - 8f, STREET_Y, 0f);
                 barge.transform.localScale = new Vector3(-1f, 1f, 1f);
                 barge.GetComponent<BoxCollider2D>().size = new Vector2(6f, 2.4f);
-                barge.allowedMovementArea = new Rect(-10f, 0f, 0.25f, 0.6f);
+                barge.allowedMovementArea = new Rect(-STREET_SCALE.x * 0.4f, 0f, 0.5f, 0.6f);
                 barge.ignoreCollisionPenalties = true;
                 foreach (string lane in new[] { "B", "M", "T" })
                 {
