@@ -18,7 +18,6 @@ namespace Player
         public const string STALL = "Prefabs/Props/bath_stall";
         public const string SCOOTER = "Prefabs/Props/scooter";
         public const string PIERO_SPAWNER = FootPrefabs.SPAWNERS + "spawner_piero";
-        const string SCENE_SCRIPTS = "Prefabs/Game Logic/SceneScripts/";
 
         static bool registered;
 
@@ -49,13 +48,13 @@ namespace Player
             // The script walks him in; a level's player start makes him the player.
             FootPrefabs.Spawner(PIERO_SPAWNER, piero, CharacterInput.ControllerMode.ScriptControlled);
 
-            SceneScript_e1_l0_2_bar toilets = Resources.Load<SceneScript_e1_l0_2_bar>(SCENE_SCRIPTS + "SceneScript_e1_l0_2_bar");
+            SceneScript_e1_l0_2_bar toilets = Script<SceneScript_e1_l0_2_bar>();
             toilets.door1HitAnimatioFrames = Frames("door1_hit", 3);
             // Three hits, then the door opening.
             toilets.door2HitAnimatioFrames = Frames("door2_hit", 6);
             toilets.defaultPieroAnimator = piero.animatorControllers[0];
 
-            SceneScript_e1_l0_4_bar street = Resources.Load<SceneScript_e1_l0_4_bar>(SCENE_SCRIPTS + "SceneScript_e1_l0_4_bar");
+            SceneScript_e1_l0_4_bar street = Script<SceneScript_e1_l0_4_bar>();
             // A plain ramp: the rpm rises over the mount and the ride off.
             street.scooterEngineRPMCurve = AnimationCurve.Linear(0f, 0f, 5f, 1f);
             street.scooterRearingAnimator = new AnimatorOverrideController { name = "scooter_rearing", runtimeAnimatorController = Controllers.Generic };

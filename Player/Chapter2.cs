@@ -19,7 +19,6 @@ namespace Player
         public const string TONY_SPAWNER = FootPrefabs.SPAWNERS + "spawner_tony";
         public const string THUG_SPAWNER = FootPrefabs.SPAWNERS + "spawner_thug";
         public const string KNIFE = "Prefabs/Powerups/powerup_knife";
-        const string SCENE_SCRIPTS = "Prefabs/Game Logic/SceneScripts/";
         const string LEVELS = "Serialized/LevelData/";
 
         static bool registered;

@@ -23,7 +23,6 @@ namespace Player
         public const string BARGE = "Prefabs/Vehicles/object_barge02";
         public const string FRONT_BARGE = "Prefabs/Vehicles/object_barge01";
         public const string REVOLVER = "Prefabs/Powerups/powerup_revolver";
-        const string SCENE_SCRIPTS = "Prefabs/Game Logic/SceneScripts/";
         const string LEVELS = "Serialized/LevelData/";
 
         static bool registered;

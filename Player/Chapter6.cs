@@ -24,7 +24,6 @@ namespace Player
         public const string STATUE = "Prefabs/Props/statue";
         public const string CROSS = "Prefabs/Props/christCross";
         public const string LAMP = "Prefabs/Light_System/light_lamp";
-        const string SCENE_SCRIPTS = "Prefabs/Game Logic/SceneScripts/";
         const string LEVELS = "Serialized/LevelData/";
 
         static bool registered;
@@ -118,9 +117,9 @@ namespace Player
             gunman.aimPrecision = 0.5f;
             FootPrefabs.Spawner(GUNMAN_SPAWNER, gunman, CharacterInput.ControllerMode.AI);
 
-            Next<SceneScript_e1_l5_intro0_colonne>().nextLevelDescriptor = Level("e1_l5_intro1_colonne");
-            Next<SceneScript_e1_l5_intro1_colonne>().nextLevelDescriptor = Level("e1_l5_intro2_colonne");
-            SceneScript_e1_l5_intro2_colonne avenue = Next<SceneScript_e1_l5_intro2_colonne>();
+            Script<SceneScript_e1_l5_intro0_colonne>().nextLevelDescriptor = Level("e1_l5_intro1_colonne");
+            Script<SceneScript_e1_l5_intro1_colonne>().nextLevelDescriptor = Level("e1_l5_intro2_colonne");
+            SceneScript_e1_l5_intro2_colonne avenue = Script<SceneScript_e1_l5_intro2_colonne>();
             avenue.nextLevelDescriptor = new UI_LevelSelector.LevelLoaderDescription
             {
                 sceneType = Globals.SceneType.CarScene,
@@ -131,10 +130,10 @@ namespace Player
             // A plain ramp: the rpm rises over the mount and the ride off.
             avenue.scooterEngineRPMCurve = AnimationCurve.Linear(0f, 0f, 3f, 1f);
             avenue.chasingBikes = bike;
-            Next<SceneScript_e1_l5_c0_colonne>().nextLevelDescriptor = Level("e1_l5_0_colonne");
-            Next<SceneScript_e1_l5_0_colonne>().introProp_fallingBike = crash;
+            Script<SceneScript_e1_l5_c0_colonne>().nextLevelDescriptor = Level("e1_l5_0_colonne");
+            Script<SceneScript_e1_l5_0_colonne>().introProp_fallingBike = crash;
 
-            SceneScript_e1_l5_2_colonne columns = Next<SceneScript_e1_l5_2_colonne>();
+            SceneScript_e1_l5_2_colonne columns = Script<SceneScript_e1_l5_2_colonne>();
             columns.lightsPrefab = lamp.GetComponent<LightSource>();
             columns.sparkleParticlesFXPrefab = Prefab("Prefabs/FX/FX_P_Sparkles").AddComponent<ParticleSystem>();
             columns.prop_TorineseStranglePlayer = Strangle("torinese_strangle_player");
@@ -142,7 +141,7 @@ namespace Player
             columns.tramReinforcements = new[] { Resources.Load<CharacterSpawner>(GUNMAN_SPAWNER) };
             columns.tram_reinforcement = reinforcementTram;
 
-            SceneScript_e1_l5_3_colonne church = Next<SceneScript_e1_l5_3_colonne>();
+            SceneScript_e1_l5_3_colonne church = Script<SceneScript_e1_l5_3_colonne>();
             church.prop_TorineseStranglePlayer = columns.prop_TorineseStranglePlayer;
             church.prop_rifleFall = Prefab("Prefabs/Props/rifle_fall").AddComponent<PooledObject>();
             church.prop_rifleFall.gameObject.AddComponent<SpriteRenderer>();
@@ -156,11 +155,6 @@ namespace Player
                 levelToLoad = Resources.Load<TextAsset>(LEVELS + "e1_l6_intro0_pirellone"),
                 allow2Players = true,
             };
-        }
-
-        static T Next<T>() where T : SceneScript
-        {
-            return Resources.Load<T>(SCENE_SCRIPTS + typeof(T).Name);
         }
 
         /// <summary>The descriptor of the chapter's next level on foot.</summary>

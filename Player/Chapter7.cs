@@ -17,7 +17,6 @@ namespace Player
         public const string ROOF_DOOR = "Prefabs/Props/roof_door";
         public const string FALLING_BODY = "Prefabs/Props/africana_fall";
         public const string CHIMNEY = "Prefabs/Covers/cover_chimney";
-        const string SCENE_SCRIPTS = "Prefabs/Game Logic/SceneScripts/";
 
         /// <summary>The chapter's levels in the order their scripts lead, then the next chapter's first.</summary>
         static readonly string[] Levels = { "e1_l6_intro0_pirellone", "e1_l6_0_pirellone", "e1_l6_1_pirellone", "e1_l6_2_pirellone",

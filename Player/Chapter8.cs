@@ -20,7 +20,6 @@ namespace Player
         public const string POLICE_SPAWNER = FootPrefabs.SPAWNERS + "spawner_vehicle_police_duomo";
         public const string STOLEN_CAR = "Prefabs/Props/car17";
         public const string ALTAR = "Prefabs/Props/altar";
-        const string SCENE_SCRIPTS = "Prefabs/Game Logic/SceneScripts/";
         const string TITLE = "menu_levelSelect_levelTitle_8";
         const string SUBTITLE = "menu_levelSelect_levelDesc_8";
 
