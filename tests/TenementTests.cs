@@ -4,6 +4,7 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
+/// The railing, from its start: the stairs on the balcony's right take the player up, and back down, at one walk each.
 /// The guards' corridor: its exit lies behind the red door, which the script opens and walks the player through.
 /// The courtyard's boss fight, from the checkpoint it saves before the boss's intro: a shot of the player's that hits
 /// l'africana sends her, hurt, to recover by the van she came in. In the "Engine" collection: the engine stand-in is static.
@@ -11,6 +12,50 @@ using Xunit;
 [Collection("Engine")]
 public class TenementTests
 {
+    [Fact]
+    public void Railing_TheStairsTakeThePlayerUpAndDownAtOneWalkEach_ThenTheGreenDoorLeadsOn()
+    {
+        Start.Fresh();
+        Start.ForgetProgress();
+        Transform player = Start.FootScene("e1_l1_0_ringhiera").transform;
+        void WalkTo(float x, float y)
+        {
+            for (int frame = 0; frame < 900 && player != null && ((Vector2)player.position - new Vector2(x, y)).magnitude > 0.1f; frame++)
+            {
+                Vector2 way = new Vector2(x, y) - (Vector2)player.position;
+                Start.Type("axis Horizontal " + (Mathf.Abs(way.x) < 0.05f ? 0 : Mathf.Sign(way.x)), "axis Vertical " + (Mathf.Abs(way.y) < 0.05f ? 0 : Mathf.Sign(way.y)), "wait 1");
+            }
+            Start.Type("axis Horizontal 0", "axis Vertical 0", "wait 2");
+        }
+
+        // The ride in, Piero's two lines by the gate, up into W1 to the balcony and his line there.
+        WalkTo(-7f, -11f);
+        Start.Type("press Submit", "wait 300", "press Submit", "wait 300", "axis Vertical 1");
+        for (int frame = 0; frame < 900 && FootSceneInitializer.LastLoadedLevel_CheckpointIndex < 1; frame++) Start.Step(1);
+        Start.Type("axis Vertical 0", "wait 120", "press Submit", "wait 30");
+
+        // Behind each of the three guards in turn, grabbed with Duck.
+        foreach (float guardX in new[] { -3.5f, 7.5f, 12.5f })
+        {
+            WalkTo(guardX - 0.5f, -3.3f);
+            for (int press = 0; press < 10; press++) Start.Type("press Duck", "wait 20");
+        }
+
+        // One walk up into E2 ends upstairs, one walk down into E5 back on the balcony.
+        WalkTo(13.2f, -3.3f);
+        Start.Type("axis Vertical 1", "wait 600", "axis Vertical 0", "wait 2");
+        Assert.Equal(2, FootSceneInitializer.LastLoadedLevel_CheckpointIndex);
+        Assert.True(player.position.y > -0.4f);
+        Start.Type("axis Vertical -1", "wait 300", "axis Vertical 0", "wait 2");
+        Assert.Equal(3, FootSceneInitializer.LastLoadedLevel_CheckpointIndex);
+        Assert.True(player.position.y < -2.6f);
+
+        // The green door leads on to the guards' corridor.
+        WalkTo(11f, -2.6f);
+        for (int frame = 0; frame < 600 && Object.FindObjectOfType<SceneScript_e1_l1_0a_ringhiera>() == null; frame++) Start.Step(1);
+        Assert.NotNull(Object.FindObjectOfType<SceneScript_e1_l1_0a_ringhiera>());
+    }
+
     [Fact]
     public void GuardsCorridor_TheExit_IsReachedThroughTheDoorByTheScriptsWalkUp()
     {
