@@ -295,7 +295,7 @@ namespace Player
             }
 
             CarInput player = Car(Child(cars, "PlayerCar"), Globals.TagDictionary.PLAYER, CarInput.ControllerMode.HumanPlayer, ROLLING_SPEED);
-            player.transform.position = new Vector3(8f, STREET_Y, 0f);
+            player.transform.position = new Vector3(STREET_SCALE.x * 0.25f, STREET_Y, 0f);
             player.sound_damageSmall = player.sound_damageBig = "";
             // A bullet takes a seventh of its health (which recharges).
             player.bulletDamage = 0.15f;

@@ -75,7 +75,7 @@ public class AIPlayTests
         int ammo = input.AmmoCount;
         Start.Type("axis Horizontal -1", "wait 30", "axis Horizontal 0");
         Assert.True(RunUntil(() => input.AmmoCount < ammo, 3000));
-        Assert.True(input.AIActionParameters.drawGun);
+        Assert.True(input.GunDrawn);
     }
 
     [Fact]

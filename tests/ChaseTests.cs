@@ -29,6 +29,22 @@ public class ChaseTests
     }
 
     [Fact]
+    public void PlayerCar_IsOnScreenFromTheStart_ThroughThePoliceIntro()
+    {
+        Start.Fresh();
+        GameFlow_ReturnedToMenu();
+        SceneManager.LoadScene("ChaseScene_1_Ringhiera");
+        Start.Type("wait 1");
+        CarInput player = GameObject.FindGameObjectWithTag(Globals.TagDictionary.PLAYER).GetComponent<CarInput>();
+        Bounds view = GraphicsHelper.OrthographicBounds(Camera.main);
+        for (int frame = 0; frame < 240; frame += 60)
+        {
+            Assert.True(player.boundaries.bounds.min.x >= view.min.x && player.boundaries.bounds.max.x <= view.max.x);
+            Start.Type("wait 60");
+        }
+    }
+
+    [Fact]
     public void PlayerCar_SteersFromTheAxis_WhileTheRoadScrolls()
     {
         CarInput player = Load();
