@@ -79,14 +79,14 @@ namespace ArtificialIntelligence.Runtime
         /// <summary>
         /// Indicates whether the thread should continue running.
         /// </summary>
-        bool continueThread;
+        volatile bool continueThread;
 
-        bool pauseThread;
+        volatile bool pauseThread;
 
         /// <summary>
         /// Indicates the time to clean up the registered brains.
         /// </summary>
-        bool cleanCycle;
+        volatile bool cleanCycle;
 
         
         /// <summary>
@@ -147,6 +147,7 @@ namespace ArtificialIntelligence.Runtime
             switch (executionMode)
             {
                 case ExecMode.Coroutine:
+                    continueThread = true;
                     StartCoroutine(ReasoningRoutine_());
                     break;
                 case ExecMode.SeparateThread:
@@ -606,7 +607,7 @@ namespace ArtificialIntelligence.Runtime
         {
             Vector2 p = Vector2.zero;
 
-            MovementVertex item = movementGamestate.movementMatrix.FindNearestVertexToPosition(inputPosition.ToPositionClass());
+            MovementVertex item = FindNearestMovementMatrixNode(inputPosition);
 
             if (item != null)
             {
@@ -618,7 +619,8 @@ namespace ArtificialIntelligence.Runtime
 
         public MovementVertex FindNearestMovementMatrixNode(Vector2 inputPosition)
         {
-            return movementGamestate.movementMatrix.FindNearestVertexToPosition(inputPosition.ToPositionClass());
+            var matrix = movementGamestate.movementMatrix;
+            return matrix != null ? matrix.FindNearestVertexToPosition(inputPosition.ToPositionClass()) : null;
         }
 
         public List<Vector2> FindPath(Vector2 startPosition, Vector2 endPosition, CircleCollider2D callingCollider, bool pureAstar)
@@ -777,7 +779,7 @@ namespace ArtificialIntelligence.Runtime
         /// <param name="brain"></param>
         public void RegisterBrain(RegisteredBrain brain)
         {
-            registeredBrains.Add(brain);
+            lock (registeredBrains) registeredBrains.Add(brain);
         }
 
         public void CleanDeadBrains()
@@ -792,6 +794,7 @@ namespace ArtificialIntelligence.Runtime
             {
                 pauseThread = true;
 
+                lock (registeredBrains)
                 foreach (RegisteredBrain brain in registeredBrains)
                 {
                     if (brain.brain != null)
@@ -811,6 +814,7 @@ namespace ArtificialIntelligence.Runtime
             {
                 pauseThread = false;
 
+                lock (registeredBrains)
                 foreach (RegisteredBrain brain in registeredBrains)
                 {
                     if (brain.brain != null)
@@ -865,6 +869,7 @@ namespace ArtificialIntelligence.Runtime
                         {
                             // Guards against the list having shrunk after i was read, for example
                             // through removal on level load.
+                            lock (registeredBrains)
                             if (i < registeredBrains.Count)
                                 ReasoningRoutine(registeredBrains[i], i == registeredBrains.Count - 1);
                         }
@@ -878,6 +883,7 @@ namespace ArtificialIntelligence.Runtime
                 {
                     // Brains with a null brain are never removed here, whether or not they are
                     // alive.
+                    lock (registeredBrains)
                     for (int i = registeredBrains.Count - 1; i >= 0 ; i--)
                     {
                         if (registeredBrains[i].brain != null)
@@ -1024,6 +1030,7 @@ namespace ArtificialIntelligence.Runtime
             // removed only when the load finishes successfully.
             pauseThread = true;
 
+            lock (registeredBrains)
             for (int i = registeredBrains.Count - 1; i >= 0; i--)
             {
                 if (registeredBrains[i].brain != null)
@@ -1039,6 +1046,7 @@ namespace ArtificialIntelligence.Runtime
             // On a failed load the executor stays paused and the old graph is kept.
             if (loadSuccess)
             {
+                lock (registeredBrains)
                 for(int i = registeredBrains.Count - 1; i >= 0 ; i--)
                 {
                     if(registeredBrains[i].brain != null)
@@ -1058,7 +1066,7 @@ namespace ArtificialIntelligence.Runtime
                 {
                     // The loaded graph needs this post-processing before it can be searched. A
                     // level with no graph leaves the matrix null, and the FindNearest methods then
-                    // dereference null.
+                    // find no vertex.
                     movementGamestate.movementMatrix.DeserializationPostProcess();
                 }
                 else
