@@ -159,10 +159,10 @@ public class CarInputCrosshairModule : MonoBehaviour {
 					aimCrosshair.GetComponent<Animator>().SetBool("Big", false);
 					if(hit != null){
 						if(hit.Value.collider != null){
-							// Enemies are identified by the tag on the collider's parent, so the
-							// collider must sit on a child object; a collider with no parent would
-							// throw here.
-							GameObject hitObject = hit.Value.collider.transform.parent.gameObject;
+							// Enemies are identified by the tag on the collider's parent; a collider
+							// with no parent is checked on its own object instead.
+							Transform hitParent = hit.Value.collider.transform.parent;
+							GameObject hitObject = hitParent != null ? hitParent.gameObject : hit.Value.collider.gameObject;
 							if(hitObject.CompareTag(Globals.TagDictionary.ENEMY) || hitObject.CompareTag(Globals.TagDictionary.CAR_ENEMY)){
 								CarInput inputScript = hitObject.GetComponent<CarInput>();
 								if(inputScript != null && inputScript.InsideScreen()){
