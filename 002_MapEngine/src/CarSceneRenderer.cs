@@ -137,7 +137,7 @@ public class CarSceneRenderer : MonoBehaviour
         foreach (Transform tr in rollingProps)
         {
             // correct height setup
-            if (tr.gameObject.GetComponent<MapObjectBehaviour>() != null)
+            if (tr.gameObject.GetComponent<MapObjectBehaviour>() != null && foreground != null)
             {
                 // Rebases each prop's height offset on the foreground depth; this needs foreground
                 // to be set.
