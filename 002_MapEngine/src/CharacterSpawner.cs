@@ -152,7 +152,7 @@ public class CharacterSpawner : MonoBehaviour
 			
 			// If Fusion mode & Footsteps-Scene are enabled skip difficulty to harder settings for non-posible difficulties
 			if(FindObjectOfType<PlayerSidekickSpawner>() != null || FootSceneInitializer.EnableSidekickSpawner ||
-			   SingletonMonoBehaviour<FootSceneInitializer>.instance.forceSidekick)
+			   (SingletonMonoBehaviour<FootSceneInitializer>.instance != null && SingletonMonoBehaviour<FootSceneInitializer>.instance.forceSidekick))
 			{
 				// Moves up one difficulty step but never into the last enum value; e.g. with 5
 				// levels the index stops at 3.
