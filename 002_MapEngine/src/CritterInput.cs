@@ -174,6 +174,7 @@ public class CritterInput : MonoBehaviour
 	{
 		this.enabled = false;
 		currentAxis = Vector2.zero;
+		this.GetComponent<Rigidbody2D>().velocity = Vector2.zero;
 
 		animator.SetBool(Globals.AnimatorHashes.CharacterAnimator.Parameters.Dead, true);
 		animator.SetFloat(Globals.AnimatorHashes.CharacterAnimator.Parameters.MovingMagnitude, 0f);
