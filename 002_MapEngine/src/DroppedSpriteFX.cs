@@ -34,6 +34,8 @@ public class DroppedSpriteFX : MonoBehaviour
             forceFall = original_forceFall;
         }
 
+        startY = 0f;
+        endY = 0f;
         if (coll == null) coll = GetComponent<CircleCollider2D>();
         colliderOffset = coll.offset.y;
         coll.enabled = false;
