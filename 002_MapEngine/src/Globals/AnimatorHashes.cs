@@ -300,8 +300,8 @@ namespace Globals
                 /// </summary>
                 public static int IdleSelector = Animator.StringToHash("Idle Selector");
                 public static int Idle1 = Animator.StringToHash("Idle Animation 1");
-                public static int Idle2 = Animator.StringToHash("Idle Animation 1");
-                public static int Idle3 = Animator.StringToHash("Idle Animation 1");
+                public static int Idle2 = Animator.StringToHash("Idle Animation 2");
+                public static int Idle3 = Animator.StringToHash("Idle Animation 3");
             }
 
             public struct Parameters
