@@ -434,7 +434,7 @@ public class LineBullet : PooledObject
 							hit = !breakbaleProp.Hit(hitPoint);
 						}
 					}
-					else if (bulletType == BulletManager.BulletType.ChaseBullet && rayHit.collider.transform.parent.GetComponent<CarInput>() != null )
+					else if (bulletType == BulletManager.BulletType.ChaseBullet && rayHit.collider.transform.parent != null && rayHit.collider.transform.parent.GetComponent<CarInput>() != null )
 					{
 						hit = true;
 						rayHit.collider.transform.parent.GetComponent<CarInput>().BulletHit(hitPoint);
