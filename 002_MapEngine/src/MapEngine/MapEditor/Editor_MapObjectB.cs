@@ -39,8 +39,10 @@ namespace MapEngine.MapEditor {
 				if (!objectLoaded) {
 					// Negated because MapObject.FootOffset is position minus foot centre, so this
 					// is the foot centre measured from the object's pivot.
-					footOffset = -mapObject.FootOffset;
-					footBaseSize = mapObject.footArea.bounds.size;
+					if (mapObject.footArea != null) {
+						footOffset = -mapObject.FootOffset;
+						footBaseSize = mapObject.footArea.bounds.size;
+					}
 
 					if (mapObject.solidArea != null) {
 						// Solid-area centre measured in the same frame as footOffset, e.g. centre
@@ -76,7 +78,7 @@ namespace MapEngine.MapEditor {
 			}
 
 			// Move autoshooters (if any)
-			if (Application.isPlaying && autoShooter != null) {
+			if (Application.isPlaying && autoShooter != null && mapObject != null && mapObject.solidArea != null) {
 				// Progress is in radians, so a full orbit takes about 2π / 0.3 ≈ 21 seconds.
 				autoShooterRotationProgress += Time.deltaTime * AUTOSHOOTER_ROTATION_SPEED;
 				autoShooter.transform.position = mapObject.solidArea.bounds.center + new Vector3(Mathf.Sin(autoShooterRotationProgress) * AUTOSHOOTER_DISTANCE, Mathf.Cos(autoShooterRotationProgress) * AUTOSHOOTER_DISTANCE, 0);
