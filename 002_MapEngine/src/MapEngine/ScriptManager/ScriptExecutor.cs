@@ -116,13 +116,27 @@ namespace MapEngine.ScriptManager
                 executingActionCount--;
                 if (continueQueue && executingActionCount == 0)
                 {
-                    CurrentQueueIndex++;
-
-                    // Stopping uses the action count, so step numbers that skip values, or several
-                    // actions sharing one step, can end the queue early or leave steps untouched.
-                    if (CurrentQueueIndex <= stopAtStep && CurrentQueueIndex < currentQueue.Count)
+                    // The next step is the smallest step value above the current one, so step
+                    // numbers may skip values and several actions may share one step.
+                    bool hasNextStep = false;
+                    int nextStep = 0;
+                    for (int i = 0; i < currentQueue.Count; i++)
                     {
-                        ExecuteAction(scriptToExecute, currentQueueName, CurrentQueueIndex, continueQueue, stopAtStep);
+                        int step = currentQueue[i].step;
+                        if (step > CurrentQueueIndex && (!hasNextStep || step < nextStep))
+                        {
+                            nextStep = step;
+                            hasNextStep = true;
+                        }
+                    }
+
+                    if (hasNextStep && nextStep <= stopAtStep)
+                    {
+                        ExecuteAction(scriptToExecute, currentQueueName, nextStep, continueQueue, stopAtStep);
+                    }
+                    else
+                    {
+                        CurrentQueueIndex++;
                     }
                 }
             }));
