@@ -21,7 +21,7 @@ namespace MapEngine.Serialization
 
             // A missing target folder is created first, because StreamWriter cannot open a file in
             // a folder that does not exist.
-            if (!Directory.Exists(Path.GetDirectoryName(filename)))
+            if (!string.IsNullOrEmpty(Path.GetDirectoryName(filename)) && !Directory.Exists(Path.GetDirectoryName(filename)))
                 Directory.CreateDirectory(Path.GetDirectoryName(filename));
 
             // The ".xml" suffix is added only when absent, so "level" and "level.xml" both write
