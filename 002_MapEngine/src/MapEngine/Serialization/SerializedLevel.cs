@@ -374,7 +374,11 @@ namespace MapEngine.Serialization
             isPrefab = false;
 
             if (!string.IsNullOrEmpty(prefabPath))
-                created = GameObject.Instantiate(Resources.Load<GameObject>(prefabPath));
+            {
+                GameObject prefab = Resources.Load<GameObject>(prefabPath);
+                if (prefab != null)
+                    created = GameObject.Instantiate(prefab);
+            }
             // Resources.Load yields null for a missing path, so an empty object stands in rather
             // than the load failing.
             if (created == null)
@@ -551,12 +555,11 @@ namespace MapEngine.Serialization
             {
                 type = 0;
                 data = new float[4];
-                // Box data is the world-space bounds center and size, while on load it is applied
-                // as offset and size.
-                data[0] = ((BoxCollider2D)collider).bounds.center.x;
-                data[1] = ((BoxCollider2D)collider).bounds.center.y;
-                data[2] = ((BoxCollider2D)collider).bounds.size.x;
-                data[3] = ((BoxCollider2D)collider).bounds.size.y;
+                // Box data is the local offset and size, applied the same way on load.
+                data[0] = ((BoxCollider2D)collider).offset.x;
+                data[1] = ((BoxCollider2D)collider).offset.y;
+                data[2] = ((BoxCollider2D)collider).size.x;
+                data[3] = ((BoxCollider2D)collider).size.y;
             }
             else if (collider is CircleCollider2D)
             {
@@ -588,7 +591,10 @@ namespace MapEngine.Serialization
                 }
             }
             else
+            {
                 Debug.LogError("Unsupported collider!");
+                type = -1;
+            }
 
             // Only true is stored, so non-trigger colliders leave the attribute out.
             if (collider != null && collider.isTrigger)
