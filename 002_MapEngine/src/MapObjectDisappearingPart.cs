@@ -305,9 +305,9 @@ public class MapObjectDisappearingPart : MonoBehaviour {
 
 		coroutineRunning_FadeFx = true;
 
-		// Exact comparison relies on Lerp reaching the target; for a large frame step (deltaTime ×
-		// 6 ≥ 1) it lands on it immediately.
-		while(disappearingSprite.color.a != alphaTarget_disappearing || baseSprite.color.a != alphaTarget_base) {
+		// The fade stops once each alpha is close to its target, then snaps to it; for a large
+		// frame step (deltaTime × 6 ≥ 1) Lerp lands on it immediately.
+		while(Mathf.Abs(disappearingSprite.color.a - alphaTarget_disappearing) > 0.01f || ((mode != DisappearingMode.Disapperar || baseSprite != disappearingSprite) && Mathf.Abs(baseSprite.color.a - alphaTarget_base) > 0.01f)) {
 			disappearingSprite.color = Color.Lerp(disappearingSprite.color, new Color(disappearingSprite.color.r, disappearingSprite.color.g, disappearingSprite.color.b, alphaTarget_disappearing), Time.deltaTime * FADE_SPEED);
 			// When base and disappearing are the same renderer in Disappear mode, only one lerp is
 			// applied so the base target doesn't fight it.
@@ -317,6 +317,16 @@ public class MapObjectDisappearingPart : MonoBehaviour {
 			yield return null;
 		}
 
+		disappearingSprite.color = new Color(disappearingSprite.color.r, disappearingSprite.color.g, disappearingSprite.color.b, alphaTarget_disappearing);
+		if (mode != DisappearingMode.Disapperar || baseSprite != disappearingSprite) {
+			baseSprite.color = new Color(baseSprite.color.r, baseSprite.color.g, baseSprite.color.b, alphaTarget_base);
+		}
+
+		coroutineRunning_FadeFx = false;
+	}
+
+	private void OnDisable() {
+		// Deactivating the object stops its coroutines, so the running flag is cleared here.
 		coroutineRunning_FadeFx = false;
 	}
 
@@ -334,6 +344,7 @@ public class MapObjectDisappearingPart : MonoBehaviour {
 			// Clear just in case
 			if(registeredCharacters.Count == 0) {
 				registeredCharacters = null;
+				OnTriggerExit2D(null);
 			}
 
 			// Checked every half second, so a dead character inside can delay the restore by up to
