@@ -503,6 +503,7 @@ namespace MotionComic
 		public void CleanUp()
 		{
             StopAllCoroutines();
+            transitioning = false;  // no transition survives the coroutine stop above
             // Assumes Initialize has run and every slot is filled; a null frameAnimators or a slot
             // left null by a bad animation name throws here.
             for (int i = 0; i < frameAnimators.Length; ++i)
@@ -706,9 +707,9 @@ namespace MotionComic
             {
                 if (data.frames[CurrentIndex].frameType == MotionComicData.FrameType.ChoiceOutput || data.frames[CurrentIndex].skipMode == MotionComicData.SkipMode.NotSkippable)    // if the frame is a choice output (so it's just a bunch of optional animations tied to the player's choice) or if it just doesn't allow skipping
                 {
-                    // The handler is added each time this frame is entered and never removed in
-                    // the shown code. Each later completion of this track starts another delayed
-                    // advance, bound to whatever CurrentIndex is at that moment.
+                    // The handler is added each time this frame is entered and removes itself on
+                    // the first completion of this track.
+                    frameAnimators[CurrentIndex].animator.state.Complete -= State_Complete;
                     frameAnimators[CurrentIndex].animator.state.Complete += State_Complete;     // move on once the animation completes
                 }
                 else 
@@ -1367,7 +1368,12 @@ namespace MotionComic
 		/// <param name="loopCount">Loop count of the targeted animation.</param>
 		private void State_Complete(Spine.AnimationState state, int trackIndex, int loopCount)
 		{	
-			// Runs on every completion of the track, including each loop of a looping animation.
+			// Runs once per subscription, and only advances if the track belongs to the current frame.
+			state.Complete -= State_Complete;
+			if (CurrentIndex < 0 || CurrentIndex >= frameAnimators.Length || frameAnimators[CurrentIndex].animator.state != state)
+			{
+				return;
+			}
 			StartCoroutine(NextFrameDelayed_(CurrentIndex, data.frames[CurrentIndex].waitTimeAfterFinish));
 		}
 		
@@ -1753,7 +1759,7 @@ namespace MotionComic
 								}
 							
 								// set animator position
-								frameAnimators[CurrentIndex].transform.position = Vector3.Lerp(data.frames[CurrentIndex].frameOffset,
+								frameAnimators[CurrentIndex].transform.localPosition = Vector3.Lerp(data.frames[CurrentIndex].frameOffset,
 								                                                               data.frames[CurrentIndex].frameOffset + (Vector3)data.frames[CurrentIndex].slideVector,
 								                                                               transitionProgress);
 							break;
@@ -2092,7 +2098,7 @@ namespace MotionComic
 			}
 
 			// Not reached if the coroutine is stopped partway, for example by StopAllCoroutines;
-			// the flag then stays true until NextFrame resets it.
+			// the flag then stays true until NextFrame or CleanUp resets it.
 			transitioning = false;			// unlock flag
 		}
 		
