@@ -201,7 +201,7 @@ public class PlayerSidekickSpawner : CharacterSpawner
                     yield return null;
 
                 }
-                if (spawnedSidekick == null) yield break;
+                if (spawnedSidekick == null) { spawning = false; yield break; }
                 spawnedSidekick.CharacterInput.currentAxis = Vector2.zero;
 
                 //Mirror active weapon, character colors and character gender from target player
