@@ -149,11 +149,11 @@ public abstract class SceneScript : MonoBehaviour
         switch (sceneType)
         {
             case Globals.SceneType.FootScene:
-                result = mapEngine.objectsRoot.transform.Find(name).gameObject;
+                result = mapEngine.objectsRoot.transform.Find(name) != null ? mapEngine.objectsRoot.transform.Find(name).gameObject : null;
                 break;
 
             case Globals.SceneType.CarScene:
-                result = carEngine.carsLayer.transform.Find(name).gameObject;
+                result = carEngine.carsLayer.transform.Find(name) != null ? carEngine.carsLayer.transform.Find(name).gameObject : null;
                 break;
 
             default:
@@ -309,7 +309,7 @@ public abstract class SceneScript : MonoBehaviour
         switch (sceneType)
         {
             case Globals.SceneType.FootScene:
-                result = mapEngine.areasRoot.transform.Find(name).gameObject;
+                result = mapEngine.areasRoot.transform.Find(name) != null ? mapEngine.areasRoot.transform.Find(name).gameObject : null;
                 break;
             case Globals.SceneType.CarScene:
                 Debug.LogError("Warp zone search not supported in chase scenes");
@@ -318,10 +318,10 @@ public abstract class SceneScript : MonoBehaviour
                 break;
         }
 
-        if (result.GetComponent<WarpZone>() == null)
+        if (result == null || result.GetComponent<WarpZone>() == null)
             Debug.LogError(string.Format("Scene script: warpzone {0} not found!", name));
 
-        return result.GetComponent<WarpZone>();
+        return result != null ? result.GetComponent<WarpZone>() : null;
     }
 
     public Dictionary<string, GameObject> GetScriptedObjects()
