@@ -145,6 +145,7 @@ using Random = UnityEngine.Random;
                 if (FindSidekick() != null)
                     chara.CharacterInput.AIBrain.AwarnessMap[FindSidekick().GetInstanceID()] = 1f;
                 chara.CharacterInput.Blind = true;
+                spawnedEnemies.Add(chara);
                 spawnCount++;
                 yield return new WaitForSeconds(0.1f);
             }
