@@ -67,6 +67,7 @@ public class SceneScript_e1_l0_4_bar : SceneScript {
 		base.OnMapLeave();
 
 		AudioHelper.KillSavedInstance("bikeEngine");
+		AudioHelper.KillSavedInstance("throttleEngine");
 
 		mapEngine.MapCamera.GetComponent<ImagePostProcess>().material.SetFloat("_NightFactor", 0.7f);
 	}
