@@ -404,7 +404,7 @@ public class SceneScript_e1_l1_1_ringhiera : SceneScript {
 		while (scriptedCharacters["player"].CharacterInput.AmmoCount > 0 && !forceReloadTutorial) {
 			yield return null;
 		}
-		// The ammo at the time the wait ends is stored, so any reload that raises it above that
+		// The lowest ammo since the wait ended is kept, so any reload that raises it above that
 		// level, even a partial one, finishes the hint.
 		int currentAmmo = scriptedCharacters["player"].CharacterInput.AmmoCount;
 		// A short delay lets a reload that starts automatically raise the ammo before the popup
@@ -415,6 +415,7 @@ public class SceneScript_e1_l1_1_ringhiera : SceneScript {
 			SingletonMonoBehaviour<Tutorial>.instance.ShowPopup("TutorialPopup_Reload", 
 				playerObject.transform.position + Vector3.up * headOffset, playerObject.transform, Vector2.up * headOffset);
 			yield return null;
+			currentAmmo = Mathf.Min(currentAmmo, scriptedCharacters["player"].CharacterInput.AmmoCount);
 		}
 		GameFlow.CurrentSession.TutorialCompleted_Reload = true;
 		SingletonMonoBehaviour<Tutorial>.instance.HideActivePopup("TutorialPopup_Reload");
@@ -452,8 +453,8 @@ public class SceneScript_e1_l1_1_ringhiera : SceneScript {
 		doorColl.transform.localPosition = Vector3.zero;
 		doorColl.layer = LayerMask.NameToLayer(Globals.LayerDictionary.FOOT_COLLIDERS);
 		closedDoorCollider = doorColl.AddComponent<EdgeCollider2D>();
-		closedDoorCollider.points = new Vector2[]{ scriptedObjects["bathroomDoor"].transform.position + new Vector3(0, 2, 0),
-			scriptedObjects["bathroomDoor"].transform.position + new Vector3(0, -2, 0) };
+		closedDoorCollider.points = new Vector2[]{ new Vector2(0, 2),
+			new Vector2(0, -2) };
 		closedDoorCollider.offset = new Vector2(0.75f, 0);
 		
 		elapsed = 0;
