@@ -381,7 +381,8 @@ public class SceneScript_e1_l2_0_deposito : SceneScript
 
             // Reads back the last rpm set by the ride loop. The wind-down at 0.25 per second takes
             // under 2 seconds from the 0.1 floor.
-            AudioHelper.GetSavedInstance("bikeEngine").getParameterValue("rpm", out rpmValue);
+            if (AudioHelper.GetSavedInstance("bikeEngine") != null)
+                AudioHelper.GetSavedInstance("bikeEngine").getParameterValue("rpm", out rpmValue);
 
             while (rpmValue > 0f)
             {
