@@ -206,6 +206,19 @@ public class StoryTests
     }
 
     [Fact]
+    public void Depot_StepAwayInTheStandoff_ThePlayerBacksOffAsTheGunmanTalks()
+    {
+        GameObject player = Load("e1_l2_1_deposito");
+        // Past x 14 the standoff starts: the gunman walks in from the left and stops short of the tram.
+        player.transform.position = new Vector3(14.2f, player.transform.position.y, 0f);
+        Start.Step(660);
+
+        // A step east, away from him: the script walks the player on.
+        Start.Type("axis Horizontal 1", "wait 120", "axis Horizontal 0");
+        Assert.True(player.transform.position.x > 14.4f);
+    }
+
+    [Fact]
     public void SplitSign_InView_StopsTheGameUnderItsCard_UntilSubmit()
     {
         Load("e1_l3_0_darsena");

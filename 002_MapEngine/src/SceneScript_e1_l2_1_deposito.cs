@@ -498,6 +498,17 @@ public class SceneScript_e1_l2_1_deposito : SceneScript
                 //Get axis Raw of player, if it goes to the left force a dialogue
                 releasedMovement = releasedMovement || playerCharacter.CharacterInput.ControlNames.RewiredPlayer.GetAxis(playerCharacter.CharacterInput.ControlNames.CONTROLLERNAME_AXIS_X) < 0.5f;
 
+                if(releasedMovement
+                && (playerCharacter.CharacterInput.ControlNames.RewiredPlayer.GetButton(playerCharacter.CharacterInput.ControlNames.CONTROLLERNAME_FIRE_GUN) == true
+                    || playerCharacter.CharacterInput.ControlNames.RewiredPlayer.GetAxisRaw(playerCharacter.CharacterInput.ControlNames.CONTROLLERNAME_FIRE_GUN) > 0f))
+                {
+                    gun[0] = true;
+                }
+                else if(releasedMovement && playerCharacter.CharacterInput.ControlNames.RewiredPlayer.GetAxis(playerCharacter.CharacterInput.ControlNames.CONTROLLERNAME_AXIS_X) >= 0.5f)
+                {
+                    escaped[0] = true;
+                }
+
                 elapsedTime += Time.deltaTime;
                 elapsed[0] = elapsedTime >= 3.5f;
 
@@ -566,6 +577,19 @@ public class SceneScript_e1_l2_1_deposito : SceneScript
             quoteSaid = false;
             while(escaped[1] == false && gun[1] == false && elapsed[1] == false)
             {
+                releasedMovement = releasedMovement || playerCharacter.CharacterInput.ControlNames.RewiredPlayer.GetButton(playerCharacter.CharacterInput.ControlNames.CONTROLLERNAME_FIRE_GUN) == false;
+
+                if(releasedMovement
+                && (playerCharacter.CharacterInput.ControlNames.RewiredPlayer.GetButton(playerCharacter.CharacterInput.ControlNames.CONTROLLERNAME_FIRE_GUN) == true
+                    || playerCharacter.CharacterInput.ControlNames.RewiredPlayer.GetAxisRaw(playerCharacter.CharacterInput.ControlNames.CONTROLLERNAME_FIRE_GUN) > 0f))
+                {
+                    gun[1] = true;
+                }
+                else if(releasedMovement && playerCharacter.CharacterInput.ControlNames.RewiredPlayer.GetAxis(playerCharacter.CharacterInput.ControlNames.CONTROLLERNAME_AXIS_X) >= 0.5f)
+                {
+                    escaped[1] = true;
+                }
+
                 elapsedTime += Time.deltaTime;
 
                 elapsed[1] = elapsedTime >= (2f);
