@@ -223,12 +223,12 @@ public class SceneScript_e1_l2_3_deposito : SceneScript {
 			spawner = FindObjectByName(spawnerID, spawnerID);
 		}
 		if (spawner != null) {
-			// The wait holds while the player is above spawner.y + distance or left of minX; &&
-			// binds tighter than ||, so the sidekick clause only qualifies the x > maxX test. A
+			// The wait holds while the player is above spawner.y + distance or outside minX..maxX,
+			// and the sidekick, if allowed and present, is outside the zone as well. A
 			// negative distance, as in trigger #4, means the player must be below the spawner.
-			while (playerCharacter.CharacterInput.FootPosition.y > spawner.transform.position.y + distance ||
+			while ((playerCharacter.CharacterInput.FootPosition.y > spawner.transform.position.y + distance ||
 				playerCharacter.CharacterInput.FootPosition.x < minX ||
-				playerCharacter.CharacterInput.FootPosition.x > maxX &&
+				playerCharacter.CharacterInput.FootPosition.x > maxX) &&
 				(!allowSidekick || FindSidekick() == null || FindSidekick().CharacterInput.FootPosition.y > spawner.transform.position.y + distance ||
 				FindSidekick().CharacterInput.FootPosition.x < minX || FindSidekick().CharacterInput.FootPosition.x > maxX)) {
 				// Walking more than abortDistance below the spawner while still outside the zone
