@@ -234,5 +234,10 @@ public class StoryTests
         Start.Type("press Submit", "wait 60");
         Assert.False(card.gameObject.activeSelf);
         Assert.Equal(1f, Time.timeScale);
+
+        // On along the docks to the checkpoint by the crates: a fresh start saves it.
+        Start.Type("axis Horizontal 1", "wait 900", "axis Horizontal 0");
+        Assert.Equal(1, FootSceneInitializer.LastLoadedLevel_CheckpointIndex);
+        Start.ForgetProgress();
     }
 }

@@ -25,6 +25,9 @@ public class SceneScript_e1_l3_0_darsena : SceneScript
     Vector3 ALT_SPAWN_POSITION = new Vector3(-15.65f, 1.9f, 0f);
     Vector3 ALT_POSITION_MOLOTOVPOWERUP = new Vector3(-15.39f, -2.28f, 0f);
 
+    // Ricochet types cleared during setup, restored when the split sign tutorial ends.
+    private Dictionary<MapObject, RicochetSurface.RicochetSurfaceType> savedRicochetTypes = new Dictionary<MapObject, RicochetSurface.RicochetSurfaceType>();
+
     IEnumerator Start()
     {
         yield return Initialize(Globals.SceneType.FootScene);
@@ -54,6 +57,7 @@ public class SceneScript_e1_l3_0_darsena : SceneScript
         if (!FootSceneInitializer.LastLoadedLevel_CheckpointPosition.HasValue)
         {
             StartCoroutine(WaitMusicChange());
+            StartCoroutine(CheckpointCheck());
         }
     }
 
@@ -94,13 +98,13 @@ public class SceneScript_e1_l3_0_darsena : SceneScript
         // them back (by searching for each one of them) when this scene is over
         foreach (Transform t in mapEngine.objectsRoot.transform)
         {
-            // SplitSignTutorial later turns every object whose type is None into AllAround. That
-            // includes objects that had None from the start, not only the ones cleared here.
+            // SplitSignTutorial later gives each object cleared here its saved type back.
             if (t.GetComponent<MapObject>() != null && t.GetComponent<MapObject>().ricochetType != RicochetSurface.RicochetSurfaceType.None)
             {
                 if (t.GetComponent<MapObject>().ricochetArea != null && t.GetComponent<MapObject>().ricochetArea.GetComponent<RicochetSurface>().ricochetMode == RicochetSurface.RicochetMode.Split)
                     t.GetComponent<MapObject>().ricochetArea.gameObject.SetActive(false);
 
+                savedRicochetTypes[t.GetComponent<MapObject>()] = t.GetComponent<MapObject>().ricochetType;
                 t.GetComponent<MapObject>().ricochetType = RicochetSurface.RicochetSurfaceType.None;
             }
         }
@@ -176,12 +180,12 @@ public class SceneScript_e1_l3_0_darsena : SceneScript
 
         foreach (Transform t in mapEngine.objectsRoot.transform)
         {
-            if (t.GetComponent<MapObject>() != null && t.GetComponent<MapObject>().ricochetType == RicochetSurface.RicochetSurfaceType.None)
+            if (t.GetComponent<MapObject>() != null && savedRicochetTypes.ContainsKey(t.GetComponent<MapObject>()))
             {
                 if (t.GetComponent<MapObject>().ricochetArea != null && t.GetComponent<MapObject>().ricochetArea.GetComponent<RicochetSurface>().ricochetMode == RicochetSurface.RicochetMode.Split)
                     t.GetComponent<MapObject>().ricochetArea.gameObject.SetActive(true);
 
-                t.GetComponent<MapObject>().ricochetType = RicochetSurface.RicochetSurfaceType.AllAround;
+                t.GetComponent<MapObject>().ricochetType = savedRicochetTypes[t.GetComponent<MapObject>()];
             }
         }
         // Zoom, cursor camera target and bounds checking go back to normal play before input is
