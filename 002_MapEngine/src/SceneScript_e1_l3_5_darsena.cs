@@ -404,7 +404,7 @@ public class SceneScript_e1_l3_5_darsena : SceneScript
                 // text. Example: at x = 0.725 the span is 3.8 - (-2.35) = 6.15 and the covered
                 // part is 3.075, so p = 0.5 and half the characters are shown. p is not clamped.
                 float p = (playerObject.transform.position.x - BARGE_FRONT_TARGET_POINT.x) / (FINAL_ESCAPE_XCOORDINATE - BARGE_FRONT_TARGET_POINT.x);
-                int currentQuoteLength = (int)(p * finalQuote.Length);
+                int currentQuoteLength = (int)(p * I2.Loc.ScriptLocalization.Get(LocCategories.DIALOGUES + "sceneScript_e1_l3_5_darsena-00").Length);
 
                 // Only re-show the balloon when the revealed length grows; moving back left never
                 // shrinks or repeats it.
