@@ -80,9 +80,15 @@ public class SceneScript_e1_l3_intro1_darsena : SceneScript
 					car.speed = 8;
 				});
 		}
+		else
+		{
+			car = scriptedObjects["arrivalVehicle"].GetComponent<VehicleInput>();
+			car.currentMode = VehicleInput.ControllerMode.StraightMove;
+			car.speed = 8;
+		}
 		
-		// The spawn callback sets car, so this waits for it; if "arrivalVehicle" already exists no
-		// callback runs and this loop never ends.
+		// The spawn callback sets car, so this waits for it; an existing "arrivalVehicle" is taken
+		// directly above.
 		while(car == null)
 			yield return null;
 		
