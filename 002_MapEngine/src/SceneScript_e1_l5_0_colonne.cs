@@ -16,6 +16,9 @@ public class SceneScript_e1_l5_0_colonne : SceneScript
 {
     public MapObject introProp_fallingBike;
 
+    // Ricochet types cleared during setup, restored when the tutorial ends.
+    private Dictionary<MapObject, RicochetSurface.RicochetSurfaceType> savedRicochetTypes = new Dictionary<MapObject, RicochetSurface.RicochetSurfaceType>();
+
     /*---------------- BACKGROUND SCRIPT ---------------*/
     IEnumerator Start()
     {
@@ -67,6 +70,7 @@ public class SceneScript_e1_l5_0_colonne : SceneScript
                     t.GetComponent<MapObject>().ricochetArea.gameObject.SetActive( false );
                 }
 
+                savedRicochetTypes[ t.GetComponent<MapObject>() ] = t.GetComponent<MapObject>().ricochetType;
                 t.GetComponent<MapObject>().ricochetType = RicochetSurface.RicochetSurfaceType.None;
             }
         }
@@ -499,14 +503,14 @@ public class SceneScript_e1_l5_0_colonne : SceneScript
         //make rics active again for enemies
         foreach( Transform t in mapEngine.objectsRoot.transform )
         {
-            if( t.GetComponent<MapObject>() != null && t.GetComponent<MapObject>().ricochetType == RicochetSurface.RicochetSurfaceType.None )
+            if( t.GetComponent<MapObject>() != null && savedRicochetTypes.ContainsKey( t.GetComponent<MapObject>() ) )
             {
                 if( t.GetComponent<MapObject>().ricochetArea != null && t.GetComponent<MapObject>().ricochetArea.GetComponent<RicochetSurface>().ricochetMode == RicochetSurface.RicochetMode.Continuous )
                 {
                     t.GetComponent<MapObject>().ricochetArea.gameObject.SetActive( true );
                 }
 
-                t.GetComponent<MapObject>().ricochetType = RicochetSurface.RicochetSurfaceType.AllAround;
+                t.GetComponent<MapObject>().ricochetType = savedRicochetTypes[ t.GetComponent<MapObject>() ];
             }
         }
 
