@@ -125,6 +125,8 @@ public class SceneScript_e1_l5_intro2_colonne : SceneScript
             // second headlight on.
             if (x == 1)
                 enemyCars[x].speed = ENEMYCAR_SPEED * 2;
+            else
+                enemyCars[x].speed = ENEMYCAR_SPEED;
 
             enemyCars[x].transform.Find("Headlight2").gameObject.SetActive(x != 1);
             enemyCars[x].transform.Find("Headlight").gameObject.SetActive(true);
