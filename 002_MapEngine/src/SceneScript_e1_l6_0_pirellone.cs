@@ -30,6 +30,11 @@ public class SceneScript_e1_l6_0_pirellone : SceneScript
 
         if (!FootSceneInitializer.LastLoadedLevel_CheckpointPosition.HasValue)
             yield return IntroConvo();
+        else
+        {
+            StopCoroutine("LuciaFollowOnly");
+            lucia.CharacterInput.SwitchToScriptedMode();
+        }
 
         FootSceneInitializer.SaveCheckpoint(playerCharacter.transform.position, 1);
 
