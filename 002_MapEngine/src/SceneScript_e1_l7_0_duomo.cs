@@ -327,7 +327,7 @@ public class SceneScript_e1_l7_0_duomo : SceneScript {
 
         torinese.CharacterInput.SetLookingDirection(Mathf.PI / 2f);
 
-        wait = false;
+        wait = true;
 
         GoTo(torinese, FindWarpZone("exitPoint").transform.position, false, 4f, () =>
         {
@@ -403,13 +403,13 @@ public class SceneScript_e1_l7_0_duomo : SceneScript {
                 if (spawnTimer >= spawnTimerTarget) {
                     spawnCount = 0;
                     for (int i = 0; i < 3 && spawnCount < spawnCountTarget; i++) {
+                        // The index is advanced before SpawnBossReinforcement gets it, so
+                        // spawns rotate through the three spawners in turn and wrap from 2
+                        // back to 0.
+                        spawnIndex = (spawnIndex + 1) % 3;
+
                         if (!scriptedObjects["bossReinforcement_" + (spawnIndex + 1)].GetComponent<CharacterSpawner>().SomeoneStillAlive) {
                             spawnCount += 1;
-
-                            // The index is advanced before SpawnBossReinforcement gets it, so
-                            // spawns rotate through the three spawners in turn and wrap from 2
-                            // back to 0.
-                            spawnIndex = (spawnIndex + 1) % 3;
 
                             StartCoroutine(SpawnBossReinforcement(spawnIndex));
                         }
