@@ -326,7 +326,7 @@ public class SceneScript_e1_l7_1_duomo : SceneScript
                 mapEngine.MapCamera.transform.position.x, 
                 BLOCKING_POINTS[index] - mapEngine.MapCamera.OrthographicBounds().extents.y));
 
-            if(Mathf.Abs(mapEngine.MapCamera.transform.position.y - BLOCKING_POINTS[index] - mapEngine.MapCamera.OrthographicBounds().extents.y) > .5f)
+            if(Mathf.Abs(mapEngine.MapCamera.transform.position.y - BLOCKING_POINTS[index] + mapEngine.MapCamera.OrthographicBounds().extents.y) < .5f)
             {
                 wait = false;
             }
