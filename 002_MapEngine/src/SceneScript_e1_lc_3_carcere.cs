@@ -244,7 +244,7 @@ public class SceneScript_e1_lc_3_carcere : SceneScript
 					// alive, up to 45 while fewer than 3, and after that while fewer than 4.
 					// KNIFE_FIGHT_MAXSPAWNS serves both as these first 15 seconds and as the cap
 					// of 15 spawns for the whole fight.
-					if(((elapsed < KNIFE_FIGHT_MAXSPAWNS && !enemySpawners[spawnIndex].SomeoneStillAlive) || (elapsed < 30f && enemySpawners[spawnIndex].AliveCount < 2) || (elapsed < 45f && enemySpawners[spawnIndex].AliveCount < 3) || (elapsed >= 45f && enemySpawners[spawnIndex].AliveCount < 4)) && spawnCount < KNIFE_FIGHT_MAXSPAWNS)
+					if(((elapsed < KNIFE_FIGHT_MAXSPAWNS && !enemySpawners[spawnIndex].SomeoneStillAlive) || (elapsed >= KNIFE_FIGHT_MAXSPAWNS && elapsed < 30f && enemySpawners[spawnIndex].AliveCount < 2) || (elapsed >= 30f && elapsed < 45f && enemySpawners[spawnIndex].AliveCount < 3) || (elapsed >= 45f && enemySpawners[spawnIndex].AliveCount < 4)) && spawnCount < KNIFE_FIGHT_MAXSPAWNS)
 					{
 						//SPAWN!
 						GameCharacter					currentEnemy							=	enemySpawners[spawnIndex].SpawnSingle();
