@@ -30,4 +30,24 @@ public class PrisonTests
         Assert.Equal(CharacterInput.ControllerMode.ScriptControlled, player.CharacterInput.currentMode);
         Assert.True(Object.FindObjectOfType<MotionComicRPGConvo>().rightRoot.gameObject.activeSelf);
     }
+
+    [Fact]
+    public void Cells_TheToiletWarpOpens_OnlyOnceThePlayerIsAtTheGreenDoor()
+    {
+        Start.Fresh();
+        Start.ForgetProgress();
+        GameObject player = Start.FootScene("e1_lc_intro0_carcere");
+        Start.Step(60);
+        GameObject warp = Object.FindObjectOfType<MapRenderer>().areasRoot.transform.Find("toiletDoor").gameObject;
+        Assert.False(warp.activeSelf);
+
+        // Submit closes the inmates' talk; then, under the green door (x -2), a step up opens it.
+        CharacterInput input = player.GetComponent<CharacterInput>();
+        for (int line = 0; line < 20 && input.currentMode != CharacterInput.ControllerMode.HumanPlayer; line++)
+            Start.Type("press Submit", "wait 20", "release Submit", "wait 20");
+        Assert.False(warp.activeSelf);
+        player.transform.position = new Vector3(-2f, 0.5f, 0f);
+        Start.Type("axis Vertical 1", "wait 120");
+        Assert.True(warp.activeSelf);
+    }
 }

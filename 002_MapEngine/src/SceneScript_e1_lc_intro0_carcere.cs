@@ -19,10 +19,6 @@ public class SceneScript_e1_lc_intro0_carcere : SceneScript
         // while the inmates are still talking.
         StartCoroutine(InitialConvo());
         base.StartCoroutine(DoorApproach());
-
-        // This re-enables the warp as soon as the coroutines start, without waiting for
-        // DoorApproach to reach the door.
-        this.FindWarpZone("toiletDoor").gameObject.SetActive(true);
     }
 
     override protected System.Collections.IEnumerator InitialSetup ()
