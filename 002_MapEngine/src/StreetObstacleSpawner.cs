@@ -43,7 +43,7 @@ public class StreetObstacleSpawner : MonoBehaviour
         }
 
         bool insideScreen = false;
-        if (destroyWhenInScreen)
+        if (destroyWhenInScreen && Application.isPlaying)
         {
             Bounds bounds = GraphicsHelper.OrthographicBounds(Camera.main);
             insideScreen = bounds.Contains(new Vector3(transform.position.x, transform.position.y, Camera.main.transform.position.z));
