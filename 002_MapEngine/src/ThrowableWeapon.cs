@@ -256,7 +256,7 @@ public abstract class ThrowableWeapon : PooledObject
                                     if (!gCharacter.CharacterInput.AIBrain.AwarnessMap.ContainsKey(playerGC.GetInstanceID()) || gCharacter.CharacterInput.AIBrain.AwarnessMap[playerGC.GetInstanceID()] < 0.75f)
                                     {
                                         gCharacter.CharacterInput.AIBrain.AwarnessMap[playerGC.GetInstanceID()] = 0.75f;
-                                        gCharacter.CharacterInput.SetLookingDirection(Mathf.Atan2(relativePosition.y, relativePosition.x), false);
+                                        gCharacter.CharacterInput.SetLookingDirection(Mathf.Atan2(-relativePosition.y, -relativePosition.x), false);
                                         gCharacter.CharacterInput.SetAimTarget(transform.position);
                                     }
                                 }
