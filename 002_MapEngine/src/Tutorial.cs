@@ -201,16 +201,18 @@ public class Tutorial : SingletonMonoBehaviour<Tutorial> {
     public void HideTempArrow() {
         if (tempArrow != null) {
             tempArrow.DestroyPooled();
+            tempArrow = null;
         }
     }
 
     System.Collections.IEnumerator AnchorArrow_(Vector2 position) {
-        if (tempArrow != null) {
-            RectTransform rt = tempArrow.GetComponent<RectTransform>();
+        PooledObject arrow = tempArrow;
+        if (arrow != null) {
+            RectTransform rt = arrow.GetComponent<RectTransform>();
             if (rt != null) {
-                // The loop runs until this object is deactivated or tempArrow is cleared.
-                // HideTempArrow itself does not clear the field.
-                while (gameObject.activeSelf && tempArrow != null) {
+                // The loop runs until this object is deactivated or tempArrow no longer refers to
+                // this arrow, either because it was hidden or a new arrow was shown.
+                while (gameObject.activeSelf && tempArrow == arrow) {
                     Vector2 screenPos = (Vector2)UnityEngine.Camera.main.WorldToViewportPoint(position);
 
                     // Only points within a 0.1 margin of the viewport are remapped into the
@@ -419,6 +421,7 @@ public class Tutorial : SingletonMonoBehaviour<Tutorial> {
         }
         instance.HideActivePopup("TutorialPopup_Duck");
         instance.HideActivePopup("TutorialPopup_Fire");
+        completed = completed || shootCount >= 2;
         if (OnCompletion != null) {
             OnCompletion(completed);
         }
