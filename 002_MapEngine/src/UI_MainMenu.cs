@@ -315,7 +315,7 @@ public class UI_MainMenu
     }
     StartCoroutine(DelayedButtonAction(delegate
     { 
-      if (firstBoot && !SessionManagement.GameFlow.CurrentSession.storyProgress[0].completed)
+      if (firstBoot && SessionManagement.GameFlow.CurrentSession != null && !SessionManagement.GameFlow.CurrentSession.storyProgress[0].completed)
       {
         if ((!SingletonMonoBehaviour<GameCheats>.instance) || SingletonMonoBehaviour<GameCheats>.instance == null || !SingletonMonoBehaviour<GameCheats>.instance.unlockAllLevels)
         {
