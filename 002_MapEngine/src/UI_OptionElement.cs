@@ -211,7 +211,7 @@ public class UI_OptionElement : Selectable
             }
           }
           // Integer bounds widen to whole numbers, e.g. a range of 0.5 to 9.5 becomes 0 to 10.
-          info.SetValue(null, Mathf.Clamp((int)val + increment, Mathf.FloorToInt(minValue), Mathf.CeilToInt(maxValue)));
+          info.SetValue(null, Mathf.RoundToInt(Mathf.Clamp((int)val + increment, Mathf.FloorToInt(minValue), Mathf.CeilToInt(maxValue))));
         }
         else if (info.FieldType == typeof(bool))
         {
@@ -410,7 +410,7 @@ public class UI_OptionElement : Selectable
           {
             // Compares the raw key or its translation, matching how SetValue(float) shows the
             // label.
-            if (dontLocalizeStringedOptions && (string)val == stringOptions[i].localizedStringID
+            if ((string)val == stringOptions[i].localizedStringID
               || !dontLocalizeStringedOptions && (string)val == ScriptLocalization.Get(stringOptions[i].localizedStringID))
             {
               return stringOptions[i].associatedValue;
