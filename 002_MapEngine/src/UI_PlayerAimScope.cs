@@ -200,6 +200,10 @@ public class UI_PlayerAimScope : MonoBehaviour
                         if (shotDistance.magnitude > PhysicsHelper.PerspectiveDistance(owner.WeaponData.range, Mathf.Atan2(shotDistance.y, shotDistance.x)))
                             unassist = true;
                     }
+                    else if (shot.Value.transform != null && !shot.Value.transform.IsChildOf(assistedAimTarget))
+                    {
+                        unassist = true;
+                    }
                 }
 
                 PhysicsHelper.RestoreLayers(); // Restore layer back to normal                

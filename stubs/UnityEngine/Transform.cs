@@ -34,6 +34,14 @@ namespace UnityEngine
 
         public int childCount { get { return children.Count; } }
 
+        /// <summary>True for <paramref name="ancestor"/> itself and everything below it.</summary>
+        public bool IsChildOf(Transform ancestor)
+        {
+            for (Transform t = this; t != null; t = t.parentTransform)
+                if (t == ancestor) return true;
+            return false;
+        }
+
         public Transform GetChild(int index) { return children[index]; }
 
         public IEnumerator GetEnumerator() { return children.ToArray().GetEnumerator(); }
