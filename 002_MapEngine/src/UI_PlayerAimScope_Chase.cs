@@ -61,7 +61,7 @@ public class UI_PlayerAimScope_Chase : MonoBehaviour
 			if (owner.weaponData != null)
 			{
 				// normalize ammo interval while trying to keep it within the degrees of freedom of the image itself
-				ammoFrameInterval = Mathf.Max(0.016f, 1/((1/((float)this.owner.weaponData.fireRate))*((float)Mathf.Max(owner.weaponData.burstCount, 1))*FRAMES_PER_AMMO));
+				ammoFrameInterval = Mathf.Max(0.016f, (1/((float)this.owner.weaponData.fireRate))/(((float)Mathf.Max(owner.weaponData.burstCount, 1))*FRAMES_PER_AMMO));
 			}
 
 			if(tracer != null)
@@ -156,7 +156,7 @@ public class UI_PlayerAimScope_Chase : MonoBehaviour
 	// update is called once per frame
 	private void Update()
 	{
-		if (tracer.gameObject.activeSelf)
+		if (tracer != null && tracer.gameObject.activeSelf)
 		{	
 			if (owner.parentAnimator.GetCurrentAnimatorStateInfo( (int)AnimatorHashes.CarAnimator.Layers.Driver).shortNameHash == AnimatorHashes.CarAnimator.States.ShootLoop) // reloading anim
 			{
