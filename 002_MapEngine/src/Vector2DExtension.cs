@@ -4,13 +4,13 @@ using ArtificialIntelligence.DataStructures;
 public static class Vector2DExtension
 {
 	// Assign position from Position class instance
-	public static void FromPositionClass(this Vector2 vector, Position positionClass)
+	public static void FromPositionClass(this ref Vector2 vector, Position positionClass)
 	{
 		vector.x = positionClass.x;
 		vector.y = positionClass.y;
 	}
 
-	public static void FromPositionClass(this Vector3 vector, Position positionClass)
+	public static void FromPositionClass(this ref Vector3 vector, Position positionClass)
 	{
 		vector.x = positionClass.x;
 		vector.y = positionClass.y;
