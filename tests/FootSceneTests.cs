@@ -78,7 +78,7 @@ public class FootSceneTests
     public void Warps_LoadTheBar_ThenTheToilets()
     {
         GameObject player = Load("e1_l0_0_bar");
-        // The warp stops time and waits for the overlay's wipe, played on unscaled time, to reach its end.
+        // The warp stops time and waits for the overlay's wipe, played on unscaled time, to reach its end, for at most 0.35 s.
         Start.Step(60);
         player.transform.position = new Vector3(4f, 0.75f, 0f);
         Start.Step(60);
@@ -93,7 +93,7 @@ public class FootSceneTests
         // At the green door the script opens the toilet door, which loads the toilets: the player comes out of their door on
         // its fixed side (west).
         player.transform.position = new Vector3(-4f, 1.2f, 0f);
-        Start.Step(60);
+        Start.Step(50);
         Assert.Equal("e1_l0_2_bar", FootSceneInitializer.lastLoadedLevel.levelName);
         WarpZone door = Object.FindObjectOfType<MapRenderer>().areasRoot.transform.Find("exitPoint").GetComponent<WarpZone>();
         Assert.InRange(door.GetBounds().min.x - player.GetComponent<CharacterInput>().FootPosition.x, 0f, 0.5f);

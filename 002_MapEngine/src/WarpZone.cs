@@ -455,6 +455,7 @@ public class WarpZone : MonoBehaviour
                 //Only the player can warp another map.
                 if (!objectToWarp.CompareTag("Player"))
                 {
+                    this.warpRoutineRunning = false;
                     yield break;
                 }
 
@@ -480,7 +481,7 @@ public class WarpZone : MonoBehaviour
                         character.enabled = false;
                     }
                     // Gameplay is frozen during the wipe. The wait ends when the wipe animation
-                    // has played once or after 0.35 seconds of accumulated delta time.
+                    // has played once or after 0.35 seconds of unscaled time.
                     Time.timeScale = 0;
                     GameUI.instance.root_Overlay.ShowOverlay(UI_Overlay.OverlayType.WipeScreenIn, Color.white, 1);
                     // Waits one frame so the animator has entered the wipe state before its
@@ -489,7 +490,7 @@ public class WarpZone : MonoBehaviour
                     var elapsed = 0f;
                     while (GameUI.instance.root_Overlay.animator.GetCurrentAnimatorStateInfo(0).normalizedTime < 1f && elapsed < 0.35f)
                     {
-                        elapsed += Time.deltaTime;
+                        elapsed += Time.unscaledDeltaTime;
                         yield return null;
                     }
 
