@@ -480,9 +480,12 @@ public class SceneScript_e1_l4_7_metro : SceneScript
         );
         // The engine loop starts silent at a fixed RPM value. Its volume is then driven by speed
         // in the loop below.
-        AudioHelper.GetSavedInstance("tramEngine").setParameterValue(AudioHelper.PARAMETER_NAME_ENGINE_RPM,0.9f);
-        AudioHelper.GetSavedInstance("tramEngine").setVolume(0);
-        AudioHelper.GetSavedInstance("tramEngine").start();
+        if (AudioHelper.GetSavedInstance("tramEngine") != null)
+        {
+            AudioHelper.GetSavedInstance("tramEngine").setParameterValue(AudioHelper.PARAMETER_NAME_ENGINE_RPM,0.9f);
+            AudioHelper.GetSavedInstance("tramEngine").setVolume(0);
+            AudioHelper.GetSavedInstance("tramEngine").start();
+        }
 
         // The tram keeps moving until its sprite's left half has cleared the right edge of the
         // background, so it has fully left the map before the fade starts.
@@ -506,6 +509,8 @@ public class SceneScript_e1_l4_7_metro : SceneScript
             mapEngine.SetTarget(scriptedObjects["tram"].transform.position);
 
             // Tram Sound
+            if (AudioHelper.GetSavedInstance("tramEngine") != null)
+            {
             AudioHelper.GetSavedInstance("tramEngine").set3DAttributes(new FMOD.ATTRIBUTES_3D()
             {
                 position = new FMOD.VECTOR()
@@ -516,6 +521,7 @@ public class SceneScript_e1_l4_7_metro : SceneScript
             });
             // Engine volume follows the speed ratio, going from 0 at rest to 1 at the 0.15 cap.
             AudioHelper.GetSavedInstance("tramEngine").setVolume(tramAcceleration / 0.15f);
+            }
 
             // Move Player
             playerCharacter.transform.position = scriptedObjects["tram"].transform.position;
@@ -612,7 +618,10 @@ public class SceneScript_e1_l4_7_metro : SceneScript
         float elapsed = 0;
         while (elapsed < 4)
         {
-            AudioHelper.GetSavedInstance("tramEngine").setVolume((1 - (elapsed / 4)));
+            if (AudioHelper.GetSavedInstance("tramEngine") != null)
+            {
+                AudioHelper.GetSavedInstance("tramEngine").setVolume((1 - (elapsed / 4)));
+            }
             elapsed += Time.deltaTime; 
             yield return null;
         }
