@@ -442,11 +442,10 @@ public class GameCharacter : MonoBehaviour {
         yield return null;
 
         float elapsed = 0f;
-        // With timeScale back at 0, deltaTime is zero, so elapsed may not advance and this wait
-        // can rely on the overlay animation reaching normalizedTime 1, which needs that animator
-        // to run on unscaled time.
+        // With timeScale back at 0 the wait counts unscaled time: it ends when the overlay
+        // animation reaches normalizedTime 1 or after 0.35 seconds.
         while (SingletonMonoBehaviour<GameUI>.instance.root_Overlay.animator.GetCurrentAnimatorStateInfo(0).normalizedTime < 1f && elapsed < 0.35f) {
-            elapsed += Time.deltaTime;
+            elapsed += Time.unscaledDeltaTime;
             yield return null; //Wait for the fade animation to end
         }
         
