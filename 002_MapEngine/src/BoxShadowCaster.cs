@@ -24,7 +24,7 @@ public class BoxShadowCaster : ObjectShadowCaster {
 	}
 	public override void Setup(MapObject mapObject, float angle = 0f) {
 		spriteRenderer.sprite = mapObject.GetComponent<SpriteRenderer>().sprite;
-        float sortHeight = spriteRenderer.bounds.size.y;
+        float sortHeight = spriteRenderer.bounds.size.y * Globals.Globals.DEFAULT_PPU / 255f;
         
         if (mapObject.footArea != null)
         {
