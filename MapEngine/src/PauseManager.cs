@@ -27,7 +27,7 @@ public class PauseManager: MonoBehaviour {
 	public const float BUTTON_CLICK_MINTIME = 0.01f;
 
 	//! [DEPRECATED] Activation mode of pausing. 
-	/*! \deprecated It's unclear if the game really needs the TimedClick Activation mode? It seems we'll use GetButtonDown (in normal mode) based on controllers lately (#998)*/
+	/*! \deprecated It's unclear if the game really needs the TimedClick Activation mode? It seems we'll use GetButtonDown (in normal mode) based on controllers lately*/
 	public ActivationMode activationMode;
 
 	/// <summary>
