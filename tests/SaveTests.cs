@@ -38,6 +38,12 @@ public class SaveTests
         Assert.True(loaded.TutorialCompleted_Vault[1]);
         Assert.True(loaded.CharactersIntroShown["ciro"]);
         Assert.Equal(1, loaded.MotionComicChoices["mc_lv03-prelude_08-choice"]);
+
+        // A new game saved over it keeps the stored choice.
+        GameFlow.StartNewGame();
+        GameFlow.CurrentSession.SetStoryLevelCompletion(1);
+        GameFlow.LoadSavedGame("default");
+        Assert.Equal(1, GameFlow.CurrentSession.MotionComicChoices["mc_lv03-prelude_08-choice"]);
     }
 
     [Fact]
@@ -59,6 +65,12 @@ public class SaveTests
             Assert.True(loaded.storyProgress[4].completed);
             Assert.False(loaded.storyProgress[5].locked);
             Assert.True(loaded.storyProgress[3].locked);
+
+            // With no cloud copy yet, the local one is read.
+            loaded.SetStoryLevelCompletion(2);
+            Directory.Delete(Path.Combine(folder, "GalaxyStorage"), true);
+            GameFlow.LoadSavedGame("default");
+            Assert.True(GameFlow.CurrentSession.storyProgress[2].completed);
         }
         finally
         {

@@ -430,6 +430,11 @@ namespace SessionManagement
 						}
 
 					}
+					else
+					{
+						// no cloud save yet, but we may have one stored locally
+						return LoadSession(username, SaveMode.LocalBinarySerialization);
+					}
 				}
 				else
 				{
@@ -513,6 +518,14 @@ namespace SessionManagement
 				else
 				{
 					result.CharactersIntroShown[entry.Key] = entry.Value;
+				}
+			}
+
+			foreach(KeyValuePair<string, int> entry in b.MotionComicChoices)
+			{
+				if (!result.MotionComicChoices.ContainsKey(entry.Key))
+				{
+					result.MotionComicChoices[entry.Key] = entry.Value;
 				}
 			}
 
