@@ -128,6 +128,19 @@ public class ChaseTests
     }
 
     [Fact]
+    public void Bike_RammedFromAbove_TakesThePlayersCourse()
+    {
+        CarInput player = Load();
+        CarInput bike = Object.Instantiate(Player.ChaseScenes.EnemyBike, Object.FindObjectOfType<CarSceneRenderer>().carsLayer);
+        bike.gameObject.SetActive(true);
+        bike.transform.position = player.transform.position + Vector3.down * 1.6f;
+
+        // The bike steers up towards the player, who steers down into it: it is sent his way for a while.
+        Start.Type("axis Vertical -1", "wait 40");
+        Assert.True(bike.currentAxis.y < 0f);
+    }
+
+    [Fact]
     public void Metro_ARetryAtTheBoss_LeavesThePlayersTramToDrive()
     {
         Start.Fresh();

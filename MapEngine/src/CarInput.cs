@@ -1512,13 +1512,12 @@ public class CarInput : MonoBehaviour
                 if ((currentMode == ControllerMode.HumanPlayer) && (c.vehicleClass == VehicleType.Bike))
                 {
                     // The rider's angle is taken from the contact point to the bike's center.
-                    // Angles in the ranges 45 to 135 degrees and 225 to 315 degrees count as top
-                    // or bottom hits. Atan2 only returns values from -pi to pi, so the bottom
-                    // range (5pi/4 to 7pi/4) is never met.
+                    // Angles in the ranges 45 to 135 degrees and -135 to -45 degrees count as top
+                    // or bottom hits, as Atan2 returns values from -pi to pi.
                     Vector2 rider = (Vector2)coll.transform.position - coll.contacts[0].point;
                     float angle = Mathf.Atan2(rider.y, rider.x);
                     if ( (angle > (Mathf.PI * 0.25f)) && (angle < (Mathf.PI * 0.75))  || //Top
-                        (angle > (Mathf.PI * 1.25f)) && (angle < (Mathf.PI * 1.75) )    //Bottom
+                        (angle > (Mathf.PI * -0.75f)) && (angle < (Mathf.PI * -0.25) )    //Bottom
                         )
                     {
                         factor = 6f;
