@@ -155,6 +155,8 @@ public class StoryTests
         // Their scripts shoot the nearest enemy: tagged as one, they would shoot each other.
         Assert.NotNull(sidekick);
         Assert.DoesNotContain(sidekick, GameObject.FindGameObjectsWithTag(Globals.TagDictionary.ENEMY));
+        // The level's zoomed-out view keeps the warning balloons at their whole size.
+        Assert.Equal(1, SingletonMonoBehaviour<GameUI>.instance.root_GameWarnings.Scale);
     }
 
     [Fact]

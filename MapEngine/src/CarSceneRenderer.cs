@@ -436,9 +436,9 @@ public class CarSceneRenderer : MonoBehaviour
         float shakeForce = 1.0f;
         float elapsedTime = 0.0f;
 
-        // The exponential decay never reaches zero exactly. It ends when the float runs out to 0
-        // after a long time, with a larger speed ending sooner.
-        while (shakeForce > 0f)
+        // The exponential decay never reaches zero exactly, so the shake ends once the force is
+        // below 1%, with a larger speed ending sooner.
+        while (shakeForce > 0.01f)
         {
             // Move first and update after the yield so the first frame applies full force.
             camera.transform.localPosition = Vector3.up * amount * shakeForce * Mathf.Sin(elapsedTime * speed * 10);

@@ -499,7 +499,7 @@ public class MapRenderer : MonoBehaviour
 
 		this.ChangeCameraZoom(ortSize);
 
-		SingletonMonoBehaviour<GameUI>.instance.root_GameWarnings.Scale = (int)extraModAux;
+		SingletonMonoBehaviour<GameUI>.instance.root_GameWarnings.Scale = Mathf.Max(1, (int)extraModAux);
 
 		// there's a little bug in GameWarnings when it's a x2 pixel scaling that increase the
 		// width/height ratio... I'm not 100% sure that this will work with different
@@ -535,14 +535,14 @@ public class MapRenderer : MonoBehaviour
 		float shakeForce = 1f;
 		float elapsedTime = 0.0f;
 
-		while (shakeForce > 0) 
+		while (shakeForce > 0.01f) 
 		{
 			// Each offset is floored to a whole multiple of the pixel-to-unit step, so the camera
 			// stays on the pixel grid. The sine gives the back-and-forth motion.
 			this.MapCamera.transform.Translate(Vector3.left * (int)(amount * Time.deltaTime * shakeForce * Mathf.Sin(elapsedTime * speed * 10) / Globals.Globals.DEFAULT_PIXEL_TO_UNIT) * Globals.Globals.DEFAULT_PIXEL_TO_UNIT);
 			yield return null;
-			// Force decays as e^(-t*speed). It reaches 0 only when the float underflows, so the
-			// loop goes on until then. A speed of 0 keeps the force at 1 and the shake never ends.
+			// Force decays as e^(-t*speed), and the shake ends once it is below 1%. A speed of 0
+			// keeps the force at 1 and the shake never ends.
 			shakeForce = Mathf.Pow ((float)System.Math.E, -elapsedTime * speed);	
 			elapsedTime += Time.deltaTime;
 		}
@@ -1246,6 +1246,7 @@ public class MapRenderer : MonoBehaviour
         while ((this.foregroundImage.bounds.extents.x + this.foregroundImage.bounds.size.x * amount) < this.backgroundImage.bounds.extents.x && amount < 4)
         {
             go = new GameObject();
+            go.layer = this.foregroundImage.gameObject.layer;
             sr = go.AddComponent<SpriteRenderer>();
             sr.sharedMaterial = this.foregroundImage.sharedMaterial;
             sr.sortingOrder = this.foregroundImage.sortingOrder;
@@ -1434,7 +1435,10 @@ public class MapRenderer : MonoBehaviour
     {
 		//Clear old render textures if they exist
 		foreach (KeyValuePair<MaterialDictionaryType, RenderTexture> item in this.specialTexturesRT)
+		{
 			item.Value.DiscardContents();
+			item.Value.Release();
+		}
 
 		this.specialTexturesRT.Clear ();
 
