@@ -143,11 +143,11 @@ public class SceneScript_e1_l2_4_deposito : SceneScript {
 
 			// Continuous damage effects
 			if (damageStage > lastDamagePhase) {
-				SpriteFX.SpawnEffect(SpriteFX.FXType.HitEffect_WhiteFlash, scriptedObjects[TRAM_OBJECT_NAME].gameObject, bulletHit.transform.position, 2);
+				SpriteFX.SpawnEffect(SpriteFX.FXType.HitEffect_WhiteFlash, scriptedObjects[TRAM_OBJECT_NAME].gameObject, bulletHit != null ? bulletHit.transform.position : scriptedObjects[TRAM_OBJECT_NAME].transform.position, 2);
 				mapEngine.ShakeCamera(8, 2);
 				StartCoroutine(TramExplosions());
 				scriptedObjects[TRAM_OBJECT_NAME].transform.Find("Driver").GetComponent<Animator>().SetTrigger(AnimatorHashes.GenericAnimator.Parameters.OneShotTrigger1);
-				AudioHelper.PlaySound(AudioHelper.AUDIO_FX_NAME_WEAPON_EXPLOSION, bulletHit.transform.position);
+				AudioHelper.PlaySound(AudioHelper.AUDIO_FX_NAME_WEAPON_EXPLOSION, bulletHit != null ? bulletHit.transform.position : scriptedObjects[TRAM_OBJECT_NAME].transform.position);
 
 				// From the middle damage stage onward, each further stage switches off one
 				// headlight, child 1 first and then child 0.
